@@ -1,0 +1,10 @@
+namespace VeldeVia.Engine.Models;
+
+/// <summary>
+/// The trade-off the host aims for when sharing.
+/// </summary>
+public enum ShareMode
+{
+OptimizeQuality,
+OptimizeSpeed
+}

@@ -1,0 +1,7 @@
+namespace VeldeVia.Engine.Services;
+
+public static class HostWindowMarkers
+{
+/// <summary>The host's viewer-connections panel window.</summary>
+public const string ViewerPanel = "VeldeViaViewerConnectionsPanel";
+}

@@ -1,0 +1,12 @@
+namespace VeldeVia.Engine.Sessions;
+
+/// <summary>
+/// Listed in the order hosting goes through, from connecting to a created session.
+/// </summary>
+public enum HostSessionPhase
+{
+ConnectingToServer,
+ServerConnected,
+CreatingSession,
+SessionCreated
+}
