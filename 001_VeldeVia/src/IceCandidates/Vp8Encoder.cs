@@ -208,9 +208,9 @@ unsafe internal sealed class Vp8Encoder : IDisposable
 
     public (double, double)? HostEncoderBounds => encodedStats.GetBrightSummary();
 
-    public IReadOnlyList<(string, ColorStatsSnapshot)> GetHostOptions()
+    public IReadOnlyList<(string, RuntimeStatistics)> GetHostOptions()
     {
-        var result = new List<(string, ColorStatsSnapshot)>(2);
+        var result = new List<(string, RuntimeStatistics)>(2);
         foreach (ColorStatsCollector collector in new[] { sourceStats, encodedStats })
         {
             if (collector.TakeSnapshot() is { } snapshot) result.Add((collector.Label, snapshot));

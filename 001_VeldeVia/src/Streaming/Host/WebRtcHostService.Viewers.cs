@@ -388,7 +388,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                 }
                 case ControlMessageKind.ViewportSize:
                 {
-                    ViewportSizeDto? viewport = string.IsNullOrEmpty(payload) ? null : JsonSerializer.Deserialize<ViewportSizeDto>(payload, GetJsonOptions());
+                    ViewportRequest? viewport = string.IsNullOrEmpty(payload) ? null : JsonSerializer.Deserialize<ViewportRequest>(payload, GetJsonOptions());
                     if (viewport != null)
                     {
                         // Zero or negative sizes are stored as 0, which the diagnostics note marks

@@ -7,7 +7,7 @@ namespace VeldeVia.Engine.Services
     /// <summary>
     /// A viewer's viewport size and whether it accepts a stretched picture.
     /// </summary>
-    public readonly record struct ViewportRequest(int Width, int Height, bool AllowStretch);
+    public sealed record ViewportRequest(int Width, int Height, bool AllowStretch);
 }
 
 namespace IceCandidates
