@@ -56,7 +56,7 @@ internal sealed class FileDataObject : FreeThreadedMarshalerBase, IDataObject, I
             medium.tymed = TYMED.TYMED_HGLOBAL;
             // The descriptor block is built fresh on every call from the same file list, so its
             // order sets the meaning of lindex for FileContents.
-            medium.unionmember = NativeMethods.BuildFileGroupDescriptor(_files);
+            medium.unionmember = NativeMethods.BuildFileGroupDescriptor(_files.Select(f => (f.Name, f.Size, f.IsDirectory)).ToList());
             medium.pUnkForRelease = null;
         }
         else if (format.cfFormat == _cfPreferred && (format.tymed & TYMED.TYMED_HGLOBAL) != 0)
