@@ -94,17 +94,17 @@ internal sealed class FrameStats
         var newFrames = this.grabbedCount - this.noNewFrameCount;
         var newFrameDuration = totalDurationMs - noNewFrameDurationMs;
         snapshot = new Sample(
-            ElapsedMs: elapsed,
-            Grabbed: this.grabbedCount,
-            NoNewFrame: this.noNewFrameCount,
-            DurationMs: totalDurationMs,
-            DurationMeanMs: newFrames > 0 ? (int)(newFrameDuration / newFrames) : 0,
-            NoNewFrameMeanMs: this.noNewFrameCount > 0 ? (int)(noNewFrameDurationMs / this.noNewFrameCount) : 0,
-            MeasuredMeanMs: this.measuredCount > 0 ? (double)measuredDurationMs / this.measuredCount : 0,
-            MinMs: this.measuredCount > 0 ? this.minMs : -1,
-            MaxMs: this.measuredCount > 0 ? maxMs : -1,
+            WindowMs: elapsed,
+            Frames: this.grabbedCount,
+            KeyFrames: this.noNewFrameCount,
+            TotalBytes: totalDurationMs,
+            InterFrameBytes: newFrames > 0 ? (int)(newFrameDuration / newFrames) : 0,
+            KeyFrameBytes: this.noNewFrameCount > 0 ? (int)(noNewFrameDurationMs / this.noNewFrameCount) : 0,
+            QMean: this.measuredCount > 0 ? (double)measuredDurationMs / this.measuredCount : 0,
+            QMin: this.measuredCount > 0 ? this.minMs : -1,
+            QMax: this.measuredCount > 0 ? maxMs : -1,
             Measured: this.measuredCount,
-            Stalled: this.stalledCount);
+            AtCeiling: this.stalledCount);
 
         // The next window starts at the snapshot time, not at the next sample, so idle time
         // between windows is counted.
