@@ -19,21 +19,24 @@ internal sealed record JoinGuardAlert(int BlockMinutes, int Failures, int Source
 internal sealed record ConnectionApprovalRequest(string ViewerId, string? DisplayName, string Source, int ExpiresInSeconds);
 internal sealed record ViewerResumeResult(bool Accepted, string? ResumeToken, string Outcome);
 
-/// <summary>The reasons a join is refused with; each kind starts with its own words.</summary>
+/// <summary>
+/// The reasons a join is refused with. A kind the client acts on starts with its code and ": "
+/// (JoinRejectionReasons); the others are words only.
+/// </summary>
 internal static class Reasons
 {
-    public const string HostNotSharing = "The host is not sharing right now (it may be offline or still starting up).";
-    public const string IncorrectPassword = "Incorrect password.";
+    public const string HostNotSharing = "HostNotSharing: The host is not sharing right now (it may be offline or still starting up).";
+    public const string WrongPassword = "WrongPassword: Incorrect password.";
     public const string AlreadyHosted = "This App ID is already being hosted by another connection.";
     public const string Declined = "The host declined the connection request.";
     public const string Unanswered = "The host did not answer the connection request in time.";
-    public const string EndedByHost = "The host ended this connection.";
-    public static string TooManyAttempts(int minutes) => $"Too many failed attempts from your address: try again in {minutes} minute(s).";
+    public const string EndedByHost = "this viewer was disconnected.";
+    public static string TooManyAttempts(int minutes) => $"TooManyAttempts: Too many failed attempts from your address: try again in {minutes} minute(s).";
     public static string HostGuarded(int minutes, int failures, int sources) =>
-        $"The host is refusing new connections for {minutes} minute(s) after {failures} wrong passwords from {sources} address(es).";
+        $"HostGuarded: The host is refusing new connections for {minutes} minute(s) after {failures} wrong passwords from {sources} address(es).";
     public static string Blocked(int minutes) => $"The host has blocked connections from your address for {minutes} minute(s).";
     public static string UpdateRequired(string version, string minimum) =>
-        $"Update required: version {version} is below the server's minimum supported version {minimum}.";
+        $"UpdateRequired: version {version} is below the server's minimum supported version {minimum}.";
 }
 
 internal sealed class SessionState(IHubContext<SignalingHub> hub, IConfiguration config)
@@ -228,7 +231,7 @@ internal sealed class SessionState(IHubContext<SignalingHub> hub, IConfiguration
                 new JoinGuardAlert(block, session.Failures, session.Sources.Count(s => s.Value.Failures > 0))));
         }
         outbox.Add(new(peer.ConnectionId, "JoinRejected",
-            lockout > 0 ? Reasons.TooManyAttempts(lockout) : Reasons.IncorrectPassword));
+            lockout > 0 ? Reasons.TooManyAttempts(lockout) : Reasons.WrongPassword));
     }
 
     private static int MinutesLeft(DateTime until, DateTime now) => (int)Math.Ceiling((until - now).TotalMinutes);
@@ -418,26 +421,28 @@ internal sealed class SessionState(IHubContext<SignalingHub> hub, IConfiguration
             ? peer.ResumeToken : null;
     });
 
-    public Task<ViewerResumeResult> ResumeViewerAsync(string connectionId, string sessionId, string? password,
-        string? displayName, string? previousToken, bool peerKept) => Run(outbox =>
+    public Task<ViewerResumeResult> ResumeViewerAsync(string connectionId, string sessionId, string? displayName,
+        string? previousToken, bool peerKept) => Run(outbox =>
     {
-        if (previousToken == null || !sessions.TryGetValue(sessionId, out var session) || session.Host == null)
-            return new ViewerResumeResult(false, null, "expired");
+        if (!sessions.TryGetValue(sessionId, out var session) || session.Host == null)
+            return new ViewerResumeResult(false, null, "HostGone");
         // The slot is either waiting for its resume, or its old connection is not yet seen gone.
-        if (!session.Lost.Remove(previousToken, out var old))
+        string? old = null;
+        if (previousToken != null && !session.Lost.Remove(previousToken, out old))
         {
             old = session.Viewers.FirstOrDefault(v => peers[v].ResumeToken == previousToken);
-            if (old == null)
-                return new ViewerResumeResult(false, null, "expired");
-            session.Viewers.Remove(old);
-            peers[old].Session = null;
+            if (old != null)
+            {
+                session.Viewers.Remove(old);
+                peers[old].Session = null;
+            }
         }
-        bool passwordOk = password == session.Unattended && !string.IsNullOrEmpty(password)
-            || password == session.Password && !string.IsNullOrEmpty(password);
-        if (!peerKept || !passwordOk)
+        if (old == null)
+            return new ViewerResumeResult(false, null, "UnknownToken");
+        if (!peerKept)
         {
             outbox.Add(new(session.Host, "PeerDisconnected", old));
-            return new ViewerResumeResult(false, null, peerKept ? "rejected" : "released");
+            return new ViewerResumeResult(false, null, "Released");
         }
         var peer = peers[connectionId];
         Leave(peer, outbox, false);
@@ -447,7 +452,7 @@ internal sealed class SessionState(IHubContext<SignalingHub> hub, IConfiguration
         peer.ResumeToken = NewSecret();
         session.Viewers.Add(connectionId);
         outbox.Add(new(session.Host, "ViewerResumed", old, connectionId));
-        return new ViewerResumeResult(true, peer.ResumeToken, "resumed");
+        return new ViewerResumeResult(true, peer.ResumeToken, "Resumed");
     });
 
     /// <summary>

@@ -69,5 +69,5 @@ internal sealed class SignalingHub(SessionState state) : Hub
 
     public Task<ViewerResumeResult> ResumeViewerSession(string sessionId, string? password, string? displayName,
         string? appVersion, string? previousToken, bool peerKept) =>
-        state.ResumeViewerAsync(Me, sessionId, password, displayName, previousToken, peerKept);
+        state.ResumeViewerAsync(Me, sessionId, displayName, previousToken, peerKept);
 }
