@@ -76,11 +76,19 @@ public class RTPSession : IDisposable
 
     public virtual void Dispose() => _udp.Dispose();
 
+    /// <summary>Like any UDP send, a datagram to no one, or after the socket closed, is lost.</summary>
     protected void Send(byte[] datagram)
     {
         IPEndPoint? remote = Remote;
-        if (remote != null)
+        if (remote == null)
+            return;
+        try
+        {
             _udp.Send(datagram, datagram.Length, remote);
+        }
+        catch (Exception ex) when (ex is SocketException or ObjectDisposedException)
+        {
+        }
     }
 
     /// <summary>Runs until the socket is disposed; datagrams from anyone but the other end are dropped.</summary>
