@@ -1,5 +1,6 @@
 using System.Reflection;
 using Microsoft.Extensions.Logging;
+using SIPSorcery.Net;
 
 namespace VeldeVia.Engine.Services;
 
@@ -12,7 +13,7 @@ internal static class SipSorceryVideoSuppressor
 {
     private const BindingFlags Instance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
-    public static bool TrySuppressVideoDepacketiser(object peerConnection, ILogger logger)
+    public static bool TrySuppressVideoDepacketiser(RTCPeerConnection peerConnection, ILogger logger)
     {
         try
         {
