@@ -9,8 +9,8 @@ public enum ClipboardFrameKind
     /// Unknown is 0, so a default or unset frame kind is never mistaken for a real one.
     /// </summary>
     Unknown = 0,
-    LinkOpened = 1,
-    LinkClosed = 2,
+    Open = 1,
+    Close = 2,
     Control = 3,
     Chunk = 4,
 }
@@ -27,7 +27,7 @@ public enum ControlVerb
     Unknown,
     GetStatus,
     SetSetting,
-    Subscribe,
+    SubscribeStatus,
     /// <summary>Re-arm hosting on demand (symmetric with <see cref="StopHosting"/>), but only
     /// while the standing policy still allows hosting.</summary>
     StartHosting,
@@ -35,7 +35,7 @@ public enum ControlVerb
     /// (<see cref="ControlStatus.Hosting"/> eventually false).</summary>
     StopHosting,
     /// <summary>File-transfer/clipboard control frame carried inline inside the pipe envelope.</summary>
-    ClipboardLink,
+    ClipboardRelay,
     /// <summary>Disconnect one specific connected viewer by id, leaving every other viewer connected.</summary>
     DisconnectViewer,
     /// <summary>Host-side enforcement switches, applied without an engine restart.</summary>
@@ -44,17 +44,17 @@ public enum ControlVerb
     /// Host-side monitor selection for the whole session, as opposed to SetPreferredMonitor for one
     /// viewer.
     /// </summary>
-    SetSessionMonitor,
+    SwitchSessionMonitor,
     /// <summary>In-session monitor pick for one viewer, routed like <see cref="DisconnectViewer"/>.</summary>
     SetPreferredMonitor,
     /// <summary>The controlling session ended gracefully; unattended serving continues.</summary>
-    SessionEnding,
+    NotifySessionEnding,
     /// <summary>A viewer's remote pointer, relayed between tray instances.</summary>
-    ViewerPointerLink,
+    SubscribeViewerPointers,
     /// <summary>A "Set the device password" attempt. Never echoed back in <see cref="ControlStatus"/>.</summary>
     SetSessionPassword,
     /// <summary>A viewer requested the host's interactive approval instead of connecting directly.</summary>
-    ConnectionApprovalLink,
+    ApproveConnections,
     /// <summary>A rendering client reports foreground keyboard/mouse activity.</summary>
     ReportClientActivity,
 }

@@ -96,7 +96,20 @@ public sealed class ControlStatus
 public sealed class ControlViewerInfo
 {
     /// <summary>The connection id the signalling server assigned this viewer; not the viewer's AppId.</summary>
-    public int ViewerId { get; set; }
+    public string ViewerId { get; set; } = string.Empty;
+
+    /// <summary>What the viewer calls itself, or null when it gave no name.</summary>
+    public string? DisplayName { get; set; }
+
+    public DateTime ConnectedAtUtc { get; set; }
+
+    /// <summary>Whether this viewer reports that it is recording the session.</summary>
+    public bool IsRecording { get; set; }
+
+    /// <summary>This viewer's own keyboard and mouse switches. Default on, like the session's.</summary>
+    public bool KeyboardEnabled { get; set; } = true;
+
+    public bool MouseEnabled { get; set; } = true;
 
     /// <summary>The viewer's client-reported network address (e.g. <c>203.0.113.7</c>), or null if not
     /// yet reported.</summary>

@@ -1,10 +1,11 @@
 namespace VeldeVia.Shared.Models;
 
 /// <summary>
-/// Explicit values run upward from Low, so a larger number means more severe.
+/// Explicit values run upward from Info, so a larger number means more severe.
 /// </summary>
 public enum BugSeverity
 {
+    Info = -1,
     Low = 0,
     Medium = 1,
     High = 2,

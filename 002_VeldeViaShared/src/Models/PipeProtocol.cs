@@ -14,9 +14,9 @@ public enum PipeMessageType : uint
     /// Values 1 to 99 are for messages from the capture agent; the host engine's messages start at
     /// 101, so either range can grow without a collision.
     /// </summary>
-    AuthOk = 2,
+    AuthAccepted = 2,
     CaptureStarted = 3,
-    FrameData = 4,
+    Frame = 4,
     DesktopChanged = 5,
     InputAck = 6,
     ResolutionResult = 7,
@@ -29,6 +29,10 @@ public enum PipeMessageType : uint
     LocalInput = 11,
     /// <summary>This session's monitor geometry changed (displays added/removed/layout changed).</summary>
     MonitorsChanged = 12,
+    /// <summary>The agent restarted its capture (e.g. after a desktop switch); the next frame starts afresh.</summary>
+    CaptureRestarted = 13,
+    /// <summary>Keep-alive while nothing else is sent; carries nothing.</summary>
+    Heartbeat = 14,
 
     // Host-engine -> capture-agent
     Auth = 101,
@@ -42,10 +46,12 @@ public enum PipeMessageType : uint
     SetCaptureMonitor = 105,
     SetResolution = 106,
     Shutdown = 107,
-    SetInputPolicy = 108,
+    InputPolicy = 108,
     /// <summary>Lock the Windows desktop (Win+L equivalent) of the interactive
     /// session on an explicit remote user request.</summary>
     LockWorkstation = 109,
+    /// <summary>The host engine is going away; the agent drops this client.</summary>
+    Disconnect = 110,
 }
 
 /// <summary>Whose pointer this is.</summary>
@@ -56,7 +62,7 @@ public enum PointerKind
     /// unless told otherwise.
     /// </summary>
     Host = 0,
-    Viewer = 1,
+    Participant = 1,
 }
 
 /// <summary>Aggregated availability of one pointer.</summary>
@@ -65,9 +71,14 @@ public enum PointerState
     /// <summary>
     /// Not string-serialized either, so the explicit numbers are the values that travel.
     /// </summary>
-    Live = 0,
-    Parked = 1,
-    Blocked = 2,
+    /// <summary>Its owner is moving it.</summary>
+    Local = 0,
+    /// <summary>The host's pointer while a viewer drives the real cursor.</summary>
+    Borrowed = 1,
+    /// <summary>A viewer's pointer while the host has taken the cursor back.</summary>
+    TakenBack = 2,
+    /// <summary>Drawn where it is: the pointer is live on the shared picture.</summary>
+    Active = 3,
 }
 
 /// <summary>
@@ -140,7 +151,7 @@ public enum ControlMessageKind
     RecordingState,
     RecordingPolicy,
     ViewerIdentity,
-    HostDesktopUnavailable,
+    HostDesktopState,
     HostShuttingDown,
     /// <summary>Viewer->host selected image-quality level.</summary>
     ViewingQuality,
@@ -153,7 +164,7 @@ public enum ControlMessageKind
     HostBuildInfo,
     CursorPosition,
     CursorShape,
-    DegradationTier,
+    Degradation,
     /// <summary>Viewer->host once after the handshake: the viewer's supported capabilities.</summary>
     ViewerCapabilities,
     /// <summary>Viewer->host: a missing encoder stream range.</summary>
@@ -165,7 +176,7 @@ public enum ControlMessageKind
     /// <summary>Host->viewer: the host is restarting due to an update and will be back shortly.</summary>
     HostRestartingForUpdate,
     /// <summary>Viewer->host throughput statistics and host->viewer echo.</summary>
-    EncoderQualityStats,
+    EncoderQuality,
     /// <summary>Probe sent on a prospective transport during a network changeover.</summary>
     LatencyProbe,
     /// <summary>Host->viewer echo of a LatencyProbe on the same transport.</summary>
@@ -173,7 +184,7 @@ public enum ControlMessageKind
     /// <summary>Roster of who holds which pointers.</summary>
     PointerRoster,
     /// <summary>Host pointer fan-out frame.</summary>
-    PointerFrame,
+    PointerUpdate,
     /// <summary>Host->viewer: a viewer's inbound clipboard item was applied to the host's clipboard.</summary>
     ClipboardApplied,
     /// <summary>Host->viewer: a keyframe request was deferred by host pacing.</summary>
@@ -204,7 +215,7 @@ public enum InputEventType
     MouseUp,
     KeyDown,
     KeyUp,
-    Scroll,
+    MouseWheel,
 
     /// <summary>Lock the Windows desktop (Win+L equivalent), sent by a
     /// controlling viewer.</summary>
