@@ -4,13 +4,13 @@ using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
 using VeldeVia.Shared.Helpers;
 
-namespace VeldeVia.Shared.Protocol;
+namespace VeldeVia.Engine.Services;
 
 /// <summary>
 /// Checks, before anything is read or written, that a connected pipe is served by the product's
 /// service process and not by another program that took the name first.
 /// </summary>
-public static class PipeServerIdentity
+internal static class PipeServerIdentity
 {
     /// <summary>
     /// Throws <see cref="UnauthorizedAccessException"/> (after <paramref name="logError"/>) when the
