@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using OneSetup;
+using static VeldeVia.BootstrapperApp.OneSetup;
 
 namespace VeldeVia.BootstrapperApp;
 
