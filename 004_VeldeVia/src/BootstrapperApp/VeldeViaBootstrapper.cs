@@ -34,7 +34,8 @@ public sealed class VeldeViaBootstrapper : BootstrapperApplication
     private bool _launch;
     private bool _removeData;
     private string _installFolder = string.Empty;
-    private int _exitCode;
+    /// <summary>Closing before anything ran is the person declining.</summary>
+    private int _exitCode = OneSetup.ErrorInstallUserExit;
     private int _closed;
 
     private static string MachineFolder => Path.Combine(
@@ -160,7 +161,7 @@ public sealed class VeldeViaBootstrapper : BootstrapperApplication
     public void OpenMachineInstall()
     {
         Start(Path.Combine(MachineFolder, ProductBinaries.ClientExe));
-        CloseUi();
+        Quit(0);
     }
 
     private void OnDetected(int status)
