@@ -540,7 +540,7 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
             {
                 try
                 {
-                    channel.Post(ControlMessageKind.Repair, repair);
+                    channel.Post(ControlMessageKind.PacketRepair, repair);
                     served++;
                     messages++;
                 }
@@ -653,7 +653,7 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
         try
         {
             // The list is copied because `batch` is cleared and reused right after posting.
-            channel.Post(ControlMessageKind.RepairBatch, new PacketRepairBatchDto { Packets = new global::System.Collections.Generic.List<PacketRepairDto>(batch) });
+            channel.Post(ControlMessageKind.PacketRepairBatch, new PacketRepairBatchDto { Packets = new global::System.Collections.Generic.List<PacketRepairDto>(batch) });
             messages++;
             served += batch.Count;
             batch.Clear();

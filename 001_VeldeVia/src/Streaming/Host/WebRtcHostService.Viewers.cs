@@ -212,7 +212,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                     }
                     break;
                 }
-                case ControlMessageKind.KeyFrameRequest:
+                case ControlMessageKind.RequestKeyFrame:
                 {
                     // The payload is parsed before the keyframe request but its error is held, so
                     // a bad payload never stops the keyframe from being requested.

@@ -267,7 +267,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
             // This call is not awaited. Only a synchronous throw reaches the catch, and such a
             // failure skips the counters below.
             channel.SendControlAsync(
-                ControlMessageKind.RequestPacketNack,
+                ControlMessageKind.PacketNack,
                 new PacketNackDto
                 {
                     FromSequence = firstSequence,
