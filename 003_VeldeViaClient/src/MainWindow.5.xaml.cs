@@ -794,7 +794,7 @@ public partial class MainWindow : Window
             {
                 // The start is tried only after the person says yes; false covers both a declined
                 // UAC prompt and a failed start.
-                start = await _health.TryStartServiceAsync(interactive: true);
+                start = await _health.TryStartServiceAsync(elevateIfDenied: true);
             }
             if (start)
             {
