@@ -7,6 +7,7 @@ using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
 using VeldeVia.Engine.Services;
 using VeldeVia.Shared.Control;
+using VeldeVia.Shared.Protocol;
 using VeldeVia.Shared.Models;
 
 namespace VeldeVia.Client.Services;

@@ -5,6 +5,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using VeldeVia.Engine.Services;
 using VeldeVia.Shared.Control;
+using VeldeVia.Shared.Protocol;
 
 namespace VeldeVia.Client.Services;
 
