@@ -222,7 +222,7 @@ public static class WakeOnLan
     }
 
     /// <summary>Six 0xFF bytes followed by the MAC address sixteen times.</summary>
-    private static byte[] BuildMagicPacket(byte[] mac)
+    internal static byte[] BuildMagicPacket(byte[] mac)
     {
         // 6 bytes of 0xFF plus 16 copies of the 6-byte MAC: 6 + 16 × 6 = 102 bytes.
         var packet = new byte[102];
