@@ -16,11 +16,8 @@ public static class InstallInProgress
     public static string? Detect(bool includeCompanionClient = false, bool logProcesses = false)
     {
         var reasons = new List<string>();
-        if (Mutex.TryOpenExisting(@"Global\_MSIExecute", out var msi))
-        {
-            msi.Dispose();
+        if (WindowsInstallerBusy())
             reasons.Add("Windows Installer is running an installation");
-        }
 
         var self = Environment.ProcessId;
         var session = Process.GetCurrentProcess().SessionId;
@@ -46,5 +43,20 @@ public static class InstallInProgress
         if (logProcesses && reasons.Count > 0)
             CrashLog.LogInformation("Installation in progress: {Reasons}", string.Join("; ", reasons));
         return reasons.Count == 0 ? null : string.Join("; ", reasons);
+    }
+
+    /// <summary>Windows Installer holds this mutex while it runs an installation; one we may not open still exists.</summary>
+    private static bool WindowsInstallerBusy()
+    {
+        try
+        {
+            if (!Mutex.TryOpenExisting(@"Global\_MSIExecute", out var msi)) return false;
+            msi.Dispose();
+            return true;
+        }
+        catch (UnauthorizedAccessException)
+        {
+            return true;
+        }
     }
 }

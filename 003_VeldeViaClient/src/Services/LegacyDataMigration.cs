@@ -14,7 +14,7 @@ public static class LegacyDataMigration
     public sealed record Result(bool Ran, string From, string To, int Moved, int Kept)
     {
         public override string ToString() =>
-            $"Migrated legacy data from {From} to {To}: {Moved} item(s) moved, {Kept} left in place because {To} already has them";
+            $"Migrated legacy data from {From} to {To}: {Moved} item(s) moved, {Kept} left in place ({To} already has them, or they are in use)";
     }
 
     public static Result Run(string root)
@@ -25,7 +25,11 @@ public static class LegacyDataMigration
             return new(false, from, to, 0, 0);
 
         int moved = 0, kept = 0;
-        Merge(from, to, ref moved, ref kept);
+        try { Merge(from, to, ref moved, ref kept); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            CrashLog.LogWarning(ex, "Legacy data migration from {From} stopped early; it resumes on the next start", from);
+        }
         return new(true, from, to, moved, kept);
     }
 
@@ -35,18 +39,24 @@ public static class LegacyDataMigration
         foreach (var file in Directory.GetFiles(from))
         {
             var target = Path.Combine(to, Path.GetFileName(file));
-            if (File.Exists(target) || Directory.Exists(target)) { kept++; continue; }
-            File.Move(file, target);
+            if (File.Exists(target) || Directory.Exists(target) || !TryMove(() => File.Move(file, target))) { kept++; continue; }
             moved++;
         }
         foreach (var dir in Directory.GetDirectories(from))
         {
             var target = Path.Combine(to, Path.GetFileName(dir));
             if (File.Exists(target)) { kept++; continue; }
-            if (!Directory.Exists(target)) { Directory.Move(dir, target); moved++; continue; }
-            Merge(dir, target, ref moved, ref kept);
+            if (Directory.Exists(target)) { Merge(dir, target, ref moved, ref kept); continue; }
+            if (TryMove(() => Directory.Move(dir, target))) moved++; else kept++;
         }
         if (!Directory.EnumerateFileSystemEntries(from).Any())
-            Directory.Delete(from);
+            TryMove(() => Directory.Delete(from));
+    }
+
+    /// <summary>A file the legacy build still holds open stays where it is, for the next start.</summary>
+    private static bool TryMove(Action move)
+    {
+        try { move(); return true; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; }
     }
 }

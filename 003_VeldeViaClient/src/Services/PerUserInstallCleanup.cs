@@ -57,6 +57,12 @@ public static class PerUserInstallCleanup
             using var key = Registry.CurrentUser.OpenSubKey(ProductBinaries.RegistryKey, writable: true);
             if (key?.GetValue("UserInstallFolder") is not string folder || string.IsNullOrWhiteSpace(folder))
                 return;
+            // Only a folder that is, or was, a VeldeVia copy is deleted.
+            if (Directory.Exists(folder) && !File.Exists(Path.Combine(folder, ProductBinaries.ClientExe)))
+            {
+                logger.LogWarning("The recorded per-user folder {Folder} holds no {Exe}; leaving it alone", folder, ProductBinaries.ClientExe);
+                return;
+            }
 
             for (var attempt = 1; Directory.Exists(folder); attempt++)
             {
