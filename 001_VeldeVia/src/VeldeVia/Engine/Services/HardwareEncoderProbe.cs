@@ -248,6 +248,32 @@ public static partial class HardwareEncoderProbe
 		return names.Count == 0 ? "none" : string.Join(", ", names);
 	}
 
+	/// <summary>
+	/// A string attribute of an MFT activation object, or null when it has none. IMFActivate is an
+	/// IMFAttributes, whose GetAllocatedString is slot 13 of the vtable (IUnknown's three first).
+	/// </summary>
+	private static unsafe string? Attribute(IntPtr activate, Guid key)
+	{
+		var getAllocatedString = (delegate* unmanaged[Stdcall]<IntPtr, Guid*, IntPtr*, uint*, int>)(*(IntPtr**)activate)[13];
+		IntPtr text;
+		uint length;
+		if (getAllocatedString(activate, &key, &text, &length) < 0 || text == IntPtr.Zero)
+		{
+			return null;
+		}
+
+		try
+		{
+			return Marshal.PtrToStringUni(text, (int)length);
+		}
+		finally
+		{
+			Marshal.FreeCoTaskMem(text);
+		}
+	}
+
+	private static void Release(IntPtr unknown) => Marshal.Release(unknown);
+
 	/// <summary>The MediaFoundation subtype GUID for a four-character code.</summary>
 	internal static Guid FourCcToGuid(string text) => new(text[0] | (uint)text[1] << 8 | (uint)text[2] << 16 | (uint)text[3] << 24,
 		0, 16, (byte)128, 0, 0, 170, 0, 56, 155, 113);
