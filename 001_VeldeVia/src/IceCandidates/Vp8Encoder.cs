@@ -545,6 +545,132 @@ unsafe internal sealed class Vp8Encoder : IDisposable
     public int ComputeKeyframeCap => BandwidthEstimator.BytesFor((int)(codecContext->bit_rate / 1000), _fps, maxIntraRate);
 
     /// <summary>
+    /// Encodes one frame, BGRA or I420 as <paramref name="isI420"/> says, and returns the VP8 data
+    /// (empty when the encoder holds the frame back). The encoder is opened, or rebuilt, when the
+    /// capture or requested size or a setting it cannot change in place has changed; rate, fps,
+    /// keyframe budget, speed and quantizer ceiling are changed in place where libvpx allows it.
+    /// A keyframe is coded after an open, on MarkReconfigured, and while keyframes are pending.
+    /// </summary>
+    public byte[] Encode(int width, int height, byte[] data, bool isI420)
+    {
+        byte[] i420 = isI420 ? data : YuvConverter.BgraToI420(data, width, height);
+        var (targetWidth, targetHeight) = ChooseEncodeSize(width, height);
+        long now = Environment.TickCount64;
+        EncoderRebuildCause cause = codecContext == null ? EncoderRebuildCause.ContextStart : EncoderRebuildCause.None;
+        if (codecContext != null)
+        {
+            if (width != sourceWidth || height != sourceHeight) cause |= EncoderRebuildCause.CaptureSize;
+            // A requested size change waits ResizeHoldMs after the last one, so a window being
+            // dragged does not rebuild the encoder on every frame.
+            else if ((targetWidth != encodeWidth || targetHeight != encodeHeight) && now - lastResizeTicks >= ResizeHoldMs)
+                cause |= EncoderRebuildCause.EncodeSize;
+            if (EffectiveTemporalLayers != appliedTemporalLayers || UseTwoLayerPattern != appliedTwoLayerPattern) cause |= EncoderRebuildCause.TemporalLayers;
+            if ((CpuUsed != appliedCpuUsed || RealtimeDeadline != appliedRealtime) && !CanAdjustRuntimeSpeed) cause |= EncoderRebuildCause.CpuUsed;
+            if (targetBitrateKbps != appliedBitrateKbps && !CanAdjustRuntimeRate) cause |= EncoderRebuildCause.Bitrate;
+            if (_fps != appliedFps && !CanAdjustRuntimeRate) cause |= EncoderRebuildCause.Fps;
+            if (keyframeBudget != appliedKeyframeBudget && !CanAdjustRuntimeRate) cause |= EncoderRebuildCause.KeyFrameBudget;
+            if (ShouldRebuildForQuantizer) cause |= EncoderRebuildCause.QuantizerCeiling;
+            // Rebuilds for settings alone wait RebuildHoldMs after the last one; size changes
+            // cannot wait, since the frame would not fit.
+            const EncoderRebuildCause sizes = EncoderRebuildCause.CaptureSize | EncoderRebuildCause.EncodeSize;
+            if ((cause & sizes) == 0 && cause != EncoderRebuildCause.None && now - lastRebuildTicks < RebuildHoldMs)
+            {
+                RebuildPending = true;
+                cause = EncoderRebuildCause.None;
+            }
+        }
+
+        if (cause != EncoderRebuildCause.None)
+        {
+            if ((cause & (EncoderRebuildCause.CaptureSize | EncoderRebuildCause.EncodeSize)) != 0) lastResizeTicks = now;
+            if (cause != EncoderRebuildCause.ContextStart) PendingRebuilds++;
+            OpenEncoder(width, height, targetWidth, targetHeight);
+            lastRebuildTicks = now;
+            RebuildCause = cause;
+            RebuildPending = false;
+        }
+        else
+        {
+            ApplyInPlaceChanges();
+        }
+
+        RefreshScaler();
+        bool keyframe = reconfigured || pendingKeyframes > 0;
+        fixed (byte* source = i420)
+        {
+            if (scaler == null) CopyI420ToFrame(source, width, height);
+            else ScaleToFrame(source, width, height);
+        }
+        frame->pict_type = keyframe ? AVPictureType.AV_PICTURE_TYPE_I : AVPictureType.AV_PICTURE_TYPE_NONE;
+        frame->pts = NowMs(keyframe);
+        reconfigured = false;
+        if (keyframe && pendingKeyframes > 0) pendingKeyframes--;
+
+        ErrorChecks.ThrowIfFailed(ffmpeg.avcodec_send_frame(codecContext, frame), "avcodec_send_frame(libvpx)");
+        using var output = new System.IO.MemoryStream();
+        while (true)
+        {
+            int received = ffmpeg.avcodec_receive_packet(codecContext, packet);
+            if (received == ffmpeg.AVERROR(ffmpeg.EAGAIN) || received == ffmpeg.AVERROR_EOF) break;
+            ErrorChecks.ThrowIfFailed(received, "avcodec_receive_packet(libvpx)");
+            int quantizer = GetPacketQIndex(packet);
+            if (quantizer >= 0) PreferredSpeed = quantizer;
+            output.Write(new ReadOnlySpan<byte>(packet->data, packet->size));
+            ffmpeg.av_packet_unref(packet);
+        }
+        if (output.Length == 0) FrameDropCount++;
+        else if (keyframe) lastKeyframeTicks = now;
+        return output.ToArray();
+    }
+
+    /// <summary>
+    /// The requested size when one is set and it is a real reduction; a request within 2% of the
+    /// capture is declined and the capture size kept.
+    /// </summary>
+    private (int, int) ChooseEncodeSize(int width, int height)
+    {
+        ScalingDeclined = false;
+        if (requestedWidth <= 0 || requestedHeight <= 0 || requestedWidth >= width && requestedHeight >= height)
+            return (width, height);
+        int targetWidth = Math.Min(width, requestedWidth) & ~1;
+        int targetHeight = Math.Min(height, requestedHeight) & ~1;
+        if ((double)targetWidth * targetHeight >= 0.98 * width * height)
+        {
+            ScalingDeclined = true;
+            LogDeclinedResample(requestedWidth, requestedHeight, width, height);
+            return (width, height);
+        }
+        return (targetWidth, targetHeight);
+    }
+
+    /// <summary>The setting changes the open encoder takes without a rebuild.</summary>
+    private void ApplyInPlaceChanges()
+    {
+        if (targetBitrateKbps != appliedBitrateKbps && CanAdjustRuntimeRate) ApplyBitrateInPlace();
+        bool fpsChanged = _fps != appliedFps;
+        bool budgetChanged = keyframeBudget != appliedKeyframeBudget || keyframeBudgetRequested;
+        if ((fpsChanged || budgetChanged) && CanAdjustRuntimeRate)
+        {
+            keyframeBudgetRequested = false;
+            int intraRate = BandwidthEstimator.EstimateFromRate(targetBitrateKbps, _fps, keyframeBudget, expectedCompressionRatio);
+            // A rejected intra rate leaves runtime rate changes off, so the next change rebuilds.
+            if (!ApplyRateInPlace(intraRate, fpsChanged, budgetChanged)) runtimeRateDisabled = true;
+        }
+        if ((CpuUsed != appliedCpuUsed || RealtimeDeadline != appliedRealtime) && CanAdjustRuntimeSpeed) ApplySpeedInPlace();
+        if (EffectiveQmax != appliedQmax && !ShouldRebuildForQuantizer) ApplyQuantizerInPlace();
+    }
+
+    /// <summary>Resamples an I420 source of the given size into the frame through the scaler.</summary>
+    private void ScaleToFrame(byte* source, int width, int height)
+    {
+        int chromaWidth = width / 2;
+        int lumaSize = width * height;
+        byte*[] planes = { source, source + lumaSize, source + lumaSize + chromaWidth * (height / 2), null };
+        int[] strides = { width, chromaWidth, chromaWidth, 0 };
+        ffmpeg.sws_scale(scaler, planes, strides, 0, height, frame->data, frame->linesize);
+    }
+
+    /// <summary>
     /// The source must be tightly packed I420 at the given size, with U and V each at half width
     /// and half height. For 1280x720 that is a 921,600-byte Y plane followed by two 230,400-byte
     /// chroma planes. With odd sizes, the chroma rows are truncated by integer division.

@@ -1,8 +1,9 @@
 namespace VeldeVia.Engine.Services;
 
 /// <summary>
-/// I420 layout arithmetic: a full-size luma plane followed by two chroma planes at half
-/// resolution, rounded up for odd sizes.
+/// I420 layout and conversion: a full-size luma plane followed by two chroma planes at half
+/// resolution, rounded up for odd sizes. Colours use BT.601 at full range, as the VP8 encoder
+/// declares them.
 /// </summary>
 internal static class YuvConverter
 {
@@ -10,5 +11,49 @@ internal static class YuvConverter
     {
         int chroma = ((width + 1) / 2) * ((height + 1) / 2);
         return width * height + 2 * chroma;
+    }
+
+    /// <summary>
+    /// Converts tightly packed BGRA to I420; each chroma sample is the mean of its 2x2 block (the
+    /// pixels of it that exist at an odd edge).
+    /// </summary>
+    public static byte[] BgraToI420(byte[] bgra, int width, int height)
+    {
+        int chromaWidth = (width + 1) / 2;
+        int chromaHeight = (height + 1) / 2;
+        var i420 = new byte[I420ByteLength(width, height)];
+        int uPlane = width * height;
+        int vPlane = uPlane + chromaWidth * chromaHeight;
+        for (int y = 0; y < height; y++)
+        {
+            for (int x = 0; x < width; x++)
+            {
+                int p = (y * width + x) * 4;
+                i420[y * width + x] = (byte)((77 * bgra[p + 2] + 150 * bgra[p + 1] + 29 * bgra[p] + 128) >> 8);
+            }
+        }
+        for (int cy = 0; cy < chromaHeight; cy++)
+        {
+            for (int cx = 0; cx < chromaWidth; cx++)
+            {
+                int r = 0, g = 0, b = 0, n = 0;
+                for (int y = cy * 2; y < Math.Min(height, cy * 2 + 2); y++)
+                {
+                    for (int x = cx * 2; x < Math.Min(width, cx * 2 + 2); x++)
+                    {
+                        int p = (y * width + x) * 4;
+                        b += bgra[p];
+                        g += bgra[p + 1];
+                        r += bgra[p + 2];
+                        n++;
+                    }
+                }
+                r /= n; g /= n; b /= n;
+                int c = cy * chromaWidth + cx;
+                i420[uPlane + c] = (byte)Math.Clamp(((-43 * r - 85 * g + 128 * b + 128) >> 8) + 128, 0, 255);
+                i420[vPlane + c] = (byte)Math.Clamp(((128 * r - 107 * g - 21 * b + 128) >> 8) + 128, 0, 255);
+            }
+        }
+        return i420;
     }
 }
