@@ -884,6 +884,6 @@ internal partial class WebRtcHostService
     private bool ShouldPaceKeyframe(IsolationLaneEncoder.EncodedFrame frame)
     {
         return (pacedSendOverride ?? settingsService.Current.PacedKeyframeSend)
-            && ModeBudget.IsOversized(frame.Data.Length, frame.KeyFrame);
+            && ModeBudget.IsOversized(frame.Data().Length, frame.KeyFrame());
     }
 }
