@@ -490,8 +490,8 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             {
                 Tracker.MarkGatheringComplete();
                 // A relay-missing report goes out only when gathering completes and the tally
-                // returns RelayMissing for this viewer.
-                if (Logger.LogGatheringOutcome(RelayRequired, "viewer " + ViewerId, Host.logger, Host.diagnostics) == IceGatherOutcome.RelayMissing)
+                // returns Missing for this viewer.
+                if (Logger.LogGatheringOutcome(RelayRequired, "viewer " + ViewerId, Host.logger, Host.diagnostics) == IceGatherOutcome.Missing)
                     Host.relayReporter.ReportRelayMissing("viewer " + ViewerId);
             }
             Host.logger.LogInformation("Viewer {ViewerId} ICE gathering: {State}", ViewerId, state);

@@ -349,7 +349,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 			if (state == RTCIceGatheringState.complete)
 			{
 				Owner.transportMonitor.MarkGatheringComplete();
-				if (CandidateLog.LogGatheringOutcome(GatheringStarted, "host " + Owner.hostId, Owner.logger, Owner.diagnosticLog) == IceGatherOutcome.NothingUsable)
+				if (CandidateLog.LogGatheringOutcome(GatheringStarted, "host " + Owner.hostId, Owner.logger, Owner.diagnosticLog) == IceGatherOutcome.Missing)
 				{
 					Owner.HostNoticeSink?.Invoke("host " + Owner.hostId);
 				}

@@ -4,8 +4,8 @@ using System.Net.Sockets;
 
 namespace VeldeVia.Engine.Services;
 
-/// <summary>One network adapter that is up: its IPv4 addresses and whether it has a gateway.</summary>
-internal sealed record NetworkAdapterInfo(string Name, IReadOnlyList<string> Addresses, bool HasGateway)
+/// <summary>One network adapter that is up: its kind, its IPv4 addresses and whether it has a gateway.</summary>
+internal sealed record NetworkAdapterInfo(string Name, NetworkInterfaceType Type, bool IsVirtual, IReadOnlyList<string> Addresses, bool HasGateway)
 {
     /// <summary>An adapter with an address and a gateway can reach the server.</summary>
     public bool IsUsable => HasGateway && Addresses.Count > 0;
@@ -33,7 +33,8 @@ internal static class NetworkAdapters2
                     .ToList();
                 bool hasGateway = properties.GatewayAddresses.Any(g =>
                     g.Address != null && !g.Address.Equals(IPAddress.Any) && !g.Address.Equals(IPAddress.IPv6Any));
-                list.Add(new NetworkAdapterInfo(nic.Name, addresses, hasGateway));
+                bool isVirtual = nic.NetworkInterfaceType == NetworkInterfaceType.Tunnel || IsVirtualName(nic.Name + " " + nic.Description);
+                list.Add(new NetworkAdapterInfo(nic.Name, nic.NetworkInterfaceType, isVirtual, addresses, hasGateway));
             }
         }
         catch (NetworkInformationException)
@@ -41,6 +42,11 @@ internal static class NetworkAdapters2
         }
         return list;
     }
+
+    private static readonly string[] VirtualMarkers = ["virtual", "vethernet", "hyper-v", "vmware", "virtualbox", "wsl", "vpn", "tap-", "tunnel", "docker"];
+
+    private static bool IsVirtualName(string text) =>
+        VirtualMarkers.Any(m => text.Contains(m, StringComparison.OrdinalIgnoreCase));
 
     public static string DescribeAdapters(IReadOnlyList<NetworkAdapterInfo> adapters) =>
         adapters.Count == 0 ? "none up" : string.Join(" | ", adapters);
