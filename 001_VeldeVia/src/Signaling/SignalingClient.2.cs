@@ -62,7 +62,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         } while (!ReferenceEquals(doomed, witness));
     }
 
-    public void CompleteRecovery(string outcome) => connectionState.CompleteRecovery(outcome);
+    public void CompleteRecovery(string outcome) => connectionState.Complete(outcome);
     
     // Track if we're currently in a session
     public bool IsInSession => sessionId != null;
@@ -87,7 +87,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         this.serverUrl = serverUrl;
         options = new SignalingTokenCache(authTokenSource, logger, null);
         connectionState = new ConnectionStateTracker(logger, null);
-        connectionState.SetDurationReporter(ReportDuration);
+        connectionState.AddCompletedHandler(ReportDuration);
         hubConnection = BuildHubConnection();
         // Host join refusals go through HandleHostJoinRefused, which feeds the host-join-blocked
         // notification.
@@ -176,7 +176,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         string cause = error == null
             ? "the server closed the signaling connection"
             : "the signaling connection dropped (" + error.Message + ")";
-        connectionState.MarkLost(cause);
+        connectionState.Begin(cause);
         TriggerReconnect(cause, true);
         return Task.CompletedTask;
     }
@@ -213,7 +213,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         // debounce below does not fire straight after the network returns.
         if (delta == TaskTrigger.Value1)
         {
-            connectionState.MarkLost("network lost");
+            connectionState.Begin("network lost");
             logger.LogInformation("Network lost - the signaling reconnect starts the moment a usable network is back");
             Interlocked.Exchange(ref lastHeartbeatTicks, tick);
             return;
@@ -224,7 +224,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         {
             Interlocked.Exchange(ref lastNetworkLossTicks, tick);
             Interlocked.Exchange(ref lastHeartbeatTicks, tick);
-            connectionState.MarkRecycling(NetworkChangeDetector.Describe(delta));
+            connectionState.Begin(NetworkChangeDetector.Describe(delta));
             if (directWebSocketFirst && sessionId != null)
                 negotiationWatchdog.NoteNetworkChange(tick);
             var restart = reconnectGate.OnNetworkChange(tick);
@@ -313,7 +313,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
             return true;
 
         logger.LogWarning("The signaling connection is Disconnected with no reconnect running ({Trigger}) - restarting explicitly.", trigger);
-        connectionState.MarkLost("the signaling connection was found abandoned by " + trigger);
+        connectionState.Begin("the signaling connection was found abandoned by " + trigger);
         TriggerReconnect("the connection was found abandoned by " + trigger, true);
         return true;
     }
@@ -407,7 +407,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
     {
         logger.LogWarning("Re-join of session {SessionId} after {Cause} got no answer within {Seconds} s - dropping this signaling connection and re-joining on a new one",
             session, cause, (int)Timeouts.ReconnectTimeout.TotalSeconds);
-        connectionState.MarkRecycling("re-join unanswered, connection recycled");
+        connectionState.Begin("re-join unanswered, connection recycled");
         Task.Run(RecycleAfterRejoinAsync);
     }
 
@@ -425,7 +425,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         // guardTrips gates the host rejoin so concurrent trips schedule it only once.
         if (Interlocked.CompareExchange(ref guardTrips, 1, 0) != 0)
             return;
-        Task.Run(ScheduleHostRejoinAsync);
+        Task.Run(RunRejoinLoopAsync);
     }
 
     private void NotifyHostJoinBlocked(bool blocked)

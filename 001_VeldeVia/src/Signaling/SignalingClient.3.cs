@@ -170,10 +170,10 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
                 // On acceptance the blocked notice is cleared, the old session state is torn down,
                 // and recovery is marked as finished before a viewer resume is tried.
                 NotifyHostJoinBlocked(false);
-                await HandleSessionEndedAsync();
+                await EnableViewerResumeAsync();
                 hostDisconnectedHandler?.Invoke("the host re-joined the session");
-                connectionState.EndRecovery("host-rejoin");
-                connectionState.MarkRestored("signaling back");
+                connectionState.SetPath("host-rejoin");
+                connectionState.Complete("signaling back");
                 TryResumeViewer("the host re-join was accepted");
                 return;
             }
@@ -196,37 +196,37 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
     {
         // Viewer ids are canonicalized first, so a viewer that resumed on a new signaling
         // connection reaches the handlers under the id its peer was created with.
-        connectionId = joinTracker.Canonicalize(connectionId);
+        connectionId = joinTracker.ResolveAlias(connectionId);
         logger.LogInformation("Received offer from viewer {ConnectionId}", connectionId);
         offerReceivedHandler?.Invoke(new SessionDescriptionDto { Type = "offer", Sdp = sdp }, connectionId);
     }
 
     private void OnViewerAnswer(string sdp, string connectionId)
     {
-        connectionId = joinTracker.Canonicalize(connectionId);
+        connectionId = joinTracker.ResolveAlias(connectionId);
         logger.LogInformation("Received answer from viewer {ConnectionId}", connectionId);
         answerReceivedHandler?.Invoke(new SessionDescriptionDto { Type = "answer", Sdp = sdp }, connectionId);
     }
 
     private void OnIceCandidateFromViewer(IceCandidateDto candidate, string connectionId)
     {
-        connectionId = joinTracker.Canonicalize(connectionId);
+        connectionId = joinTracker.ResolveAlias(connectionId);
         logger.LogDebug("Received ICE candidate from viewer {ConnectionId}: {SdpMid}", connectionId, candidate.SdpMid);
         iceCandidateReceivedHandler?.Invoke(candidate, connectionId);
     }
 
     private void OnViewerJoined2(string connectionId)
     {
-        connectionId = joinTracker.Canonicalize(connectionId);
+        connectionId = joinTracker.ResolveAlias(connectionId);
         logger.LogInformation("New viewer joined: {ConnectionId}", connectionId);
         viewerJoinedHandler?.Invoke(connectionId);
     }
 
     private void OnViewerIdentity(string connectionId, string displayName)
     {
-        connectionId = joinTracker.Canonicalize(connectionId);
+        connectionId = joinTracker.ResolveAlias(connectionId);
         logger.LogInformation("Viewer identity for {ConnectionId}: {DisplayName}", connectionId, displayName);
-        viewerIdentityHandler?.Invoke(connectionId, displayName);
+        viewerJoinedInfoHandler?.Invoke(connectionId, displayName);
     }
 
     private void OnViewerSignalingLost(string connectionId)
@@ -234,7 +234,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         // Nothing is torn down here. The peer is kept so that OnViewerResumed can rebind it.
         logger.LogInformation(
             "Viewer {ConnectionId} lost its signaling connection; keeping its peer while the server holds its slot for a resume",
-            joinTracker.Canonicalize(connectionId));
+            joinTracker.ResolveAlias(connectionId));
     }
 
     private void OnViewerResumed(string oldConnectionId, string newConnectionId)
@@ -302,16 +302,16 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         {
             logger.LogInformation(
                 "Connection request from {Source} is for viewer {ViewerId}, which resumed a slot accepted earlier in this session - accepting it without asking again",
-                request.Source, joinTracker.Canonicalize(request.ViewerId));
+                request.Source, joinTracker.ResolveAlias(request.ViewerId));
 
             // The id is canonicalized once before the background task starts, so the task works
             // with the id that acceptedViewers matched.
-            var viewerId = joinTracker.Canonicalize(request.ViewerId);
+            var viewerId = joinTracker.ResolveAlias(request.ViewerId);
             _ = Task.Run(async () =>
             {
                 try
                 {
-                    if (await ApproveConnectionAsync(viewerId).ConfigureAwait(false))
+                    if (await RespondToConnectionRequestAsync(viewerId, true).ConfigureAwait(false))
                     {
                         return true;
                     }
@@ -343,11 +343,11 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
     {
         // The canonical id is used for the handler and for both Forget calls, so tracker and
         // acceptance entries keyed by a resumed viewer's original id are removed as well.
-        var canonical = joinTracker.Canonicalize(connectionId);
+        var canonical = joinTracker.ResolveAlias(connectionId);
         logger.LogInformation("Peer disconnected: {ConnectionId}", canonical);
         peerDisconnectedHandler?.Invoke(canonical);
         // The handler runs before the viewer is forgotten, so it can still look the viewer up.
-        joinTracker.Forget(canonical);
+        joinTracker.RemoveAlias(canonical);
         acceptedViewers.Forget(canonical);
     }
 
@@ -402,7 +402,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         {
             // This runs off the signal thread so the hub callback returns straight away. It is
             // skipped for direct-WebSocket-first clients and while a resume is in progress.
-            _ = Task.Run(HandleJoinRejectedAsync);
+            _ = Task.Run(QueryViewerResumeCapabilityAsync);
         }
     }
 

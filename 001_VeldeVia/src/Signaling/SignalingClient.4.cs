@@ -168,7 +168,7 @@ namespace Signaling
             internal void ConfigureOptions(HttpConnectionOptions options)
             {
                 owner.connectionOptions = options;
-                ConfigureTransport(options, owner.eventLog.UseFallbackTransport());
+                ConfigureTransport(options, owner.eventLog.CanRetry && !owner.ShouldSkipWebSocket());
                 options.CloseTimeout = Timeouts.StopTimeout;
                 // The token provider delegate is created once per configurer and then reused on
                 // later configure calls.
@@ -205,7 +205,7 @@ namespace Signaling
                         // A delay of 0 or less skips the wait and stops at once.
                         await Task.Delay(delayMs, owner.stopSource.Token);
                     }
-                    await owner.StopAsync();
+                    await owner.ProbeAfterNetworkChangeAsync();
                 }
                 catch (OperationCanceledException) { }
                 catch (ObjectDisposedException) { }
@@ -268,7 +268,7 @@ namespace Signaling
                     return true;
                 }
 
-                owner.connectionState.MarkConnecting($"signaling connect attempt {attempt}");
+                owner.connectionState.RecordStep($"signaling connect attempt {attempt}");
                 await owner.WaitForReconnectAsync(cancellation).ConfigureAwait(false);
                 // Returns true once the wait completes. Failures surface as exceptions to the
                 // retry caller.

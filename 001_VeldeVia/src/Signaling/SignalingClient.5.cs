@@ -11,7 +11,7 @@ namespace Signaling;
 internal partial class SignalingClient : ISignalingClient, System.IAsyncDisposable
 {
     /// <inheritdoc />
-    public async Task<int> BlockCurrentJoinSourceAsync(string? reason)
+    public async Task<int> BlockJoinSourceAsync(string? reason)
     {
         // An empty reason and having no session both return 0, the same value as a server refusal.
         if (string.IsNullOrWhiteSpace(reason))
@@ -89,7 +89,7 @@ internal partial class SignalingClient : ISignalingClient, System.IAsyncDisposab
         }
         if (isHost)
         {
-            _ = Task.Run(HandleSessionEndedAsync);
+            _ = Task.Run(EnableViewerResumeAsync);
         }
     }
 
@@ -297,8 +297,8 @@ internal partial class SignalingClient : ISignalingClient, System.IAsyncDisposab
         try
         {
             logger.LogInformation("Force-recycling signaling connection (WebRTC transport failed)");
-            connectionState.SetCause("the peer transport failed");
-            connectionState.SetAction("rebuild");
+            connectionState.Begin("the peer transport failed");
+            connectionState.SetPath("rebuild");
             await ReconnectWithReasonAsync("after a peer transport failure", false);
         }
         catch (Exception ex) when (!stopSource.IsCancellationRequested)
@@ -314,11 +314,11 @@ internal partial class SignalingClient : ISignalingClient, System.IAsyncDisposab
         }
     }
 
-    public async Task RequestViewerDisconnectAsync(string viewerId)
+    public async Task DisconnectViewerAsync(string viewerId)
     {
         logger.LogInformation("Requesting server-side disconnect of viewer {ViewerId}", viewerId);
         // The server is sent the id that joinTracker resolves for viewerId, not viewerId itself.
-        await hubConnection.InvokeAsync("DisconnectViewer", joinTracker.ResolveViewer(viewerId));
+        await hubConnection.InvokeAsync("DisconnectViewer", joinTracker.ResolveReverseAlias(viewerId));
     }
 
     public async ValueTask DisposeAsync()

@@ -75,10 +75,10 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         string? failure = await PrepareJoinAsync();
         if (failure == null)
         {
-            connectionState.Note($"signaling survived the network change (probe {Environment.TickCount64 - startedTicks} ms)");
+            connectionState.RecordStep($"signaling survived the network change (probe {Environment.TickCount64 - startedTicks} ms)");
             if (directWebSocketFirst)
             {
-                connectionState.MarkAlive("signaling alive");
+                connectionState.Complete("signaling alive");
             }
             routeChangedHandlers?.Invoke();
             TryResumeViewer("signaling survived the network change");
@@ -86,7 +86,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         }
 
         logger.LogWarning("Signaling connection is dead after the network change ({Reason}) — recycling now instead of waiting out the server timeout", failure);
-        connectionState.MarkLost("the network change killed the signaling connection");
+        connectionState.Begin("the network change killed the signaling connection");
         // Recycling right away avoids waiting for the server to time out a connection that is
         // already dead.
         await ReconnectWithReasonAsync("after a network change", true);
@@ -109,7 +109,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
 
         var expiresUtc = new DateTime(expiryTicks, DateTimeKind.Utc);
         bool viewerConnected = ApprovalCheck?.Invoke() ?? false;
-        if (!ShouldRecycleBeforeExpiry(DateTime.UtcNow, expiresUtc, viewerConnected))
+        if (!IsDueForRecycle(DateTime.UtcNow, expiresUtc, viewerConnected))
         {
             return;
         }
@@ -198,16 +198,16 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         if (!settled || isDisposed)
         {
             logger.LogWarning("Re-join of session {SessionId} after {Cause} was refused - not reporting it as re-joined; the takeover retry owns it now", sessionId, cause);
-            connectionState.Note("host re-join refused");
+            connectionState.RecordStep("host re-join refused");
             return;
         }
 
         logger.LogInformation("Successfully re-joined session {SessionId} after {Cause} (no refusal within {Settle} ms)", sessionId, cause, 1500);
-        await HandleSessionEndedAsync().ConfigureAwait(false);
-        connectionState.Note("host re-joined");
-        connectionState.SetRecoveryKind("host-rejoin");
+        await EnableViewerResumeAsync().ConfigureAwait(false);
+        connectionState.RecordStep("host re-joined");
+        connectionState.SetPath("host-rejoin");
         hostDisconnectedHandler?.Invoke(cause);
-        connectionState.MarkAlive("signaling back");
+        connectionState.Complete("signaling back");
         TryResumeViewer("the host re-joined");
     }
 
@@ -238,7 +238,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
                     hostConnectionId = result.ResumeToken;
                     logger.LogInformation("Viewer session {SessionId} resumed after {Cause}: the host kept the peer{Network}",
                         sessionId, cause, networkChanged ? " (the network changed, so the peer's path is re-checked)" : "");
-                    connectionState.Note("viewer slot resumed, host kept the peer");
+                    connectionState.RecordStep("viewer slot resumed, host kept the peer");
                     viewerResumedHandlers?.Invoke(new SignalingResumeInfo(cause, networkChanged));
                     return;
                 }
@@ -248,7 +248,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
                         ? "Viewer resume of session {SessionId} was not accepted ({Outcome}) - re-joining from scratch"
                         : "Handed this viewer's previous slot in session {SessionId} back ({Outcome}) - re-joining from scratch",
                     sessionId, result.Outcome);
-                connectionState.Note(peerKept ? "resume not accepted: " + result.Outcome : "previous slot released");
+                connectionState.RecordStep(peerKept ? "resume not accepted: " + result.Outcome : "previous slot released");
                 // Outcomes that ShouldFallBackToJoin rejects end recovery here without a re-join.
                 if (peerKept && !ViewerResumeOutcomes.ShouldFallBackToJoin(result.Outcome))
                 {
@@ -267,8 +267,8 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         }
 
         logger.LogInformation("Re-joining session {SessionId} after {Cause} as Viewer", sessionId, cause);
-        connectionState.SetRecoveryKind("rebuild");
-        connectionState.Note("viewer re-join, peer rebuilt");
+        connectionState.SetPath("rebuild");
+        connectionState.RecordStep("viewer re-join, peer rebuilt");
 
         try
         {
@@ -294,7 +294,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         // Outside a session there is nothing to rejoin, so the link is simply marked alive.
         if (currentSession == null)
         {
-            connectionState.MarkAlive("signaling back (not in a session)");
+            connectionState.Complete("signaling back (not in a session)");
             return;
         }
 

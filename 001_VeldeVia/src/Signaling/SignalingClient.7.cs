@@ -23,7 +23,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
             // logged and passed back to the caller, not thrown.
             var submitted = await hubConnection.InvokeAsync<bool>(
                 "RespondToConnectionRequest",
-                joinTracker.ResolveConnectionId(viewerId),
+                joinTracker.ResolveReverseAlias(viewerId),
                 approved,
                 CancellationToken.None);
 
@@ -37,7 +37,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
                 {
                     // A viewer is recorded only after the hub confirms an approval. A declined
                     // request or a rejected submission leaves the set unchanged.
-                    acceptedViewers.Add(joinTracker.ResolveViewerKey(viewerId));
+                    acceptedViewers.Add(joinTracker.ResolveAlias(viewerId));
                 }
             }
             else
@@ -105,7 +105,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
                 Environment.TickCount64 - startTick, cause, GetConnectionId());
             // The connection is marked completed before the session resumes, so the watchdog's 90
             // s expiry does not fire on a link that is already restored.
-            connectionState.MarkCompleted("signaling connected");
+            connectionState.Complete("signaling connected");
             await ResumeSessionAsync(cause).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
@@ -168,18 +168,18 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
                     }
 
                     wasIdle = false;
-                    var pendingSince = connectionState.PendingSince();
+                    var pendingSince = connectionState.StartedAtMs;
                     // Zero means nothing is pending. The difference uses TickCount64, so it does
                     // not wrap and is unaffected by wall-clock changes. For example, pending since
                     // tick 1,000,000 and now at 1,095,000 gives 95,000 > 90,000, so the state
                     // expires.
                     if (pendingSince != 0 && Environment.TickCount64 - pendingSince > 90000)
                     {
-                        connectionState.Expire("nothing completed it within 90 s");
+                        connectionState.Fail("nothing completed it within 90 s");
                     }
                     // Runs on every tick where the hub is not disconnected, after any expiry, so a
                     // rejoin sees the already expired state.
-                    await RejoinAsync();
+                    await RecycleBeforeTokenExpiryAsync();
                 }
                 catch (Exception ex) when (!cancelToken.IsCancellationRequested)
                 {
@@ -207,13 +207,13 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         await hubConnection.InvokeAsync("SendAnswer", description.Sdp);
     }
 
-    public async Task SendAnswerToViewerAsync(string targetConnectionId, SessionDescriptionDto description)
+    public async Task SendAnswerToViewerAsync(SessionDescriptionDto description, string targetConnectionId)
     {
         logger.LogDebug("Sending answer to viewer {TargetConnectionId}", targetConnectionId);
         await hubConnection.InvokeAsync(
             "SendAnswerToViewer",
             description.Sdp,
-            joinTracker.ResolveConnectionId(targetConnectionId));
+            joinTracker.ResolveReverseAlias(targetConnectionId));
     }
 
     public async Task SendIceCandidateAsync(IceCandidateDto candidate)
@@ -222,7 +222,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         await hubConnection.InvokeAsync("SendIceCandidate", candidate);
     }
 
-    public async Task SendIceCandidateToViewerAsync(string targetConnectionId, IceCandidateDto candidate)
+    public async Task SendIceCandidateToViewerAsync(IceCandidateDto candidate, string targetConnectionId)
     {
         logger.LogDebug(
             "Sending ICE candidate to viewer {TargetConnectionId}: {SdpMid}",
@@ -230,7 +230,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         await hubConnection.InvokeAsync(
             "SendIceCandidateToViewer",
             candidate,
-            joinTracker.ResolveConnectionId(targetConnectionId));
+            joinTracker.ResolveReverseAlias(targetConnectionId));
     }
 
     public async Task SendOfferAsync(SessionDescriptionDto description)
@@ -245,12 +245,12 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         await hubConnection.InvokeAsync("SendOffer", description.Sdp);
     }
 
-    public async Task SendOfferToViewerAsync(string targetConnectionId, SessionDescriptionDto description)
+    public async Task SendOfferToViewerAsync(SessionDescriptionDto description, string targetConnectionId)
     {
         logger.LogDebug("Sending offer to viewer {TargetConnectionId}", targetConnectionId);
         await hubConnection.InvokeAsync(
             "SendOfferToViewer",
             description.Sdp,
-            joinTracker.ResolveConnectionId(targetConnectionId));
+            joinTracker.ResolveReverseAlias(targetConnectionId));
     }
 }

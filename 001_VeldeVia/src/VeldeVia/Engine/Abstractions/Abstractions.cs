@@ -1,4 +1,3 @@
-using VeldeVia.Engine.Capture;
 using VeldeVia.Shared;
 
 namespace VeldeVia.Engine.Abstractions

@@ -1,8 +1,6 @@
 using System.Net.WebSockets;
 
 
-using VeldeVia.Engine.Capture;
-using VeldeVia.Engine.Diagnostics;
 
 using VeldeVia.Shared;
 
