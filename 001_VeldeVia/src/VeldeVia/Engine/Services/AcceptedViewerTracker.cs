@@ -1,3 +1,5 @@
+using Activity;
+
 namespace VeldeVia.Engine.Services;
 
 /// <summary>
@@ -19,6 +21,9 @@ internal sealed class AcceptedViewerTracker
         lock (accepted)
             return accepted.Contains(viewerId);
     }
+
+    /// <summary>Whether the viewer behind <paramref name="viewerId"/>, a resumed connection's id included, was accepted.</summary>
+    public bool Contains(string viewerId, JoinTracker tracker) => IsAccepted(tracker.ResolveAlias(viewerId));
 
     public void Forget(string viewerId)
     {
