@@ -198,11 +198,11 @@ namespace AgentPipeClient
 
 		public static string? NormalizeRemoteAddress(global::IceCandidates.PathInfo? path)
 		{
-			if (path == null || path.a() != global::IceCandidates.StreamOutcome.Value3)
+			if (path == null || path.Kind() != global::IceCandidates.StreamOutcome.Value3)
 			{
 				return null;
 			}
-			string endpoint = path.b();
+			string endpoint = path.Remote();
 			int slash = endpoint.IndexOf('/');
 			int colon = endpoint.LastIndexOf(':');
 			if (slash < 0 || colon <= slash + 1)

@@ -34,11 +34,11 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 				ConnectAttemptResult result = await AsyncProber.ProbeAsync(generation, VideoCheck ?? (VideoCheck = ShouldKeepPeer), RecoveryCheck ?? (RecoveryCheck = IsDtlsStuck), ReportProgress ?? (ReportProgress = LogConnectStall), Task.Delay);
 				// The default outcome means the peer connected or the attempt was superseded, so
 				// nothing is reported.
-				if (result.Outcome() == default)
+				if (result.Outcome == default)
 				{
 					return;
 				}
-				int elapsedMs = result.ElapsedMs();
+				int elapsedMs = result.WaitedMs;
 				string stall = Host.transportMonitor.DescribeStall(Peer.connectionState.ToString(), Peer.iceConnectionState.ToString(), elapsedMs);
 				MediaPathMonitor window = Host.sampleWindow;
 				// Wire counters belong to the current peer only; for a replaced peer they would

@@ -88,7 +88,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 		}
 	}
 
-	private async Task InitializeAsync()
+	public async Task InitializeAsync()
 	{
 		PeerContext context = new PeerContext();
 		context.Owner = this;
@@ -226,7 +226,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 			peerConnection = null;
 			if (selectedPath != null)
 			{
-				diagnosticLog.C(selectedPath.d());
+				diagnosticLog.C(selectedPath.Describe());
 				selectedPath = null;
 				lastPathReason = null;
 			}

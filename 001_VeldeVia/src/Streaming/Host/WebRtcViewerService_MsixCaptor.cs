@@ -224,7 +224,7 @@ namespace Streaming.Host
                         deadlocked ? "the host's ChangeCipherSpec arrived before its CertificateVerify, which this DTLS stack can never recover from - retrying at once with a fresh handshake"
                             : decision == ProbeScope.Value1 ? "the direct path stalled again, so the next peer tries RELAY-ONLY through TURN once"
                             : relayStalled ? "the relay path stalled too, so the next peer goes DIRECT"
-                            : pair.Outcome() == StreamOutcome.Value4 ? "retrying with a fresh handshake (ICE chose the TURN relay for this pair)"
+                            : pair.Kind() == StreamOutcome.Value4 ? "retrying with a fresh handshake (ICE chose the TURN relay for this pair)"
                             : Host.relayAvailable ? "retrying the direct path with a fresh handshake"
                             : "retrying the direct path (no TURN server to relay through)",
                         peerOnly ? "peer-only" : "with a signaling recycle (this host predates peer replacement)",

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using VeldeVia.Engine.Capture;
 namespace VeldeVia.Engine.Models
 {
     /// <summary>
