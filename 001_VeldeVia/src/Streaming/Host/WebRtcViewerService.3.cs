@@ -574,7 +574,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
             case AgentPipeClient.TaskStatus.Value2:
                 logger.LogInformation("Session ready arrived while our offer had gone unanswered for {Age:0.0}s (peer {State}) — the host never saw it; offering again", offerAgeMs!.Value / 1000d, state);
                 probeAnswers = 0;
-                _ = RenegotiateAsync();
+                _ = RunOfferLoopAsync();
                 return;
             case AgentPipeClient.TaskStatus.Value1:
                 logger.LogInformation("Session ready arrived while the peer was {State} — treating it as a re-join and rebuilding, rather than ignoring it as a duplicate", state);
@@ -607,7 +607,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
         }
 
         logger.LogInformation("Triggering SDP renegotiation (mode={Mode})", settings.Current.Mode);
-        _ = RenegotiateAsync();
+        _ = RunOfferLoopAsync();
     }
 
     public void ResetConnection()
@@ -889,7 +889,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
         }
 
         probeAnswers = 0;
-        _ = RenegotiateAsync();
+        _ = RunOfferLoopAsync();
 
         IceRestartState watcher = new IceRestartState
         {

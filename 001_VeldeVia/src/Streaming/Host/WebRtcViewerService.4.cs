@@ -300,7 +300,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
                 host.probeAnswers++;
                 host.logger.LogWarning("[host {Host}] No answer to our offer after {Timeout}s (peer is {State}) — the host is most likely mid-reconnect and never saw it. Re-offering (attempt {Attempt} of {Max}).",
                     host.hostId, timeoutMs / 1000, peer.connectionState, host.probeAnswers, 4);
-                await host.RenegotiateAsync();
+                await host.RunOfferLoopAsync();
             }
             catch (Exception ex)
             {

@@ -348,4 +348,58 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 			logger.LogError(ex, "Error flushing buffered ICE candidates");
 		}
 	}
+
+	/// <summary>Any "turn:" or "turns:" URL makes a server a relay.</summary>
+	private static bool HasTurnUrl(RtcIceServer server) =>
+		server.Urls.Any(url => url.StartsWith("turn", StringComparison.OrdinalIgnoreCase));
+
+	/// <summary>
+	/// Fetches the ICE servers again before a new peer is built, since TURN credentials expire;
+	/// on failure or an empty answer the servers in hand stay.
+	/// </summary>
+	private async Task RunLoopAsync()
+	{
+		var fetch = iceServerFetcher;
+		if (fetch == null)
+			return;
+		try
+		{
+			var fresh = await fetch().ConfigureAwait(false);
+			if (fresh.Count > 0)
+				iceServers = fresh;
+		}
+		catch (Exception ex)
+		{
+			logger.LogDebug(ex, "[host {Host}] ICE servers not refreshed - keeping the {Count} in hand", hostId, iceServers.Count);
+		}
+	}
+
+	/// <summary>A local candidate waits until the offer is out, then goes to the host.</summary>
+	private async Task QueueCandidateAsync(IceCandidateDto candidate)
+	{
+		if (!disposed2)
+		{
+			lock (remoteCandidates)
+			{
+				if (!disposed2)
+				{
+					remoteCandidates.Add(candidate);
+					return;
+				}
+			}
+		}
+		await ApplyCandidateAsync(candidate).ConfigureAwait(false);
+	}
+
+	private async Task ApplyCandidateAsync(IceCandidateDto candidate)
+	{
+		try
+		{
+			await signaling.SendIceCandidateAsync(candidate).ConfigureAwait(false);
+		}
+		catch (Exception ex)
+		{
+			logger.LogWarning("[host {Host}] ICE candidate not sent: {Reason}", hostId, ex.Message);
+		}
+	}
 }
