@@ -104,21 +104,22 @@ public sealed class ControlChannel : IDisposable
                 }
                 next = pending.Dequeue();
             }
+            Exception? failure = null;
             try
             {
                 channel.send(next.Data, 0, next.Data.Length);
-                next.Done?.TrySetResult();
             }
             catch (Exception ex)
             {
                 logger.LogDebug(ex, "Control message to {Peer} not sent", peer);
-                next.Done?.TrySetException(ex);
+                failure = ex;
             }
-            finally
-            {
-                lock (sendLock)
-                    queuedBytes -= next.Data.Length;
-            }
+            lock (sendLock)
+                queuedBytes -= next.Data.Length;
+            if (failure == null)
+                next.Done?.TrySetResult();
+            else
+                next.Done?.TrySetException(failure);
         }
     }
 
