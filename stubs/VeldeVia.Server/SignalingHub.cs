@@ -55,11 +55,14 @@ internal sealed class SignalingHub(SessionState state) : Hub
 
     public Task<bool> LiftJoinGuard(string sessionId) => state.LiftJoinGuardAsync(Me, sessionId);
 
-    public Task UpdateSessionPassword(string password) => state.UpdatePasswordAsync(Me, password, false);
+    // The session id names the host's own session; the caller's connection decides which one changes.
+    public Task UpdateSessionPassword(string sessionId, string password) => state.UpdatePasswordAsync(Me, password, false);
 
-    public Task UpdateUnattendedPassword(string password) => state.UpdatePasswordAsync(Me, password, true);
+    public Task UpdateUnattendedPassword(string sessionId, string password) => state.UpdatePasswordAsync(Me, password, true);
 
-    public Task UpdateRequireApproval(bool require) => state.UpdateRequireApprovalAsync(Me, require);
+    public Task UpdateRequireApproval(string sessionId, bool require) => state.UpdateRequireApprovalAsync(Me, require);
+
+    public Task Ping() => Task.CompletedTask;
 
     public Task<bool> NotifyHostNetworkChanged(string sessionId) => state.NotifyHostNetworkChangedAsync(Me, sessionId);
 
