@@ -113,7 +113,7 @@ public sealed class KeyFrameDemandDto
 /// <summary>A round-trip probe, echoed back with the same Id.</summary>
 public sealed class LatencyProbeDto
 {
-    public long Id { get; init; }
+    public int Id { get; init; }
 }
 
 /// <summary>Viewer → host: resend Count packets starting at FromSequence.</summary>
