@@ -73,7 +73,7 @@ internal sealed class RateTracker
     {
         if (intervalMs <= 0 || double.IsNaN(intervalMs)) return;
         double sentMs = Math.Max(0L, sentTimestampMs);
-        if (!TuningDefaults.IsTrackSplitEnabled()) {
+        if (!TuningDefaults.WireSplitTiming) {
             lock (_gate) {
                 Track track = FindTrack(0, timestampMs);
                 if (_historyEndMs == 0L) {

@@ -22,14 +22,14 @@ internal static class GradientAnalyzer
 
         foreach (TwccPacketReport report in reports)
         {
-            if (!report.GetReceived() || report.GetArrivalMicros() == null)
+            if (!report.Received || report.ArrivalMicros == null)
             {
                 havePrevious = false; // a burst gap breaks gradient continuity.
                 continue;
             }
             receivedCount++;
-            long reportMicros = report.GetArrivalMicros().Value;
-            var (matched, arrival, wirebytes) = lookup(report.GetSequenceNumber());
+            long reportMicros = report.ArrivalMicros.Value;
+            var (matched, arrival, wirebytes) = lookup(report.SequenceNumber);
             if (!matched)
             {
                 havePrevious = false; // receiver gap breaks continuity.

@@ -61,7 +61,7 @@ internal sealed class ReorderBuffer<T> {
     /// </summary>
     public bool TryAdjustWindow(double measuredMs) {
         int floor = Math.Max(MaxHoldMs, holdFloor);
-        int target = ThresholdMath.ComputeRetryCount(measuredMs, floor, TuningDefaults.WindowCeilingMs);
+        int target = ThresholdMath.ComputeRetryCount(measuredMs, floor, TuningDefaults.MaxReorderHoldMs);
         if (!ThresholdMath.IsSignificantChange(Window, target))
             return false;
 
@@ -71,9 +71,9 @@ internal sealed class ReorderBuffer<T> {
 
     /// <summary>A late arrival: raise the learned floor one step and lift the wait bound to it.</summary>
     private void RaiseFloor() {
-        holdFloor = Math.Min(TuningDefaults.WindowCeilingMs, Math.Max(holdFloor, MaxHoldMs) + HoldStepMs);
+        holdFloor = Math.Min(TuningDefaults.MaxReorderHoldMs, Math.Max(holdFloor, MaxHoldMs) + HoldStepMs);
 
-        if (Window >= TuningDefaults.WindowCeilingMs)
+        if (Window >= TuningDefaults.MaxReorderHoldMs)
             return;
 
         Window = Math.Max(Window, holdFloor);
@@ -82,7 +82,7 @@ internal sealed class ReorderBuffer<T> {
     /// <summary>Raise the wait bound to <paramref name="windowMs" />, never above the tuned ceiling.</summary>
     public void ExtendWindow(int windowMs) {
         if (windowMs > Window)
-            Window = Math.Min(windowMs, TuningDefaults.WindowCeilingMs);
+            Window = Math.Min(windowMs, TuningDefaults.MaxReorderHoldMs);
     }
 
     /// <summary>How long the missing run being reported has been held, in milliseconds; -1 when there is none.</summary>
@@ -205,7 +205,7 @@ internal sealed class ReorderBuffer<T> {
             int missingCount = ahead - 1;
             // A run longer than Capacity is not tracked, because the buffer will give up on it
             // through the capacity rule anyway.
-            if (missingCount > 0 && missingCount <= Capacity && TuningDefaults.LossTrackingEnabled) {
+            if (missingCount > 0 && missingCount <= Capacity && TuningDefaults.NackEveryHole) {
                 var run = new HeldRun { ArrivedAt = nowMs };
                 for (int i = 1; i <= missingCount; i++) {
                     var missingSeq = (ushort) (highestSeq + i);
@@ -296,7 +296,7 @@ internal sealed class ReorderBuffer<T> {
 
     /// <summary>How long a missing run is held before it is reported, in milliseconds.</summary>
     private int CurrentHoldCap() {
-        int cap = TuningDefaults.HoldCapMs;
+        int cap = TuningDefaults.NackReorderGraceMs;
         // HoldCeiling can only raise a positive tuned cap; a cap of zero or less keeps reporting
         // immediate.
         if (cap > 0 && HoldCeiling > cap)
@@ -346,7 +346,7 @@ internal sealed class ReorderBuffer<T> {
             // Nothing is held, so the head gap is not waited on; the next arrival starts the wait.
             if (held.Count == 0) return;
 
-            bool tracking = TuningDefaults.LossTrackingEnabled;
+            bool tracking = TuningDefaults.NackEveryHole;
             HeldRun? run = null;
             if (tracking) {
                 runs.TryGetValue(nextSeq, out run);

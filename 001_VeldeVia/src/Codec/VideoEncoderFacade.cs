@@ -321,7 +321,7 @@ internal sealed class VideoEncoderFacade : IDisposable
         {
             // The alpha choice is read again on every packet, so a change to the tuning default
             // takes effect on the next packet, not just at startup.
-            bool hasAlpha = AgentPipeClient.TuningDefaults.UseAlphaDecode();
+            bool hasAlpha = AgentPipeClient.TuningDefaults.ViewerBgra32;
             decoder.SetHasAlpha(hasAlpha);
             foreach (var (width, height, pixels, keyFrame, stride) in decoder.DecodePacket(data))
             {

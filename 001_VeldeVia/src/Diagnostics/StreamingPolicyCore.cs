@@ -236,7 +236,7 @@ internal static class BufferRules
     /// </summary>
     public static int ShrinkTarget(int current, int limit, int attempt)
     {
-        int attemptLimit = AgentPipeClient.TuningDefaults.ShrinkLimit();
+        int attemptLimit = AgentPipeClient.TuningDefaults.KeyFrameEscalationSteps;
         if (attemptLimit <= 0 || attempt < 0 || attempt >= attemptLimit) return 0;
         if (current <= MinBlock) return 0;
         int basis = limit > 0 ? Math.Min(current, limit) : current;

@@ -505,8 +505,8 @@ internal static class BandwidthEstimator
     /// </summary>
     public static int Estimate(int delivered, double loss, int current, double ratio, out StreamStage kind)
     {
-        int floor = AgentPipeClient.TuningDefaults.MinimumBudget();
-        int ceiling = Math.Max(floor, AgentPipeClient.TuningDefaults.MaximumBudget());
+        int floor = AgentPipeClient.TuningDefaults.KeyFrameTargetBytes;
+        int ceiling = Math.Max(floor, AgentPipeClient.TuningDefaults.KeyFrameMaxTargetBytes);
         if (delivered <= 0)
         {
             kind = StreamStage.Value0;
@@ -556,7 +556,7 @@ internal static class BandwidthEstimator
     /// </summary>
     public static int FloorFor(int value)
     {
-        int floor = AgentPipeClient.TuningDefaults.MinimumBudget();
+        int floor = AgentPipeClient.TuningDefaults.KeyFrameTargetBytes;
         if (value <= floor) return floor;
         int step = FloorBytes;
         int rounded = value / step * step;

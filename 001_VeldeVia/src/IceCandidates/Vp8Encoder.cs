@@ -90,7 +90,7 @@ unsafe internal sealed class Vp8Encoder : IDisposable
     public int                           CpuUsed          { get; set; } = DefaultCpuUsed;
     public bool                          RealtimeDeadline { get; set; }
     public int                           TemporalLayerCount { get; set; } = 1;
-    private static int                   MinQmax          => TuningDefaults.Vp8MinQuantizerCeiling;
+    private static int                   MinQmax          => TuningDefaults.EncoderQMax;
 
     public int                           QualityFloor     { get => qualityFloor; set { qualityFloorPinned = false; qualityFloor = value; } }
     public void                          PinQualityFloor  (int floor)           { qualityFloorPinned = true; qualityFloor = floor; }
@@ -125,7 +125,7 @@ unsafe internal sealed class Vp8Encoder : IDisposable
         // A bilinear scaler is used only while a keyframe is being forced and no scaler flags are
         // overridden. This swaps the scaler, and otherwise returns early, only when the mode
         // actually changes and a scaler exists.
-        bool bilinear = TuningDefaults.BilinearKeyframeScaling && ForceKeyframe && !SwsFlagsOverride.HasValue;
+        bool bilinear = TuningDefaults.VideoCoarseShrink && ForceKeyframe && !SwsFlagsOverride.HasValue;
         if (bilinear) ScaleCheckCount++;
         if (bilinear == bilinearScalerActive || scaler == null) return;
         int flags = bilinear ? ffmpeg.SWS_BILINEAR : ResampleScaleFlags;
@@ -155,8 +155,8 @@ unsafe internal sealed class Vp8Encoder : IDisposable
     /// Temporal layers are limited by both the request and the global maximum, and are always kept
     /// between 1 and 2.
     /// </summary>
-    private int                          EffectiveTemporalLayers => Math.Clamp(Math.Min(TemporalLayerCount, TuningDefaults.MaxTemporalLayers), 1, 2);
-    private bool                         UseTwoLayerPattern => TuningDefaults.Vp8TwoLayerPattern && !TuningDefaults.DisableLayeringMode && EffectiveTemporalLayers > 1;
+    private int                          EffectiveTemporalLayers => Math.Clamp(Math.Min(TemporalLayerCount, TuningDefaults.TemporalLayers), 1, 2);
+    private bool                         UseTwoLayerPattern => TuningDefaults.LayersAlwaysOn && !TuningDefaults.TemporalLayeringMode && EffectiveTemporalLayers > 1;
     public bool                          HasTemporalLayers => appliedTemporalLayers > 1 && appliedTwoLayerPattern;
 
     public void SetRequestedSize(int width, int height)
@@ -179,13 +179,13 @@ unsafe internal sealed class Vp8Encoder : IDisposable
     public int                           KeyframeBudget   { get => keyframeBudget; set => keyframeBudget = value <= 0 ? 65536 : value; }
 
     public bool CanAdjustRuntimeRate =>
-        runtimeRateActive && TuningDefaults.RuntimeRateEnabled
+        runtimeRateActive && TuningDefaults.RuntimeBitrateChange
         && (appliedTemporalLayers <= 1 && EffectiveTemporalLayers <= 1
-            || TuningDefaults.RuntimeRateWithLayers && appliedTemporalLayers == EffectiveTemporalLayers);
+            || TuningDefaults.RuntimeBitrateLayered && appliedTemporalLayers == EffectiveTemporalLayers);
 
     public bool                          RuntimeSpeedSupported { get; private set; }
-    public bool                          CanAdjustRuntimeSpeed => runtimeSpeedActive && TuningDefaults.RuntimeSpeedEnabled;
-    public bool                          RuntimeRateAllowed => runtimeRateActive && TuningDefaults.RuntimeSpeedEnabled;
+    public bool                          CanAdjustRuntimeSpeed => runtimeSpeedActive && TuningDefaults.InPlaceEncoderChanges;
+    public bool                          RuntimeRateAllowed => runtimeRateActive && TuningDefaults.InPlaceEncoderChanges;
     public int                           SpeedLevel       { get; private set; }
 
     public string TakePendingNote() { var note = pendingNote; pendingNote = null; return note; }
@@ -327,12 +327,12 @@ unsafe internal sealed class Vp8Encoder : IDisposable
         // Runtime rate is enabled only when the option exists, the global setting allows it,
         // layering does not forbid it, and it has not been disabled for this instance. The option
         // set goes last in the condition so it is attempted only when everything else holds.
-        runtimeRateActive = ResizeAllowed && TuningDefaults.RuntimeRateEnabled
-            && (layers <= 1 || TuningDefaults.RuntimeRateWithLayers) && !runtimeRateDisabled && TrySetOption("runtime-rate", "1");
+        runtimeRateActive = ResizeAllowed && TuningDefaults.RuntimeBitrateChange
+            && (layers <= 1 || TuningDefaults.RuntimeBitrateLayered) && !runtimeRateDisabled && TrySetOption("runtime-rate", "1");
         RuntimeSpeedSupported = ffmpeg.av_opt_find(codecContext->priv_data, "runtime-speed", null, 0, 0) != null;
         // When the runtime-speed option is present but rejected, runtimeSpeedActive stays false
         // and speed changes cannot be made in place.
-        runtimeSpeedActive = RuntimeSpeedSupported && TuningDefaults.RuntimeSpeedEnabled && TrySetOption("runtime-speed", "1");
+        runtimeSpeedActive = RuntimeSpeedSupported && TuningDefaults.InPlaceEncoderChanges && TrySetOption("runtime-speed", "1");
         if (ExtraOption is { } extra) TrySetOption(extra.Item1, extra.Item2);
         TrySetOption("static-thresh", "0");
         TrySetOption("undershoot-pct", "25");

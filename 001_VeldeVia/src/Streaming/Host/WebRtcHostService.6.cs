@@ -208,8 +208,8 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         /// </summary>
         internal bool HasMeasuredProbe(TwccPacketReport report)
         {
-            if (report.GetReceived())
-                return report.GetArrivalMicros().HasValue;
+            if (report.Received)
+                return report.ArrivalMicros.HasValue;
             return false;
         }
 

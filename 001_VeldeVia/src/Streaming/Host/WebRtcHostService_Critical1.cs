@@ -53,29 +53,29 @@ internal partial class WebRtcHostService
         // The arrival span is taken from the first to the last kept packet, so it needs at least
         // two. With packets arriving at 1,000,000 us and 1,040,000 us the span is 40,000 us, and
         // with fewer than two it is 0.
-        var reported = report.GetPackets().Where(DelegateCache.Instance.HasMeasuredProbe).ToArray();
-        var span = reported.Length >= 2 ? reported[^1].GetArrivalMicros().Value - reported[0].GetArrivalMicros().Value : 0L;
+        var reported = report.Reports.Where(DelegateCache.Instance.HasMeasuredProbe).ToArray();
+        var span = reported.Length >= 2 ? reported[^1].ArrivalMicros.Value - reported[0].ArrivalMicros.Value : 0L;
         // The merge is timed on the retry buffer's own clock, and the time in ms is passed on as
         // loopCost for the feedback record.
         var loopBegan = viewer.GetRetryBuffer().MonotonicMs();
-        var unmatched = viewer.GetRetryBuffer().MergeUnmatchedField(report.GetBaseSequenceNumber(), report.GetPackets().Count, report.GetLostCount());
+        var unmatched = viewer.GetRetryBuffer().MergeUnmatchedField(report.BaseSequenceNumber, report.Reports.Count, report.LostCount);
         var loopCost = (int)(viewer.GetRetryBuffer().MonotonicMs() - loopBegan);
         // Unmatched sequence numbers count both as sent and as lost. For example 100 packets with
         // 3 lost and 5 unmatched become 105 sent and 8 lost.
-        var evidence = new FrameSample(report.GetPackets().Count + unmatched, report.GetLostCount() + unmatched,
+        var evidence = new FrameSample(report.Reports.Count + unmatched, report.LostCount + unmatched,
                                        span, bitrate);
         var context = new FeedbackContext { Viewer = viewer };
-        var gradient = GradientAnalyzer.Analyze(report.GetPackets(), context.ReadStats);
+        var gradient = GradientAnalyzer.Analyze(report.Reports, context.ReadStats);
 
         var delayCut = false;
         if (TuningDefaults.UseTransportFeedback())
         {
             // Each received packet that the pacer still remembers sending gives one send/arrival
             // pair for the delay-rate counters. Packets the pacer no longer holds are skipped.
-            foreach (var packet in report.GetPackets())
+            foreach (var packet in report.Reports)
             {
-                if (packet.GetReceived() && packet.GetArrivalMicros() is { } arrival
-                    && viewer.GetPacer().TryGetSent(packet.GetSequenceNumber(), out var sentTicks, out var size))
+                if (packet.Received && packet.ArrivalMicros is { } arrival
+                    && viewer.GetPacer().TryGetSent(packet.SequenceNumber, out var sentTicks, out var size))
                     viewer.GetCounters().RecordArrival(sentTicks, arrival, size);
             }
 
@@ -90,7 +90,7 @@ internal partial class WebRtcHostService
                 // lost at least 2% and at least one packet. For example 2 lost out of 100
                 // qualifies, but 1 lost out of 100 does not.
                 recentLoss = lastLoss != 0 && now - lastLoss <= 3000
-                    || report.GetPackets().Count > 0 && report.GetLostCount() >= 0.02 * report.GetPackets().Count && report.GetLostCount() > 0;
+                    || report.Reports.Count > 0 && report.LostCount >= 0.02 * report.Reports.Count && report.LostCount > 0;
             }
             delayCut = viewer.GetCounters().ApplyFeedback(now, ClampQuantizer(ComputeQualityCap()),
                 TuningDefaults.TrackRecentLoss() ? viewer.GetPacer() : null, recentLoss);
@@ -152,11 +152,11 @@ internal partial class WebRtcHostService
         {
             diagnostics.Note(
                 $"estimate floored to measured {viewer.GetMetrics().MeasuredFloorKbps()}kbps " +
-                $"(loss said {FormatHelper.Format(viewer.GetMetrics().ReportLoss(), 1)} over {report.GetPackets().Count} reports{(unmatched > 0 ? $" + {unmatched} unreported" : "")}, " +
+                $"(loss said {FormatHelper.Format(viewer.GetMetrics().ReportLoss(), 1)} over {report.Reports.Count} reports{(unmatched > 0 ? $" + {unmatched} unreported" : "")}, " +
                 $"{gradient.GetMatchedPackets()}/{gradient.GetReceivedPackets()} matched)");
         }
 
-        diagnostics.RecordFeedback(viewerId, report.GetReceivedCount(), report.GetPackets().Count,
+        diagnostics.RecordFeedback(viewerId, report.ReceivedCount, report.Reports.Count,
             viewer.GetMetrics().ReportLoss(), viewer.GetMetrics().SmoothedLoss(), viewer.GetMetrics().EstimateKbps(),
             unmatched, viewer.GetMetrics().Phase(), loopCost, gradient.GetRealThroughputKbps(),
             gradient.GetMeanGradientMicros(), gradient.GetMaxGradientMicros(), gradient.GetMatchedPackets(),

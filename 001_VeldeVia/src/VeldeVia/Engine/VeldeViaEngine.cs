@@ -47,10 +47,10 @@ public static class VeldeViaEngine
     /// Whether an agent's signaling connect waits for a session token that is still missing
     /// rather than failing at once.
     /// </summary>
-    public static bool SignalingWaitsForToken => TuningDefaults.GetSignalingWaitsForToken();
+    public static bool SignalingWaitsForToken => TuningDefaults.SignalingWaitsForToken;
 
     /// <summary>How long an agent's "session recovered" toast stays up.</summary>
-    public static int RecoveredToastMinMs => TuningDefaults.GetRecoveredToastMinMs();
+    public static int RecoveredToastMinMs => TuningDefaults.RecoveredToastMinMs;
 
     /// <summary>
     /// Creates the coordinator only; it does no connecting here.
