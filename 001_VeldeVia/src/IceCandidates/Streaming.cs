@@ -454,7 +454,45 @@ internal sealed class ChangeGate2
     /// Stamp records a shrink externally, so growth is held for the next 5s.
     /// </summary>
     public void Stamp(long nowMs) { LastShrinkMs = nowMs; LastChangeMs = nowMs; }
-    public void Reset() { LastShrinkMs = LastGrowthMs = LastChangeMs = NoTime; }
+    public void Reset()
+    {
+        LastShrinkMs = LastGrowthMs = LastChangeMs = NoTime;
+        disconnects.Clear();
+        lastTrouble = default;
+    }
+
+    /// <summary>As Evaluate, but an urgent change always passes and is stamped as a change.</summary>
+    public bool TryAccept(int current, int target, long nowMs, bool urgent)
+    {
+        if (!urgent) return Evaluate(current, target, nowMs);
+        LastChangeMs = nowMs;
+        if (target < current) LastShrinkMs = nowMs; else LastGrowthMs = nowMs;
+        return true;
+    }
+
+    /// <summary>
+    /// The gate also keeps the evidence that the host itself collapsed rather than one link: shared
+    /// keyframe trouble and viewers' ICE dropping together within CollapseWindowMs.
+    /// </summary>
+    public const long CollapseWindowMs = 10000L;
+    private readonly Dictionary<string, long> disconnects = new();
+    private (long Tick, int Troubled, int Connected) lastTrouble;
+
+    public void Record(long nowMs, int troubled, int connected) => lastTrouble = (nowMs, troubled, connected);
+
+    public void Record(string viewerId, long nowMs) => disconnects[viewerId] = nowMs;
+
+    /// <summary>What shows a host collapse now, or null when nothing does.</summary>
+    public string? Describe(long nowMs)
+    {
+        var recent = disconnects.Values.Where(t => nowMs - t < CollapseWindowMs).ToList();
+        if (recent.Count >= 2)
+            return $"{recent.Count} viewers' ICE disconnected within {(recent.Max() - recent.Min()) / 1000.0:F1}s";
+        if (lastTrouble.Tick != 0 && nowMs - lastTrouble.Tick < CollapseWindowMs
+            && lastTrouble.Connected >= 2 && lastTrouble.Troubled >= lastTrouble.Connected)
+            return $"all {lastTrouble.Connected} viewers in keyframe trouble";
+        return null;
+    }
 
     private long LastShrinkMs = NoTime;
     private long LastGrowthMs = NoTime;

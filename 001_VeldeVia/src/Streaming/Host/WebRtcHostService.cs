@@ -50,7 +50,7 @@ namespace Streaming.Host
         private readonly FrameIntervalThrottle uplinkMeter;
         private readonly RateCalculator rateCalculator;
         private readonly RateTracker sendPolicy;
-        private readonly global::IceCandidates.ChangeGate changeGate;
+        private readonly ChangeGate2 changeGate;
         private volatile string uploadBasisNote;
         private volatile int pressureCounter;
         private volatile int fpsCap;
@@ -66,7 +66,7 @@ namespace Streaming.Host
         private readonly PointerRegistry inputRules;
         private readonly Dictionary<string, ViewerPointerUpdate> shownPointers;
         private readonly object cursorLock;
-        private readonly global::Activity.ChangeGate gateController;
+        private readonly ChangeGate2 gateController;
         private readonly QualityProbe qualityProbe;
         private readonly SlidingWindowCounter stabilityTracker;
         private readonly RollingRateCounter quantizerStepper;

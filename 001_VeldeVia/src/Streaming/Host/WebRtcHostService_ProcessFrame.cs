@@ -363,7 +363,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             // A budget change is skipped on the tick an escalation was released, and otherwise
             // only applied when the escalator agrees.
             if (!escalationReleased && keyframeBudget != ceiling.QualityFloor() &&
-                keyframeEscalator.ShouldChange(ceiling.QualityFloor(), keyframeBudget, tick))
+                keyframeEscalator.Evaluate(ceiling.QualityFloor(), keyframeBudget, tick))
             {
                 diagnostics.Note($"keyframe budget {ceiling.QualityFloor() / 1024}KB → {keyframeBudget / 1024}KB " +
                                  $"({linkKbps}kbps {linkSource}, loss {FormatHelper.Format(loss, 1)} {(largeBudget ? "instant" : "sustained")}, " +
