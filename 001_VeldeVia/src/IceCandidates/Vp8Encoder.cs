@@ -90,7 +90,7 @@ unsafe internal sealed class Vp8Encoder : IDisposable
     public int                           CpuUsed          { get; set; } = DefaultCpuUsed;
     public bool                          RealtimeDeadline { get; set; }
     public int                           TemporalLayerCount { get; set; } = 1;
-    private static int                   MinQmax          => TuningDefaults.EncoderQMax;
+    private static int                   MinQmax          => TuningDefaults.FloorMaxQuantizer;
 
     public int                           QualityFloor     { get => qualityFloor; set { qualityFloorPinned = false; qualityFloor = value; } }
     public void                          PinQualityFloor  (int floor)           { qualityFloorPinned = true; qualityFloor = floor; }

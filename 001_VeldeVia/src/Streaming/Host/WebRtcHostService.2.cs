@@ -26,7 +26,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         int lateRepairs = 0;
         int laneKbps = 0;
         int receivedSum = 0;
-        bool countLate = TuningDefaults.CountLateRepairs();
+        bool countLate = TuningDefaults.UploadLateIsCongestion;
         var links = new Dictionary<string, int>(StringComparer.Ordinal);
 
         foreach (WebRtcSession viewer in viewers.Values)
@@ -92,7 +92,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         {
             long previousTick = ejq;
             ejq = now;
-            if (TuningDefaults.RestartUploadAfterIdle() && previousTick != 0 && now - previousTick >= 120000)
+            if (TuningDefaults.UploadRestartsAfterIdle && previousTick != 0 && now - previousTick >= 120000)
             {
                 RestartHostUpload(now - previousTick);
             }
@@ -105,7 +105,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         // Loss is counted per remote address only when at least two measured viewers share one, so
         // viewers behind one address count once and a loss on their own link does not read as a
         // loss on the host upload.
-        bool perLink = TuningDefaults.CountLossPerLink() && links.Count < measured;
+        bool perLink = TuningDefaults.UploadLossCountsLinks && links.Count < measured;
         if (perLink)
         {
             measured = links.Count;
@@ -147,7 +147,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                 ejk = now;
                 diagnostics.Note($"sends blocked: {blockedShare * 100d:0}% of the last 4s spent in " +
                     $"the socket with {uploadViewers + laneViewers} viewers on the upload, {sentKbps}kbps sent" +
-                    $", the send path carried {blockedSentKbps}kbps while busy (3.5.56){(TuningDefaults.SendBlockedIsCongestion() ? "" : ", counted as nothing (SendBlockedIsCongestion off)")} (3.5.53)");
+                    $", the send path carried {blockedSentKbps}kbps while busy (3.5.56){(TuningDefaults.SendBlockedIsCongestion ? "" : ", counted as nothing (SendBlockedIsCongestion off)")} (3.5.53)");
             }
         }
 
@@ -188,16 +188,16 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             rateCalculator.SetUseReceivedMedian(useMedian);
             fromReceived = TuningDefaults.CeilingFromReceived();
             rateCalculator.SetCeilingFromReceived(fromReceived);
-            rateCalculator.SetHalfStepCut(TuningDefaults.HalfStepCut());
-            rateCalculator.SetCutNeedsUse(TuningDefaults.CutNeedsUse());
-            rateCalculator.SetHoldGrowthWhenBusy(TuningDefaults.HoldGrowthWhenBusy());
-            rateCalculator.SetRememberBreak(TuningDefaults.RememberBreak());
-            rateCalculator.SetCountBlockedSends(TuningDefaults.CountBlockedSends());
-            rateCalculator.SetCollapseCut(TuningDefaults.CollapseCut());
+            rateCalculator.SetHalfStepCut(TuningDefaults.UploadCutHalvesAtMost);
+            rateCalculator.SetCutNeedsUse(TuningDefaults.UploadFurtherCutNeedsUse);
+            rateCalculator.SetHoldGrowthWhenBusy(TuningDefaults.UploadGrowNeedsSendHeadroom);
+            rateCalculator.SetRememberBreak(TuningDefaults.RememberUnderBreak);
+            rateCalculator.SetCountBlockedSends(TuningDefaults.SendBlockedToCapacity);
+            rateCalculator.SetCollapseCut(TuningDefaults.HostCollapseCutsUpload);
             rateCalculator.SetPerLinkCut(TuningDefaults.PerLinkCut());
             rateCalculator.SetFastRecovery(TuningDefaults.FastRecovery());
             reason = rateCalculator.Evaluate(now, measured, losing, lateRepairs, sentKbps, receivedSum, belowRequest,
-                sendBlocked && TuningDefaults.SendBlockedIsCongestion(), blockedSentKbps, blockedShare, collapse != null);
+                sendBlocked && TuningDefaults.SendBlockedIsCongestion, blockedSentKbps, blockedShare, collapse != null);
             collapsed = rateCalculator.HostCollapsed();
             halved = rateCalculator.HeldAtHalf();
             cutHeld = rateCalculator.CutHeldUnused();
@@ -459,7 +459,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         var recheck = new NetworkRecheck { Host = this };
         // A recheck only runs while capturing; each gets a new generation number so an older
         // recheck can tell it was replaced.
-        if (!TuningDefaults.RecheckOnNetworkChange() || !TuningDefaults.RememberNetworkUpload() || ejs == null)
+        if (!TuningDefaults.UploadRekeyOnNetworkChange || !TuningDefaults.RememberNetworkUpload() || ejs == null)
         {
             return;
         }
@@ -583,7 +583,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         changed = false;
         // With the cap off the meter is reset, so turning it back on starts fresh, and 0 means no
         // cap.
-        if (!TuningDefaults.HostUploadCap())
+        if (!TuningDefaults.AggregateUplinkCap)
         {
             lock (uplinkMeter)
             {
@@ -653,7 +653,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
     }
 
     private static bool TemporalShedActive =>
-        BandwidthRules.ShouldHold(TuningDefaults.TemporalShed(), TuningDefaults.TemporalLayers(), TuningDefaults.TemporalShedOnLanes());
+        BandwidthRules.ShouldHold(TuningDefaults.TemporalShed(), TuningDefaults.TemporalLayers, TuningDefaults.TemporalShedOnLanes());
 
     private void UpdateTemporalShed(KeyValuePair<string, WebRtcSession>[] named, int[] linkKbps, int streamKbps)
     {
@@ -671,7 +671,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
 
         // Layers only apply with speed 2 or more, two or more temporal layers, and a slowest known
         // link below the stream rate; links at 0 are unknown and ignored.
-        bool layered = ceiling.Speed() >= 2 && TuningDefaults.TemporalLayers() >= 2 && slowestKbps > 0 && streamKbps > slowestKbps;
+        bool layered = ceiling.Speed() >= 2 && TuningDefaults.TemporalLayers >= 2 && slowestKbps > 0 && streamKbps > slowestKbps;
         for (int i = 0; i < named.Length; i++)
         {
             string viewerId = named[i].Key;

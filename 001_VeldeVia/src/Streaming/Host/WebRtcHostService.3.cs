@@ -105,7 +105,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         // inside the gate.
         lock (batch.GetLane().GetGate())
         {
-            layer = batch.GetLane().GetGate().NextLayer(encoded.KeyFrame(), false, TuningDefaults.TemporalLayerCount());
+            layer = batch.GetLane().GetGate().NextLayer(encoded.KeyFrame(), false, TuningDefaults.TemporalLayers);
         }
 
         // The direct path takes no pacing, waiter or stop handle. Everything else goes through the
@@ -150,11 +150,11 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                 // Zero or negative elapsed time after the first advance counts as an advance with
                 // no real time behind it.
                 bool noTimeElapsed = lastRtpTime != 0L && elapsed <= 0L;
-                bool monotonic = noTimeElapsed && TuningDefaults.MonotonicRtpClock();
+                bool monotonic = noTimeElapsed && TuningDefaults.RtpSameTickMinimal;
                 // RtpTicksBetween is trusted to move the clock even when no time elapsed. The
                 // aheadMs tally below estimates the drift this causes: 1 ms per such advance in
                 // monotonic mode, otherwise 62 ms.
-                rtpClockTicks += RtpTicksBetween(lastRtpTime, now, TuningDefaults.MonotonicRtpClock());
+                rtpClockTicks += RtpTicksBetween(lastRtpTime, now, TuningDefaults.RtpSameTickMinimal);
                 if (noTimeElapsed)
                 {
                     advanceCount++;
@@ -220,7 +220,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             int kbps = metrics.IsLossLimited()
                 ? estimate
                 : throughput > 0 && estimate > 0 ? Math.Min(throughput, estimate) : 0;
-            bool delayMeasured = TuningDefaults.DelayBasedEstimate() && viewer.GetCounters().HasDelayEstimate();
+            bool delayMeasured = TuningDefaults.DelayBasedRate && viewer.GetCounters().HasDelayEstimate();
             if (delayMeasured)
             {
                 // A delay estimate can lower the rate, or supply a rate where the other measures
@@ -271,7 +271,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
     private static int ClampQuantizer(int quantizer)
     {
         return QuantizerCurve.Apply(quantizer, TuningDefaults.QuantizerCurveSteepness(), TuningDefaults.DirectLaneSend(),
-            TuningDefaults.DelayBasedEstimate());
+            TuningDefaults.DelayBasedRate);
     }
 
     private void LogViewerJoined(string viewerId)
@@ -364,7 +364,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         // Runs on every accepted request. It marks this viewer as troubled now and works out
         // whether it is the only one.
         bool lone = UpdateSharedTrouble(viewer, viewerId, now);
-        bool ackTracked = TuningDefaults.AckTrackedHoles();
+        bool ackTracked = TuningDefaults.LostKeyFrameOnHoledReport;
         ControlChannel channel = viewer.ControlChannel;
         // The request is queued here unless ResizeRules.IsNotBoth rules it out for ack-tracked
         // holes on an open channel; holes then come from acknowledgements instead.
@@ -376,7 +376,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         // Cancelled viewers are served from their isolation lane, not the shared stream.
         if (viewer.IsCancelled)
         {
-            long laneDue = ResizeRules.NextDelay(TuningDefaults.LaneSpacingEnabled(), TuningDefaults.LaneSpacingStrict(), now,
+            long laneDue = ResizeRules.NextDelay(TuningDefaults.LaneRequestThrottle, TuningDefaults.LaneSpacingStrict(), now,
                 Interlocked.Read(ref viewer.SequenceNumber));
             if (laneDue > now)
             {
@@ -421,7 +421,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         bool spaced = false;
         // During shared trouble, a longer spacing deadline can replace the computed due time.
         // spaced records that the shared rule decided.
-        if (!lone && sharedTroubleActive && TuningDefaults.SharedTroubleSpacing())
+        if (!lone && sharedTroubleActive && TuningDefaults.SharedTroubleKeyFrameSpacing)
         {
             long sharedDue = KeyframeTiming.SharedSpacingDeadline(now, lastKeyframe);
             if (sharedDue > due)
@@ -472,7 +472,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
     /// </summary>
     private void NotifyKeyframeDeferred(WebRtcSession viewer, string viewerId, long dueInMs, bool lane, string source)
     {
-        if (!TuningDefaults.DeferralNotices())
+        if (!TuningDefaults.KeyFrameDeferralNotice)
         {
             return;
         }
@@ -584,7 +584,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             sharedTroubleActive = sharedActive;
             if (sharedActive)
             {
-                string answered = TuningDefaults.SharedTroubleSpacing()
+                string answered = TuningDefaults.SharedTroubleKeyFrameSpacing
                     ? "answered at once, at most one keyframe every 1s (3.5.49)"
                     : "answered at once (3.5.48)";
                 logger.LogInformation(
@@ -639,7 +639,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         if (viewer != null)
         {
             Interlocked.Exchange(ref viewer.LastReportTicks, now);
-            if (TuningDefaults.AckTrackedHoles())
+            if (TuningDefaults.LostKeyFrameOnHoledReport)
             {
                 EnqueueRepeated(viewer.GetAckTimes(), now, count);
             }
@@ -658,7 +658,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             // is counted and announced once.
             if (TuningDefaults.HoledReportSpacing())
             {
-                long laneDue = ResizeRules.NextDelay(TuningDefaults.LaneSpacingEnabled(), TuningDefaults.LaneSpacingStrict(), now,
+                long laneDue = ResizeRules.NextDelay(TuningDefaults.LaneRequestThrottle, TuningDefaults.LaneSpacingStrict(), now,
                     Interlocked.Read(ref viewer.SequenceNumber));
                 if (laneDue > now)
                 {
@@ -684,8 +684,8 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             // A lone viewer's holed report may be left to the lane so the shared keyframe is not
             // shrunk for it. Whether that applies depends on the tuning flags and on how many
             // other viewers are clean.
-            if (KeyframeTiming.LeaveToLane(TuningDefaults.HoledToLaneEnabled(), TuningDefaults.HoledToLaneRequiresClean(),
-                    TuningDefaults.AckTrackedHoles(), connected, clean))
+            if (KeyframeTiming.LeaveToLane(TuningDefaults.LaneEntryOnHoledKeyFrames, TuningDefaults.LoneSuffererToLane,
+                    TuningDefaults.LostKeyFrameOnHoledReport, connected, clean))
             {
                 Interlocked.Increment(ref holedLeftToLane);
                 logger.LogDebug(
@@ -752,9 +752,9 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                 // At the budget floor, the ladder may still raise the quantizer ceiling when the
                 // next step would raise it. Before that, the current budget is kept as the
                 // escalated budget so the release logic sees an escalation in progress.
-                if (target == 0 && TuningDefaults.EscalationSteps() > 0 &&
-                    SizeSteps.GrowSteps(TuningDefaults.BaseMaxQuantizer(), escalationStep + 1) >
-                    SizeSteps.GrowSteps(TuningDefaults.BaseMaxQuantizer(), escalationStep))
+                if (target == 0 && TuningDefaults.KeyFrameEscalationSteps > 0 &&
+                    SizeSteps.GrowSteps(TuningDefaults.EncoderQMax, escalationStep + 1) >
+                    SizeSteps.GrowSteps(TuningDefaults.EncoderQMax, escalationStep))
                 {
                     if (escalatedBudget == 0)
                     {
@@ -813,7 +813,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
 
         if (ceilingOnly)
         {
-            int maxQuantizer = SizeSteps.GrowSteps(TuningDefaults.BaseMaxQuantizer(), step);
+            int maxQuantizer = SizeSteps.GrowSteps(TuningDefaults.EncoderQMax, step);
             // Disposal is checked under encoderLock so the ceiling is never changed on a disposed
             // encoder.
             lock (encoderLock)
@@ -848,7 +848,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                 "Viewer {ViewerId} reports {Count} keyframe(s) still not assembling at {Bytes} bytes — the shrink-on-demand ladder is exhausted after {Steps} step(s); recovery now falls to the viewer's bounded escape hatch (B44)",
                 viewerId, count, failedBytes, step);
             diagnostics.Note($"keyframe escalation exhausted: {count} keyframe(s) still holed at {failedBytes / 1024}KB after {step} step(s), floor 8KB, " +
-                             $"viewer {viewerId}{(TuningDefaults.EscalationSteps() <= 0 ? " — DISABLED by tuning" : "")}" +
+                             $"viewer {viewerId}{(TuningDefaults.KeyFrameEscalationSteps <= 0 ? " — DISABLED by tuning" : "")}" +
                              " — the viewer's escape hatch ends the freeze from here (B44)");
             LogKeyframeStall(now, failedBytes, step);
             return;
@@ -864,7 +864,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             // The buffer size is set before rate control, so the new quantizer ceiling applies
             // with the new budget.
             ceiling.SetBufferSize(newBudget);
-            ceiling.ApplyRateControl(SizeSteps.GrowSteps(TuningDefaults.BaseMaxQuantizer(), step));
+            ceiling.ApplyRateControl(SizeSteps.GrowSteps(TuningDefaults.EncoderQMax, step));
         }
 
         keyframeEscalator.Stamp(now);
@@ -884,7 +884,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
     /// </summary>
     private void StepBacklogLadder(long now)
     {
-        if (!TuningDefaults.BacklogLadderEnabled() || TuningDefaults.EscalationSteps() <= 0)
+        if (!TuningDefaults.BacklogKeyFrameStep || TuningDefaults.KeyFrameEscalationSteps <= 0)
         {
             return;
         }
@@ -935,7 +935,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             }
 
             ceiling.SetBufferSize(newBudget);
-            ceiling.ApplyRateControl(SizeSteps.GrowSteps(TuningDefaults.BaseMaxQuantizer(), step));
+            ceiling.ApplyRateControl(SizeSteps.GrowSteps(TuningDefaults.EncoderQMax, step));
         }
 
         keyframeEscalator.Stamp(now);
@@ -963,8 +963,8 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
     /// </summary>
     private void ArmLossRetry(long now, int fromBudget, int toBudget)
     {
-        int steps = LossRetryMath.RetrySteps(TuningDefaults.LossRetrySteps(), lastKeyframeSize, keyframeAtCeiling, toBudget);
-        int maxQuantizer = LossRetryMath.QuantizerFor(TuningDefaults.BaseMaxQuantizer(), steps);
+        int steps = LossRetryMath.RetrySteps(TuningDefaults.LossRetryQuantizerSteps, lastKeyframeSize, keyframeAtCeiling, toBudget);
+        int maxQuantizer = LossRetryMath.QuantizerFor(TuningDefaults.EncoderQMax, steps);
         if (maxQuantizer == 0)
         {
             return;
@@ -991,11 +991,11 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
 
         diagnostics.Note(
             $"loss retry armed: keyframe budget {fromBudget / 1024}KB -> {toBudget / 1024}KB on loss; the next " +
-            $"keyframe that goes out anyway carries it at qmax {maxQuantizer} (base {TuningDefaults.BaseMaxQuantizer()}), together " +
+            $"keyframe that goes out anyway carries it at qmax {maxQuantizer} (base {TuningDefaults.EncoderQMax}), together " +
             "with any rate cut, and nothing rebuilds for it alone; released after " +
             $"{lastRecoveryTick / 1000L}s without another loss cut (3.5.29)" +
             (lastRecoveryTick > 4000L ? $"; re-armed {lossRetryRearms} time(s) within 60s of a release (3.5.45)" : "") +
-            (steps > TuningDefaults.LossRetrySteps() ? $"; {steps} steps: the last keyframe was {lastKeyframeSize / 1024}KB at the ceiling (3.5.31)" : ""));
+            (steps > TuningDefaults.LossRetryQuantizerSteps ? $"; {steps} steps: the last keyframe was {lastKeyframeSize / 1024}KB at the ceiling (3.5.31)" : ""));
     }
 
     /// <summary>

@@ -346,14 +346,14 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         // The size asked for is kept so the hold note can show both the asked and the held size;
         // the note repeats only when either pair changes.
         int askedW = selW, askedH = selH;
-        var (heldW, heldH) = keyframeScheduler.SelectPosition(selW, selH, nativeWidth, nativeHeight, requests.Length, now, (long)TuningDefaults.SizeHoldMs());
+        var (heldW, heldH) = keyframeScheduler.SelectPosition(selW, selH, nativeWidth, nativeHeight, requests.Length, now, (long)TuningDefaults.ViewportShrinkHoldMs);
         selW = heldW; selH = heldH;
         if (keyframeScheduler.IsDirty())
         {
             if (askedW != heldEncodeSize.Item1 || askedH != heldEncodeSize.Item2 || selW != heldEncodeSize.Item3 || selH != heldEncodeSize.Item4)
             {
                 heldEncodeSize = (askedW, askedH, selW, selH);
-                this.diagnostics.Note("encode size held at " + FormatResolution(selW, selH) + " for " + requests.Length + " viewers - " + ("their windows now ask for " + FormatResolution(askedW, askedH) + "; it comes down once none has needed it for " + (TuningDefaults.SizeHoldMs() / 1000) + "s (3.8.0 B179)"));
+                this.diagnostics.Note("encode size held at " + FormatResolution(selW, selH) + " for " + requests.Length + " viewers - " + ("their windows now ask for " + FormatResolution(askedW, askedH) + "; it comes down once none has needed it for " + (TuningDefaults.ViewportShrinkHoldMs / 1000) + "s (3.8.0 B179)"));
             }
         }
         else if (!keyframeScheduler.IsDirty())
@@ -362,11 +362,11 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         }
         // Only applies while native is chosen and something has already been encoded, since the
         // cost estimate scales the current encode's frame time.
-        if (selW == 0 && selH == 0 && encodedWidth > 0 && TuningDefaults.NativeBudgetPercent() > 0)
+        if (selW == 0 && selH == 0 && encodedWidth > 0 && TuningDefaults.NativeHoldShortfallPct > 0)
         {
             var targetFps = fpsOverride > 0 ? fpsOverride : this.screenCapture.TargetFps;
             var frameMs = measuredFrameMs > 0 ? measuredFrameMs : estimatedFrameMs;
-            var downscale = ResolutionRules.ShouldDownscale(frameMs, encodedWidth, encodedHeight, nativeWidth, nativeHeight, targetFps, TuningDefaults.NativeBudgetPercent());
+            var downscale = ResolutionRules.ShouldDownscale(frameMs, encodedWidth, encodedHeight, nativeWidth, nativeHeight, targetFps, TuningDefaults.NativeHoldShortfallPct);
             // An over-budget reading resets the grant timer; the first affordable reading starts
             // it, so native must stay affordable for NativeGrantMs before it is granted.
             if (downscale)
@@ -377,7 +377,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             {
                 shrinkSinceTick = now;
             }
-            if (downscale || (shrinkKept && !ResolutionRules.IsIntervalElapsed(shrinkSinceTick, now, TuningDefaults.NativeGrantMs())))
+            if (downscale || (shrinkKept && !ResolutionRules.IsIntervalElapsed(shrinkSinceTick, now, TuningDefaults.NativeGrantHoldMs)))
             {
                 var sized = requests.Where(DelegateCache.Instance.HasSize).ToArray();
                 int keptW, keptH;
@@ -391,7 +391,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                         shrinkKept = true;
                         // Predicted cost scales frame time by pixel count, e.g. 12 ms at 1280x720
                         // predicts about 27 ms at 1920x1080.
-                        this.diagnostics.Note("encode size kept at " + keptW + "x" + keptH + " - native " + nativeWidth + "x" + nativeHeight + " was asked for, " + ("but at " + (FormatHelper.Format(frameMs, "0.0")) + "ms a frame for " + encodedWidth + "x" + encodedHeight + " ") + ("it would cost ~" + (FormatHelper.Format(frameMs * nativeWidth * nativeHeight / ((double)encodedWidth * encodedHeight), "0.0")) + "ms, " + (TuningDefaults.NativeBudgetPercent()) + "% or more short of " + targetFps + " fps (3.8.14 B204)"));
+                        this.diagnostics.Note("encode size kept at " + keptW + "x" + keptH + " - native " + nativeWidth + "x" + nativeHeight + " was asked for, " + ("but at " + (FormatHelper.Format(frameMs, "0.0")) + "ms a frame for " + encodedWidth + "x" + encodedHeight + " ") + ("it would cost ~" + (FormatHelper.Format(frameMs * nativeWidth * nativeHeight / ((double)encodedWidth * encodedHeight), "0.0")) + "ms, " + (TuningDefaults.NativeHoldShortfallPct) + "% or more short of " + targetFps + " fps (3.8.14 B204)"));
                     }
                     selW = keptW;
                     selH = keptH;
@@ -399,9 +399,9 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             }
             else
             {
-                if (shrinkKept && TuningDefaults.NativeGrantMs() > 0)
+                if (shrinkKept && TuningDefaults.NativeGrantHoldMs > 0)
                 {
-                    this.diagnostics.Note("encode size native " + nativeWidth + "x" + nativeHeight + " granted - its predicted cost has read " + ("affordable for " + (FormatHelper.Format(TuningDefaults.NativeGrantMs() / 1000d, "0.#")) + "s (3.8.15 B209)"));
+                    this.diagnostics.Note("encode size native " + nativeWidth + "x" + nativeHeight + " granted - its predicted cost has read " + ("affordable for " + (FormatHelper.Format(TuningDefaults.NativeGrantHoldMs / 1000d, "0.#")) + "s (3.8.15 B209)"));
                 }
                 shrinkKept = false;
             }
@@ -453,7 +453,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         }
         // Item3 reports that the floor clamped the size; atSizeFloor records it on every frame,
         // including frames where it reads false.
-        var clamped = StepController.ClampToStep(selW, selH, TuningDefaults.EncodeSizeFloor(), floorWidth);
+        var clamped = StepController.ClampToStep(selW, selH, TuningDefaults.StreamMinWidth, floorWidth);
         if (clamped.Item3)
         {
             ReportNote("encode size " + selW + "x" + selH + " held at the floor, " + clamped.Item1 + "x" + clamped.Item2 + " - past it the " + ("picture gets softer, not smaller (3.8.3)"));
@@ -655,7 +655,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             }
             if (busyMs >= 1900)
             {
-                this.diagnostics.Note($"lane change: a sender was still busy after {busyMs:0}ms - " + (TuningDefaults.SendOwnershipEnabled() ? "the moved viewer starts on its new stream with a keyframe once the old one finishes its frame (3.5.52)" : "sending anyway, frames may interleave (send ownership off)"));
+                this.diagnostics.Note($"lane change: a sender was still busy after {busyMs:0}ms - " + (TuningDefaults.ViewerSendOwnership ? "the moved viewer starts on its new stream with a keyframe once the old one finishes its frame (3.5.52)" : "sending anyway, frames may interleave (send ownership off)"));
             }
             this.AdjustEncoderTarget(false);
         }

@@ -40,7 +40,7 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
             if (pointerOverlay == null)
                 pointerOverlay = new PointerOverlay();
             // A new coordinator is built on each start, so no borrow state survives a stop.
-            borrowState = new PointerCoordinator(TuningDefaults.HostHoldMs(), TuningDefaults.ViewerHandoffMs(), TuningDefaults.HostIdleHideMs());
+            borrowState = new PointerCoordinator(TuningDefaults.PointerHostHoldMs, TuningDefaults.PointerHandoffMs, TuningDefaults.PointerHostIdleHideMs);
             lock (overlayLock)
             {
                 lastGeometry = null;
@@ -59,7 +59,7 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
             this.BroadcastRoster(true);
             // The timer fires every 33 ms, about 30 ticks per second, starting after 33 ms.
             pumpTimer = new System.Threading.Timer(new System.Threading.TimerCallback(this.OnFrameTick), null, 33, 33);
-            logger.LogInformation("Shared pointers started for {Count} viewer(s): host hold {Hold} ms, viewer handoff {Handoff} ms, host pointer hidden after {IdleHide} ms without host mouse movement (0 = never)", viewers.Count, TuningDefaults.HostHoldMs(), TuningDefaults.ViewerHandoffMs(), TuningDefaults.HostIdleHideMs());
+            logger.LogInformation("Shared pointers started for {Count} viewer(s): host hold {Hold} ms, viewer handoff {Handoff} ms, host pointer hidden after {IdleHide} ms without host mouse movement (0 = never)", viewers.Count, TuningDefaults.PointerHostHoldMs, TuningDefaults.PointerHandoffMs, TuningDefaults.PointerHostIdleHideMs);
         }
     }
     private void StopPointers()
@@ -573,7 +573,7 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
         onVideo = null;
         PacedSendQueue queue = System.Threading.Volatile.Read(ref session.StreamState);
         int epoch;
-        if (queue == null || !SequenceMath.AllOf(TuningDefaults.VideoRepairEnabled(), TuningDefaults.VideoRepairSupported(), nack.AcceptVideoRepair))
+        if (queue == null || !SequenceMath.AllOf(TuningDefaults.RepairOnVideo, TuningDefaults.VideoRepairSupported(), nack.AcceptVideoRepair))
         {
             return 0;
         }
@@ -731,8 +731,8 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
             }
             else if (battery)
             {
-                logger.LogInformation("Host is on battery — frame rate capped at {Fps} fps to avoid thermal throttling (Settings: reduce frame rate on battery)", TuningDefaults.BatteryFrameRateCap());
-                diagnostics.Note($"host on battery — fps capped at {TuningDefaults.BatteryFrameRateCap()}");
+                logger.LogInformation("Host is on battery — frame rate capped at {Fps} fps to avoid thermal throttling (Settings: reduce frame rate on battery)", TuningDefaults.BatteryFpsCap);
+                diagnostics.Note($"host on battery — fps capped at {TuningDefaults.BatteryFpsCap}");
             }
             else if (!battery && wasOnBattery && FrameRatePolicy.CapsOnBattery(true, settingsService.Current.ReduceFrameRateOnBattery))
             {

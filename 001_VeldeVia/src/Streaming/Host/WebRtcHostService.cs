@@ -193,7 +193,7 @@ namespace Streaming.Host
             string who = viewerAppIds.TryGetValue(viewerId, out string? knownName) ? knownName : viewerId;
             MonitorInfo? monitor = screenCapture.GetMonitors().FirstOrDefault(filter.MatchesDevice);
             string? refusal = MonitorSwitchHelper.GetSwitchDenialReason(
-                TuningDefaults.ViewerMonitorSwitchEnabled(),
+                TuningDefaults.ViewerMonitorSwitch,
                 settingsService.Current.AllowViewerMonitorSwitch,
                 CanViewerControlInput(viewer),
                 monitor);
@@ -266,8 +266,8 @@ namespace Streaming.Host
         private void UpdateViewerFeedbackStates(long now)
         {
             bool changed = false;
-            int graceMs = TuningDefaults.UnfedViewerGraceMs();
-            int cautiousKbps = TuningDefaults.UnfedViewerKbps();
+            int graceMs = TuningDefaults.UnfedViewerAfterMs;
+            int cautiousKbps = TuningDefaults.UnfedViewerKbps;
             foreach (var (viewerId, v) in viewers)
             {
                 bool connected = v.IsPaused
@@ -279,7 +279,7 @@ namespace Streaming.Host
                 bool controlChannelActive = Guards.Allows(
                     control != null && control.IsOpen,
                     control != null && control.HasReceived,
-                    TuningDefaults.UnfedControlChannelCounts());
+                    TuningDefaults.UnfedNeedsControlHeard);
                 bool stale = Guards.IsWithinLimit(connected, connectedAt != 0L, now - connectedAt,
                     hasReceivedFeedback, hasEstimate, controlChannelActive, graceMs);
                 // Only a change of state counts. When nothing flips, the encoder target is not
@@ -325,7 +325,7 @@ namespace Streaming.Host
             // falls back to the requested rate.
             int lowest = int.MaxValue;
             int[] rates = new int[sessions.Length];
-            bool perViewer = TuningDefaults.PerViewerRates();
+            bool perViewer = TuningDefaults.PerViewerSend;
             int boosted = ClampQuantizer(requested);
 
             for (int i = 0; i < sessions.Length; i++)
@@ -342,7 +342,7 @@ namespace Streaming.Host
                 {
                     if (sessions[i].UseFallbackRate)
                     {
-                        rates[i] = Guards.MinOrFallback(requested, TuningDefaults.UnfedViewerKbps());
+                        rates[i] = Guards.MinOrFallback(requested, TuningDefaults.UnfedViewerKbps);
                         lowest = Math.Min(lowest, rates[i]);
                     }
                 }
@@ -359,7 +359,7 @@ namespace Streaming.Host
             // and 3000 otherwise.
             if (boosted > requested)
             {
-                bool followSlowest = TuningDefaults.ClampToSlowestViewer();
+                bool followSlowest = TuningDefaults.CeilingFollowsSlowest;
                 int reference = 0;
                 for (int i = 0; i < sessions.Length; i++)
                 {
@@ -367,7 +367,7 @@ namespace Streaming.Host
                         reference = reference == 0 ? rates[i]
                             : followSlowest ? Math.Min(reference, rates[i]) : Math.Max(reference, rates[i]);
                 }
-                requested = QuantizerCurve.Apply(requested, reference, TuningDefaults.BoostCeilingKbps(),
+                requested = QuantizerCurve.Apply(requested, reference, TuningDefaults.HighCeilingKbps,
                     TuningDefaults.FrameSizeCeilingDisabled(), perViewer);
             }
 
@@ -616,7 +616,7 @@ namespace Streaming.Host
         private int GetUploadLimitKbps(int viewerCount, int targetKbps)
         {
             // A limit of zero or less turns off upload limiting. The returned 0 means no cap.
-            if (TuningDefaults.UploadLimitKbps() <= 0)
+            if (TuningDefaults.HostPaceBudgetKbps <= 0)
                 return 0;
             if (TuningDefaults.UseRateCalculator())
             {
@@ -628,7 +628,7 @@ namespace Streaming.Host
             int interval;
             lock (uplinkMeter)
                 interval = uplinkMeter.IntervalMs;
-            return ModeBudget.Compute(TuningDefaults.UploadLimitKbps(), interval);
+            return ModeBudget.Compute(TuningDefaults.HostPaceBudgetKbps, interval);
         }
 
         private int TotalViewerBudgetKbps()

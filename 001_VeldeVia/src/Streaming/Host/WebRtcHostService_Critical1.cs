@@ -281,10 +281,10 @@ internal partial class WebRtcHostService
             }
         }
 
-        var population = TuningDefaults.CountSharedOnly() ? sharedConnected : connected;
-        var populationClean = TuningDefaults.CountSharedOnly() ? sharedClean : clean;
+        var population = TuningDefaults.LossCutNeedsPooledLoss ? sharedConnected : connected;
+        var populationClean = TuningDefaults.LossCutNeedsPooledLoss ? sharedClean : clean;
         var changed = false;
-        var rateEntry = TuningDefaults.RateEntryEnabled() && TuningDefaults.UseTransportFeedback() && TuningDefaults.IsolationLaneEnabled();
+        var rateEntry = TuningDefaults.LaneOnRate && TuningDefaults.UseTransportFeedback() && TuningDefaults.IsolationLane;
         // Rate-based entry needs transport feedback and lanes both enabled. When it is off, the
         // shared rate and caps stay 0 and the rate checks below are skipped.
         var sharedKbps = rateEntry ? ceiling.TargetBitrateKbps : 0;
@@ -305,17 +305,17 @@ internal partial class WebRtcHostService
 
             // A viewer already in a lane is kept excluded while a recent trigger still holds, so
             // it does not bounce back straight after entering.
-            if (!excluded && viewer.IsCancelled && TuningDefaults.IsolationLaneEnabled()
-                && (!TuningDefaults.CalmExitEnabled() || !viewer.IsMuted)
+            if (!excluded && viewer.IsCancelled && TuningDefaults.IsolationLane
+                && (!TuningDefaults.CalmReleasesCeiling || !viewer.IsMuted)
                 && isConnected
-                && ResizeRules.HasRecentTrigger(TuningDefaults.EnforceStay(), KeyframeTrouble.AnyOtherClean(connected, clean),
+                && ResizeRules.HasRecentTrigger(TuningDefaults.LaneMinimumStay, KeyframeTrouble.AnyOtherClean(connected, clean),
                        now - viewer.Generation, CountRecentKeyframes(viewer, now), sinceFeedback))
                 excluded = true;
 
             // A lane viewer is also held while too few shared viewers are clean. In that case the
             // trouble looks shared, and returning it would let its link size the shared stream.
-            var heldShared = !excluded && viewer.IsCancelled && TuningDefaults.IsolationLaneEnabled() && isConnected
-                && ResizeRules.IsShrinkAllowedCheck(TuningDefaults.CountSharedOnly(), population, populationClean);
+            var heldShared = !excluded && viewer.IsCancelled && TuningDefaults.IsolationLane && isConnected
+                && ResizeRules.IsShrinkAllowedCheck(TuningDefaults.LossCutNeedsPooledLoss, population, populationClean);
             if (heldShared)
             {
                 excluded = true;
@@ -387,7 +387,7 @@ internal partial class WebRtcHostService
                 }
                 if (!belowShared) viewer.IsReconnecting = false;
 
-                var calmEnabled = TuningDefaults.CalmExitEnabled();
+                var calmEnabled = TuningDefaults.CalmReleasesCeiling;
                 // This marks that the viewer is below the shared rate again since its last return,
                 // where Version is the return tick and 0 means none.
                 var belowSinceReturn = belowShared && viewer.Version != 0 && viewer.Version >= viewer.BytesSent;
@@ -430,12 +430,12 @@ internal partial class WebRtcHostService
             // A viewer with recent requests gets a return bar scaled by its recent exits.
             // Otherwise the default bar is 12, which the entry note treats as "no special bar".
             var returnBar = requests > 0 ? ResizeRules.ClampWidth(TuningDefaults.ReturnBarBase(), CountRecentKeyframes(viewer, now)) : 12;
-            var inLane = ResizeRules.IsAllowedWithMin(TuningDefaults.IsolationLaneEnabled(), excluded, viewer.IsCancelled,
+            var inLane = ResizeRules.IsAllowedWithMin(TuningDefaults.IsolationLane, excluded, viewer.IsCancelled,
                 countedRequests, holedKeyframes, requests, returnBar);
 
             // A viewer not yet in a lane is refused entry when the trouble is shared. Refusal
             // notes are limited to one every 30 s, while the counter still counts every refusal.
-            if (inLane && !viewer.IsCancelled && ResizeRules.IsShrinkAllowed(TuningDefaults.RefuseSharedTrouble(), population, populationClean))
+            if (inLane && !viewer.IsCancelled && ResizeRules.IsShrinkAllowed(TuningDefaults.LaneRefusedInSharedTrouble, population, populationClean))
             {
                 inLane = false;
                 var refusals = Interlocked.Increment(ref entryRefusals);
@@ -443,7 +443,7 @@ internal partial class WebRtcHostService
                 {
                     lastRefusalLogTick = now;
                     diagnostics.Note(
-                        $"isolation lane: entry refused for viewer {viewerId}, only {populationClean} of {population} {(TuningDefaults.CountSharedOnly() ? "on the shared stream" : "connected")} clean - " +
+                        $"isolation lane: entry refused for viewer {viewerId}, only {populationClean} of {population} {(TuningDefaults.LossCutNeedsPooledLoss ? "on the shared stream" : "connected")} clean - " +
                         $"the trouble is shared, {refusals} refusal(s) this session (3.6.0)");
                 }
             }
@@ -476,7 +476,7 @@ internal partial class WebRtcHostService
                 var target = GetTargetBitrate(viewer);
                 // The lane tier is picked when the viewer enters, and DistributeFrame then keeps
                 // it. Epoch and JitterTicks restart the settle timers used there.
-                viewer.LastState = !TuningDefaults.UseTieredLanes() ? 0
+                viewer.LastState = !TuningDefaults.LaneTiers ? 0
                     : TuningDefaults.PreferFullerLane() ? 1
                     : ResizeRules.SizeBucket(target, -1);
                 viewer.Epoch = now;
@@ -516,7 +516,7 @@ internal partial class WebRtcHostService
                 viewer.IsOffer = false;
                 logger.LogInformation(
                     "Viewer {ViewerId} returns to the shared stream from the isolation lane ({Why}) (B96, 3.5.26)",
-                    viewerId, TuningDefaults.IsolationLaneEnabled() ? "it is no longer left out of the shared keyframe budget" : "disabled by tuning");
+                    viewerId, TuningDefaults.IsolationLane ? "it is no longer left out of the shared keyframe budget" : "disabled by tuning");
                 var exits = CountRecentKeyframes(viewer, now);
                 // The lane stay is worked out from how many recent exits the viewer has had. An
                 // exit before that stay ends is labelled early, unless the viewer is healthy.
@@ -543,7 +543,7 @@ internal partial class WebRtcHostService
                 else if (!early)
                     why = "";
                 else if (!healthy)
-                    why = $" (EARLY: before its {ResizeRules.TimeoutFor(exits) / 1000}s stay - {(TuningDefaults.EnforceStay() ? "the lane was turned off or the viewer disconnected" : "no other viewer clean, stay not enforced")})";
+                    why = $" (EARLY: before its {ResizeRules.TimeoutFor(exits) / 1000}s stay - {(TuningDefaults.LaneMinimumStay ? "the lane was turned off or the viewer disconnected" : "no other viewer clean, stay not enforced")})";
                 else
                     why = " (healthy: no holed keyframe for 30s, 3.5.31)";
 
@@ -565,7 +565,7 @@ internal partial class WebRtcHostService
     private static long GetTimeSinceLastFeedback(WebRtcSession viewer, long now)
     {
         var lastResend = Interlocked.Read(ref viewer.ResendCount);
-        if (!TuningDefaults.EnforceStay())
+        if (!TuningDefaults.LaneMinimumStay)
             return lastResend != 0 && lastResend >= viewer.Generation ? now - lastResend : long.MaxValue;
 
         var latestAck = 0L;
@@ -691,7 +691,7 @@ internal partial class WebRtcHostService
     private void DistributeFrame(CapturedFrame frame, WebRtcSession[] sessions)
     {
         var now = Environment.TickCount64;
-        var tiered = TuningDefaults.UseTieredLanes();
+        var tiered = TuningDefaults.LaneTiers;
         var fps = fpsOverride > 0 ? fpsOverride : screenCapture.TargetFps;
         var overBudget = estimatedFrameMs > 0d
             && ResizeRules.IsBelowPercent(ThrottleMath.ComputeTargetFps(estimatedFrameMs, fps), fps, TuningDefaults.CpuLimitPercent());
@@ -794,7 +794,7 @@ internal partial class WebRtcHostService
                 if (kbps > 0 && (slowest == 0 || kbps < slowest))
                     slowest = kbps;
             }
-            if (TuningDefaults.ApplyFpsCap())
+            if (TuningDefaults.BatteryFrameCap)
             {
                 var cap = fpsCap;
                 if (cap != int.MaxValue && (slowest == 0 || cap < slowest))
@@ -802,7 +802,7 @@ internal partial class WebRtcHostService
             }
 
             var tier = tiered ? sendLane.GetIndex() : -1;
-            if (TuningDefaults.QueueLaneFrames())
+            if (TuningDefaults.LaneOnQueue)
             {
                 // The lane keeps its own copy of the frame because queued batches outlive the
                 // captured buffer. The copy buffer is reused while the frame size stays the same.

@@ -320,7 +320,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             double instantLoss = link.Item2;
             double sustainedLoss = link.Item3;
             string linkSource = link.Item4;
-            if (TuningDefaults.UploadShareEnabled())
+            if (TuningDefaults.HostUploadShare)
             {
                 int uploadShare = pressureCounter;
                 // The upload share only ever lowers the link estimate, never raises it.
@@ -340,7 +340,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                 BandwidthEstimator.Estimate(linkKbps, loss, ceiling.QualityFloor(), resyncRate, out StreamStage bound));
             if (ceiling.ClockDriftMs() > 0)
             {
-                int buffer = ConcurrencyLimits.BufferFor(linkKbps, TuningDefaults.KeyframeCeilingBytes());
+                int buffer = ConcurrencyLimits.BufferFor(linkKbps, TuningDefaults.KeyFrameMaxTargetBytes);
                 // For the two listed bounds the buffer only tightens the budget; otherwise the
                 // buffer replaces it outright and becomes the reported bound.
                 if (bound == StreamStage.Value1 || bound == StreamStage.Value2)
@@ -370,7 +370,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                                  $"resync {FormatHelper.Format(resyncRate, "F2")}/min{(resyncRate >= 2d ? " — GROWTH BLOCKED" : "")}, " +
                                  $"bound={BandwidthEstimator.KindName(bound)}, " +
                                  $"affordable={(int)BandwidthEstimator.KbpsFromBytes(linkKbps) / 1024}KB, " +
-                                 $"ceiling={TuningDefaults.KeyframeCeilingBytes() / 1024}KB)");
+                                 $"ceiling={TuningDefaults.KeyFrameMaxTargetBytes / 1024}KB)");
                 int previousBudget = ceiling.QualityFloor();
                 ceiling.PinQualityFloor(keyframeBudget);
                 if (LossRetryMath.ShouldArm(bound, previousBudget, keyframeBudget, TuningDefaults.LossRetryThreshold()))
@@ -420,7 +420,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         }
 
         ceiling.KeyframeBudget(ConcurrencyLimits.ThreadsForWindow(Vp8Encoder.QuantizerRange.Item2, motionAffordEnabled,
-            TuningDefaults.ThreadBoost(), lowPowerMode ? TuningDefaults.LowPowerThreads() : 0));
+            TuningDefaults.HostCpuPriority, lowPowerMode ? TuningDefaults.LowPowerThreads() : 0));
         ceiling.RuntimeRateEnabled(motionAffordEnabled);
         var unchangedWatch = System.Diagnostics.Stopwatch.StartNew();
         bool unchanged = IsUnchangedFrame(frame);
@@ -439,12 +439,12 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             ReleaseQuantizerCeiling();
             diagnostics.Note("screen still under a released quantizer ceiling - sharp refresh keyframe, refining again (3.5.31)");
         }
-        if (SendDecisions.AllTrue(TuningDefaults.SharpRefreshEnabled(), unchanged, keyframe))
+        if (SendDecisions.AllTrue(TuningDefaults.StillKeyFrameRefines, unchanged, keyframe))
         {
             unchanged = false;
             MarkStillRefresh();
         }
-        if (!unchanged && !keyframe && !anyRecoveryPending && stillConverged && TuningDefaults.ConvergedThrottleEnabled())
+        if (!unchanged && !keyframe && !anyRecoveryPending && stillConverged && TuningDefaults.MinorChangeFpsCapEnabled)
         {
             long current = Environment.TickCount64;
             // A zero stamp means never, so the elapsed time is taken as the largest value and the
@@ -452,19 +452,19 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             long sinceEncode = lastEncodeTick == 0 ? long.MaxValue : current - lastEncodeTick;
             long lastFeed = Interlocked.Read(ref lastFeedTime);
             long sinceFeed = lastFeed == 0 ? long.MaxValue : current - lastFeed;
-            if (!BackoffCalculator.IsThresholdMet(sinceEncode, sinceFeed, TuningDefaults.ConvergedFps()))
+            if (!BackoffCalculator.IsThresholdMet(sinceEncode, sinceFeed, TuningDefaults.MinorChangeFpsCap))
             {
                 // The note is written only on the first skip of a run, and the counter is not
                 // reset here.
                 if (stillSkipCount++ == 0)
-                    diagnostics.Note($"screen converged, only minor changes since - encoding at most {TuningDefaults.ConvergedFps()}fps " +
+                    diagnostics.Note($"screen converged, only minor changes since - encoding at most {TuningDefaults.MinorChangeFpsCap}fps " +
                                      "until a larger change or input (3.5.34 D1, 3.9.3 B213)");
                 diagnostics.CountStillSkip();
                 idle = true;
                 return;
             }
         }
-        else if (stillConverged && !TuningDefaults.ConvergedThrottleEnabled())
+        else if (stillConverged && !TuningDefaults.MinorChangeFpsCapEnabled)
         {
             LeaveStillMode("switched off");
         }
@@ -594,7 +594,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         // VP8 marks a keyframe by a clear low bit in the first byte of the frame tag, so this
         // reads what the encoder actually emitted, which may differ from what was asked for.
         bool isKeyframe = (frameState.FrameBytes[0] & 1) == 0;
-        bool warmedUp = FrameGate.IsGateOpen(tick - lastRebuildTick, lastRebuildTick != 0, TuningDefaults.WarmupWindowMs());
+        bool warmedUp = FrameGate.IsGateOpen(tick - lastRebuildTick, lastRebuildTick != 0, TuningDefaults.EncoderWarmupMs);
         // Frames inside the warm-up window after a rebuild are kept out of the encode-time
         // average, because they run slower than steady state.
         if (!keyframe && !isKeyframe && !warmedUp)
@@ -821,7 +821,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         int shareKbps = frameState.Stride;
         // The shared ceiling can follow the slowest viewer instead of the encoder target, when one
         // is measured.
-        if (TuningDefaults.SharedCeilingFromSlowest())
+        if (TuningDefaults.SharedFollowsSlower)
         {
             int slowestKbps = SlowestViewerKbps(viewers);
             if (slowestKbps > 0) shareKbps = slowestKbps;
@@ -832,7 +832,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         {
             BitrateController.BitrateChange? change = throttle.Evaluate(tick, frameBytes, frameState.State,
                 Vp8Encoder.QuantizerRange.Item2, shareKbps, viewers.Length, TuningDefaults.SharedCeilingDepth(),
-                motionAffordEnabled, TuningDefaults.SharedCeilingStep(), lowPowerMode ? TuningDefaults.LowPowerThreads() : 0,
+                motionAffordEnabled, TuningDefaults.SharedCeilingSteps, lowPowerMode ? TuningDefaults.LowPowerThreads() : 0,
                 TuningDefaults.SharedCeilingMinViewers(), lastBudgetSkipTick != 0 && !(tick - lastBudgetSkipTick > 3000));
             if (change.HasValue)
             {
@@ -919,7 +919,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         // count.
         if (frameState.IsDirty)
         {
-            inputAccess.Raise(Math.Max(65536, TuningDefaults.KeyframeCeilingBytes()));
+            inputAccess.Raise(Math.Max(65536, TuningDefaults.KeyFrameMaxTargetBytes));
             Interlocked.Increment(ref keyframesSentSinceStep);
         }
         RecordEncodedBytes(frameBytes);
@@ -937,7 +937,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         }
 
         // The layer count is kept to one or two; the session is rebuilt only when it changes.
-        int layers = Math.Clamp(Math.Min(ceiling.MaxLayers(), TuningDefaults.MaxLayers()), 1, 2);
+        int layers = Math.Clamp(Math.Min(ceiling.MaxLayers(), TuningDefaults.TemporalLayers), 1, 2);
         if (encoderSession.LayerCount() != layers)
             encoderSession = new EncoderSession(layers, encoderSession.Options());
         QualityTier? layerTier = encoderSession.NextTier(ceiling.ShouldRebuildForQuantizer(), ceiling.SwsFlagsOverride(),

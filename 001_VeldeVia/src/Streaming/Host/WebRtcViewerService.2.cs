@@ -464,9 +464,9 @@ internal partial class WebRtcViewerService : VeldeVia.Engine.Abstractions.IWebRt
             int consecutive = Interlocked.Increment(ref jitterSamples);
             // After 45 suspect frames in a row, damaged output may be painted so the view does not
             // stay frozen, unless NeverPaintDamaged forbids it.
-            bool paintAnyway = !TuningDefaults.NeverPaintDamaged() && consecutive >= 45;
+            bool paintAnyway = !TuningDefaults.NeverPaintDamagedFrames && consecutive >= 45;
             diagnosticLog.RecordCorruptFrame(errorFlags, !paintAnyway);
-            if (TuningDefaults.NeverPaintDamaged() && consecutive == 45)
+            if (TuningDefaults.NeverPaintDamagedFrames && consecutive == 45)
             {
                 logger.LogWarning("{Count} consecutive frames were suspect (errFlags=0x{Flags:X2}) — still holding the last clean picture until a clean keyframe arrives (damaged frames are never painted, 3.5.45)", consecutive, errorFlags);
                 diagnosticLog.RecordEvent("corruptRunHeld");
@@ -515,12 +515,12 @@ internal partial class WebRtcViewerService : VeldeVia.Engine.Abstractions.IWebRt
             // painted. After that it is 4, or 6 when the keyframe came in smaller than the one
             // before.
             int limit = (hasDeliveredFrame ? (shrinking ? 6 : 4) : 12);
-            if (TuningDefaults.NeverPaintDamaged() && holedCount == limit)
+            if (TuningDefaults.NeverPaintDamagedFrames && holedCount == limit)
             {
                 logger.LogWarning("{Count} keyframes in a row arrived with holes — still holding the last clean picture until a whole one arrives (damaged frames are never painted, 3.5.45)", holedCount);
                 diagnosticLog.RecordEvent("holedRunHeld");
             }
-            if (!TuningDefaults.NeverPaintDamaged() && holedCount >= limit)
+            if (!TuningDefaults.NeverPaintDamagedFrames && holedCount >= limit)
             {
                 acceptAsReference = true;
                 logger.LogWarning("{Count} keyframes in a row arrived with holes — accepting this one as the reference anyway so the session is not left frozen; the picture may stay damaged until a clean keyframe arrives", holedCount);
@@ -798,7 +798,7 @@ internal partial class WebRtcViewerService : VeldeVia.Engine.Abstractions.IWebRt
         // known to be incomplete, and a golden-only frame with a key index. Any integrity problem
         // must be only a lost frame or a picture gap. There must be no damaged reference, the slot
         // must still hold this key index, and the slot must be no older than 20000 ms.
-        if (TuningDefaults.GoldenRecoveryEnabled() && !connected && firstKeyframeDecoded && complete != false && frame is FrameAssembler.AssembledFrame { GoldenOnly: true, KeyIdx: >= 0 } assembled && assembled.Integrity is null or "lostFrame" or "pictureGap" && Interlocked.Read(in damagedReferenceSince) == 0L && keyIndexSlots[assembled.KeyIdx & 1] == assembled.KeyIdx && Environment.TickCount64 - layerTicks[assembled.KeyIdx & 1] <= 20000)
+        if (TuningDefaults.GoldenRecovery && !connected && firstKeyframeDecoded && complete != false && frame is FrameAssembler.AssembledFrame { GoldenOnly: true, KeyIdx: >= 0 } assembled && assembled.Integrity is null or "lostFrame" or "pictureGap" && Interlocked.Read(in damagedReferenceSince) == 0L && keyIndexSlots[assembled.KeyIdx & 1] == assembled.KeyIdx && Environment.TickCount64 - layerTicks[assembled.KeyIdx & 1] <= 20000)
         {
             return true;
         }
@@ -864,7 +864,7 @@ internal partial class WebRtcViewerService : VeldeVia.Engine.Abstractions.IWebRt
 
     private (int[] Items, uint[] Fdx)? BuildReferenceSnapshot()
     {
-        if (!TuningDefaults.GoldenRecoveryEnabled() || connected || !firstKeyframeDecoded)
+        if (!TuningDefaults.GoldenRecovery || connected || !firstKeyframeDecoded)
         {
             return null;
         }

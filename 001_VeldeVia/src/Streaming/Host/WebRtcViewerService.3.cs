@@ -231,7 +231,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
         // The reorder window is widened before the NACK goes out, so retransmitted packets still
         // fall inside it when they arrive.
         buffer.ExtendWindow(CaptureSizing.ClampDimension(buffer.Window));
-        if (TuningDefaults.AdaptiveHoldEnabled())
+        if (TuningDefaults.RttSizedRepairHold)
         {
             double elapsedMs = ElapsedMs();
             double lowerBound = latencyTracker.JitterLimit(elapsedMs);
@@ -239,7 +239,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 
             // The larger keyframe hold applies only while a keyframe request is outstanding and
             // the lost run is not newer than the reference frame.
-            bool keyframeHold = TuningDefaults.KeyframeHoldEnabled()
+            bool keyframeHold = TuningDefaults.KeyFrameRepairHold
                                 && Volatile.Read(ref answerCount) > 0
                                 && !newerThanReference;
 

@@ -176,7 +176,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 					long elapsed = Environment.TickCount64 - startedAt;
 					RTCSctpTransport sctp = Connection.sctp;
 					bool associationUp = sctp != null && sctp.state == RTCSctpTransportState.Connected;
-					int delay = TuningDefaults.DataChannelGraceMs();
+					int delay = TuningDefaults.DataChannelSctpGraceMs;
 					// The first loop waits out the grace period, and leaves early once the grace
 					// logic says it is over for the current association state.
 					if (RecoveryPolicy.IsGraceOver(elapsed, associationUp, delay))

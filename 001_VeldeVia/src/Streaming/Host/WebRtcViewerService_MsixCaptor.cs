@@ -146,7 +146,7 @@ namespace Streaming.Host
                         long sinceProgress = now - Math.Max(StartedAt, Handshake?.GetDtlsBytes() ?? 0L);
                         // The cap is read again on every pass, so a changed tuning value applies
                         // to a watch that is already running.
-                        int capMs = TuningDefaults.DtlsStallCapMs();
+                        int capMs = TuningDefaults.DtlsProgressCapMs;
                         if (!FallbackPolicy.ShouldKeepWaiting(sinceConnected, sinceProgress, capMs))
                         {
                             break;
