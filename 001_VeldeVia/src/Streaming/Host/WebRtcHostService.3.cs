@@ -376,7 +376,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         // Cancelled viewers are served from their isolation lane, not the shared stream.
         if (viewer.IsCancelled)
         {
-            long laneDue = ResizeRules.NextDelay(TuningDefaults.LaneRequestThrottle, TuningDefaults.LaneSpacingStrict(), now,
+            long laneDue = ResizeRules.NextDelay(TuningDefaults.LaneRequestThrottle, TuningDefaults.LaneShortRequestInterval, now,
                 Interlocked.Read(ref viewer.SequenceNumber));
             if (laneDue > now)
             {
@@ -658,7 +658,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             // is counted and announced once.
             if (TuningDefaults.HoledReportSpacing())
             {
-                long laneDue = ResizeRules.NextDelay(TuningDefaults.LaneRequestThrottle, TuningDefaults.LaneSpacingStrict(), now,
+                long laneDue = ResizeRules.NextDelay(TuningDefaults.LaneRequestThrottle, TuningDefaults.LaneShortRequestInterval, now,
                     Interlocked.Read(ref viewer.SequenceNumber));
                 if (laneDue > now)
                 {

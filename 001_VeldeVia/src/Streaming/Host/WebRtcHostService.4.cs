@@ -493,7 +493,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         // The pacer may still reject a settled size, for example under the flap guard, and its
         // note is reported whether or not the size is accepted.
         packetPacer.FlapGuardEnabled = TuningDefaults.SizeFlapGuardEnabled();
-        packetPacer.RebuildRequested = TuningDefaults.RebuildOnResize();
+        packetPacer.RebuildRequested = TuningDefaults.FastResize;
         var accepted = packetPacer.Evaluate(selW, selH, nativeWidth, nativeHeight, now, out int newWidth, out int newHeight, out string note);
         ReportNote(note);
         if (!accepted)

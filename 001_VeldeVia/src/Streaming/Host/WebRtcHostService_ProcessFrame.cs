@@ -648,7 +648,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         if (motionAffordEnabled && motionDownscaled && lastBacklogCheck != 0)
         {
             if (predictsFullSize ||
-                StreamingPolicy.IsWithinClampedWindow(tick - lastBacklogCheck, reaskConfirmations, (long)TuningDefaults.ReaskIntervalMs()))
+                StreamingPolicy.IsWithinClampedWindow(tick - lastBacklogCheck, reaskConfirmations, (long)TuningDefaults.QueueAskSpacingMs))
             {
                 long verdictAgeS = (tick - lastBacklogCheck) / 1000;
                 motionDownscaled = false;
@@ -684,7 +684,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             bool warmupUnder = TuningDefaults.WarmupPeakEnabled() && reaskPending && warmupPeakMs > 0d;
             // Full size is judged too costly only after it stays over the limit for the confirm
             // period, or after a warm-up peak during a re-ask.
-            bool verdictUnder = (under && StreamingPolicy.IsAtLeast(tick - underSince, (long)TuningDefaults.UnderConfirmMs())) || warmupUnder;
+            bool verdictUnder = (under && StreamingPolicy.IsAtLeast(tick - underSince, (long)TuningDefaults.MotionPressureSustainMs)) || warmupUnder;
             bool goSpeedFirst = verdictUnder && highMotion && !speedFirst;
             int measuredCpuUsed = speedFirst ? 5 : 2;
             bool reportOk = !affordReported && lastStallTick != 0 && tick >= lastStallTick && fullFrameMs > 0d;
