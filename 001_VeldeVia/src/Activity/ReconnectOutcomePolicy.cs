@@ -1,7 +1,7 @@
 namespace Activity;
 
 /// <summary>
-/// DescribeRecoveryPath names the ProbeLevel values: Value0 kept, Value1 verify, Value2
+/// DescribeAction names the ProbeLevel values: Value0 kept, Value1 verify, Value2
 /// ice-restart, Value3 rebuild.
 /// </summary>
 static class KeepPeerPolicy
@@ -26,7 +26,7 @@ static class KeepPeerPolicy
     }
 
     /// <summary>The opt-in unless the kill switch is set; the kill switch wins.</summary>
-    public static bool IsEnabledWithOverride(string enableValue, string disableValue)
+    public static bool IsIceRestartAllowed(string enableValue, string disableValue)
     {
         // With both variables set the result is false, so the kill switch holds even when a
         // deployment opts in.
@@ -34,7 +34,7 @@ static class KeepPeerPolicy
     }
 
     /// <summary>The chosen behaviour spelled out for the log.</summary>
-    public static string DescribeRestartOptIn(bool optedIn)
+    public static string DescribeMode(bool optedIn)
     {
         return optedIn
             ? "ICE restart opted in via " + "VELDEVIA_ENABLE_ICE_RESTART"
@@ -52,7 +52,7 @@ static class KeepPeerPolicy
     /// <summary>
     /// Picks keep, verify, ICE restart or rebuild for a connection that is being watched.
     /// </summary>
-    public static ProbeLevel ChooseRecoveryPath(
+    public static ProbeLevel Decide(
         bool peerPresent,
         bool iceSelected,
         long elapsedMs,
@@ -92,7 +92,7 @@ static class KeepPeerPolicy
     /// Keeps when asked to; otherwise rebuilds while a repair is in flight on either
     /// side, and restarts ICE when none is.
     /// </summary>
-    public static ProbeLevel ChooseFallbackPath(bool shouldKeep, bool localRepairing, bool remoteRepairing)
+    public static ProbeLevel A(bool shouldKeep, bool localRepairing, bool remoteRepairing)
     {
         if (shouldKeep)
         {
@@ -108,7 +108,7 @@ static class KeepPeerPolicy
     /// Whether to wait for the relay: not yet connected, a relay is expected, and the
     /// restart is not both in flight and stale.
     /// </summary>
-    public static bool ShouldWaitForRelay(
+    public static bool ShouldRebuild(
         bool isConnected,
         bool relayExpected,
         bool restartInFlight,
@@ -120,7 +120,7 @@ static class KeepPeerPolicy
     }
 
     /// <summary>A stable, readable name for the log, so a run shows WHICH choice was applied rather than a number.</summary>
-    public static string DescribeRecoveryPath(ProbeLevel level)
+    public static string DescribeAction(ProbeLevel level)
     {
         string name;
         switch (level)
@@ -160,7 +160,7 @@ static class FallbackPolicy
     public const int RelayAttemptThreshold = 2;
 
     /// <summary>Whether another attempt still fits the retry budget.</summary>
-    public static bool IsWithinRetryBudget(
+    public static bool ShouldKeepWaiting(
         long firstElapsedMs,
         long lastElapsedMs,
         int budgetMs)
@@ -173,7 +173,7 @@ static class FallbackPolicy
     /// Decides what one watchdog sample should do: nothing, a relay-only rebuild,
     /// leave it to the connect watchdog, or a direct rebuild.
     /// </summary>
-    public static ProbeScope ChooseRecoveryAction(bool peerHealthy, bool sessionLive, bool collapseNow, bool relayAvailable, bool directAvailable, int attempts = 0, bool forceDirect = false)
+    public static ProbeScope Decide(bool peerHealthy, bool sessionLive, bool collapseNow, bool relayAvailable, bool directAvailable, int attempts = 0, bool forceDirect = false)
     {
         // These three come first, so a healthy peer, a dead session or a collapse returns Value0
         // whatever the attempt count or forceDirect.
@@ -204,17 +204,17 @@ static class FallbackPolicy
         return ProbeScope.Value3;
     }
 
-    public static bool AllSet(bool first, bool second)
+    public static bool A(bool first, bool second)
     {
         return first && second;
     }
 
-    public static bool SetAndNotOther(bool value, bool other)
+    public static bool ShouldRevertToDirect(bool value, bool other)
     {
         return value && !other;
     }
 
-    public static string DescribeRecoveryAction(ProbeScope scope)
+    public static string Describe(ProbeScope scope)
     {
         return scope switch
         {
@@ -593,7 +593,7 @@ sealed class ClaimDescriber
     /// Claims a rebuild. Refused while another rebuild holds the claim, and while an
     /// ICE restart holds it unless <paramref name="overrideRestart"/> is set.
     /// </summary>
-    public bool TryBeginRebuild(
+    public bool TryClaim(
         bool overrideRestart,
         out ProbeState holder)
     {
@@ -621,7 +621,7 @@ sealed class ClaimDescriber
     }
 
     /// <summary>Claims an ICE restart. Only granted when nothing holds the claim.</summary>
-    public bool TryBeginRestart(out ProbeState holder)
+    public bool TryClaimRestart(out ProbeState holder)
     {
         lock (sync)
         {
@@ -694,7 +694,7 @@ sealed class ClaimDescriber
         return state;
     }
 
-    public static string DescribeState(ProbeState value)
+    public static string Describe(ProbeState value)
     {
         string name;
         switch (value)
@@ -867,7 +867,7 @@ sealed class JoinTracker
         new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.Ordinal);
 
     /// <summary>The original id behind an alias, or the id itself when it is none.</summary>
-    public string ResolveAlias(string alias)
+    public string Canonicalize(string alias)
     {
         lock (sync)
         {
@@ -876,7 +876,7 @@ sealed class JoinTracker
     }
 
     /// <summary>The current alias of an original id, or the id itself when it has none.</summary>
-    public string ResolveReverseAlias(string original)
+    public string ResolveConnectionId(string original)
     {
         lock (sync)
         {
@@ -911,7 +911,7 @@ sealed class JoinTracker
         }
     }
 
-    public void RemoveAlias(string id)
+    public void Forget(string id)
     {
         lock (sync)
         {

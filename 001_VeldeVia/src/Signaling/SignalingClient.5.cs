@@ -318,7 +318,7 @@ internal partial class SignalingClient : ISignalingClient, System.IAsyncDisposab
     {
         logger.LogInformation("Requesting server-side disconnect of viewer {ViewerId}", viewerId);
         // The server is sent the id that joinTracker resolves for viewerId, not viewerId itself.
-        await hubConnection.InvokeAsync("DisconnectViewer", joinTracker.ResolveViewer(viewerId));
+        await hubConnection.InvokeAsync("DisconnectViewer", joinTracker.ResolveConnectionId(viewerId));
     }
 
     public async ValueTask DisposeAsync()

@@ -37,7 +37,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
                 {
                     // A viewer is recorded only after the hub confirms an approval. A declined
                     // request or a rejected submission leaves the set unchanged.
-                    acceptedViewers.Add(joinTracker.ResolveViewerKey(viewerId));
+                    acceptedViewers.Add(joinTracker.Canonicalize(viewerId));
                 }
             }
             else

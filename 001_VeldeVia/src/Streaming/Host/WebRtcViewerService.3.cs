@@ -700,7 +700,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
         if (!nackScheduler.TryClaim(force, out ProbeState claim))
         {
             logger.LogInformation("[host {Host}] Transport recovery not started ({Why}): {Claim} requested {Age} ms ago is still in flight on this peer",
-                hostId, reason ?? "transport failed", ClaimDescriber.Describe(claim), nackScheduler.ClaimAgeMs());
+                hostId, reason ?? "transport failed", ClaimDescriber.Describe(claim), nackScheduler.ElapsedInState);
             return;
         }
 
@@ -720,7 +720,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
         if (!nackScheduler.TryClaim(false, out ProbeState claim))
         {
             logger.LogInformation("[host {Host}] Peer-only rebuild not started ({Why}): {Claim} requested {Age} ms ago is still in flight on this peer",
-                hostId, why, ClaimDescriber.Describe(claim), nackScheduler.ClaimAgeMs());
+                hostId, why, ClaimDescriber.Describe(claim), nackScheduler.ElapsedInState);
             return;
         }
 
@@ -855,7 +855,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
         if (!nackScheduler.TryClaimRestart(out ProbeState claim))
         {
             logger.LogInformation("[host {Host}] Not restarting ICE ({Why}): {Claim} is already in flight on this peer ({Age} ms ago)",
-                hostId, why, ClaimDescriber.Describe(claim), nackScheduler.ClaimAgeMs());
+                hostId, why, ClaimDescriber.Describe(claim), nackScheduler.ElapsedInState);
             return;
         }
 

@@ -334,20 +334,20 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 
                 // Only one recovery claim per peer: if an ICE restart or rebuild is already
                 // pending, starting another would tear down the attempt in progress.
-                var inFlight = host.nackScheduler.A();
+                var inFlight = host.nackScheduler.CurrentState;
                 if (inFlight != ProbeState.Value0)
                 {
                     host.logger.LogInformation("[host {Host}] No video after a network route change, but {Claim} is already in flight on this peer ({Age} ms ago) - not starting another",
-                        host.hostId, ClaimDescriber.A(inFlight), host.nackScheduler.a());
+                        host.hostId, ClaimDescriber.Describe(inFlight), host.nackScheduler.ElapsedInState);
                     return;
                 }
 
                 host.logger.LogWarning("[host {Host}] No video for {Sec} s after a network route change while signaling stayed up - {Action} rather than waiting out the DTLS timeout ({Mode})",
                     host.hostId, 3,
                     level == ProbeLevel.Value2 ? "restarting ICE on the existing peer" : "rebuilding the transport",
-                    KeepPeerPolicy.A(iceRestartEnabled));
+                    KeepPeerPolicy.DescribeMode(iceRestartEnabled));
                 host.diagnosticLog.C("route change: no video for 3s on a connected " +
-                    $"peer while signaling survived - {KeepPeerPolicy.A(level)}");
+                    $"peer while signaling survived - {KeepPeerPolicy.DescribeAction(level)}");
                 host.signaling.NoteRecoveryStep($"no video {CandidateTimeoutMs} ms after the route change");
 
                 // Value2 keeps the existing peer and restarts ICE; any other non-zero level

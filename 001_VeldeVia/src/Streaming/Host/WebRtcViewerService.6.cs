@@ -110,7 +110,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 		relayOnly = flag;
 		localDescSet = false;
 		peerConnection = context.Connection;
-		nackScheduler.b();
+		nackScheduler.CompleteRestart();
 		inboundBytesBaseline = Environment.TickCount64;
 		negotiationStarted = false;
 		// Bumping the generation makes offers and callbacks from the previous peer recognisably
