@@ -1023,7 +1023,7 @@ sealed class ConnectionStateTracker
     /// Starts a recovery episode, or records the trigger as a step when one is
     /// already running inside the recovery window.
     /// </summary>
-    public void Begin(string trigger)
+    public void MarkLost(string trigger)
     {
         long startedAt;
 
@@ -1065,7 +1065,7 @@ sealed class ConnectionStateTracker
         completedHandlers?.Invoke(startedAt);
     }
 
-    public void RecordStep(
+    public void Note(
         string step)
     {
         long elapsed;
@@ -1112,7 +1112,7 @@ sealed class ConnectionStateTracker
         }
     }
 
-    public string Complete(
+    public string CompleteRecovery(
         string outcome)
     {
         string summary;
@@ -1152,7 +1152,7 @@ sealed class ConnectionStateTracker
         return summary;
     }
 
-    public void Fail(
+    public void Expire(
         string why)
     {
         string trigger;
@@ -1195,6 +1195,21 @@ sealed class ConnectionStateTracker
                 });
         }
     }
+
+    /// <summary>Connection states and recovery details are recorded as steps of the running episode.</summary>
+    public void MarkConnecting(string what) => Note(what);
+
+    public void MarkAlive(string what) => Note(what);
+
+    public void MarkRestored(string what) => Note(what);
+
+    public void MarkCompleted(string outcome) => CompleteRecovery(outcome);
+
+    public void SetCause(string cause) => Note("cause: " + cause);
+
+    public void SetAction(string action) => Note("action: " + action);
+
+    public void SetRecoveryKind(string kind) => Note("kind: " + kind);
 
     public static string BuildSummary(
         string trigger,

@@ -87,7 +87,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         this.serverUrl = serverUrl;
         options = new SignalingTokenCache(authTokenSource, logger, null);
         connectionState = new ConnectionStateTracker(logger, null);
-        connectionState.SetDurationReporter(ReportDuration);
+        connectionState.AddCompletedHandler(ReportDuration);
         hubConnection = BuildHubConnection();
         // Host join refusals go through HandleHostJoinRefused, which feeds the host-join-blocked
         // notification.
@@ -224,7 +224,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         {
             Interlocked.Exchange(ref lastNetworkLossTicks, tick);
             Interlocked.Exchange(ref lastHeartbeatTicks, tick);
-            connectionState.MarkRecycling(NetworkChangeDetector.Describe(delta));
+            connectionState.MarkLost(NetworkChangeDetector.Describe(delta));
             if (directWebSocketFirst && sessionId != null)
                 negotiationWatchdog.NoteNetworkChange(tick);
             var restart = reconnectGate.OnNetworkChange(tick);
@@ -407,7 +407,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
     {
         logger.LogWarning("Re-join of session {SessionId} after {Cause} got no answer within {Seconds} s - dropping this signaling connection and re-joining on a new one",
             session, cause, (int)Timeouts.ReconnectTimeout.TotalSeconds);
-        connectionState.MarkRecycling("re-join unanswered, connection recycled");
+        connectionState.MarkLost("re-join unanswered, connection recycled");
         Task.Run(RecycleAfterRejoinAsync);
     }
 

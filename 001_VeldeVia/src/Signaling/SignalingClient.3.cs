@@ -172,7 +172,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
                 NotifyHostJoinBlocked(false);
                 await HandleSessionEndedAsync();
                 hostDisconnectedHandler?.Invoke("the host re-joined the session");
-                connectionState.EndRecovery("host-rejoin");
+                connectionState.CompleteRecovery("host-rejoin");
                 connectionState.MarkRestored("signaling back");
                 TryResumeViewer("the host re-join was accepted");
                 return;

@@ -168,7 +168,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
                     }
 
                     wasIdle = false;
-                    var pendingSince = connectionState.PendingSince();
+                    var pendingSince = connectionState.StartedAtMs;
                     // Zero means nothing is pending. The difference uses TickCount64, so it does
                     // not wrap and is unaffected by wall-clock changes. For example, pending since
                     // tick 1,000,000 and now at 1,095,000 gives 95,000 > 90,000, so the state

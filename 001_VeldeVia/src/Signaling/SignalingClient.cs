@@ -268,13 +268,13 @@ namespace Signaling
         }
 
         /// <summary>True while this client is auto-recovering from a previous disconnect.</summary>
-        public bool IsRecovering => connectionState.A();
+        public bool IsRecovering => connectionState.IsActive;
 
         /// <summary>Records the recovery step currently being attempted.</summary>
-        public void NoteRecoveryStep(string step) => connectionState.a(step);
+        public void NoteRecoveryStep(string step) => connectionState.Note(step);
 
         /// <summary>Records the most recently known path type for the diagnostic state.</summary>
-        public void SetRecoveryPath(string? path) => connectionState.B(path);
+        public void SetRecoveryPath(string? path) => connectionState.SetPath(path);
 
         #endregion
 
