@@ -1308,7 +1308,7 @@ sealed class ConnectionTracker
         }
     }
 
-    public void MarkGatheringDone()
+    public void MarkGatheringComplete()
     {
         if (startedAt != 0L && gatheredAt == 0L)
         {
@@ -1316,7 +1316,7 @@ sealed class ConnectionTracker
         }
     }
 
-    public void MarkAnswerReceived()
+    public void c()
     {
         if (startedAt != 0L && answerAt == 0L)
         {
@@ -1324,7 +1324,7 @@ sealed class ConnectionTracker
         }
     }
 
-    public void MarkIceSelected()
+    public void MarkIceConnected()
     {
         if (startedAt != 0L && iceSelectedAt == 0L)
         {
@@ -1332,7 +1332,7 @@ sealed class ConnectionTracker
         }
     }
 
-    public void RecordSelectedPair(
+    public void RecordPair(
         string localType,
         string remoteType,
         string pairKind)
@@ -1371,6 +1371,9 @@ sealed class ConnectionTracker
     /// Sets finished without a finish stamp, so a later Finish returns null and dtls and total stay
     /// "-".
     /// </summary>
+    /// <summary>ICE picked a pair but the transport never finished.</summary>
+    public bool IsDtlsStuck() => HasIceSelected && !IsFinished;
+
     public void MarkFinished()
     {
         // Already completed: neither log nor claim the stall branch.

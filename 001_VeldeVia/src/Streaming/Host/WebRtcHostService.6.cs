@@ -504,7 +504,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             {
                 Tracker.MarkIceConnected();
                 PathInfo path = PathProber.Probe(PeerConnection);
-                Tracker.RecordPath(path.LocalKind(), path.Remote(), path.RemoteKind());
+                Tracker.RecordPair(path.LocalKind(), path.Remote(), path.RemoteKind());
                 // The DTLS attach starts only if ICE connected before the peer connection did.
                 // Otherwise there is nothing left to trace.
                 if (PeerConnection.connectionState != RTCPeerConnectionState.connected)
@@ -596,7 +596,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                         SipLogCapture.FlushDropNotice(ConnectStartTicks);
                         Tracer.Detach();
                         Host.logger.LogInformation("Viewer {ViewerId} {Trace}", ViewerId, Tracer.FormatStatistics("connected"));
-                        string? phases = Tracker.DescribePhases();
+                        string? phases = Tracker.Summarize();
                         if (phases != null)
                         {
                             Host.logger.LogInformation("Viewer {ViewerId} {Phases}", ViewerId, phases);
@@ -625,7 +625,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                         SipLogCapture.FlushDropNotice(ConnectStartTicks);
                         // The stall report is built only for peers that never reached connected. A
                         // peer that dropped after a working session closes without it.
-                        if (!Tracker.HasConnected())
+                        if (!Tracker.HasIceSelected)
                         {
                             string stall = Tracker.DescribeStall(
                                 state.ToString(),

@@ -93,7 +93,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                     Environment.TickCount64 - Session.LastPingTicks);
                 // Marked as reported before removal, so the same stall is recorded once through
                 // this tracker.
-                StallReporter.MarkReported();
+                StallReporter.MarkFinished();
                 // Transport may be null when no media path was monitored; the report then says the
                 // wire was not counted.
                 string wire = Session.Transport?.BuildReport() ?? "wire: not counted";

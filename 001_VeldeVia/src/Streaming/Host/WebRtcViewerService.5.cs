@@ -415,7 +415,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 				Owner.localDescSet = true;
 				Owner.iceRestartCount = 0;
 				Owner.iceGatheringDone = false;
-				string text = Owner.transportMonitor.CompletePhases();
+				string text = Owner.transportMonitor.Finish();
 				if (text != null)
 				{
 					LoggerExtensions.LogInformation(Owner.logger, "[host {Host}] {Phases}", Owner.hostId, text);

@@ -116,7 +116,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 		// Bumping the generation makes offers and callbacks from the previous peer recognisably
 		// stale.
 		offerGeneration++;
-		transportMonitor.A();
+		transportMonitor.Start();
 		context.ConnectedAt = SipLogCapture.BeginConnectAttempt();
 		context.StallTrace = MediaPathMonitor.Create(context.Connection);
 		sampleWindow = context.StallTrace;

@@ -213,7 +213,7 @@ namespace Streaming.Host
                     string stall = Host.transportMonitor.DescribeStall(Peer.connectionState.ToString(), Peer.iceConnectionState.ToString(), elapsed);
                     // The stall text is taken before ClearStall, because clearing first would
                     // leave nothing to describe.
-                    Host.transportMonitor.ClearStall();
+                    Host.transportMonitor.MarkFinished();
                     Host.logger.LogWarning(
                         "[host {Host}] DTLS stall: ICE connected {Ms} ms ago on pair kind={Kind} local={Local} remote={Remote} and the DTLS handshake has not completed (healthy is under 150 ms) - {Next}, {How} (quick rebuild {N} of {Max}). {Stall} {Wire}",
                         Host.hostId,
