@@ -186,9 +186,9 @@ internal sealed class PacedSendQueue
 
             // A new session id, or a pending reset, can only be entered on a keyframe. Delta
             // frames are skipped until one arrives, because they cannot be decoded without it.
-            if (frame.Flags() != _currentSession || _needsReset)
+            if (frame.Flags != _currentSession || _needsReset)
             {
-                if (!frame.IsKeyFrame())
+                if (!frame.IsKeyFrame)
                 {
                     _skippedFrames++;
                     requestReset = TryRequestReset(nowTicks);
@@ -198,7 +198,7 @@ internal sealed class PacedSendQueue
                 }
 
                 DropPending(false);
-                _currentSession = frame.Flags();
+                _currentSession = frame.Flags;
                 _needsReset = false;
                 Append(frame, nowMs);
                 return EnqueueResult.Queued;
@@ -210,7 +210,7 @@ internal sealed class PacedSendQueue
 
             // A keyframe supersedes every unstarted frame, so those frames are dropped instead of
             // being sent late.
-            if (frame.IsKeyFrame())
+            if (frame.IsKeyFrame)
             {
                 DropPending(false);
                 Append(frame, nowMs);
@@ -222,7 +222,7 @@ internal sealed class PacedSendQueue
             bool keyFrameInFlight = false;
             foreach (QueuedItem item in _items)
             {
-                if (item.Frame.IsKeyFrame())
+                if (item.Frame.IsKeyFrame)
                 {
                     keyFrameInFlight = true;
                     break;
@@ -245,10 +245,10 @@ internal sealed class PacedSendQueue
 
             // Past the throttle lag, unstarted end frames are shed first. An incoming end frame is
             // itself dropped, while other frames are still queued.
-            if (delay > ThrottleLagMs && (frame.IsEnd() || HasPendingEnd()))
+            if (delay > ThrottleLagMs && (frame.IsEnd || HasPendingEnd()))
             {
                 DropPending(true);
-                if (frame.IsEnd())
+                if (frame.IsEnd)
                 {
                     _throttledFrames++;
                     return EnqueueResult.Throttled;
@@ -263,7 +263,7 @@ internal sealed class PacedSendQueue
     private void Append(EncodedFrame frame, double nowMs)
     {
         _items.AddLast(new QueuedItem { Frame = frame });
-        _queuedBytes += frame.TotalBytes();
+        _queuedBytes += frame.TotalBytes;
         // The queue holds a reference for as long as the frame is listed. DropPending,
         // TakeNextChunk callers and Shutdown release it.
         frame.AddRef();
@@ -273,7 +273,7 @@ internal sealed class PacedSendQueue
     {
         foreach (QueuedItem item in _items)
         {
-            if (!item.isDone && item.Frame.IsEnd())
+            if (!item.isDone && item.Frame.IsEnd)
                 return true;
         }
         return false;
@@ -288,10 +288,10 @@ internal sealed class PacedSendQueue
             QueuedItem item = node.Value;
             // Frames already in progress are kept so a partially sent frame is never cut off
             // mid-stream.
-            if (!item.isDone && (!endOnly || item.Frame.IsEnd()))
+            if (!item.isDone && (!endOnly || item.Frame.IsEnd))
             {
                 _items.Remove(node);
-                _queuedBytes -= item.Frame.TotalBytes();
+                _queuedBytes -= item.Frame.TotalBytes;
                 if (endOnly)
                     _throttledFrames++;
                 else
@@ -410,7 +410,7 @@ internal sealed class PacedSendQueue
             // An unstarted keyframe at the front is reported Ready without pacing, so the pump can
             // decide whether to admit it. Its first attempt time is stamped once, for age
             // tracking.
-            if (!item.isDone && item.Frame.IsKeyFrame())
+            if (!item.isDone && item.Frame.IsKeyFrame)
             {
                 if (item.firstAttemptTicks == 0L)
                     item.firstAttemptTicks = nowTicks;
@@ -434,7 +434,7 @@ internal sealed class PacedSendQueue
             QueuedItem? item = _items.First?.Value;
             // Age is nonzero only for an unstarted keyframe at the front that has already been
             // peeked.
-            return item == null || item.isDone || !item.Frame.IsKeyFrame() || item.firstAttemptTicks == 0L
+            return item == null || item.isDone || !item.Frame.IsKeyFrame || item.firstAttemptTicks == 0L
                 ? 0L
                 : nowTicks - item.firstAttemptTicks;
         }
@@ -445,7 +445,7 @@ internal sealed class PacedSendQueue
         lock (_lock)
         {
             QueuedItem? item = _items.First?.Value;
-            return item != null && item.isDone && item.Frame.IsKeyFrame();
+            return item != null && item.isDone && item.Frame.IsKeyFrame;
         }
     }
 

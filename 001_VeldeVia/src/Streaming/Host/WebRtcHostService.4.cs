@@ -30,8 +30,8 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         lock (ladderLock)
         {
             entered = feedbackStats.TryStepUp(timeMs, out from, out to);
-            quietMs = feedbackStats.BackoffDelay();
-            depth = feedbackStats.Cooldown();
+            quietMs = feedbackStats.BackoffDelay;
+            depth = feedbackStats.Cooldown;
         }
         // Nothing is logged unless this call actually moved the ladder up a step.
         if (!entered)
@@ -54,8 +54,8 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         {
             // If no step can be released yet, the current level is returned so the caller still
             // applies whatever step is active.
-            if (!feedbackStats.TryStepDown(now, out from, out to)) return feedbackStats.Level();
-            quietMs = feedbackStats.BackoffDelay();
+            if (!feedbackStats.TryStepDown(now, out from, out to)) return feedbackStats.Level;
+            quietMs = feedbackStats.BackoffDelay;
         }
         Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((Microsoft.Extensions.Logging.ILogger)logger, "No holed keyframe for {QuietS}s — delivery downscale step {From} -> {To} (encode x{Scale}) (B60)", new object[] { quietMs / 1000, from, to, FormatHelper.Format(StepController.ScaleFor(to), "0.00") });
         diagnostics.Note("delivery downscale released " + from + " → " + to + ": encode x" + (FormatHelper.Format(StepController.ScaleFor(to), "0.00")) + " " + ("— no holed keyframe for " + quietMs / 1000 + "s (B60)"));
@@ -348,7 +348,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         int askedW = selW, askedH = selH;
         var (heldW, heldH) = keyframeScheduler.SelectPosition(selW, selH, nativeWidth, nativeHeight, requests.Length, now, (long)TuningDefaults.ViewportShrinkHoldMs);
         selW = heldW; selH = heldH;
-        if (keyframeScheduler.IsDirty())
+        if (keyframeScheduler.IsDirty)
         {
             if (askedW != heldEncodeSize.Item1 || askedH != heldEncodeSize.Item2 || selW != heldEncodeSize.Item3 || selH != heldEncodeSize.Item4)
             {
@@ -356,7 +356,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                 this.diagnostics.Note("encode size held at " + FormatResolution(selW, selH) + " for " + requests.Length + " viewers - " + ("their windows now ask for " + FormatResolution(askedW, askedH) + "; it comes down once none has needed it for " + (TuningDefaults.ViewportShrinkHoldMs / 1000) + "s (3.8.0 B179)"));
             }
         }
-        else if (!keyframeScheduler.IsDirty())
+        else if (!keyframeScheduler.IsDirty)
         {
             heldEncodeSize = default;
         }
@@ -431,7 +431,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             selW = policyW;
             selH = policyH;
         }
-        else if (encodeLimiter.IsScrolling() && !DegradationTierText.IsReduced(deliveryMode))
+        else if (encodeLimiter.IsScrolling && !DegradationTierText.IsReduced(deliveryMode))
         {
             var (scaledW, scaledH) = MotionClassifier.ScaleDown(selW > 0 ? selW : nativeWidth, selH > 0 ? selH : nativeHeight);
             selW = scaledW;

@@ -291,7 +291,7 @@ namespace Streaming.Host
             WebRtcSession session = queue.Source;
             if (session != null)
             {
-                this.LogDelayCut(session, frame.Flags());
+                this.LogDelayCut(session, frame.Flags);
             }
         }
         private void OnViewerSendError(System.Exception ex)

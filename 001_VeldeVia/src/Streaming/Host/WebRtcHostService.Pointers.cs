@@ -155,7 +155,7 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
                 // rect that is 3/1920 ≈ 0.0016. A returned point means the host took the cursor
                 // back, and the cursor is moved there.
                 warp = coordinator.SubmitSample(normX, normY, 3d / width, 3d / height, now);
-                if (warp.HasValue) { var target = warp.GetValueOrDefault(); this.EnqueueInjection(new InputEventDto { EventType = InputEventType.MouseMove, X = target.X(), Y = target.Y() }); }
+                if (warp.HasValue) { var target = warp.GetValueOrDefault(); this.EnqueueInjection(new InputEventDto { EventType = InputEventType.MouseMove, X = target.X, Y = target.Y }); }
             } finally { if (taken) System.Threading.Monitor.Exit(gate); }
             this.ReportCoordinateMismatch(coordinator, geometry);
             if (warp.HasValue) { PointerCoordinator.NormPoint returnedTo = warp.GetValueOrDefault();
@@ -163,12 +163,12 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
                 if (now - lastBorrowLogTicks >= 5000L)
                 {
                     lastBorrowLogTicks = now;
-                    System.Nullable<PointerCoordinator.TakeBack> takeBackValue = coordinator.ActiveTakeBack();
-                    if (takeBackValue.HasValue) { PointerCoordinator.TakeBack takeBack = takeBackValue.GetValueOrDefault(); System.Nullable<PointerCoordinator.NormPoint> injectedValue = takeBack.Injected();
+                    System.Nullable<PointerCoordinator.TakeBack> takeBackValue = coordinator.ActiveTakeBack;
+                    if (takeBackValue.HasValue) { PointerCoordinator.TakeBack takeBack = takeBackValue.GetValueOrDefault(); System.Nullable<PointerCoordinator.NormPoint> injectedValue = takeBack.Injected;
                         if (injectedValue.HasValue) { PointerCoordinator.NormPoint injected = injectedValue.GetValueOrDefault();
-                            logger.LogInformation("Shared pointers: cursor taken back from a viewer - we put it at ({IX:F3}, {IY:F3}), the OS reports ({RX:F3}, {RY:F3}) = pixel ({PX},{PY}): off by ({DX}, {DY}) px on a {W}x{H} capture rect ({OX},{OY},{W2},{H2}) [{Source}] (tolerance {Tol} px per axis). Returned to the host at ({X:F3}, {Y:F3}).", injected.X(), injected.Y(), takeBack.Reading().X(), takeBack.Reading().Y(), reading.X(), reading.Y(), (int)System.Math.Round((takeBack.Reading().X() - injected.X()) * width), (int)System.Math.Round((takeBack.Reading().Y() - injected.Y()) * height), width, height, geometry.X, geometry.Y, width, height, geometry.Source, 3d, returnedTo.X(), returnedTo.Y());
-                        } else logger.LogInformation("Shared pointers: host moved the mouse during a viewer borrow; cursor returned to the host at ({X:F3}, {Y:F3})", returnedTo.X(), returnedTo.Y());
-                    } else logger.LogInformation("Shared pointers: host moved the mouse during a viewer borrow; cursor returned to the host at ({X:F3}, {Y:F3})", returnedTo.X(), returnedTo.Y());
+                            logger.LogInformation("Shared pointers: cursor taken back from a viewer - we put it at ({IX:F3}, {IY:F3}), the OS reports ({RX:F3}, {RY:F3}) = pixel ({PX},{PY}): off by ({DX}, {DY}) px on a {W}x{H} capture rect ({OX},{OY},{W2},{H2}) [{Source}] (tolerance {Tol} px per axis). Returned to the host at ({X:F3}, {Y:F3}).", injected.X, injected.Y, takeBack.Reading.X(), takeBack.Reading.Y(), reading.X(), reading.Y(), (int)System.Math.Round((takeBack.Reading.X() - injected.X) * width), (int)System.Math.Round((takeBack.Reading.Y() - injected.Y) * height), width, height, geometry.X, geometry.Y, width, height, geometry.Source, 3d, returnedTo.X, returnedTo.Y);
+                        } else logger.LogInformation("Shared pointers: host moved the mouse during a viewer borrow; cursor returned to the host at ({X:F3}, {Y:F3})", returnedTo.X, returnedTo.Y);
+                    } else logger.LogInformation("Shared pointers: host moved the mouse during a viewer borrow; cursor returned to the host at ({X:F3}, {Y:F3})", returnedTo.X, returnedTo.Y);
                 }
             }
             PointerCoordinator.PointerSnapshot snapshot = coordinator.GetSnapshot(now);
@@ -226,9 +226,9 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
     {
         // Warns once per pointer session. The flag is cleared on start and when the capture rect
         // changes.
-        if (geometryMismatchReported || !(coordinator.ActiveMismatch() is PointerCoordinator.Mismatch mismatch)) return;
+        if (geometryMismatchReported || !(coordinator.ActiveMismatch is PointerCoordinator.Mismatch mismatch)) return;
         geometryMismatchReported = true;
-        logger.LogWarning("Shared pointers: pointer coordinate mismatch: {N} consecutive take-backs showed the same gap - we put the cursor at pixel ({IX},{IY}), the OS reports ({RX},{RY}) on capture rect ({OX},{OY},{W},{H}) [{Source}]. That is a geometry error, not the host's hand: readings taken while a viewer has the cursor are no longer treated as host movement for this session, and viewer clicks are not blocked.", mismatch.TakeBacks(), geometry.X + (int)System.Math.Round(mismatch.Injected().X() * geometry.Width), geometry.Y + (int)System.Math.Round(mismatch.Injected().Y() * geometry.Height), geometry.X + (int)System.Math.Round(mismatch.Reading().X() * geometry.Width), geometry.Y + (int)System.Math.Round(mismatch.Reading().Y() * geometry.Height), geometry.X, geometry.Y, geometry.Width, geometry.Height, geometry.Source);
+        logger.LogWarning("Shared pointers: pointer coordinate mismatch: {N} consecutive take-backs showed the same gap - we put the cursor at pixel ({IX},{IY}), the OS reports ({RX},{RY}) on capture rect ({OX},{OY},{W},{H}) [{Source}]. That is a geometry error, not the host's hand: readings taken while a viewer has the cursor are no longer treated as host movement for this session, and viewer clicks are not blocked.", mismatch.TakeBacks, geometry.X + (int)System.Math.Round(mismatch.Injected.X() * geometry.Width), geometry.Y + (int)System.Math.Round(mismatch.Injected.Y() * geometry.Height), geometry.X + (int)System.Math.Round(mismatch.Reading.X() * geometry.Width), geometry.Y + (int)System.Math.Round(mismatch.Reading.Y() * geometry.Height), geometry.X, geometry.Y, geometry.Width, geometry.Height, geometry.Source);
     }
     private void RecordReading(int x, int y)
     {
@@ -404,9 +404,9 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
         if (coordinator != null)
         {
             PointerCoordinator.ViewerCounters counters = coordinator.ReleaseViewer(viewerId);
-            if (counters.Borrows() > 0 || counters.BlockedInputs() > 0)
+            if (counters.Borrows > 0 || counters.BlockedInputs > 0)
             {
-                debugLogger.LogInformation("Viewer {ViewerId} shared-pointer summary: borrowed the cursor {Borrows} time(s), {Taken} taken back by the host, {Blocked} click(s)/scroll(s) blocked while the host was using the mouse", viewerId, counters.Borrows(), counters.TakenBack(), counters.BlockedInputs());
+                debugLogger.LogInformation("Viewer {ViewerId} shared-pointer summary: borrowed the cursor {Borrows} time(s), {Taken} taken back by the host, {Blocked} click(s)/scroll(s) blocked while the host was using the mouse", viewerId, counters.Borrows, counters.TakenBack, counters.BlockedInputs);
             }
         }
         // The roster is rebroadcast only if a viewer was removed and pointers are still running.
@@ -426,21 +426,21 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
         lock (injectLock)
         {
             PointerCoordinator.InputPlan plan = coordinator.ProcessInput(viewerId, input.EventType, input.X, input.Y, canControl, System.Environment.TickCount64);
-            switch (plan.Kind())
+            switch (plan.Kind)
             {
                 case PointerCoordinator.InputPlanKind.Block:
                     // Blocked input is dropped, so nothing is injected.
                     return;
                 case PointerCoordinator.InputPlanKind.Warp:
-                    System.Nullable<PointerCoordinator.NormPoint> warpTo = plan.WarpTo();
+                    System.Nullable<PointerCoordinator.NormPoint> warpTo = plan.WarpTo;
                     if (warpTo.HasValue)
                     {
                         PointerCoordinator.NormPoint target = warpTo.GetValueOrDefault();
                         this.EnqueueInjection(new InputEventDto
                         {
                             EventType = InputEventType.MouseMove,
-                            X = target.X(),
-                            Y = target.Y()
+                            X = target.X,
+                            Y = target.Y
                         });
                         // The cursor is first moved to the coordinator's target, then the viewer's
                         // own event is injected.

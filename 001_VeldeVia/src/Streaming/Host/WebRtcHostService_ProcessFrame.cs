@@ -572,7 +572,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             ProcessTimes.Delta(userBefore, ProcessTimes.UserMs()), resizeCost);
         // When the frame is empty or is not a rebuild keyframe, the recovering viewers are flagged
         // again so the next frame retries them.
-        if (recovering != null && decision.Kind() != RecoveryController.RecoveryKind.GoldenRestore)
+        if (recovering != null && decision.Kind != RecoveryController.RecoveryKind.GoldenRestore)
         {
             if (frameState.FrameBytes == null || frameState.FrameBytes.Length <= 0 || !ceiling.ShouldRebuildForQuantizer())
             {
@@ -817,7 +817,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         if (frameState.IsDirty) lastKeyframeBytes = frameBytes;
 
         // Shared quality ceiling across viewers.
-        int withheldBefore = throttle.SuppressedCount();
+        int withheldBefore = throttle.SuppressedCount;
         int shareKbps = frameState.Stride;
         // The shared ceiling can follow the slowest viewer instead of the encoder target, when one
         // is measured.
@@ -838,22 +838,22 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             {
                 var applied = change.GetValueOrDefault();
                 ceiling.TargetBitrateKbps(throttle.ScaleToLevel(Vp8Encoder.QuantizerRange.Item2));
-                string note = applied.ToCeiling() <= applied.FromCeiling()
-                    ? $"shared ceiling q{applied.FromCeiling()} → q{applied.ToCeiling()}: {applied.Reason()}, {applied.Viewers()} viewers (3.7.0 B154)"
-                    : $"shared ceiling q{applied.FromCeiling()} → q{applied.ToCeiling()}: {applied.Viewers()} viewers, " +
-                      $"{applied.AtCeilingPct():0}% of {applied.Frames()} frames at the ceiling, sent {applied.SentKbps()} " +
-                      $"against {applied.TargetKbps()}kbps, {applied.Reason()} (3.7.0 B154)";
+                string note = applied.ToCeiling <= applied.FromCeiling
+                    ? $"shared ceiling q{applied.FromCeiling} → q{applied.ToCeiling}: {applied.Reason}, {applied.Viewers} viewers (3.7.0 B154)"
+                    : $"shared ceiling q{applied.FromCeiling} → q{applied.ToCeiling}: {applied.Viewers} viewers, " +
+                      $"{applied.AtCeilingPct:0}% of {applied.Frames} frames at the ceiling, sent {applied.SentKbps} " +
+                      $"against {applied.TargetKbps}kbps, {applied.Reason} (3.7.0 B154)";
                 diagnostics.Note(note);
             }
         }
         // The withheld note is written at most every 30 seconds.
-        if (throttle.SuppressedCount() > withheldBefore && tick - lastWithheldNote >= 30000)
+        if (throttle.SuppressedCount > withheldBefore && tick - lastWithheldNote >= 30000)
         {
             lastWithheldNote = tick;
             diagnostics.Note($"shared ceiling kept at q{Vp8Encoder.QuantizerRange.Item2}: over the share at the " +
                              $"ceiling, but the screen is not in sustained motion (smoothed changed {FormatHelper.Format(smoothedChange * 100d, "0")}%, " +
                              $"encode {(encodedWidth == 0 ? "native" : $"{encodedWidth}x{encodedHeight}")}); " +
-                             $"{throttle.SuppressedCount()} withheld this session (3.7.2 B154)");
+                             $"{throttle.SuppressedCount} withheld this session (3.7.2 B154)");
         }
         frameState.TimeStamp = frameState.ByteCount * frameState.Duration;
 
@@ -947,18 +947,18 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             QualityTier value = layerTier.GetValueOrDefault();
             // A pinned tier keeps its own references; others take the recovery decision's key
             // index.
-            if (!value.IsPinned() && decision.KeyIdx() >= 0)
+            if (!value.IsPinned() && decision.KeyIdx >= 0)
             {
-                value.SetKeyIndex(decision.KeyIdx());
-                value.SetGoldenOnly(decision.GoldenOnly());
-                value.SetGoldenRefresh(decision.GoldenRefresh());
+                value.SetKeyIndex(decision.KeyIdx);
+                value.SetGoldenOnly(decision.GoldenOnly);
+                value.SetGoldenRefresh(decision.GoldenRefresh);
                 layerTier = value;
             }
         }
-        if (decision.KeyIdx() >= 0 && (decision.GoldenRefresh() || ceiling.ShouldRebuildForQuantizer()))
-            RememberReference(decision.Generation() & 1, ceiling.ShouldRebuildForQuantizer(), rtpTimestamp,
+        if (decision.KeyIdx >= 0 && (decision.GoldenRefresh || ceiling.ShouldRebuildForQuantizer()))
+            RememberReference(decision.Generation & 1, ceiling.ShouldRebuildForQuantizer(), rtpTimestamp,
                 fingerprint ?? FingerprintOf(frame), tick);
-        if (recovering != null && decision.Kind() == RecoveryController.RecoveryKind.GoldenRestore)
+        if (recovering != null && decision.Kind == RecoveryController.RecoveryKind.GoldenRestore)
             AnswerWithGoldenRestore(recovering, decision, rtpTimestamp, frameBytes, fingerprint, tick);
 
         var sendWatch = System.Diagnostics.Stopwatch.StartNew();
