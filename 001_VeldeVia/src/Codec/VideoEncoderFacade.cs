@@ -250,7 +250,7 @@ internal sealed class VideoEncoderFacade : IDisposable
         }
 
         public (int, int, double) TargetFormat
-            => (encoder.MaxIntraRate, encoder.ComputeKeyframeCap(), encoder.ExpectedCompressionRatioValue);
+            => (encoder.MaxIntraRate, encoder.ComputeKeyframeCap, encoder.ExpectedCompressionRatioValue);
 
         public string? GetEncoderName() => encoder.DescribeEncoderState();
 

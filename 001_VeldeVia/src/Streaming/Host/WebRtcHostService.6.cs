@@ -294,7 +294,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
 
         internal string DisplayIdOf(WebRtcSession viewer) => viewer.GetSessionKey();
 
-        internal int PaceStepOf(SendScheduler.SendSlot slot) => slot.Members();
+        internal int PaceStepOf(SendScheduler.SendSlot slot) => slot.Members;
 
         internal string MonitorNameOf(WebRtcSession viewer) => SendScheduler.NormalizeRemoteAddress(viewer.Codec);
 

@@ -325,7 +325,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
                 // Any write to dtlsTimeoutTick since this check was scheduled counts as progress;
                 // an unchanged value means nothing advanced in the CandidateTimeoutMs window.
                 var frameAdvanced = Volatile.Read(ref host.dtlsTimeoutTick) != frameMarkAtStart;
-                var iceRestartEnabled = IsIceRestartEnabled();
+                var iceRestartEnabled = IsIceRestartEnabled;
                 var level = KeepPeerPolicy.A(
                     frameAdvanced,
                     !iceRestartEnabled,

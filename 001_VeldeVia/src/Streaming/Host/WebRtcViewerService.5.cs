@@ -34,7 +34,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 				ConnectAttemptResult result = await AsyncProber.ProbeAsync(generation, VideoCheck ?? (VideoCheck = ShouldKeepPeer), RecoveryCheck ?? (RecoveryCheck = IsDtlsStuck), ReportProgress ?? (ReportProgress = LogConnectStall), Task.Delay);
 				// The default outcome means the peer connected or the attempt was superseded, so
 				// nothing is reported.
-				if (result.Outcome() == default)
+				if (result.Outcome == default)
 				{
 					return;
 				}

@@ -132,7 +132,7 @@ public sealed class FrameTraceLog : IDisposable
         // become Live.
         Live = this;
         if (!enabled) return;
-        string dir = LogPaths.FramesDirectory();
+        string dir = LogPaths.FramesDirectory;
         Directory.CreateDirectory(dir);
         // Pruning runs before the new file exists, so the kept count leaves room for it.
         PruneOldFrameTraces(dir);
