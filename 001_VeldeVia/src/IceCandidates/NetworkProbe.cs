@@ -36,7 +36,7 @@ namespace IceCandidates
             return historyPath;
         }
 
-        public int GetProvenKbps(string networkId)
+        public int Lookup(string networkId)
         {
             if (string.IsNullOrEmpty(networkId))
             {
@@ -56,7 +56,7 @@ namespace IceCandidates
             }
         }
 
-        public bool SaveProvenKbps(string networkId, int kbps, DateTime updatedUtc)
+        public bool Save(string networkId, int kbps, DateTime updatedUtc)
         {
             if (string.IsNullOrEmpty(networkId) || kbps <= 0)
             {
@@ -131,7 +131,7 @@ namespace IceCandidates
             }
         }
 
-        public static string ComputeNetworkId()
+        public static string IdentifyNetwork()
         {
             try
             {

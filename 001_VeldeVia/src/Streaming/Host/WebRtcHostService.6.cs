@@ -342,7 +342,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             try
             {
                 string? networkKey = NetworkProbe.IdentifyNetwork();
-                int rememberedKbps = Network.RememberedUploadKbps(networkKey);
+                int rememberedKbps = Network.Lookup(networkKey);
                 bool remembered = false;
                 int startKbps;
                 // The seed is applied only when this network has a remembered rate above zero and
@@ -415,7 +415,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         /// Freshness is checked against the current UTC time, so the answer can change between
         /// calls for the same key.
         /// </summary>
-        internal bool IsWithinWindow() => Network.IsFresh(NetworkKey, TimeoutMs, DateTime.UtcNow);
+        internal bool IsWithinWindow() => Network.Save(NetworkKey, TimeoutMs, DateTime.UtcNow);
     }
 
     private sealed class FeedbackContext
