@@ -1,6 +1,6 @@
 namespace AgentPipeClient
 {
-	internal sealed class BitrateController
+	internal sealed partial class BitrateController
 	{
 		public readonly struct BitrateChange : global::System.IEquatable<BitrateChange>
 		{

@@ -213,7 +213,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
 
             var metrics = viewer.GetMetrics();
             int estimate = metrics.EstimateKbps();
-            int throughput = metrics.ThroughputKbps();
+            int throughput = metrics.ReceivedKbps();
             // When loss limits the link, the estimate alone is used. Otherwise a rate counts only
             // when throughput and estimate are both positive, and the lower one wins; e.g. 3000
             // and 2500 give 2500.
@@ -241,9 +241,9 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                     source = delayMeasured ? "delay-measured" : metrics.IsLossLimited() ? "loss-measured" : "throughput-measured";
                 }
 
-                if (metrics.LossRate() > maxLossRate)
+                if (metrics.SmoothedLoss() > maxLossRate)
                 {
-                    maxLossRate = metrics.LossRate();
+                    maxLossRate = metrics.SmoothedLoss();
                 }
 
                 if (metrics.RoundTripMs() > maxRoundTripMs)

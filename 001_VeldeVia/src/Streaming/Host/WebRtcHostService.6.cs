@@ -289,7 +289,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             // both apply, it reads "{quality}@{PacketLoss}x{JitterMs}/{kbps}kbps".
             return $"{viewer.QualityLevel}@"
                 + (viewer.IsSending ? $"{viewer.PacketLoss}x{viewer.JitterMs}" : "pending")
-                + (viewer.GetMetrics().IsMeasured() ? $"/{viewer.GetMetrics().EstimatedKbps()}kbps" : "/unmeasured");
+                + (viewer.GetMetrics().IsMeasured() ? $"/{viewer.GetMetrics().EstimateKbps()}kbps" : "/unmeasured");
         }
 
         internal string DisplayIdOf(WebRtcSession viewer) => viewer.GetSessionKey();

@@ -114,7 +114,7 @@ internal partial class WebRtcHostService
 
         // A new hold generation refreshes the loss mark that the recent-loss check above reads
         // within its 3 s window.
-        if (viewer.GetMetrics().RecentLoss() >= 0.02 || viewer.GetMetrics().HoldGeneration() != holdBefore)
+        if (viewer.GetMetrics().LossOverWindow() >= 0.02 || viewer.GetMetrics().HoldGeneration() != holdBefore)
             Interlocked.Exchange(ref viewer.PendingBytes, Environment.TickCount64);
 
         if (viewer.GetMetrics().HoldGeneration() != holdBefore)

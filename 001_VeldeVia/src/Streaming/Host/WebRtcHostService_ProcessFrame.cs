@@ -154,7 +154,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         foreach (var viewer in viewers)
         {
             // One lossy viewer is enough to stamp the loss time, so the loop stops at the first.
-            if (viewer.GetMetrics().RecentLossPercent() > 0d &&
+            if (viewer.GetMetrics().LossOverWindow() > 0d &&
                 KeyframeTiming.ShouldStampJoin(TuningDefaults.JoinStampEnabled(), viewer.IsLocked || viewer.IsCancelled))
             {
                 lastLossTick = tick;
