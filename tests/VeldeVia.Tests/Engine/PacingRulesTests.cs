@@ -38,6 +38,58 @@ public class PacingRulesTests
     }
 
     [Fact]
+    public void BitrateControllerCutsOnSustainedLossHoldsUntilCleanThenGrows()
+    {
+        long now = 10000;
+        var controller = new BitrateController(() => now);
+        var quiet = new TransportGradient(100, 0, 0, 0, 0);
+        Assert.True(controller.Apply(new FrameSample(100, 0, 0, 1000), 4000, quiet));
+        Assert.Equal(4000, controller.EstimateKbps());
+
+        // One lossy report inside a clean two-second window is declined.
+        for (int i = 0; i < 9; i++) { now += 100; controller.Apply(new FrameSample(100, 0, 0, 1000), 4000, quiet); }
+        now += 100;
+        controller.Apply(new FrameSample(100, 5, 0, 1000), 4000, quiet);
+        Assert.Equal(1, controller.DeclinedCutCount());
+        Assert.Equal(4000, controller.EstimateKbps());
+
+        // Loss over the whole window cuts by half the loss rate and holds.
+        var window = new BitrateController(() => now);
+        window.Apply(new FrameSample(100, 0, 0, 1000), 4000, quiet);
+        now += 100;
+        Assert.False(window.Apply(new FrameSample(0, 0, 0, 1000), 4000, quiet));
+        window.Apply(new FrameSample(100, 20, 0, 1000), 4000, quiet);
+        int cut = window.EstimateKbps();
+        Assert.True(cut < 4000);
+        Assert.Equal(1, window.HoldGeneration());
+        Assert.True(window.IsLossLimited());
+        now += 1000;
+        window.Apply(new FrameSample(100, 0, 0, 1000), 4000, quiet);
+        Assert.Equal(cut, window.EstimateKbps());
+
+        // Five seconds after the last loss the link is clean again and the estimate grows.
+        now += BitrateController.CleanHoldMs;
+        window.Apply(new FrameSample(100, 0, 0, 1000), 4000, quiet);
+        Assert.False(window.IsLossLimited());
+        Assert.True(window.EstimateKbps() > cut);
+        Assert.Equal(Math.Min(cut, 3000), window.TargetKbps(3000));
+    }
+
+    [Fact]
+    public void BitrateControllerCapsAtTheMeasuredThroughputWhenDelayRisesWithoutLoss()
+    {
+        long now = 1000;
+        var controller = new BitrateController(() => now);
+        controller.Apply(new FrameSample(100, 0, 0, 1000), 5000, new TransportGradient(100, 0, 0, 0, 0));
+        now += 100;
+        var rising = new TransportGradient(100, 100, 2500, TuningDefaults.GradientBackoffMicros + 1000, 9000);
+        controller.Apply(new FrameSample(100, 0, 0, 1000), 5000, rising);
+        Assert.True(controller.PreLossBackoff());
+        Assert.True(controller.IsMeasured());
+        Assert.Equal(2500, controller.EstimateKbps());
+    }
+
+    [Fact]
     public void RateBudgetComparesTheLastSecondsBytesWithTheTarget()
     {
         var budget = new RateBudget();
