@@ -268,7 +268,7 @@ internal sealed class PacketHistory
 
     public static long NowMicros() => (long)(System.Diagnostics.Stopwatch.GetTimestamp() * _toMicrosFactor);
 
-    public void Store(ushort seq, long time, int len)
+    public void RecordSent(ushort seq, long time, int len)
     {
         int index = seq & _mask;
 
@@ -280,7 +280,7 @@ internal sealed class PacketHistory
         }
     }
 
-    public bool TryGet(ushort seq, out long time, out int length)
+    public bool TryGetSent(ushort seq, out long time, out int length)
     {
         int index = seq & _mask;
 

@@ -158,7 +158,7 @@ namespace Codec
         /// </summary>
         public int ResolveRate(int n)
         {
-            var tuning = TuningDefaults.BD();
+            var tuning = TuningDefaults.DelayBasedRate;
             var reportB = counters.B();
             var reportA = counters.A();
             var recovering = metrics.IsRecovering();
@@ -174,7 +174,7 @@ namespace Codec
             {
                 // Fallback path: the rate comes from n and the fallback tuning value instead of
                 // the stepper.
-                return Guards.MinOrFallback(n, TuningDefaults.BI());
+                return Guards.MinOrFallback(n, TuningDefaults.UnfedViewerKbps);
             }
 
             return rate;
