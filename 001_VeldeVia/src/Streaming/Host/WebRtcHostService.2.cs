@@ -352,7 +352,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         if (crowded != ekf)
         {
             ekf = crowded;
-            int perViewerKbps = RateCalculator.PerViewerKbps(after, laneKbps, uploadViewers, laneViewers);
+            int perViewerKbps = RateCalculator.ShareKbps(after, laneKbps, uploadViewers, laneViewers);
             diagnostics.Note(crowded
                 ? $"host upload crowded: {uploadViewers} viewers share {after}kbps, {perViewerKbps}kbps each (3.5.47)"
                 : $"host upload no longer crowded: {uploadViewers} viewers share {after}kbps (3.5.47)");

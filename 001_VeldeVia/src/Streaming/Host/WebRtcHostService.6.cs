@@ -351,7 +351,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                 lock (Host.rateCalculator)
                 {
                     Host.currentNetworkKey = networkKey;
-                    if (rememberedKbps > 0 && Host.rateCalculator.Mode() == default)
+                    if (rememberedKbps > 0 && Host.rateCalculator.RateSource() == default)
                     {
                         Host.rateCalculator.SeedKbps(rememberedKbps);
                         Host.startUploadKbps = Host.rateCalculator.CurrentKbps();

@@ -693,8 +693,8 @@ namespace Streaming.Host
 
         internal static string DescribeRateSource(StreamState source) => source switch
         {
-            StreamState.Remembered => "remembered for this network",
-            StreamState.Learned => "learned this session",
+            StreamState.Value1 => "remembered for this network",
+            StreamState.Value2 => "learned this session",
             _ => "assumed",
         };
 
