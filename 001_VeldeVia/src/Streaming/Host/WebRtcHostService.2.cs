@@ -151,7 +151,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             }
         }
 
-        string? collapse = TuningDefaults.DetectHostCollapse() ? changeGate.Describe(now) : null;
+        string? collapse = TuningDefaults.HostCollapseCutsUpload ? changeGate.Describe(now) : null;
 
         int before;
         int after;

@@ -730,7 +730,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
 
             // No further step until a keyframe has been sent since the last one; a report about an
             // older keyframe would otherwise step twice. Only the first such report is noted.
-            if (TuningDefaults.StepRequiresSentKeyframe() &&
+            if (TuningDefaults.KeyFrameStepOnFreshEvidence &&
                 BufferRules.ShouldHold(escalationStep, Volatile.Read(ref keyframesSentSinceStep)))
             {
                 lastEscalationTime = now;
@@ -897,7 +897,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         {
             budget = escalatedBudget != 0 ? escalatedBudget : ceiling.BufferSize();
             step = escalationStep;
-            if (TuningDefaults.StepRequiresSentKeyframe() &&
+            if (TuningDefaults.KeyFrameStepOnFreshEvidence &&
                 BufferRules.ShouldHold(escalationStep, Volatile.Read(ref keyframesSentSinceStep)))
             {
                 predatesStep = true;

@@ -68,7 +68,7 @@ internal partial class WebRtcHostService
         var gradient = GradientAnalyzer.Analyze(report.Reports, context.ReadStats);
 
         var delayCut = false;
-        if (TuningDefaults.UseTransportFeedback())
+        if (TuningDefaults.DelayBasedRate)
         {
             // Each received packet that the pacer still remembers sending gives one send/arrival
             // pair for the delay-rate counters. Packets the pacer no longer holds are skipped.
@@ -284,7 +284,7 @@ internal partial class WebRtcHostService
         var population = TuningDefaults.LossCutNeedsPooledLoss ? sharedConnected : connected;
         var populationClean = TuningDefaults.LossCutNeedsPooledLoss ? sharedClean : clean;
         var changed = false;
-        var rateEntry = TuningDefaults.LaneOnRate && TuningDefaults.UseTransportFeedback() && TuningDefaults.IsolationLane;
+        var rateEntry = TuningDefaults.LaneOnRate && TuningDefaults.DelayBasedRate && TuningDefaults.IsolationLane;
         // Rate-based entry needs transport feedback and lanes both enabled. When it is off, the
         // shared rate and caps stay 0 and the rate checks below are skipped.
         var sharedKbps = rateEntry ? ceiling.TargetBitrateKbps : 0;
@@ -664,7 +664,7 @@ internal partial class WebRtcHostService
         var target = viewer.GetMetrics().IsClean() ? estimate
             : requested > 0 && estimate > 0 ? Math.Min(requested, estimate)
             : 0;
-        if (TuningDefaults.UseTransportFeedback() && viewer.GetCounters().HasEstimate())
+        if (TuningDefaults.DelayBasedRate && viewer.GetCounters().HasEstimate())
             target = target > 0 ? Math.Min(target, viewer.GetCounters().RateKbps()) : viewer.GetCounters().RateKbps();
         return Math.Max(0, target);
     }

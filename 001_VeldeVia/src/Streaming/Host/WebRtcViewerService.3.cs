@@ -418,7 +418,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
                 Unanswered = Volatile.Read(ref answerCount),
                 Undelivered = undelivered,
                 UndeliveredBytes = undelivered > 0 ? Volatile.Read(ref errorCount) : 0,
-                GoldenAware = TuningDefaults.GoldenFramesEnabled()
+                GoldenAware = TuningDefaults.GoldenRecovery
             };
 
             if (BuildReferenceSnapshot() is { } held)
