@@ -90,6 +90,31 @@ public class PacingRulesTests
     }
 
     [Fact]
+    public void RateCalculatorCutsTheUploadOnSharedLossAndGrowsOnlyAfterTenCleanSecondsUnderTheBreak()
+    {
+        var calculator = new RateCalculator();
+        calculator.SetRememberBreak(true);
+        calculator.SetStartKbps(4000);
+        Assert.Equal(StreamState.Value1, calculator.RateSource());
+
+        // One of four viewers losing is its own link; two of four is the upload.
+        Assert.Equal(StreamReason.Value0, calculator.Evaluate(1000, 4, 1, 0, 3900, 3800, true, false, 0, 0, false));
+        Assert.Equal(StreamReason.Value1, calculator.Evaluate(2000, 4, 2, 0, 3900, 3000, true, false, 0, 0, false));
+        Assert.Equal(2700, calculator.CurrentKbps());
+        Assert.Equal(4000, calculator.BreakKbps());
+
+        // Clean, but not yet for ten seconds.
+        Assert.Equal(StreamReason.Value0, calculator.Evaluate(5000, 4, 0, 0, 2700, 2700, true, false, 0, 0, false));
+        Assert.Equal(StreamReason.Value3, calculator.Evaluate(12000, 4, 0, 0, 2700, 2700, true, false, 0, 0, false));
+        Assert.Equal(2970, calculator.CurrentKbps());
+        // Raises stay under 0.9 of the rate that broke.
+        for (long t = 13000; t < 20000; t += 1000)
+            calculator.Evaluate(t, 4, 0, 0, 3600, 3600, true, false, 0, 0, false);
+        Assert.Equal(3600, calculator.CurrentKbps());
+        Assert.True(calculator.HeldUnderBreak());
+    }
+
+    [Fact]
     public void RateBudgetComparesTheLastSecondsBytesWithTheTarget()
     {
         var budget = new RateBudget();
