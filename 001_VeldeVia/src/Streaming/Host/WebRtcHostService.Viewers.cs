@@ -264,7 +264,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                                 host.diagnostics.RecordKeyframeDemand(demand.Suppressed, demand.Queued, demand.Unanswered, demand.Undelivered);
                                 if (!session.IsAuthenticated)
                                 {
-                                    host.quantizerStepper.NoteQueuedDemand(Environment.TickCount64, demand.Queued);
+                                    host.quantizerStepper.RecordCount(Environment.TickCount64, demand.Queued);
                                 }
                                 host.logger.LogDebug("Viewer {ViewerId} held back {Queued} keyframe request(s) in {Suppressed} suppression(s) before this one, with {Unanswered} still unanswered", viewerId, demand.Queued, demand.Suppressed, demand.Unanswered);
                             }

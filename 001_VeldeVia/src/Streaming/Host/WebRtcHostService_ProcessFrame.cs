@@ -118,7 +118,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             // capture size in that case.
             encodedWidth = targetEncodeWidth;
             encodedHeight = targetEncodeHeight;
-            packetPacer.Resize(targetEncodeWidth, targetEncodeHeight, Environment.TickCount64);
+            packetPacer.Observe(targetEncodeWidth, targetEncodeHeight, Environment.TickCount64);
             lastNote = null;
             logger.LogInformation(
                 "Encode size now {W}x{H} (capture {CapW}x{CapH}, {N} viewer(s))",
@@ -330,7 +330,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                     linkSource = "upload-share";
                 }
             }
-            double resyncRate = quantizerStepper.ResyncRatePerMinute(tick);
+            double resyncRate = quantizerStepper.GetRate(tick);
             bool largeBudget = ceiling.QualityFloor() > 65536;
             // Above 64 KiB the budget reacts to instant loss; at or below it uses sustained loss.
             double loss = largeBudget ? instantLoss : sustainedLoss;
@@ -353,7 +353,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                     bound = StreamStage.Value7;
                 }
             }
-            int keyframeCap = inputAccess.KeyframeCapBytes();
+            int keyframeCap = inputAccess.Cap;
             // The input-side cap is a hard limit applied after every other bound.
             if (keyframeBudget > keyframeCap)
             {
@@ -586,7 +586,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         int frameBytes = frameState.FrameBytes.Length;
         frameQueue.Record(tick, frameBytes);
         lastQuantizer = quantizer;
-        if (!ceiling.ShouldRebuildForQuantizer()) encodeLimiter.Observe(quantizer);
+        if (!ceiling.ShouldRebuildForQuantizer()) encodeLimiter.UpdateSmoothing(quantizer);
         lastFrameBits = frameBytes * 8L;
         lastStatsTick += lastFrameBits;
         double encodeMs = encodeWatch.Elapsed.TotalMilliseconds;
@@ -808,9 +808,9 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         if (frameState.IsDirty)
         {
             int deferrals = ceiling.CreditedDeferralCount();
-            frameState.IsKeyFrame = bandwidthEstimator.IsKeyframeOverBudget(frameBytes, frameState.ByteCount, frameState.State,
+            frameState.IsKeyFrame = bandwidthEstimator.Add(frameBytes, frameState.ByteCount, frameState.State,
                 deferrals > 0 ? deferrals : Vp8Encoder.QuantizerRange.Item2);
-            ceiling.KeyframeRatio(bandwidthEstimator.KeyframeRatio());
+            ceiling.KeyframeRatio(bandwidthEstimator.CurrentRatio);
         }
         feedbackTracker.Record(frameBytes, frameState.State, frameState.IsDirty, Vp8Encoder.QuantizerRange.Item2);
         TrackEncoderOutput(tick, frameState.Width, frameState.Stride);
@@ -919,7 +919,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         // count.
         if (frameState.IsDirty)
         {
-            inputAccess.Raise(Math.Max(65536, TuningDefaults.KeyFrameMaxTargetBytes));
+            inputAccess.RaiseCap(Math.Max(65536, TuningDefaults.KeyFrameMaxTargetBytes));
             Interlocked.Increment(ref keyframesSentSinceStep);
         }
         RecordEncodedBytes(frameBytes);
