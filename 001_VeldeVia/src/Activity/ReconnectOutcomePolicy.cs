@@ -518,7 +518,7 @@ static class TransportBackoff
     public const int GraceWindowMs = 5000;
 
     /// <summary>Milliseconds left of the grace window, or 0 when none was started or it has run out.</summary>
-    public static int ComputeRemainingGrace(
+    public static int RemainingMs(
         long nowMs,
         long startedMs)
     {
@@ -724,7 +724,7 @@ static class MediaRecoveryPolicy
     /// Whether an id matches either of two known ids, comparing letters and digits
     /// only and ignoring case. A blank id matches anything.
     /// </summary>
-    public static bool MatchesAnyPeerId(string id, string first, string second)
+    public static bool IsForThisSession(string id, string first, string second)
     {
         string normalized = NormalizeId(id);
 
@@ -738,13 +738,13 @@ static class MediaRecoveryPolicy
         return normalized == NormalizeId(first) || normalized == NormalizeId(second);
     }
 
-    public static bool IsTerminalState(SIPSorcery.Net.RTCPeerConnectionState state)
+    public static bool IsStillConnecting(SIPSorcery.Net.RTCPeerConnectionState state)
     {
         return state == SIPSorcery.Net.RTCPeerConnectionState.@new
             || state == SIPSorcery.Net.RTCPeerConnectionState.connecting;
     }
 
-    public static bool ShouldDeferRebuild(bool isConnected, bool rebuildWanted, bool repairInFlight, bool repairStale)
+    public static bool ShouldRebuild(bool isConnected, bool rebuildWanted, bool repairInFlight, bool repairStale)
     {
         return !isConnected && rebuildWanted && !(repairInFlight && repairStale);
     }
@@ -768,7 +768,7 @@ static class GraceWindow
 {
     public const int MaxSessionAgeMs = 12000;
 
-    public static bool IsWithinSessionAge(long ageMs)
+    public static bool IsHolding(long ageMs)
     {
         // Negative ages are refused, and 12000 itself is already out.
         return ageMs >= 0L && ageMs < 12000L;
@@ -777,13 +777,16 @@ static class GraceWindow
 
 static class CaptureTiming
 {
+    /// <summary>How long capture runs on after the last viewer left, in case one comes back.</summary>
+    public static readonly System.TimeSpan CaptureStopDelay = System.TimeSpan.FromSeconds(30);
+
     public static bool IsReadyToConnect(int pending, bool ready, bool blocked)
     {
         // Ready only with nothing pending, the ready flag set and no block.
         return pending == 0 && ready && !blocked;
     }
 
-    public static bool IsSameEpoch(int pending, long epoch, long currentEpoch)
+    public static bool IsStillIdle(int pending, long epoch, long currentEpoch)
     {
         // Also requires nothing pending, not just equal epochs.
         return pending == 0 && epoch == currentEpoch;
@@ -1456,7 +1459,7 @@ static class PeerKeepPolicy
         return remaining;
     }
 
-    public static bool IsReadyOrBlocked(bool ready, bool available, bool blocked)
+    public static bool ShouldKeep(bool ready, bool available, bool blocked)
     {
         // False only when available, not ready and not blocked.
         return ready || !available || blocked;

@@ -168,7 +168,7 @@ namespace Signaling
             internal void ConfigureOptions(HttpConnectionOptions options)
             {
                 owner.connectionOptions = options;
-                ConfigureTransport(options, owner.eventLog.UseFallbackTransport());
+                ConfigureTransport(options, owner.eventLog.HasExceededRetries);
                 options.CloseTimeout = Timeouts.StopTimeout;
                 // The token provider delegate is created once per configurer and then reused on
                 // later configure calls.

@@ -175,7 +175,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
         {
             // In relay-only mode, candidates matched by HostAddressFilter are skipped because the
             // relay path cannot pair with them.
-            if (relayOnly && HostAddressFilter.A(candidate.Candidate))
+            if (relayOnly && HostAddressFilter.IsPrivateCandidate(candidate.Candidate))
             {
                 logger.LogInformation("[host {Host}] Relay-only peer: not pairing with {Candidate} (a relay cannot reach it)", hostId, candidate.Candidate);
                 return;

@@ -38,7 +38,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 				{
 					return;
 				}
-				int elapsedMs = result.ElapsedMs();
+				int elapsedMs = result.WaitedMs;
 				string stall = Host.transportMonitor.DescribeStall(Peer.connectionState.ToString(), Peer.iceConnectionState.ToString(), elapsedMs);
 				MediaPathMonitor window = Host.sampleWindow;
 				// Wire counters belong to the current peer only; for a replaced peer they would

@@ -39,19 +39,19 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 				// Whether the host replaces its own peer when this viewer builds a new one comes
 				// from the answer itself. The value is kept so a stalled connect can be retried in
 				// the matching way.
-				bool flag = SdpAnswerParser.b(sdp);
+				bool flag = SdpAnswerParser.ContainsReplaceMarker(sdp);
 				if (flag != iceRestarting)
 				{
 					logger.LogInformation("[host {Host}] The host {Does} replace its peer when this viewer builds a new one - a stalled connect is retried {How}", hostId, flag ? "does" : "does NOT", flag ? "peer-only, without a signaling recycle" : "with a signaling recycle");
 				}
 				iceRestarting = flag;
-				sdp = SdpAnswerParser.C(sdp);
+				sdp = SdpAnswerParser.StripReplaceMarkers(sdp);
 			}
 			// A relay-only peer cannot reach private or link-local host addresses, so they are
 			// dropped from the answer. This runs only when the answer has an SDP.
 			if (relayOnly && sdp != null)
 			{
-				sdp = HostAddressFilter.A(sdp, out var omitted);
+				sdp = HostAddressFilter.StripPrivateCandidates(sdp, out var omitted);
 				if (omitted > 0)
 				{
 					logger.LogInformation("[host {Host}] Relay-only peer: left out {Count} host address(es) in the answer that a relay cannot reach (private / link-local)", hostId, omitted);
