@@ -158,9 +158,9 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 		if (context.RelayPacketCount > 0)
 		{
 			jitter = new ReorderBuffer<FramePacket>(context.RelayPacketCount, 512);
-			jitter.AddAdvanced(new Action<ushort, int>(RequestNack));
-			jitter.AddAdvanced(new Action<int>(GiveUpBurst));
-			jitter.AddGapReset(new Action<int>(HandleStreamRebase));
+			jitter.LossDetected += RequestNack;
+			jitter.Advanced += GiveUpBurst;
+			jitter.GapReset += HandleStreamRebase;
 			lock (nackLock)
 			{
 				retryCounts.Clear();
