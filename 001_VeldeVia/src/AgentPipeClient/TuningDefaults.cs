@@ -322,6 +322,8 @@ namespace AgentPipeClient
 		public static int ViewportShrinkHoldMs { get; private set; } = 30000;
 		public static bool HostCpuPriority { get; private set; } = true;
 		public static bool ViewerBgra32 { get; private set; } = true;
+		/// <summary>The viewer debounces its viewport reports longer while its window is opening.</summary>
+		public static bool OpeningResizeHold { get; private set; } = true;
 		public static int LossRetryQuantizerSteps { get; private set; } = 1;
 		public static int NackRepairBudgetBytes { get; private set; } = 102400;
 		/// <summary>

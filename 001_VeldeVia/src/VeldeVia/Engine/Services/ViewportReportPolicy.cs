@@ -43,5 +43,5 @@ public static class ViewportReportPolicy
 
     /// <summary>Flag-aware overload for production use.</summary>
     public static int DebounceMs(long sinceFirstLayoutMs)
-        => DebounceMs(sinceFirstLayoutMs, TuningDefaults.IsOpeningResizeHoldEnabled());
+        => DebounceMs(sinceFirstLayoutMs, TuningDefaults.OpeningResizeHold);
 }
