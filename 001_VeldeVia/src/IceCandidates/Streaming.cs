@@ -461,12 +461,16 @@ internal sealed class ChangeGate2
         lastTrouble = default;
     }
 
-    /// <summary>As Evaluate, but an urgent change always passes and is stamped as a change.</summary>
+    /// <summary>
+    /// The same hold for a rate: a cut always passes and holds growth for 5s; an urgent rise
+    /// passes at once.
+    /// </summary>
     public bool TryAccept(int current, int target, long nowMs, bool urgent)
     {
-        if (!urgent) return Evaluate(current, target, nowMs);
-        LastChangeMs = nowMs;
+        if (target == current) return false;
+        if (target > current && !urgent && nowMs - LastShrinkMs < HoldTicksMs) return false;
         if (target < current) LastShrinkMs = nowMs; else LastGrowthMs = nowMs;
+        LastChangeMs = nowMs;
         return true;
     }
 
