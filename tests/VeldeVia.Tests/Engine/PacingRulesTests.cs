@@ -145,6 +145,24 @@ public class PacingRulesTests
     }
 
     [Fact]
+    public void DegradationTierFollowsTheRateButHoldsEachTierForTheDwell()
+    {
+        long changed = 0;
+        long now = 50000;
+        var tier = DegradationTierText.Evaluate(600, 0, true, ProbeMode.Value0, ref changed, now);
+        Assert.Equal(ProbeMode.Value2, tier);
+        Assert.Equal(now, changed);
+        Assert.Equal(15, DegradationTierText.FpsCap(tier));
+
+        // The rate recovers at once, but the tier waits out the dwell.
+        Assert.Equal(ProbeMode.Value2, DegradationTierText.Evaluate(2000, 0, true, tier, ref changed, now + 1000));
+        Assert.Equal(ProbeMode.Value0, DegradationTierText.Evaluate(2000, 0, true, tier, ref changed, now + TuningDefaults.TierDwellMs));
+        // A still screen nobody controls is judged one tier better.
+        changed = 0;
+        Assert.Equal(ProbeMode.Value1, DegradationTierText.Evaluate(600, 0.95, false, ProbeMode.Value0, ref changed, now));
+    }
+
+    [Fact]
     public void FrameRateClampsFollowTheAskTheDeliveryAndTheBitrate()
     {
         Assert.Equal(30, FpsClamp.ClampFps(0, 30, 24));
