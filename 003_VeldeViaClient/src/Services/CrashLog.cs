@@ -23,7 +23,7 @@ public static class CrashLog
     public static void LogCritical(Exception? exception, string message, params object?[] args) => Logger.LogCritical(exception, message, args);
 
     /// <summary>Appends one timestamped line per entry; a line that cannot be written is dropped.</summary>
-    private sealed class FileLogger(string path) : ILogger
+    internal sealed class FileLogger(string path) : ILogger
     {
         private readonly object _gate = new();
 

@@ -94,6 +94,15 @@ namespace VeldeVia.Engine.Models
         public bool AllowInputWhenSignedOut { get; set; } = true;
 
         /// <summary>
+        /// The server's base URL, which ServerEndpoints builds every server URL on. Empty leaves the
+        /// client without a server.
+        /// </summary>
+        public string ServerBaseUrl { get; set; } = string.Empty;
+
+        /// <summary>Accepts a plain-http ServerBaseUrl to a non-loopback host (ServerEndpoints).</summary>
+        public bool AllowInsecureServerUrl { get; set; }
+
+        /// <summary>
         /// Check for new app versions and
         /// in-place install when a newer build is available.
         /// </summary>
