@@ -1,3 +1,5 @@
+using IceCandidates;
+
 namespace Signaling;
 
 /// <summary>
@@ -5,11 +7,8 @@ namespace Signaling;
 /// </summary>
 partial class ScreenCaptureService
 {
-    public const int MinFps = 8;
-    public const int MaxFps = 60;
-
     /// <summary>
-    /// Clamps a requested capture rate into <see cref="MinFps"/>..<see cref="MaxFps"/>.
+    /// Clamps a requested capture rate into the frame-rate tiers' range (8..60).
     /// </summary>
-    public static int ClampFps(int fps) => Math.Clamp(fps, MinFps, MaxFps);
+    public static int ClampFps(int fps) => Math.Clamp(fps, FrameRate.MinFps, FrameRate.FpsTiers[0]);
 }
