@@ -219,30 +219,30 @@ public sealed class MachineSettingsService
 
     /// <summary>Apply the two machine settings, preferring the service's own control port.</summary>
     public async Task<MachineWriteResult> TryApplyAsync(
-        bool allowUnattendedAccess, bool inputWhenSignedOut,
-        bool unattendedChanged, bool inputChanged, bool passwordChanged,
-        string unattendedPassword,
-        bool allowWakeOnLan = false, string? wakeOnLanSource = null)
+        bool unattended, bool inputWhenSignedOut,
+        bool changeUnattended, bool changeInput, bool changePassword,
+        string? password,
+        bool allowWakeOnLan = false, string? settingsFile = null)
     {
         // The unattended password, the master switch, and Wake-on-LAN's own settings go
         // through the elevated helper, all in one invocation.
-        if (unattendedChanged || passwordChanged || wakeOnLanSource is not null)
+        if (changeUnattended || changePassword || settingsFile is not null)
         {
             // Both unattended flags are always sent together, even when only one of them changed,
             // so the helper writes a complete and consistent pair in one run.
             var assignments = new List<(string, bool)>
             {
-                ("AllowUnattendedAccess", allowUnattendedAccess),
+                ("AllowUnattendedAccess", unattended),
                 ("AllowInputWhenSignedOut", inputWhenSignedOut),
             };
-            if (wakeOnLanSource is not null)
+            if (settingsFile is not null)
                 assignments.Add(("AllowWakeOnLan", allowWakeOnLan));
-            return TryWrite(passwordChanged, unattendedPassword, wakeOnLanSource, assignments.ToArray());
+            return TryWrite(changePassword, password, settingsFile, assignments.ToArray());
         }
 
         // Nothing changed, so the method reports success without contacting the service or raising
         // a prompt.
-        if (!inputChanged) return MachineWriteResult.Applied;
+        if (!changeInput) return MachineWriteResult.Applied;
 
         // Input-only changes try the control pipe first, so the common case needs no UAC prompt.
         var (ok, error) = await _control.SetSettingAsync("AllowInputWhenSignedOut", inputWhenSignedOut);

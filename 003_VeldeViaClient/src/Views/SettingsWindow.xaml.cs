@@ -431,7 +431,7 @@ public partial class SettingsWindow : Window
                 settingsFile: _settingsService.SettingsPath);
             if (!result.Ok)
             {
-                MessageBox.Show(this, MachineSettingsService.DescribeFailure(result, applyingUnattendedPassword: false),
+                MessageBox.Show(this, MachineSettingsService.DescribeFailure(result, passwordInvolved: false),
                     "Not changed", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             // Recomputed after the attempt, so the banner disappears when the service now matches,
@@ -1050,7 +1050,7 @@ public partial class SettingsWindow : Window
                 return;
             }
 
-            MessageBox.Show(this, MachineSettingsService.DescribeFailure(result, applyingUnattendedPassword: true),
+            MessageBox.Show(this, MachineSettingsService.DescribeFailure(result, passwordInvolved: true),
                 "Not changed", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         finally

@@ -1,0 +1,41 @@
+using System;
+using Microsoft.Extensions.Logging;
+using VeldeVia.Engine.Services;
+
+namespace VeldeVia.Client.Services;
+
+/// <summary>
+/// The newest entries of every logger the client creates, for the Debug Log window. It is a
+/// logger provider: added to the client's <see cref="ILoggerFactory"/>
+/// (<c>factory.AddProvider(DebugLogService.Instance)</c>), each log call becomes an entry.
+/// </summary>
+public sealed class DebugLogService : ObservableLogBuffer<LogEntry>, ILoggerProvider
+{
+    private static readonly Lazy<DebugLogService> instance = new(() => new DebugLogService(maxEntries: 5000));
+
+    public static DebugLogService Instance => instance.Value;
+
+    public DebugLogService(int maxEntries = 5000) : base(maxEntries) { }
+
+    public ILogger CreateLogger(string categoryName) => new EntryLogger(this, categoryName);
+
+    /// <summary>The buffer outlives any one logger factory, so there is nothing to release.</summary>
+    public void Dispose() { }
+
+    private sealed class EntryLogger(DebugLogService log, string category) : ILogger
+    {
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+
+        public bool IsEnabled(LogLevel logLevel) => logLevel != LogLevel.None;
+
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception,
+            Func<TState, Exception?, string> formatter)
+        {
+            if (!IsEnabled(logLevel)) return;
+            var message = formatter(state, exception);
+            if (exception is not null)
+                message += Environment.NewLine + exception;
+            log.Add(new LogEntry { Level = logLevel, Category = category, Message = message });
+        }
+    }
+}
