@@ -6,6 +6,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Microsoft.Extensions.Logging;
+using Path = System.Windows.Shapes.Path;
 
 namespace VeldeVia.Client.Shell.Tour;
 
