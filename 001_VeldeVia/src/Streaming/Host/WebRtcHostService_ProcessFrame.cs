@@ -118,7 +118,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             // capture size in that case.
             encodedWidth = targetEncodeWidth;
             encodedHeight = targetEncodeHeight;
-            packetPacer.Resize(targetEncodeWidth, targetEncodeHeight, Environment.TickCount64);
+            packetPacer.Observe(targetEncodeWidth, targetEncodeHeight, Environment.TickCount64);
             lastNote = null;
             logger.LogInformation(
                 "Encode size now {W}x{H} (capture {CapW}x{CapH}, {N} viewer(s))",
@@ -154,7 +154,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         foreach (var viewer in viewers)
         {
             // One lossy viewer is enough to stamp the loss time, so the loop stops at the first.
-            if (viewer.GetMetrics().RecentLossPercent() > 0d &&
+            if (viewer.GetMetrics().LossOverWindow() > 0d &&
                 KeyframeTiming.ShouldStampJoin(TuningDefaults.JoinStampEnabled(), viewer.IsLocked || viewer.IsCancelled))
             {
                 lastLossTick = tick;
@@ -320,7 +320,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             double instantLoss = link.Item2;
             double sustainedLoss = link.Item3;
             string linkSource = link.Item4;
-            if (TuningDefaults.UploadShareEnabled())
+            if (TuningDefaults.HostUploadShare)
             {
                 int uploadShare = pressureCounter;
                 // The upload share only ever lowers the link estimate, never raises it.
@@ -330,7 +330,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                     linkSource = "upload-share";
                 }
             }
-            double resyncRate = quantizerStepper.ResyncRatePerMinute(tick);
+            double resyncRate = quantizerStepper.GetRate(tick);
             bool largeBudget = ceiling.QualityFloor() > 65536;
             // Above 64 KiB the budget reacts to instant loss; at or below it uses sustained loss.
             double loss = largeBudget ? instantLoss : sustainedLoss;
@@ -340,7 +340,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                 BandwidthEstimator.Estimate(linkKbps, loss, ceiling.QualityFloor(), resyncRate, out StreamStage bound));
             if (ceiling.ClockDriftMs() > 0)
             {
-                int buffer = ConcurrencyLimits.BufferFor(linkKbps, TuningDefaults.KeyframeCeilingBytes());
+                int buffer = ConcurrencyLimits.BufferFor(linkKbps, TuningDefaults.KeyFrameMaxTargetBytes);
                 // For the two listed bounds the buffer only tightens the budget; otherwise the
                 // buffer replaces it outright and becomes the reported bound.
                 if (bound == StreamStage.Value1 || bound == StreamStage.Value2)
@@ -353,7 +353,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                     bound = StreamStage.Value7;
                 }
             }
-            int keyframeCap = inputAccess.KeyframeCapBytes();
+            int keyframeCap = inputAccess.Cap;
             // The input-side cap is a hard limit applied after every other bound.
             if (keyframeBudget > keyframeCap)
             {
@@ -363,14 +363,14 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             // A budget change is skipped on the tick an escalation was released, and otherwise
             // only applied when the escalator agrees.
             if (!escalationReleased && keyframeBudget != ceiling.QualityFloor() &&
-                keyframeEscalator.ShouldChange(ceiling.QualityFloor(), keyframeBudget, tick))
+                keyframeEscalator.Evaluate(ceiling.QualityFloor(), keyframeBudget, tick))
             {
                 diagnostics.Note($"keyframe budget {ceiling.QualityFloor() / 1024}KB → {keyframeBudget / 1024}KB " +
                                  $"({linkKbps}kbps {linkSource}, loss {FormatHelper.Format(loss, 1)} {(largeBudget ? "instant" : "sustained")}, " +
                                  $"resync {FormatHelper.Format(resyncRate, "F2")}/min{(resyncRate >= 2d ? " — GROWTH BLOCKED" : "")}, " +
                                  $"bound={BandwidthEstimator.KindName(bound)}, " +
                                  $"affordable={(int)BandwidthEstimator.KbpsFromBytes(linkKbps) / 1024}KB, " +
-                                 $"ceiling={TuningDefaults.KeyframeCeilingBytes() / 1024}KB)");
+                                 $"ceiling={TuningDefaults.KeyFrameMaxTargetBytes / 1024}KB)");
                 int previousBudget = ceiling.QualityFloor();
                 ceiling.PinQualityFloor(keyframeBudget);
                 if (LossRetryMath.ShouldArm(bound, previousBudget, keyframeBudget, TuningDefaults.LossRetryThreshold()))
@@ -420,7 +420,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         }
 
         ceiling.KeyframeBudget(ConcurrencyLimits.ThreadsForWindow(Vp8Encoder.QuantizerRange.Item2, motionAffordEnabled,
-            TuningDefaults.ThreadBoost(), lowPowerMode ? TuningDefaults.LowPowerThreads() : 0));
+            TuningDefaults.HostCpuPriority, lowPowerMode ? TuningDefaults.LowPowerThreads() : 0));
         ceiling.RuntimeRateEnabled(motionAffordEnabled);
         var unchangedWatch = System.Diagnostics.Stopwatch.StartNew();
         bool unchanged = IsUnchangedFrame(frame);
@@ -439,12 +439,12 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             ReleaseQuantizerCeiling();
             diagnostics.Note("screen still under a released quantizer ceiling - sharp refresh keyframe, refining again (3.5.31)");
         }
-        if (SendDecisions.AllTrue(TuningDefaults.SharpRefreshEnabled(), unchanged, keyframe))
+        if (SendDecisions.AllTrue(TuningDefaults.StillKeyFrameRefines, unchanged, keyframe))
         {
             unchanged = false;
             MarkStillRefresh();
         }
-        if (!unchanged && !keyframe && !anyRecoveryPending && stillConverged && TuningDefaults.ConvergedThrottleEnabled())
+        if (!unchanged && !keyframe && !anyRecoveryPending && stillConverged && TuningDefaults.MinorChangeFpsCapEnabled)
         {
             long current = Environment.TickCount64;
             // A zero stamp means never, so the elapsed time is taken as the largest value and the
@@ -452,19 +452,19 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             long sinceEncode = lastEncodeTick == 0 ? long.MaxValue : current - lastEncodeTick;
             long lastFeed = Interlocked.Read(ref lastFeedTime);
             long sinceFeed = lastFeed == 0 ? long.MaxValue : current - lastFeed;
-            if (!BackoffCalculator.IsThresholdMet(sinceEncode, sinceFeed, TuningDefaults.ConvergedFps()))
+            if (!BackoffCalculator.IsThresholdMet(sinceEncode, sinceFeed, TuningDefaults.MinorChangeFpsCap))
             {
                 // The note is written only on the first skip of a run, and the counter is not
                 // reset here.
                 if (stillSkipCount++ == 0)
-                    diagnostics.Note($"screen converged, only minor changes since - encoding at most {TuningDefaults.ConvergedFps()}fps " +
+                    diagnostics.Note($"screen converged, only minor changes since - encoding at most {TuningDefaults.MinorChangeFpsCap}fps " +
                                      "until a larger change or input (3.5.34 D1, 3.9.3 B213)");
                 diagnostics.CountStillSkip();
                 idle = true;
                 return;
             }
         }
-        else if (stillConverged && !TuningDefaults.ConvergedThrottleEnabled())
+        else if (stillConverged && !TuningDefaults.MinorChangeFpsCapEnabled)
         {
             LeaveStillMode("switched off");
         }
@@ -572,7 +572,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             ProcessTimes.Delta(userBefore, ProcessTimes.UserMs()), resizeCost);
         // When the frame is empty or is not a rebuild keyframe, the recovering viewers are flagged
         // again so the next frame retries them.
-        if (recovering != null && decision.Kind() != RecoveryController.RecoveryKind.GoldenRestore)
+        if (recovering != null && decision.Kind != RecoveryController.RecoveryKind.GoldenRestore)
         {
             if (frameState.FrameBytes == null || frameState.FrameBytes.Length <= 0 || !ceiling.ShouldRebuildForQuantizer())
             {
@@ -586,7 +586,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         int frameBytes = frameState.FrameBytes.Length;
         frameQueue.Record(tick, frameBytes);
         lastQuantizer = quantizer;
-        if (!ceiling.ShouldRebuildForQuantizer()) encodeLimiter.Observe(quantizer);
+        if (!ceiling.ShouldRebuildForQuantizer()) encodeLimiter.UpdateSmoothing(quantizer);
         lastFrameBits = frameBytes * 8L;
         lastStatsTick += lastFrameBits;
         double encodeMs = encodeWatch.Elapsed.TotalMilliseconds;
@@ -594,7 +594,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         // VP8 marks a keyframe by a clear low bit in the first byte of the frame tag, so this
         // reads what the encoder actually emitted, which may differ from what was asked for.
         bool isKeyframe = (frameState.FrameBytes[0] & 1) == 0;
-        bool warmedUp = FrameGate.IsGateOpen(tick - lastRebuildTick, lastRebuildTick != 0, TuningDefaults.WarmupWindowMs());
+        bool warmedUp = FrameGate.IsGateOpen(tick - lastRebuildTick, lastRebuildTick != 0, TuningDefaults.EncoderWarmupMs);
         // Frames inside the warm-up window after a rebuild are kept out of the encode-time
         // average, because they run slower than steady state.
         if (!keyframe && !isKeyframe && !warmedUp)
@@ -648,7 +648,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         if (motionAffordEnabled && motionDownscaled && lastBacklogCheck != 0)
         {
             if (predictsFullSize ||
-                StreamingPolicy.IsWithinClampedWindow(tick - lastBacklogCheck, reaskConfirmations, (long)TuningDefaults.ReaskIntervalMs()))
+                StreamingPolicy.IsWithinClampedWindow(tick - lastBacklogCheck, reaskConfirmations, (long)TuningDefaults.QueueAskSpacingMs))
             {
                 long verdictAgeS = (tick - lastBacklogCheck) / 1000;
                 motionDownscaled = false;
@@ -684,7 +684,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             bool warmupUnder = TuningDefaults.WarmupPeakEnabled() && reaskPending && warmupPeakMs > 0d;
             // Full size is judged too costly only after it stays over the limit for the confirm
             // period, or after a warm-up peak during a re-ask.
-            bool verdictUnder = (under && StreamingPolicy.IsAtLeast(tick - underSince, (long)TuningDefaults.UnderConfirmMs())) || warmupUnder;
+            bool verdictUnder = (under && StreamingPolicy.IsAtLeast(tick - underSince, (long)TuningDefaults.MotionPressureSustainMs)) || warmupUnder;
             bool goSpeedFirst = verdictUnder && highMotion && !speedFirst;
             int measuredCpuUsed = speedFirst ? 5 : 2;
             bool reportOk = !affordReported && lastStallTick != 0 && tick >= lastStallTick && fullFrameMs > 0d;
@@ -808,20 +808,20 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         if (frameState.IsDirty)
         {
             int deferrals = ceiling.CreditedDeferralCount();
-            frameState.IsKeyFrame = bandwidthEstimator.IsKeyframeOverBudget(frameBytes, frameState.ByteCount, frameState.State,
+            frameState.IsKeyFrame = bandwidthEstimator.Add(frameBytes, frameState.ByteCount, frameState.State,
                 deferrals > 0 ? deferrals : Vp8Encoder.QuantizerRange.Item2);
-            ceiling.KeyframeRatio(bandwidthEstimator.KeyframeRatio());
+            ceiling.KeyframeRatio(bandwidthEstimator.CurrentRatio);
         }
         feedbackTracker.Record(frameBytes, frameState.State, frameState.IsDirty, Vp8Encoder.QuantizerRange.Item2);
         TrackEncoderOutput(tick, frameState.Width, frameState.Stride);
         if (frameState.IsDirty) lastKeyframeBytes = frameBytes;
 
         // Shared quality ceiling across viewers.
-        int withheldBefore = throttle.SuppressedCount();
+        int withheldBefore = throttle.SuppressedCount;
         int shareKbps = frameState.Stride;
         // The shared ceiling can follow the slowest viewer instead of the encoder target, when one
         // is measured.
-        if (TuningDefaults.SharedCeilingFromSlowest())
+        if (TuningDefaults.SharedFollowsSlower)
         {
             int slowestKbps = SlowestViewerKbps(viewers);
             if (slowestKbps > 0) shareKbps = slowestKbps;
@@ -832,28 +832,28 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         {
             BitrateController.BitrateChange? change = throttle.Evaluate(tick, frameBytes, frameState.State,
                 Vp8Encoder.QuantizerRange.Item2, shareKbps, viewers.Length, TuningDefaults.SharedCeilingDepth(),
-                motionAffordEnabled, TuningDefaults.SharedCeilingStep(), lowPowerMode ? TuningDefaults.LowPowerThreads() : 0,
+                motionAffordEnabled, TuningDefaults.SharedCeilingSteps, lowPowerMode ? TuningDefaults.LowPowerThreads() : 0,
                 TuningDefaults.SharedCeilingMinViewers(), lastBudgetSkipTick != 0 && !(tick - lastBudgetSkipTick > 3000));
             if (change.HasValue)
             {
                 var applied = change.GetValueOrDefault();
                 ceiling.TargetBitrateKbps(throttle.ScaleToLevel(Vp8Encoder.QuantizerRange.Item2));
-                string note = applied.ToCeiling() <= applied.FromCeiling()
-                    ? $"shared ceiling q{applied.FromCeiling()} → q{applied.ToCeiling()}: {applied.Reason()}, {applied.Viewers()} viewers (3.7.0 B154)"
-                    : $"shared ceiling q{applied.FromCeiling()} → q{applied.ToCeiling()}: {applied.Viewers()} viewers, " +
-                      $"{applied.AtCeilingPct():0}% of {applied.Frames()} frames at the ceiling, sent {applied.SentKbps()} " +
-                      $"against {applied.TargetKbps()}kbps, {applied.Reason()} (3.7.0 B154)";
+                string note = applied.ToCeiling <= applied.FromCeiling
+                    ? $"shared ceiling q{applied.FromCeiling} → q{applied.ToCeiling}: {applied.Reason}, {applied.Viewers} viewers (3.7.0 B154)"
+                    : $"shared ceiling q{applied.FromCeiling} → q{applied.ToCeiling}: {applied.Viewers} viewers, " +
+                      $"{applied.AtCeilingPct:0}% of {applied.Frames} frames at the ceiling, sent {applied.SentKbps} " +
+                      $"against {applied.TargetKbps}kbps, {applied.Reason} (3.7.0 B154)";
                 diagnostics.Note(note);
             }
         }
         // The withheld note is written at most every 30 seconds.
-        if (throttle.SuppressedCount() > withheldBefore && tick - lastWithheldNote >= 30000)
+        if (throttle.SuppressedCount > withheldBefore && tick - lastWithheldNote >= 30000)
         {
             lastWithheldNote = tick;
             diagnostics.Note($"shared ceiling kept at q{Vp8Encoder.QuantizerRange.Item2}: over the share at the " +
                              $"ceiling, but the screen is not in sustained motion (smoothed changed {FormatHelper.Format(smoothedChange * 100d, "0")}%, " +
                              $"encode {(encodedWidth == 0 ? "native" : $"{encodedWidth}x{encodedHeight}")}); " +
-                             $"{throttle.SuppressedCount()} withheld this session (3.7.2 B154)");
+                             $"{throttle.SuppressedCount} withheld this session (3.7.2 B154)");
         }
         frameState.TimeStamp = frameState.ByteCount * frameState.Duration;
 
@@ -919,7 +919,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         // count.
         if (frameState.IsDirty)
         {
-            inputAccess.Raise(Math.Max(65536, TuningDefaults.KeyframeCeilingBytes()));
+            inputAccess.RaiseCap(Math.Max(65536, TuningDefaults.KeyFrameMaxTargetBytes));
             Interlocked.Increment(ref keyframesSentSinceStep);
         }
         RecordEncodedBytes(frameBytes);
@@ -937,7 +937,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         }
 
         // The layer count is kept to one or two; the session is rebuilt only when it changes.
-        int layers = Math.Clamp(Math.Min(ceiling.MaxLayers(), TuningDefaults.MaxLayers()), 1, 2);
+        int layers = Math.Clamp(Math.Min(ceiling.MaxLayers(), TuningDefaults.TemporalLayers), 1, 2);
         if (encoderSession.LayerCount() != layers)
             encoderSession = new EncoderSession(layers, encoderSession.Options());
         QualityTier? layerTier = encoderSession.NextTier(ceiling.ShouldRebuildForQuantizer(), ceiling.SwsFlagsOverride(),
@@ -947,18 +947,18 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             QualityTier value = layerTier.GetValueOrDefault();
             // A pinned tier keeps its own references; others take the recovery decision's key
             // index.
-            if (!value.IsPinned() && decision.KeyIdx() >= 0)
+            if (!value.IsPinned() && decision.KeyIdx >= 0)
             {
-                value.SetKeyIndex(decision.KeyIdx());
-                value.SetGoldenOnly(decision.GoldenOnly());
-                value.SetGoldenRefresh(decision.GoldenRefresh());
+                value.SetKeyIndex(decision.KeyIdx);
+                value.SetGoldenOnly(decision.GoldenOnly);
+                value.SetGoldenRefresh(decision.GoldenRefresh);
                 layerTier = value;
             }
         }
-        if (decision.KeyIdx() >= 0 && (decision.GoldenRefresh() || ceiling.ShouldRebuildForQuantizer()))
-            RememberReference(decision.Generation() & 1, ceiling.ShouldRebuildForQuantizer(), rtpTimestamp,
+        if (decision.KeyIdx >= 0 && (decision.GoldenRefresh || ceiling.ShouldRebuildForQuantizer()))
+            RememberReference(decision.Generation & 1, ceiling.ShouldRebuildForQuantizer(), rtpTimestamp,
                 fingerprint ?? FingerprintOf(frame), tick);
-        if (recovering != null && decision.Kind() == RecoveryController.RecoveryKind.GoldenRestore)
+        if (recovering != null && decision.Kind == RecoveryController.RecoveryKind.GoldenRestore)
             AnswerWithGoldenRestore(recovering, decision, rtpTimestamp, frameBytes, fingerprint, tick);
 
         var sendWatch = System.Diagnostics.Stopwatch.StartNew();
