@@ -454,7 +454,49 @@ internal sealed class ChangeGate2
     /// Stamp records a shrink externally, so growth is held for the next 5s.
     /// </summary>
     public void Stamp(long nowMs) { LastShrinkMs = nowMs; LastChangeMs = nowMs; }
-    public void Reset() { LastShrinkMs = LastGrowthMs = LastChangeMs = NoTime; }
+    public void Reset()
+    {
+        LastShrinkMs = LastGrowthMs = LastChangeMs = NoTime;
+        disconnects.Clear();
+        lastTrouble = default;
+    }
+
+    /// <summary>
+    /// The same hold for a rate: a cut always passes and holds growth for 5s; an urgent rise
+    /// passes at once.
+    /// </summary>
+    public bool TryAccept(int current, int target, long nowMs, bool urgent)
+    {
+        if (target == current) return false;
+        if (target > current && !urgent && nowMs - LastShrinkMs < HoldTicksMs) return false;
+        if (target < current) LastShrinkMs = nowMs; else LastGrowthMs = nowMs;
+        LastChangeMs = nowMs;
+        return true;
+    }
+
+    /// <summary>
+    /// The gate also keeps the evidence that the host itself collapsed rather than one link: shared
+    /// keyframe trouble and viewers' ICE dropping together within CollapseWindowMs.
+    /// </summary>
+    public const long CollapseWindowMs = 10000L;
+    private readonly Dictionary<string, long> disconnects = new();
+    private (long Tick, int Troubled, int Connected) lastTrouble;
+
+    public void Record(long nowMs, int troubled, int connected) => lastTrouble = (nowMs, troubled, connected);
+
+    public void Record(string viewerId, long nowMs) => disconnects[viewerId] = nowMs;
+
+    /// <summary>What shows a host collapse now, or null when nothing does.</summary>
+    public string? Describe(long nowMs)
+    {
+        var recent = disconnects.Values.Where(t => nowMs - t < CollapseWindowMs).ToList();
+        if (recent.Count >= 2)
+            return $"{recent.Count} viewers' ICE disconnected within {(recent.Max() - recent.Min()) / 1000.0:F1}s";
+        if (lastTrouble.Tick != 0 && nowMs - lastTrouble.Tick < CollapseWindowMs
+            && lastTrouble.Connected >= 2 && lastTrouble.Troubled >= lastTrouble.Connected)
+            return $"all {lastTrouble.Connected} viewers in keyframe trouble";
+        return null;
+    }
 
     private long LastShrinkMs = NoTime;
     private long LastGrowthMs = NoTime;
@@ -505,8 +547,8 @@ internal static class BandwidthEstimator
     /// </summary>
     public static int Estimate(int delivered, double loss, int current, double ratio, out StreamStage kind)
     {
-        int floor = AgentPipeClient.TuningDefaults.MinimumBudget();
-        int ceiling = Math.Max(floor, AgentPipeClient.TuningDefaults.MaximumBudget());
+        int floor = AgentPipeClient.TuningDefaults.KeyFrameTargetBytes;
+        int ceiling = Math.Max(floor, AgentPipeClient.TuningDefaults.KeyFrameMaxTargetBytes);
         if (delivered <= 0)
         {
             kind = StreamStage.Value0;
@@ -556,7 +598,7 @@ internal static class BandwidthEstimator
     /// </summary>
     public static int FloorFor(int value)
     {
-        int floor = AgentPipeClient.TuningDefaults.MinimumBudget();
+        int floor = AgentPipeClient.TuningDefaults.KeyFrameTargetBytes;
         if (value <= floor) return floor;
         int step = FloorBytes;
         int rounded = value / step * step;

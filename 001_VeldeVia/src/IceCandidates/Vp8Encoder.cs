@@ -90,7 +90,7 @@ unsafe internal sealed class Vp8Encoder : IDisposable
     public int                           CpuUsed          { get; set; } = DefaultCpuUsed;
     public bool                          RealtimeDeadline { get; set; }
     public int                           TemporalLayerCount { get; set; } = 1;
-    private static int                   MinQmax          => TuningDefaults.Vp8MinQuantizerCeiling;
+    private static int                   MinQmax          => TuningDefaults.FloorMaxQuantizer;
 
     public int                           QualityFloor     { get => qualityFloor; set { qualityFloorPinned = false; qualityFloor = value; } }
     public void                          PinQualityFloor  (int floor)           { qualityFloorPinned = true; qualityFloor = floor; }
@@ -125,7 +125,7 @@ unsafe internal sealed class Vp8Encoder : IDisposable
         // A bilinear scaler is used only while a keyframe is being forced and no scaler flags are
         // overridden. This swaps the scaler, and otherwise returns early, only when the mode
         // actually changes and a scaler exists.
-        bool bilinear = TuningDefaults.BilinearKeyframeScaling && ForceKeyframe && !SwsFlagsOverride.HasValue;
+        bool bilinear = TuningDefaults.VideoCoarseShrink && ForceKeyframe && !SwsFlagsOverride.HasValue;
         if (bilinear) ScaleCheckCount++;
         if (bilinear == bilinearScalerActive || scaler == null) return;
         int flags = bilinear ? ffmpeg.SWS_BILINEAR : ResampleScaleFlags;
@@ -155,8 +155,8 @@ unsafe internal sealed class Vp8Encoder : IDisposable
     /// Temporal layers are limited by both the request and the global maximum, and are always kept
     /// between 1 and 2.
     /// </summary>
-    private int                          EffectiveTemporalLayers => Math.Clamp(Math.Min(TemporalLayerCount, TuningDefaults.MaxTemporalLayers), 1, 2);
-    private bool                         UseTwoLayerPattern => TuningDefaults.Vp8TwoLayerPattern && !TuningDefaults.DisableLayeringMode && EffectiveTemporalLayers > 1;
+    private int                          EffectiveTemporalLayers => Math.Clamp(Math.Min(TemporalLayerCount, TuningDefaults.TemporalLayers), 1, 2);
+    private bool                         UseTwoLayerPattern => TuningDefaults.LayersAlwaysOn && !TuningDefaults.TemporalLayeringMode && EffectiveTemporalLayers > 1;
     public bool                          HasTemporalLayers => appliedTemporalLayers > 1 && appliedTwoLayerPattern;
 
     public void SetRequestedSize(int width, int height)
@@ -179,13 +179,13 @@ unsafe internal sealed class Vp8Encoder : IDisposable
     public int                           KeyframeBudget   { get => keyframeBudget; set => keyframeBudget = value <= 0 ? 65536 : value; }
 
     public bool CanAdjustRuntimeRate =>
-        runtimeRateActive && TuningDefaults.RuntimeRateEnabled
+        runtimeRateActive && TuningDefaults.RuntimeBitrateChange
         && (appliedTemporalLayers <= 1 && EffectiveTemporalLayers <= 1
-            || TuningDefaults.RuntimeRateWithLayers && appliedTemporalLayers == EffectiveTemporalLayers);
+            || TuningDefaults.RuntimeBitrateLayered && appliedTemporalLayers == EffectiveTemporalLayers);
 
     public bool                          RuntimeSpeedSupported { get; private set; }
-    public bool                          CanAdjustRuntimeSpeed => runtimeSpeedActive && TuningDefaults.RuntimeSpeedEnabled;
-    public bool                          RuntimeRateAllowed => runtimeRateActive && TuningDefaults.RuntimeSpeedEnabled;
+    public bool                          CanAdjustRuntimeSpeed => runtimeSpeedActive && TuningDefaults.InPlaceEncoderChanges;
+    public bool                          RuntimeRateAllowed => runtimeRateActive && TuningDefaults.InPlaceEncoderChanges;
     public int                           SpeedLevel       { get; private set; }
 
     public string TakePendingNote() { var note = pendingNote; pendingNote = null; return note; }
@@ -208,9 +208,9 @@ unsafe internal sealed class Vp8Encoder : IDisposable
 
     public (double, double)? HostEncoderBounds => encodedStats.GetBrightSummary();
 
-    public IReadOnlyList<(string, ColorStatsSnapshot)> GetHostOptions()
+    public IReadOnlyList<(string, RuntimeStatistics)> GetHostOptions()
     {
-        var result = new List<(string, ColorStatsSnapshot)>(2);
+        var result = new List<(string, RuntimeStatistics)>(2);
         foreach (ColorStatsCollector collector in new[] { sourceStats, encodedStats })
         {
             if (collector.TakeSnapshot() is { } snapshot) result.Add((collector.Label, snapshot));
@@ -327,12 +327,12 @@ unsafe internal sealed class Vp8Encoder : IDisposable
         // Runtime rate is enabled only when the option exists, the global setting allows it,
         // layering does not forbid it, and it has not been disabled for this instance. The option
         // set goes last in the condition so it is attempted only when everything else holds.
-        runtimeRateActive = ResizeAllowed && TuningDefaults.RuntimeRateEnabled
-            && (layers <= 1 || TuningDefaults.RuntimeRateWithLayers) && !runtimeRateDisabled && TrySetOption("runtime-rate", "1");
+        runtimeRateActive = ResizeAllowed && TuningDefaults.RuntimeBitrateChange
+            && (layers <= 1 || TuningDefaults.RuntimeBitrateLayered) && !runtimeRateDisabled && TrySetOption("runtime-rate", "1");
         RuntimeSpeedSupported = ffmpeg.av_opt_find(codecContext->priv_data, "runtime-speed", null, 0, 0) != null;
         // When the runtime-speed option is present but rejected, runtimeSpeedActive stays false
         // and speed changes cannot be made in place.
-        runtimeSpeedActive = RuntimeSpeedSupported && TuningDefaults.RuntimeSpeedEnabled && TrySetOption("runtime-speed", "1");
+        runtimeSpeedActive = RuntimeSpeedSupported && TuningDefaults.InPlaceEncoderChanges && TrySetOption("runtime-speed", "1");
         if (ExtraOption is { } extra) TrySetOption(extra.Item1, extra.Item2);
         TrySetOption("static-thresh", "0");
         TrySetOption("undershoot-pct", "25");
@@ -543,6 +543,132 @@ unsafe internal sealed class Vp8Encoder : IDisposable
     }
 
     public int ComputeKeyframeCap => BandwidthEstimator.BytesFor((int)(codecContext->bit_rate / 1000), _fps, maxIntraRate);
+
+    /// <summary>
+    /// Encodes one frame, BGRA or I420 as <paramref name="isI420"/> says, and returns the VP8 data
+    /// (empty when the encoder holds the frame back). The encoder is opened, or rebuilt, when the
+    /// capture or requested size or a setting it cannot change in place has changed; rate, fps,
+    /// keyframe budget, speed and quantizer ceiling are changed in place where libvpx allows it.
+    /// A keyframe is coded after an open, on MarkReconfigured, and while keyframes are pending.
+    /// </summary>
+    public byte[] Encode(int width, int height, byte[] data, bool isI420)
+    {
+        byte[] i420 = isI420 ? data : YuvConverter.BgraToI420(data, width, height);
+        var (targetWidth, targetHeight) = ChooseEncodeSize(width, height);
+        long now = Environment.TickCount64;
+        EncoderRebuildCause cause = codecContext == null ? EncoderRebuildCause.ContextStart : EncoderRebuildCause.None;
+        if (codecContext != null)
+        {
+            if (width != sourceWidth || height != sourceHeight) cause |= EncoderRebuildCause.CaptureSize;
+            // A requested size change waits ResizeHoldMs after the last one, so a window being
+            // dragged does not rebuild the encoder on every frame.
+            else if ((targetWidth != encodeWidth || targetHeight != encodeHeight) && now - lastResizeTicks >= ResizeHoldMs)
+                cause |= EncoderRebuildCause.EncodeSize;
+            if (EffectiveTemporalLayers != appliedTemporalLayers || UseTwoLayerPattern != appliedTwoLayerPattern) cause |= EncoderRebuildCause.TemporalLayers;
+            if ((CpuUsed != appliedCpuUsed || RealtimeDeadline != appliedRealtime) && !CanAdjustRuntimeSpeed) cause |= EncoderRebuildCause.CpuUsed;
+            if (targetBitrateKbps != appliedBitrateKbps && !CanAdjustRuntimeRate) cause |= EncoderRebuildCause.Bitrate;
+            if (_fps != appliedFps && !CanAdjustRuntimeRate) cause |= EncoderRebuildCause.Fps;
+            if (keyframeBudget != appliedKeyframeBudget && !CanAdjustRuntimeRate) cause |= EncoderRebuildCause.KeyFrameBudget;
+            if (ShouldRebuildForQuantizer) cause |= EncoderRebuildCause.QuantizerCeiling;
+            // Rebuilds for settings alone wait RebuildHoldMs after the last one; size changes
+            // cannot wait, since the frame would not fit.
+            const EncoderRebuildCause sizes = EncoderRebuildCause.CaptureSize | EncoderRebuildCause.EncodeSize;
+            if ((cause & sizes) == 0 && cause != EncoderRebuildCause.None && now - lastRebuildTicks < RebuildHoldMs)
+            {
+                RebuildPending = true;
+                cause = EncoderRebuildCause.None;
+            }
+        }
+
+        if (cause != EncoderRebuildCause.None)
+        {
+            if ((cause & (EncoderRebuildCause.CaptureSize | EncoderRebuildCause.EncodeSize)) != 0) lastResizeTicks = now;
+            if (cause != EncoderRebuildCause.ContextStart) PendingRebuilds++;
+            OpenEncoder(width, height, targetWidth, targetHeight);
+            lastRebuildTicks = now;
+            RebuildCause = cause;
+            RebuildPending = false;
+        }
+        else
+        {
+            ApplyInPlaceChanges();
+        }
+
+        RefreshScaler();
+        bool keyframe = reconfigured || pendingKeyframes > 0;
+        fixed (byte* source = i420)
+        {
+            if (scaler == null) CopyI420ToFrame(source, width, height);
+            else ScaleToFrame(source, width, height);
+        }
+        frame->pict_type = keyframe ? AVPictureType.AV_PICTURE_TYPE_I : AVPictureType.AV_PICTURE_TYPE_NONE;
+        frame->pts = NowMs(keyframe);
+        reconfigured = false;
+        if (keyframe && pendingKeyframes > 0) pendingKeyframes--;
+
+        ErrorChecks.ThrowIfFailed(ffmpeg.avcodec_send_frame(codecContext, frame), "avcodec_send_frame(libvpx)");
+        using var output = new System.IO.MemoryStream();
+        while (true)
+        {
+            int received = ffmpeg.avcodec_receive_packet(codecContext, packet);
+            if (received == ffmpeg.AVERROR(ffmpeg.EAGAIN) || received == ffmpeg.AVERROR_EOF) break;
+            ErrorChecks.ThrowIfFailed(received, "avcodec_receive_packet(libvpx)");
+            int quantizer = GetPacketQIndex(packet);
+            if (quantizer >= 0) PreferredSpeed = quantizer;
+            output.Write(new ReadOnlySpan<byte>(packet->data, packet->size));
+            ffmpeg.av_packet_unref(packet);
+        }
+        if (output.Length == 0) FrameDropCount++;
+        else if (keyframe) lastKeyframeTicks = now;
+        return output.ToArray();
+    }
+
+    /// <summary>
+    /// The requested size when one is set and it is a real reduction; a request within 2% of the
+    /// capture is declined and the capture size kept.
+    /// </summary>
+    private (int, int) ChooseEncodeSize(int width, int height)
+    {
+        ScalingDeclined = false;
+        if (requestedWidth <= 0 || requestedHeight <= 0 || requestedWidth >= width && requestedHeight >= height)
+            return (width, height);
+        int targetWidth = Math.Min(width, requestedWidth) & ~1;
+        int targetHeight = Math.Min(height, requestedHeight) & ~1;
+        if ((double)targetWidth * targetHeight >= 0.98 * width * height)
+        {
+            ScalingDeclined = true;
+            LogDeclinedResample(requestedWidth, requestedHeight, width, height);
+            return (width, height);
+        }
+        return (targetWidth, targetHeight);
+    }
+
+    /// <summary>The setting changes the open encoder takes without a rebuild.</summary>
+    private void ApplyInPlaceChanges()
+    {
+        if (targetBitrateKbps != appliedBitrateKbps && CanAdjustRuntimeRate) ApplyBitrateInPlace();
+        bool fpsChanged = _fps != appliedFps;
+        bool budgetChanged = keyframeBudget != appliedKeyframeBudget || keyframeBudgetRequested;
+        if ((fpsChanged || budgetChanged) && CanAdjustRuntimeRate)
+        {
+            keyframeBudgetRequested = false;
+            int intraRate = BandwidthEstimator.EstimateFromRate(targetBitrateKbps, _fps, keyframeBudget, expectedCompressionRatio);
+            // A rejected intra rate leaves runtime rate changes off, so the next change rebuilds.
+            if (!ApplyRateInPlace(intraRate, fpsChanged, budgetChanged)) runtimeRateDisabled = true;
+        }
+        if ((CpuUsed != appliedCpuUsed || RealtimeDeadline != appliedRealtime) && CanAdjustRuntimeSpeed) ApplySpeedInPlace();
+        if (EffectiveQmax != appliedQmax && !ShouldRebuildForQuantizer) ApplyQuantizerInPlace();
+    }
+
+    /// <summary>Resamples an I420 source of the given size into the frame through the scaler.</summary>
+    private void ScaleToFrame(byte* source, int width, int height)
+    {
+        int chromaWidth = width / 2;
+        int lumaSize = width * height;
+        byte*[] planes = { source, source + lumaSize, source + lumaSize + chromaWidth * (height / 2), null };
+        int[] strides = { width, chromaWidth, chromaWidth, 0 };
+        ffmpeg.sws_scale(scaler, planes, strides, 0, height, frame->data, frame->linesize);
+    }
 
     /// <summary>
     /// The source must be tightly packed I420 at the given size, with U and V each at half width
