@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using Microsoft.Extensions.Logging;
 using VeldeVia.Engine.Abstractions;
+using VeldeVia.Engine.Services;
 using VeldeVia.Shared.Helpers;
 
 namespace VeldeVia.Client.Recording;

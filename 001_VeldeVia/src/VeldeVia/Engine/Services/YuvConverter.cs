@@ -56,4 +56,30 @@ internal static class YuvConverter
         }
         return i420;
     }
+
+    /// <summary>
+    /// Converts I420 planes to top-down BGRA, the inverse of <see cref="BgraToI420"/>; each chroma
+    /// sample covers a 2x2 block of luma, and alpha is opaque.
+    /// </summary>
+    public static unsafe void ConvertI420ToBgra(byte* y, int yStride, byte* u, int uStride, byte* v, int vStride,
+        byte* dst, int dstStride, int width, int height)
+    {
+        for (int row = 0; row < height; row++)
+        {
+            byte* yRow = y + row * yStride;
+            byte* uRow = u + (row / 2) * uStride;
+            byte* vRow = v + (row / 2) * vStride;
+            byte* o = dst + row * dstStride;
+            for (int x = 0; x < width; x++, o += 4)
+            {
+                int luma = (yRow[x] << 8) + 128;
+                int d = uRow[x / 2] - 128;
+                int e = vRow[x / 2] - 128;
+                o[0] = (byte)Math.Clamp((luma + 454 * d) >> 8, 0, 255);
+                o[1] = (byte)Math.Clamp((luma - 88 * d - 183 * e) >> 8, 0, 255);
+                o[2] = (byte)Math.Clamp((luma + 359 * e) >> 8, 0, 255);
+                o[3] = 255;
+            }
+        }
+    }
 }
