@@ -246,6 +246,17 @@ namespace VeldeVia.Client
                 else _window.statusMessages.Error(text, hint);
             }
 
+            /// <summary>The host took the join and the video link is being set up (raised off the UI thread).</summary>
+            public void SignalSessionReady() =>
+                _window.Dispatcher.BeginInvoke(() => Progress($"Starting the video… (step 3 of {ConnectSteps})"));
+
+            /// <summary>The host must accept the viewer first (raised off the UI thread).</summary>
+            public void SignalPendingApproval() =>
+                _window.Dispatcher.BeginInvoke(() => Progress("Waiting for the host to accept the connection…"));
+
+            /// <summary>The video link is up, so the attempt has arrived.</summary>
+            public void SignalConnected() => End();
+
             /// <summary>
             /// Shows the last error on the tile again, if this feedback still owns the tile.
             /// </summary>

@@ -13,8 +13,38 @@ namespace VeldeVia.Client;
 
 public partial class MainWindow : Window
 {
+    private System.Windows.Threading.Dispatcher _dispatcher => Dispatcher;
+
+    private void AnnounceFirstRunTour() => new FirstRunTourScope { window = this }.ScheduleGuidedTour();
+
+    private sealed class ConnectScope
+    {
+        public MainWindow window;
+        public ConnectFeedback feedback;
+    }
+
+    /// <summary>One viewer connect attempt's state, shared by its join, session-end and ICE handlers.</summary>
+    private sealed class ConnectionScope
+    {
+        public ConnectScope connectScope;
+        public ViewerConnection connection;
+        public ViewerWindow viewerWindow;
+        public ISignalingClient viewerSignalingClient;
+        public string hostId;
+        public string viewerPassword;
+        public long? sinceWakeMs;
+        public int HostNotSharingPatienceMs;
+        public int hostNotSharingRetries;
+        public System.Diagnostics.Stopwatch hostNotSharingClock;
+        public bool refused;
+        public bool endPosted;
+    }
+
     private sealed partial class JoinRejectedScope
     {
+        public string reason;
+        public ConnectionScope scope;
+
         // The host keeps reporting "not sharing yet" while it starts up, so that rejection is
         // retried for a bounded time before the viewer gives up and closes.
         public async Task HandleRejection ()

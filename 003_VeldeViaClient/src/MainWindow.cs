@@ -7,12 +7,9 @@ using VeldeVia.Client.Controls;
 using VeldeVia.Client.Models;
 using VeldeVia.Client.Sessions;
 using VeldeVia.Client.Services;
-using VeldeVia.Client.WinForms;
 using VeldeVia.Engine;
 using VeldeVia.Engine.Abstractions;
 using VeldeVia.Shared.Models;
-using VeldeVia.Shared.Replay;
-using VeldeVia.Shared.Services;
 
 namespace VeldeVia.Client;
 
@@ -22,7 +19,7 @@ public partial class MainWindow
     /// Drives one viewer connect attempt from input to an opened viewer window. Every exit path
     /// turns the connect button back on, except the self-connect refusals.
     /// </summary>
-    private async Task ConnectToHostAsync(
+    private async Task ConnectViewerAsync(
         ConnectOrigin origin,
         string? tileHostId = null)
     {
@@ -33,6 +30,8 @@ public partial class MainWindow
         // Built before any check, so every early exit reports on the same surface.
         var feedback = new ConnectFeedback(this, origin, tileHostId);
         feedback.Begin();
+        // The attempt's state that the join, session-end and ICE handlers share.
+        var scope = new ConnectionScope { connectScope = new ConnectScope { window = this, feedback = feedback } };
 
         try
         {
@@ -167,17 +166,14 @@ public partial class MainWindow
                 // Handlers that must see the first events are attached before signaling starts.
                 // Join handlers are attached before JoinSessionAsync.
                 await viewerSignalingClient.StartAsync();
-                ShowConnectStep(feedback, 1, "Connected to the server", complete: true);
+                ShowConnectStep(feedback, 1, "Connected to the server", done: true);
                 _logger.LogInformation("Viewer: signaling server connected");
 
                 // Runs on a thread-pool thread, so showing the tray notification does not block
                 // the UI thread.
                 await Task.Run(() =>
                 {
-                    _trayAppController.ShowStartupNotification(
-                        LocalizationManager.GetString("Notify.Startup.Title"),
-                        string.Format(LocalizationManager.GetString("Notify.Startup.BodyViewer"),
-                            LocalizationManager.GetString("WindowTitle.Main")));
+                    _tray.ShowStartupNotification("VeldeVia", "Connecting to a remote computer from VeldeVia");
                 });
 
                 viewerSignalingClient.OnRejoinedAfterReconnect += rejoinedActualHostId =>
@@ -187,6 +183,7 @@ public partial class MainWindow
                         rejoinedActualHostId);
                 // The window may not exist yet when this fires. The null-conditional call then
                 // does nothing.
+                ViewerWindow? viewerWindow = null;
                 viewerSignalingClient.OnRouteChangedWhileSignalingAlive += () =>
                     _dispatcher.BeginInvoke(() => viewerWindow?.RequestHostConnectionRecover());
 
@@ -207,7 +204,6 @@ public partial class MainWindow
 
                 // Building and showing are timed separately. A combined time of 1000 ms or more is
                 // logged as a warning, for example 700 ms to build plus 400 ms to show.
-                ViewerWindow viewerWindow;
                 var viewerUi = UiActivity.Begin("building the viewer window");
                 try
                 {
@@ -225,11 +221,11 @@ public partial class MainWindow
                 long viewerBuiltMs = joinStopwatch.ElapsedMilliseconds;
                 viewerWindow.SignalingReachable = () => viewerSignalingClient?.IsConnected == true;
                 var connection = new ViewerConnection(viewerSignalingClient!, viewerWebRtcService, viewerWindow, hostId);
-                // Both flags are read and written only on the dispatcher. refused marks the join
+                // The scope's two flags are read and written only on the dispatcher. refused marks the join
                 // as failed for the settle check. endPosted makes sure the rejection error is
                 // shown at most once.
-                bool refused = false;
-                bool endPosted = false;
+                (scope.connection, scope.hostId, scope.viewerWindow) = (connection, hostId, viewerWindow);
+                (scope.viewerSignalingClient, scope.viewerPassword) = (viewerSignalingClient, viewerPassword);
 
                 viewerWindow.TerminalReason += (reason, silent) =>
                     _logger.LogInformation(
@@ -241,10 +237,9 @@ public partial class MainWindow
 
                 // Sleep-aware patience for the host-not-sharing recovery: a join
                 // straight after a wake gets more patience.
-                var sinceWakeMs = WakeOnLan.SinceWakeMs(hostId, Environment.TickCount64);
-                var HostNotSharingPatienceMs = WakeOnLan.NotSharingPatienceMs(sinceWakeMs);
-                var hostNotSharingRetries = 0;
-                var hostNotSharingClock = System.Diagnostics.Stopwatch.StartNew();
+                var sinceWakeMs = scope.sinceWakeMs = WakeOnLan.SinceWakeMs(hostId, Environment.TickCount64);
+                var HostNotSharingPatienceMs = scope.HostNotSharingPatienceMs = WakeOnLan.NotSharingPatienceMs(sinceWakeMs);
+                var hostNotSharingClock = scope.hostNotSharingClock = System.Diagnostics.Stopwatch.StartNew();
                 viewerSignalingClient.OnJoinPendingApproval += OnViewerJoinPendingApproval;
 
                 void OnViewerJoinPendingApproval(int repairRequiredMask)
@@ -262,18 +257,29 @@ public partial class MainWindow
                         "Join rejected for host {HostId} after {ElapsedMs} ms ({Retries} not-sharing retries, patience {PatienceMs} ms): {Reason}",
                         hostId,
                         hostNotSharingClock.ElapsedMilliseconds,
-                        hostNotSharingRetries,
+                        scope.hostNotSharingRetries,
                         HostNotSharingPatienceMs,
                         reason ?? "(no reason)");
+                    _dispatcher.BeginInvoke(() => new JoinRejectedScope { reason = reason, scope = scope }.HandleRejection());
+                }
+
+                void OnViewerIceStateChanged(RtcConnectionState state) => _dispatcher.BeginInvoke(() =>
+                {
+                    if (scope.connection != null)
+                        new ViewerStateScope { state = state, scope = scope }.HandleViewerStateUpdate();
+                });
+
+                void OnViewerIceLiveness(RtcConnectionState state)
+                {
+                    if (state is not (RtcConnectionState.Failed or RtcConnectionState.Disconnected))
+                        return;
                     _dispatcher.BeginInvoke(() =>
                     {
-                        // Set even when the error was already posted, so the settle check still
-                        // sees the refusal.
-                        refused = true;
-                        if (endPosted)
+                        // A refused join or a closed window already said what happened.
+                        if (scope.refused || !_viewerConnections.Connections.Contains(scope.connection))
                             return;
-                        endPosted = true;
-                        feedback.Error("Could not connect to that host", reason);
+                        statusMessages.Warning(ForHost(hostId, "The connection to the host was interrupted."),
+                            "If the picture stays frozen, close its window and connect again.");
                     });
                 }
 
@@ -286,15 +292,12 @@ public partial class MainWindow
                     {
                         // A remote end counts as refused here too. If it happens during the settle
                         // window, the host is not saved and the attempt is not reported as opened.
-                        refused = true;
+                        scope.refused = true;
                         _logger.LogWarning(
                             "Session with host {HostId} ended remotely ({Reason}) — no auto-reconnect",
                             hostId, reason);
                         viewerWindow?.ShowStream();
-                        statusMessages.Info(
-                            new TypedStatusMessageViewModel(TypedMessage.Create(
-                                _languageManager.GetString("Status.SessionEnded.Title"),
-                                _languageManager.GetString("Status.SessionEnded.Body"))),
+                        statusMessages.Info(ForHost(hostId, "Session ended"), "The host ended the session.",
                             timeout: TimeSpan.FromSeconds(20));
                     });
                 };
@@ -337,7 +340,7 @@ public partial class MainWindow
 
                 // Either a rejection or a window closed within the settle window means the join
                 // did not open. The recent host is not saved in that case.
-                if (refused || !_viewerConnections.Connections.Contains(connection))
+                if (scope.refused || !_viewerConnections.Connections.Contains(connection))
                 {
                     _logger.LogInformation(
                         "Viewer join to host {HostId} was refused or closed within {Ms} ms of the request - not saved to recent hosts, not reported as opened",
@@ -353,7 +356,7 @@ public partial class MainWindow
 
                 // While the host is not yet sharing, the feedback is left open without calling
                 // End.
-                if (hostNotSharingRetries > 0)
+                if (scope.hostNotSharingRetries > 0)
                 {
                     _logger.LogInformation(
                         "ViewerWindow for host {HostId} is open, waiting for the host to start sharing",
