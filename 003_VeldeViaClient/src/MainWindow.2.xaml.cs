@@ -1,16 +1,11 @@
 using Microsoft.Extensions.Logging;
-using VeldeVia.Client.Appearance;
 using VeldeVia.Client.Composition;
 using VeldeVia.Client.Controls;
 using VeldeVia.Client.Host;
 using VeldeVia.Client.Services;
 using VeldeVia.Client.Sessions;
 using VeldeVia.Client.Shell;
-using VeldeVia.Client.Support;
-using VeldeVia.Client.Controls.Notifications;
 using VeldeVia.Client.Views;
-using VeldeVia.Client.Views.Help;
-using VeldeVia.Client.ViewModels;
 using VeldeVia.Engine.Abstractions;
 using VeldeVia.Engine.Services;
 using VeldeVia.Engine.Sessions;

@@ -7,7 +7,6 @@ using System.Windows.Threading;
 using Microsoft.Extensions.Logging;
 using VeldeVia.Client.Controls;
 using VeldeVia.Client.Services;
-using VeldeVia.Client.ViewModels;
 using VeldeVia.Client.Views;
 using VeldeVia.Engine.Abstractions;
 using VeldeVia.Engine.HostSession;
