@@ -17,6 +17,16 @@ public partial class MainWindow : Window
 
     private void AnnounceFirstRunTour() => new FirstRunTourScope { window = this }.ScheduleGuidedTour();
 
+    /// <summary>
+    /// A viewer window closed (its connection has already left the list): the card takes a new connect,
+    /// and the service hears whether this app still views another computer.
+    /// </summary>
+    private void OnViewerWindowClosed()
+    {
+        connectCard.IsConnectEnabled = true;
+        ReportClientActivity();
+    }
+
     private sealed class ConnectScope
     {
         public MainWindow window;
