@@ -583,7 +583,7 @@ public partial class MainWindow
                     await Task.Delay(1200);                      // let "all set" be read before the app restarts
                     win.CloseForHandOver();
                     _isClosing = true;
-                    ((App)WpfApplication.Current).HandOverToMachineInstall(machine);
+                    ((App)WpfApplication.Current).HandOverToMachineInstall(machine, []);
                     // This return skips the hosting restart below, because the client is handing
                     // over.
                     return;

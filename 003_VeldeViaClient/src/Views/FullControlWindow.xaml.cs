@@ -76,7 +76,7 @@ public partial class FullControlWindow : Window
         progress.Value = 100;
     }
 
-    public void ShowFailure(string message, bool canRetry)
+    public void ShowFailure(string message, bool retryAllowed)
     {
         // Cleared so the user can close the window or retry once the install has stopped.
         _working = false;
@@ -89,7 +89,7 @@ public partial class FullControlWindow : Window
         btnClose.Visibility = Visibility.Visible;
         txtInstall.Text = "Try again";
         // On retry the button now reads "Try again" and raises InstallRequested again.
-        btnInstall.Visibility = canRetry ? Visibility.Visible : Visibility.Collapsed;
+        btnInstall.Visibility = retryAllowed ? Visibility.Visible : Visibility.Collapsed;
         Activate();
     }
 
