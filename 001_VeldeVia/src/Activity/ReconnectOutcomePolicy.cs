@@ -1355,13 +1355,17 @@ sealed class ConnectionTracker
             $"connect phases: gather={SinceStart(gatheredAt)} ice={SinceStart(iceSelectedAt)} dtls={Between(iceSelectedAt, finishedAt)} total={SinceStart(finishedAt)} pair={pair} kind={kind} answer={SinceStart(answerAt)} iceAfterAnswer={Between(answerAt, iceSelectedAt)}";
     }
 
+    /// <summary>ICE picked a pair but the transport never finished.</summary>
+    public bool IsDtlsStuck() => HasIceSelected && !IsFinished;
+
+    /// <summary>The path a later check found, in place of the pair recorded at connect.</summary>
+    public void SetPath(string remote, string local, bool relayed) =>
+        RecordPair(local, remote, relayed ? "relayed" : "direct");
+
     /// <summary>
     /// Sets finished without a finish stamp, so a later Finish returns null and dtls and total stay
     /// "-".
     /// </summary>
-    /// <summary>ICE picked a pair but the transport never finished.</summary>
-    public bool IsDtlsStuck() => HasIceSelected && !IsFinished;
-
     public void MarkFinished()
     {
         // Already completed: neither log nor claim the stall branch.

@@ -205,6 +205,18 @@ namespace AgentPipeClient
 		public static bool LaneYieldKeepsTier { get; private set; } = true;
 		public static bool RttSizedRepairHold { get; private set; } = true;
 		public static bool NackEveryHole { get; private set; } = true;
+		/// <summary>A sequence jump past the candidate timeout resets the viewer's loss state instead of being ignored.</summary>
+		public static bool TrackLargeGaps { get; private set; } = true;
+		/// <summary>The least time the viewer's reorder buffer waits for a late packet before asking again.</summary>
+		public static int NackGraceFloorMs { get; private set; } = 25;
+		/// <summary>The viewer keeps its decoded-frame mark on a keyframe request only while it has no answer outstanding.</summary>
+		public static bool BaselineKeyFramesEnabled { get; private set; } = true;
+		/// <summary>The viewer's frame assembler checks that each frame follows the one before it.</summary>
+		public static bool ai { get; private set; } = true;
+		/// <summary>The viewer skips rendering while its window is minimised.</summary>
+		public static bool WindowMinimised { get; private set; } = true;
+		/// <summary>The viewer's jitter buffer resynchronises after a long gap instead of waiting it out.</summary>
+		public static bool ReorderResyncEnabled { get; private set; } = true;
 		public static bool LaneUndeliveredThrottled { get; private set; } = true;
 		public static bool KeyFrameDeferralNotice { get; private set; } = true;
 		public static bool LaneShortRequestInterval { get; private set; } = true;

@@ -716,7 +716,7 @@ internal partial class WebRtcViewerService : VeldeVia.Engine.Abstractions.IWebRt
             {
                 return;
             }
-            if (gap >= CandidateTimeoutMs && !TuningDefaults.TrackLargeGaps())
+            if (gap >= CandidateTimeoutMs && !TuningDefaults.TrackLargeGaps)
             {
                 return;
             }

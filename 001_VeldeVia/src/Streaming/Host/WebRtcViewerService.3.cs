@@ -313,7 +313,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
         long requested = Interlocked.Exchange(ref lastSendTick, 0);
         long alreadyArrived = Interlocked.Exchange(ref lastAckTick, 0);
 
-        int floorMs = TuningDefaults.NackGraceFloorMs();
+        int floorMs = TuningDefaults.NackGraceFloorMs;
         // The current value is never below the configured floor, even if HoldCeiling was set
         // lower.
         int currentMs = Math.Max(buffer.HoldCeiling, floorMs);
@@ -460,7 +460,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
         if (requested)
         {
             lastActivityTick = nowMs;
-            if (SequenceCompare.IsNewerFlag(Volatile.Read(ref answerCount), TuningDefaults.BaselineKeyFramesEnabled()))
+            if (SequenceCompare.IsNewerFlag(Volatile.Read(ref answerCount), TuningDefaults.BaselineKeyFramesEnabled))
             {
                 Volatile.Write(ref lastDecodedFrame, Volatile.Read(ref lastFrameIndex));
             }

@@ -368,7 +368,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 			{
 				Owner.transportMonitor.MarkIceConnected();
 				PathInfo path = PathProber.Describe(Connection);
-				Owner.transportMonitor.RecordPair(path.Local(), path.Remote(), path.Kind());
+				Owner.transportMonitor.RecordPair(path.Local(), path.Remote(), path.Kind().ToString());
 				// ICE connected while the peer is not yet connected means DTLS is still pending,
 				// so tracing of the DTLS attach starts here.
 				if (Connection.connectionState != RTCPeerConnectionState.connected)

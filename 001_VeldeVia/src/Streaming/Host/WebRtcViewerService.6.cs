@@ -170,7 +170,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 			Interlocked.Exchange(ref lastAckTick, 0L);
 			ackTimeoutTick = 0L;
 			lossCount = 0;
-			assembler = new FrameAssembler(TuningDefaults.ai());
+			assembler = new FrameAssembler(TuningDefaults.ai);
 			bytesWindow = 0L;
 			lastPollCount = 0L;
 			lostPackets2 = 0L;

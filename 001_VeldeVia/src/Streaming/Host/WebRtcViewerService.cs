@@ -247,7 +247,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 
 	public void NoteRenderSkippedMinimised() => diagnosticLog.NoteRenderSkippedMinimised();
 
-	public bool SkipRenderWhileMinimised => TuningDefaults.WindowMinimised();
+	public bool SkipRenderWhileMinimised => TuningDefaults.WindowMinimised;
 
 	/// <summary>
 	/// Reading this property can trigger a path probe, subject to the 3000 ms throttle.
@@ -566,7 +566,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 			releasedFrames.Clear();
 			// The resync setting is read again for each packet, so a change takes effect without
 			// rebuilding the buffer.
-			jitter.ResyncEnabled = TuningDefaults.ReorderResyncEnabled();
+			jitter.ResyncEnabled = TuningDefaults.ReorderResyncEnabled;
 			jitter.Insert(rtp.Header.SequenceNumber,
 				new FramePacket(payload, rtp.Header.MarkerBit == 1, rtp.Header.Timestamp, false),
 				Environment.TickCount64,

@@ -30,7 +30,7 @@ internal sealed class RoundTripTracker
     private int unanswered;
     private int reported;
 
-    public bool TryBeginProbe(double nowMs, int queuedSends, out int probeId)
+    public bool TryBeginProbe(double nowMs, long queuedSends, out int probeId)
     {
         lock (sync)
         {
