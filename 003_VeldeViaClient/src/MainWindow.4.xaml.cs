@@ -681,7 +681,7 @@ public partial class MainWindow
                 Owner = this,
             };
         }
-        win.CheckComponentsRequested += () => _ = RunComponentCheckAsync(rerun: true);
+        win.CheckComponentsRequested += () => _ = RunComponentCheckAsync(interactive: true);
         win.EnableFullControlRequested += () => _ = EnableFullControlAsync("settings, unattended access");
         win.SettingsSaved += () =>
         {
