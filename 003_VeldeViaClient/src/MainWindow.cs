@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
 using Microsoft.Extensions.Logging;
-using VeldeVia.Client.Hosting;
 using VeldeVia.Client.Controls;
 using VeldeVia.Client.Models;
 using VeldeVia.Client.Sessions;
