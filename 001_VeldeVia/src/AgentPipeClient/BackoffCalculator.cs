@@ -1,27 +1,27 @@
-namespace AgentPipeClient;
-
-internal static class BackoffCalculator
+namespace AgentPipeClient
 {
-    /// <summary>A tuning profile's minor-change frame cap: a positive value is the cap, anything else turns it off.</summary>
-    public static int? ComputeWindowSize(int raw) => raw > 0 ? raw : null;
+	/// <summary>
+	/// Small decisions on how long to wait before the next encode or step.
+	/// </summary>
+	internal static class BackoffCalculator
+	{
+		/// <summary>
+		/// Turns a raw profile value into a window size: zero or less means off (null), anything
+		/// else is used as is.
+		/// </summary>
+		public static int? ComputeWindowSize(int raw)
+		{
+			return raw > 0 ? raw : null;
+		}
 
-    /// <summary>
-    /// A still screen may encode again once a frame interval at <paramref name="fps"/> has passed
-    /// since the last encode, or while local input came within that interval.
-    /// </summary>
-    public static bool IsThresholdMet(long sinceEncodeMs, long sinceInputMs, int fps)
-    {
-        long intervalMs = 1000L / Math.Max(1, fps);
-        return sinceEncodeMs >= intervalMs || sinceInputMs <= intervalMs;
-    }
-}
-
-internal static class BackoffRules
-{
-    /// <summary>While active, a retry delay never falls below the last one; a zero last delay leaves it as given.</summary>
-    public static long ExtendDelay(bool active, long delayMs, long lastMs)
-    {
-        if (!active || lastMs == 0L) return delayMs;
-        return Math.Max(delayMs, lastMs);
-    }
+		/// <summary>
+		/// True when both the last encode and the last local input are at least one frame interval
+		/// of the given rate behind. Elapsed times of long.MaxValue (never) always meet it.
+		/// </summary>
+		public static bool IsThresholdMet(long sinceEncodeMs, long sinceInputMs, int fps)
+		{
+			long intervalMs = 1000 / Math.Max(1, fps);
+			return sinceEncodeMs >= intervalMs && sinceInputMs >= intervalMs;
+		}
+	}
 }
