@@ -223,7 +223,7 @@ public partial class MainWindow
                     viewerUi.Dispose();
                 }
                 long viewerBuiltMs = joinStopwatch.ElapsedMilliseconds;
-                viewerWindow.SignalingReachable = () => viewerSignalingClient?.IsConnected == true;
+                viewerWindow.SignalingReachable = () => viewerSignalingClient?.IsHubConnected == true;
                 var connection = new ViewerConnection(viewerSignalingClient!, viewerWebRtcService, viewerWindow, hostId);
                 // Both flags are read and written only on the dispatcher. refused marks the join
                 // as failed for the settle check. endPosted makes sure the rejection error is

@@ -27,6 +27,7 @@ using VeldeVia.Shared.Configuration;
 using VeldeVia.Shared.Helpers;
 using VeldeVia.Shared.Control;
 using VeldeVia.Engine;
+using VeldeVia.Engine.HostSession;
 using VeldeVia.Engine.Models;
 using VeldeVia.Engine.Services;
 using VeldeVia.Engine.Sessions;

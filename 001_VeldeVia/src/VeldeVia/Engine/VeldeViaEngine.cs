@@ -1,6 +1,7 @@
 using AgentPipeClient;
 using Microsoft.Extensions.Logging;
 using VeldeVia.Engine.Abstractions;
+using VeldeVia.Engine.HostSession;
 using VeldeVia.Engine.Services;
 using VeldeVia.Engine.Sessions;
 using Signaling;

@@ -5,8 +5,8 @@ namespace VeldeVia.Engine.Sessions;
 /// </summary>
 public enum HostSessionPhase
 {
-ConnectingToServer,
-ServerConnected,
-CreatingSession,
-SessionCreated
+Connecting,
+Connected,
+Registering,
+Registered
 }
