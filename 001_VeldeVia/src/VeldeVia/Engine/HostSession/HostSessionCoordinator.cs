@@ -124,7 +124,7 @@ public sealed class HostSessionCoordinator
                 input.SetMonitor(settings.PreferredCaptureMonitor);
             var iceServers = await _environment.IceServers.GetIceServersAsync();
             var host = _host = new WebRtcHostService(signaling, capture, input, _environment.Settings, iceServers,
-                loggers.CreateLogger<WebRtcHostService>())
+                loggers.CreateLogger<WebRtcHostService>(), _environment.IceServers)
             {
                 SessionKeyboardInputEnabled = _keyboardEnabled,
                 SessionMouseInputEnabled = _mouseEnabled,
