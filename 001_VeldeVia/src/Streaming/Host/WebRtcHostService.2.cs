@@ -43,7 +43,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             if (viewer.IsCancelled)
             {
                 // Negative lane rates are clamped to zero so one lane cannot lower the send total.
-                laneKbps += Math.Max(0, GetLaneEncoder(viewer).LaneKbps());
+                laneKbps += Math.Max(0, LaneEncoderFor(viewer).LaneKbps());
                 laneViewers++;
             }
             else

@@ -144,7 +144,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                     if (control.Channel.IsOpen) SendHostStatus(control.Channel, control.Handlers.ViewerId);
                 }
                 control.Channel.Opened += control.SendRoster;
-                if (control.Channel.IsOpen) SendRoster(control.Channel);
+                if (control.Channel.IsOpen) SendRoster(control.Handlers.ViewerId, control.Handlers.Session, borrowState != null);
                 control.Channel.Opened += control.SendSnapshot;
                 if (control.Channel.IsOpen) SendSnapshot(control.Channel);
                 control.Channel.ControlReceived += control.DispatchControl;

@@ -778,7 +778,7 @@ namespace Streaming.Host
                 {
                     return frame;
                 }
-                init
+                set
                 {
                     frame = value;
                 }

@@ -394,7 +394,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                 // The 3 s wait lets addresses settle. A newer generation or a stopped capture
                 // makes this recheck stale, and it exits without touching the network key.
                 await Task.Delay(3000).ConfigureAwait(false);
-                if (Volatile.Read(ref Host.networkGeneration) != Generation || !Host.screenCapture.IsCapturing)
+                if (Volatile.Read(ref Host.ekk) != Generation || !Host.screenCapture.IsCapturing)
                     return;
                 Host.ApplyNetworkKey(NetworkProbe.IdentifyNetwork());
             }
@@ -492,7 +492,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                 // A relay-missing report goes out only when gathering completes and the tally
                 // returns Missing for this viewer.
                 if (Logger.LogGatheringOutcome(RelayRequired, "viewer " + ViewerId, Host.logger, Host.diagnostics) == IceGatherOutcome.Missing)
-                    Host.relayReporter.ReportRelayMissing("viewer " + ViewerId);
+                    Host.relayReporter?.ReportRelayMissing("viewer " + ViewerId);
             }
             Host.logger.LogInformation("Viewer {ViewerId} ICE gathering: {State}", ViewerId, state);
             Host.diagnostics.Note($"ice gathering: {state} (viewer {ViewerId})");

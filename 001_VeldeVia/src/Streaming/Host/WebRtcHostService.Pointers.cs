@@ -58,7 +58,7 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
             }
             this.BroadcastRoster(true);
             // The timer fires every 33 ms, about 30 ticks per second, starting after 33 ms.
-            pumpTimer = new System.Threading.Timer(new System.Threading.TimerCallback(this.OnFrameTick), null, 33, 33);
+            pumpTimer = new System.Threading.Timer(new System.Threading.TimerCallback(this.OnPointerTimer), null, 33, 33);
             logger.LogInformation("Shared pointers started for {Count} viewer(s): host hold {Hold} ms, viewer handoff {Handoff} ms, host pointer hidden after {IdleHide} ms without host mouse movement (0 = never)", viewers.Count, TuningDefaults.HostHoldMs(), TuningDefaults.ViewerHandoffMs(), TuningDefaults.HostIdleHideMs());
         }
     }
@@ -97,7 +97,7 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
                     if (handler != null)
                     {
                         System.Action<ViewerPointerUpdate> callback = handler;
-                        ViewerPointerUpdate hidden = shown; hidden.Visible = false; callback(hidden);
+                        ViewerPointerUpdate hidden = shown with { Visible = false }; callback(hidden);
                     }
                 }
                 catch
@@ -352,7 +352,7 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
                 {
                     if (handler != null)
                     {
-                        ViewerPointerUpdate hidden = removed; hidden.Visible = false; handler(hidden);
+                        ViewerPointerUpdate hidden = removed with { Visible = false }; handler(hidden);
                     }
                 }
                 catch

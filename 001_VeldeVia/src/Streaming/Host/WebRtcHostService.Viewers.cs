@@ -162,7 +162,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         /// </summary>
         internal void ApplyDefaults()
         {
-            Handlers.Host.SendSessionSetup(Channel, Handlers.Session, null, null);
+            Handlers.Host.SendViewerSettings(Channel, Handlers.Session, null, null);
         }
 
         internal void SendHostStatus()
@@ -172,7 +172,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
 
         internal void SendRoster()
         {
-            Handlers.Host.SendRoster(Channel);
+            Handlers.Host.SendRoster(Handlers.ViewerId, Handlers.Session, Handlers.Host.borrowState != null);
         }
 
         internal void SendSnapshot()

@@ -638,7 +638,7 @@ namespace Streaming.Host
             {
                 // Only sessions whose IsCancelled is true add budget. Negative budgets count as 0.
                 if (viewer.IsCancelled)
-                    total += Math.Max(0, GetViewerStats(viewer).BudgetKbps());
+                    total += Math.Max(0, LaneEncoderFor(viewer).LaneKbps());
             }
             return total;
         }

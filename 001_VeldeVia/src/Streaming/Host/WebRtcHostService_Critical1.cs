@@ -29,7 +29,7 @@ internal partial class WebRtcHostService
         if (string.IsNullOrEmpty(payloadJson)) return;
 
         TransportFeedbackDto? feedback;
-        try { feedback = JsonSerializer.Deserialize<TransportFeedbackDto>(payloadJson, JsonOptions()); }
+        try { feedback = JsonSerializer.Deserialize<TransportFeedbackDto>(payloadJson, GetJsonOptions()); }
         catch (JsonException) { return; }
 
         if (string.IsNullOrEmpty(feedback?.Twcc)) return;

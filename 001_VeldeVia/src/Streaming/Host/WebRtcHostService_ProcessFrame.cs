@@ -897,7 +897,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                 spreadMs > 0d ? DescribeLinks(viewers) : "",
                 askedBy != null ? ", asked by " + string.Join(" ", askedBy) : "",
                 rebuildCause != EncoderRebuildCause.None ? ", rebuilt for " + EncoderRebuildCauseNames.Describe(rebuildCause) : "",
-                BuildRateReport(ref frameState),
+                DescribeFrame(ref frameState),
                 " — ",
                 keyframeReason.Length == 0 ? "encoder decision" : keyframeReason));
             lastKeyframeSize = frameBytes;
@@ -913,7 +913,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             int packets = (frameBytes + 1150 - 1) / 1150;
             diagnostics.Note($"encoder emitted an unasked keyframe: {frameBytes / 1024}KB ({packets} packets), " +
                              $"{unaskedKeyframes} so far this session, {unaskedKeyframeBytes / 1024L}KB total, " +
-                             $"rebuild: {EncoderRebuildCauseNames.Describe(rebuildCause)}" + BuildRateReport(ref frameState));
+                             $"rebuild: {EncoderRebuildCauseNames.Describe(rebuildCause)}" + DescribeFrame(ref frameState));
         }
         // Any rebuild frame raises the input cap to at least 64 KiB and counts toward the step
         // count.
