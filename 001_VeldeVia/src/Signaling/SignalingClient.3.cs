@@ -172,8 +172,8 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
                 NotifyHostJoinBlocked(false);
                 await EnableViewerResumeAsync();
                 hostDisconnectedHandler?.Invoke("the host re-joined the session");
-                connectionState.SetPath("host-rejoin");
-                connectionState.Complete("signaling back");
+                connectionState.CompleteRecovery("host-rejoin");
+                connectionState.MarkRestored("signaling back");
                 TryResumeViewer("the host re-join was accepted");
                 return;
             }

@@ -289,12 +289,12 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             // both apply, it reads "{quality}@{PacketLoss}x{JitterMs}/{kbps}kbps".
             return $"{viewer.QualityLevel}@"
                 + (viewer.IsSending ? $"{viewer.PacketLoss}x{viewer.JitterMs}" : "pending")
-                + (viewer.GetMetrics().IsMeasured() ? $"/{viewer.GetMetrics().EstimatedKbps()}kbps" : "/unmeasured");
+                + (viewer.GetMetrics().IsMeasured() ? $"/{viewer.GetMetrics().EstimateKbps()}kbps" : "/unmeasured");
         }
 
         internal string DisplayIdOf(WebRtcSession viewer) => viewer.GetSessionKey();
 
-        internal int PaceStepOf(SendScheduler.SendSlot slot) => slot.Members();
+        internal int PaceStepOf(SendScheduler.SendSlot slot) => slot.Members;
 
         internal string MonitorNameOf(WebRtcSession viewer) => SendScheduler.NormalizeRemoteAddress(viewer.Codec);
 
@@ -342,7 +342,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             try
             {
                 string? networkKey = NetworkProbe.IdentifyNetwork();
-                int rememberedKbps = Network.RememberedUploadKbps(networkKey);
+                int rememberedKbps = Network.Lookup(networkKey);
                 bool remembered = false;
                 int startKbps;
                 // The seed is applied only when this network has a remembered rate above zero and
@@ -415,7 +415,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         /// Freshness is checked against the current UTC time, so the answer can change between
         /// calls for the same key.
         /// </summary>
-        internal bool IsWithinWindow() => Network.IsFresh(NetworkKey, TimeoutMs, DateTime.UtcNow);
+        internal bool IsWithinWindow() => Network.Save(NetworkKey, TimeoutMs, DateTime.UtcNow);
     }
 
     private sealed class FeedbackContext
@@ -504,7 +504,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             {
                 Tracker.MarkIceConnected();
                 PathInfo path = PathProber.Probe(PeerConnection);
-                Tracker.RecordPath(path.LocalKind(), path.Remote(), path.RemoteKind());
+                Tracker.RecordPair(path.LocalKind(), path.Remote(), path.RemoteKind());
                 // The DTLS attach starts only if ICE connected before the peer connection did.
                 // Otherwise there is nothing left to trace.
                 if (PeerConnection.connectionState != RTCPeerConnectionState.connected)
@@ -596,7 +596,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                         SipLogCapture.FlushDropNotice(ConnectStartTicks);
                         Tracer.Detach();
                         Host.logger.LogInformation("Viewer {ViewerId} {Trace}", ViewerId, Tracer.FormatStatistics("connected"));
-                        string? phases = Tracker.DescribePhases();
+                        string? phases = Tracker.Summarize();
                         if (phases != null)
                         {
                             Host.logger.LogInformation("Viewer {ViewerId} {Phases}", ViewerId, phases);
@@ -625,7 +625,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                         SipLogCapture.FlushDropNotice(ConnectStartTicks);
                         // The stall report is built only for peers that never reached connected. A
                         // peer that dropped after a working session closes without it.
-                        if (!Tracker.HasConnected())
+                        if (!Tracker.HasIceSelected)
                         {
                             string stall = Tracker.DescribeStall(
                                 state.ToString(),

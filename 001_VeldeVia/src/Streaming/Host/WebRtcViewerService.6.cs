@@ -110,13 +110,13 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 		relayOnly = flag;
 		localDescSet = false;
 		peerConnection = context.Connection;
-		nackScheduler.b();
+		nackScheduler.CompleteRestart();
 		inboundBytesBaseline = Environment.TickCount64;
 		negotiationStarted = false;
 		// Bumping the generation makes offers and callbacks from the previous peer recognisably
 		// stale.
 		offerGeneration++;
-		transportMonitor.A();
+		transportMonitor.Start();
 		context.ConnectedAt = SipLogCapture.BeginConnectAttempt();
 		context.StallTrace = MediaPathMonitor.Create(context.Connection);
 		sampleWindow = context.StallTrace;
