@@ -21,7 +21,7 @@ namespace Codec;
 ///
 /// Selection is by presence, not by config flag.
 /// </summary>
-internal sealed class VideoEncoderFacade : IDisposable
+internal sealed partial class VideoEncoderFacade : IDisposable
 {
     /// <summary>
     /// Chosen once in the constructor and never swapped, so every call on this facade goes to the

@@ -130,7 +130,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         int targetKbps;
         lock (encoderLock)
         {
-            targetKbps = ceiling.TargetBitrateKbps();
+            targetKbps = ceiling.TargetBitrateKbps;
         }
 
         // Example: target 2000kbps, 3 upload viewers and lanes at 500kbps give 6500kbps sent.
@@ -614,7 +614,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         int targetKbps;
         lock (encoderLock)
         {
-            targetKbps = ceiling.TargetBitrateKbps();
+            targetKbps = ceiling.TargetBitrateKbps;
         }
 
         int sentKbps = targetKbps * viewerCount + budgetKbps;
@@ -671,7 +671,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
 
         // Layers only apply with speed 2 or more, two or more temporal layers, and a slowest known
         // link below the stream rate; links at 0 are unknown and ignored.
-        bool layered = ceiling.Speed() >= 2 && TuningDefaults.TemporalLayers >= 2 && slowestKbps > 0 && streamKbps > slowestKbps;
+        bool layered = ceiling.Speed >= 2 && TuningDefaults.TemporalLayers >= 2 && slowestKbps > 0 && streamKbps > slowestKbps;
         for (int i = 0; i < named.Length; i++)
         {
             string viewerId = named[i].Key;

@@ -719,7 +719,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         {
             // A zero escalated budget means no escalation is active, so the current buffer size is
             // the starting point.
-            budget = escalatedBudget != 0 ? escalatedBudget : ceiling.BufferSize();
+            budget = escalatedBudget != 0 ? escalatedBudget : ceiling.BufferSize;
             int target = BufferRules.ShrinkTarget(budget, failedBytes, escalationStep);
             if (lone)
             {
@@ -895,7 +895,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         bool predatesStep = false;
         lock (escalationLock)
         {
-            budget = escalatedBudget != 0 ? escalatedBudget : ceiling.BufferSize();
+            budget = escalatedBudget != 0 ? escalatedBudget : ceiling.BufferSize;
             step = escalationStep;
             if (TuningDefaults.StepRequiresSentKeyframe() &&
                 BufferRules.ShouldHold(escalationStep, Volatile.Read(ref keyframesSentSinceStep)))

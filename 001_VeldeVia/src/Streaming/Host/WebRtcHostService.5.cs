@@ -356,7 +356,7 @@ namespace Streaming.Host
             string wantedHigh = (ena.HighCount() > 0) ? $", wantedHigh {FormatNumber(ena.AverageHigh(), "F2")}x(max {FormatNumber(ena.HighMax(), "F2")}x)" : "";
             string notSampled = frame.IsKeyFrame ? "" : ", NOT SAMPLED";
             string interFrame = frame.IsDirty ? "" : ", BITSTREAM SAYS INTER-FRAME";
-            string ownCeiling = (!frame.IsDirty || eft.DroppedFrames() <= 0) ? "" : $", ownCeiling q{eft.DroppedFrames()}";
+            string ownCeiling = (!frame.IsDirty || eft.DroppedFrames <= 0) ? "" : $", ownCeiling q{eft.DroppedFrames}";
             // The closing parenthesis goes after the optional wanted parts so it closes the
             // overshoot group that was opened in the summary.
             return string.Concat(new string[] { summary, wantedLow, wantedHigh, ")", notSampled, interFrame, ownCeiling });

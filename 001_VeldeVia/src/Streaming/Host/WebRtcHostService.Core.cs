@@ -728,7 +728,7 @@ internal partial class WebRtcHostService
     private int CurrentConfiguredBitrate()
     {
         lock (encoderLock)
-            return disposed ? 0 : ceiling.TargetBitrateKbps();
+            return disposed ? 0 : ceiling.TargetBitrateKbps;
     }
 
     private bool IsBitrateHeld()
@@ -746,24 +746,29 @@ internal partial class WebRtcHostService
 
     private bool IsSpeedPinned() => speedFirst;
 
-    private bool IsHighMotion() => encodeLimiter.IsScrolling();
+    private bool IsHighMotion() => encodeLimiter.IsScrolling;
 
     private bool IsLowPowerActive() => lowPowerMode || (onBattery && batterySaverOn);
 
     /// <summary>Temporal layers and the realtime deadline for the encoder: realtime while still speed is on.</summary>
-    private (int, bool) SpeedProfile => (Math.Clamp(TuningDefaults.TemporalLayers(), 1, 2), clock.IsActive());
+    private (int, bool) SpeedProfile => (Math.Clamp(TuningDefaults.TemporalLayers, 1, 2), clock.IsActive());
 
     private static string DescribeSpeed((int, bool) speed)
         => $"{speed.Item1} temporal layer(s), {(speed.Item2 ? "realtime" : "good")} deadline";
 
-    private static string DescribeEncoderLevel(EncoderLevel level) => level.ToString();
+    private static string DescribeEncoderLevel(int level) => level switch
+    {
+        0 => "full size",
+        1 => "downscaled",
+        _ => "downscaled aggressively",
+    };
 
     private void ApplySpeedFirst()
     {
         lock (encoderLock)
         {
             if (!disposed)
-                ceiling.Speed(5);
+                ceiling.Profile = 5;
         }
         diagnostics.Note("motion: speed first - cpu-used 5 at full resolution (3.8.7)");
     }
@@ -870,7 +875,7 @@ internal partial class WebRtcHostService
     private static string DescribeLinks(WebRtcSession[] sessions)
         => ", links " + string.Join("/", sessions.Select(viewer => GetTargetBitrate(viewer) + "kbps"));
 
-    private bool RecoveryAvailable() => TuningDefaults.GoldenRecovery() && goldenSlots.Any(slot => slot.Tick != 0);
+    private bool RecoveryAvailable() => TuningDefaults.GoldenRecovery && goldenSlots.Any(slot => slot.Tick != 0);
 
     /// <summary>The stored reference every recovering viewer still holds, or -1.</summary>
     private int FindRecoverySlot(List<WebRtcSession> recovering)

@@ -394,9 +394,9 @@ namespace Streaming.Host
             {
                 // Overload forces speed 2 before the target is worked out, so fastSpeed already
                 // reflects it.
-                if (overloaded && !disposed && ceiling.Speed() < 2)
-                    ceiling.Speed(2);
-                fastSpeed = ceiling.Speed() >= 2;
+                if (overloaded && !disposed && ceiling.Speed < 2)
+                    ceiling.Speed = 2;
+                fastSpeed = ceiling.Speed >= 2;
             }
             bool useEstimate = TuningDefaults.BoostMode() >= 2
                 && (overloaded
@@ -455,7 +455,7 @@ namespace Streaming.Host
             bool limitedByUpload = !TuningDefaults.UseRateCalculator() && target < beforeUploadCap;
             bool limitedByShare = TuningDefaults.UseRateCalculator() && target < beforeUploadCap;
 
-            int fps = ceiling.ThreadCount();
+            int fps = ceiling.ThreadCount;
             int beforeFrameCap = target;
             if (!TuningDefaults.FrameSizeCeilingDisabled())
                 target = FrameBudget.CapWidth(target, GetModeBitrateKbps(settingsService.Current.Mode), fps);
@@ -474,7 +474,7 @@ namespace Streaming.Host
                 // between the steps.
                 if (disposed)
                     return;
-                current = ceiling.TargetBitrateKbps();
+                current = ceiling.TargetBitrateKbps;
             }
             // When the target is unchanged, the per-viewer rates are still published so viewers
             // see their current figures.
@@ -497,7 +497,7 @@ namespace Streaming.Host
 
             bool stalled;
             lock (encoderLock)
-                stalled = !disposed && ceiling.IsStalled();
+                stalled = !disposed && ceiling.IsStalled;
 
             long adjustTick = Environment.TickCount64;
             // In per-viewer mode with a stalled encoder, RateStepper limits steps by time since
@@ -518,15 +518,15 @@ namespace Streaming.Host
             {
                 if (disposed)
                     return;
-                ceiling.TargetBitrateKbps(target);
+                ceiling.TargetBitrateKbps = target;
                 // hostHoldSinceTick marks when speed 2 was entered, and it is cleared on dropping
                 // to speed 1. CanRecover uses it as time spent held.
                 int speed = overloaded || (useEstimate && lowest != int.MaxValue && (target > lowest || fastSpeed)) ? 2 : 1;
-                if (speed >= 2 && ceiling.Speed() < 2)
+                if (speed >= 2 && ceiling.Speed < 2)
                     hostHoldSinceTick = now;
                 else if (speed < 2)
                     hostHoldSinceTick = 0L;
-                ceiling.Speed(speed);
+                ceiling.Speed = speed;
             }
             PublishViewerRates(named, rates, target);
 

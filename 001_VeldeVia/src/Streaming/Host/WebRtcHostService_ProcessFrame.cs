@@ -837,7 +837,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             if (change.HasValue)
             {
                 var applied = change.GetValueOrDefault();
-                ceiling.TargetBitrateKbps(throttle.ScaleToLevel(Vp8Encoder.QuantizerRange.Item2));
+                ceiling.TargetBitrateKbps = throttle.ScaleToLevel(Vp8Encoder.QuantizerRange.Item2);
                 string note = applied.ToCeiling <= applied.FromCeiling
                     ? $"shared ceiling q{applied.FromCeiling} → q{applied.ToCeiling}: {applied.Reason}, {applied.Viewers} viewers (3.7.0 B154)"
                     : $"shared ceiling q{applied.FromCeiling} → q{applied.ToCeiling}: {applied.Viewers} viewers, " +
