@@ -1,4 +1,5 @@
 using VeldeVia.Engine.Abstractions;
+using VeldeVia.Engine.Services;
 
 namespace Codec;
 
@@ -57,6 +58,8 @@ internal sealed partial class VideoEncoderFacade
     public bool UsesExternalClock() => IsPaused;
 
     public void SetLastPresentationTicks(long ticks) => SetFrameTimestamp(ticks);
+
+    public void SetRequestedSize(int width, int height) => NotifyViewportSize(width, height);
 
     public byte[] Encode(int width, int height, byte[] data, VideoPixelFormat format) => EncodeFrame(width, height, data, format);
 

@@ -58,6 +58,7 @@ internal sealed class CaptureDiagnostics : IDisposable
 
     // Lines written as they happen.
     public void Note(string text) => Write(text);
+    public void AddNote(string text) => Write(text);
     public void Append(string text) => Write(text);
     public void Log(string text) => Write(text);
     public void Info(string text) => Write(text);
@@ -121,6 +122,8 @@ internal sealed class CaptureDiagnostics : IDisposable
     public void RecordLatePackets(long packets) => Figure("latePackets", packets);
     public void RecordRtpHandling(double ms) => Figure("rtpHandlingMs", ms);
     public void RecordRepairSend(string viewerId, double ms) => Figure("repairSendMs", ms);
+    public void RecordSendTime(string viewerId, double ms) => Figure("sendMs", ms);
+    public void RecordProtectTime(double protectMs, double sendMs) => Figure("srtpProtectMs", protectMs);
     public void RecordFrameInterval(long sinceEncode, double sinceEncodeMs, bool byClock) => Figure(byClock ? "frameIntervalMs.clock" : "frameIntervalMs.tick", sinceEncodeMs);
     public void NoteFrame(double decodeMs, double convertMs, double renderMs) { Figure("decodeMs", decodeMs); Figure("convertMs", convertMs); Figure("renderMs", renderMs); }
     public void RecordEncodeTimes(double kernelMs, double userMs, double resizeMs) { Figure("encodeKernelMs", kernelMs); Figure("encodeUserMs", userMs); Figure("resizeMs", resizeMs); }

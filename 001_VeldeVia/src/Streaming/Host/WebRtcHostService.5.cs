@@ -347,13 +347,13 @@ namespace Streaming.Host
             string summary = $" | q={frame.State}, fill {FormatNumber(fill, "F2")}x of intent {FormatNumber(frame.TimeStamp / 1024.0, "F0")}KB"
                 + $" (= cap {frame.ByteCount / 1024}KB x{FormatNumber(frame.Duration, "F2")})"
                 + $", budget {frame.Width / 1024}KB, {frame.Stride}kbps @ {frame.Height}fps"
-                + $", maxIntraRate {frame.Bitrate}%, rcBufferModel {FormatNumber(emz.Fullness() * 100.0, "F0")}% ({FormatNumber(frame.Scale / 8.0 / 1024.0, "F0")}KB avail)"
-                + $", overshoot {FormatNumber(ena.CurrentRatio(), "F2")}x from {ena.SampleCount()} ({ena.SkippedHigh()} at qmax, {ena.SkippedInvalid()} unreadable"
-                + $", {ena.LowCount()} pinnedLow, {ena.HighCount()} pinnedHigh";
+                + $", maxIntraRate {frame.Bitrate}%, rcBufferModel {FormatNumber(emz.Scale(frame.Stride, System.Environment.TickCount64) * 100.0, "F0")}% ({FormatNumber(frame.Scale / 8.0 / 1024.0, "F0")}KB avail)"
+                + $", overshoot {FormatNumber(ena.CurrentRatio, "F2")}x from {ena.SampleCount} ({ena.SkippedHigh} at qmax, {ena.SkippedInvalid} unreadable"
+                + $", {ena.LowCount} pinnedLow, {ena.HighCount} pinnedHigh";
             // The wanted-low and wanted-high parts are added only when samples exist, so their
             // averages are never printed from an empty set.
-            string wantedLow = (ena.LowCount() > 0) ? $", wantedLow {FormatNumber(ena.AverageLow(), "F2")}x(min {FormatNumber(ena.LowMin(), "F2")}x)" : "";
-            string wantedHigh = (ena.HighCount() > 0) ? $", wantedHigh {FormatNumber(ena.AverageHigh(), "F2")}x(max {FormatNumber(ena.HighMax(), "F2")}x)" : "";
+            string wantedLow = (ena.LowCount > 0) ? $", wantedLow {FormatNumber(ena.AverageLow, "F2")}x(min {FormatNumber(ena.LowMin, "F2")}x)" : "";
+            string wantedHigh = (ena.HighCount > 0) ? $", wantedHigh {FormatNumber(ena.AverageHigh, "F2")}x(max {FormatNumber(ena.HighMax, "F2")}x)" : "";
             string notSampled = frame.IsKeyFrame ? "" : ", NOT SAMPLED";
             string interFrame = frame.IsDirty ? "" : ", BITSTREAM SAYS INTER-FRAME";
             string ownCeiling = (!frame.IsDirty || eft.DroppedFrames <= 0) ? "" : $", ownCeiling q{eft.DroppedFrames}";
@@ -682,7 +682,7 @@ namespace Streaming.Host
             /// <summary>
             /// Starts as an empty array so readers never see null before the first payload is set.
             /// </summary>
-            public byte[] payload = System.Array.Empty<byte>();
+            public byte[] FrameCopy = System.Array.Empty<byte>();
 
             private readonly EncoderSession gate = new EncoderSession(1);
 

@@ -396,7 +396,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                 await Task.Delay(3000).ConfigureAwait(false);
                 if (Volatile.Read(ref Host.ekk) != Generation || !Host.screenCapture.IsCapturing)
                     return;
-                Host.ApplyNetworkKey(NetworkProbe.IdentifyNetwork());
+                Host.SwitchNetwork(NetworkProbe.IdentifyNetwork());
             }
             catch (Exception ex)
             {

@@ -41,7 +41,7 @@ internal partial class WebRtcHostService
     private readonly SettingsService settingsService;
     private readonly IceServerProvider? relayReporter;
     private readonly VideoEncoderFacade ceiling;
-    private readonly PacedSendQueue pacedSendQueue;
+    private readonly WorkerQueue<LaneState> pacedSendQueue;
     private readonly SendPump repairLedger;
     private readonly SendLane[] sendLanes;
 
@@ -56,7 +56,7 @@ internal partial class WebRtcHostService
     private VideoEncoderFacade eft => ceiling;
     private object efu => encoderLock;
     private bool efv { get => disposed; set => disposed = value; }
-    private SendPump egu => repairLedger;
+    private WorkerQueue<LaneState> egu => pacedSendQueue;
     private SendLane[] egw => sendLanes;
     private CaptureDiagnostics eig => diagnostics;
     private Channel<InputEventDto> elo => injectionQueue;
@@ -67,7 +67,7 @@ internal partial class WebRtcHostService
     private int startUploadKbps { get => eju; set => eju = value; }
 
     private volatile bool disposed;
-    private ViewingQualityLevel egh;
+    private int egh;
 
     private Action? viewerConnected;
     private Action<int>? activeViewerCountChanged;
@@ -267,7 +267,7 @@ internal partial class WebRtcHostService
         sinkLock = new object();
 
         ceiling = new VideoEncoderFacade(logger);
-        pacedSendQueue = new PacedSendQueue();
+        pacedSendQueue = new WorkerQueue<LaneState>("VeldeVia paced send", SendQueuedFrame, OnViewerSendError);
         repairLedger = new SendPump(SendPacedChunk, OnPacedFrameAbandoned, OnPacedSendError) { Filter = SendRtpPacket };
         sendLanes = new[]
         {
@@ -692,7 +692,7 @@ internal partial class WebRtcHostService
     private void StopBackgroundTasks()
     {
         repairLedger.Stop();
-        pacedSendQueue.Shutdown();
+        pacedSendQueue.Dispose();
     }
 
     private void StopTimers() => repairLedger.Dispose();
@@ -723,7 +723,12 @@ internal partial class WebRtcHostService
         emk = frameRateCeiling;
     }
 
-    private void RecordEncodedBytes(int bytes) => frameQueue.Record(bytes);
+    /// <summary>Counts the main stream's encoded bytes and the packets they take.</summary>
+    private void RecordEncodedBytes(int bytes)
+    {
+        byteCounts[0] += bytes;
+        packetCounts[0] += (uint)((bytes + 1149) / 1150);
+    }
 
     private int CurrentConfiguredBitrate()
     {
@@ -814,10 +819,11 @@ internal partial class WebRtcHostService
     /// </summary>
     private bool IsUnchangedFrame(CapturedFrame frame)
     {
-        if (frame.IsRepeat)
-            return true;
         byte[] data = frame.Data;
-        if (frameBuffer != null && frameBufferLength == data.Length && data.AsSpan().SequenceEqual(frameBuffer.AsSpan(0, frameBufferLength)))
+        bool unchanged = frame.IsRepeat
+            || (frameBuffer != null && frameBufferLength == data.Length && data.AsSpan().SequenceEqual(frameBuffer.AsSpan(0, frameBufferLength)));
+        qualityProbe.Record(unchanged);
+        if (unchanged)
             return true;
         if (frameBuffer == null || frameBuffer.Length < data.Length)
             frameBuffer = new byte[data.Length];
@@ -956,8 +962,12 @@ internal partial class WebRtcHostService
         return true;
     }
 
-    /// <summary>The main stream is sent inline here; the lanes carry only isolated viewers.</summary>
-    private bool TrySubmitToLanes(LaneState state) => false;
+    /// <summary>Hands a frame to the paced sender's thread; false when its queue is full or closed.</summary>
+    private bool TrySubmitToLanes(LaneState state) => pacedSendQueue.TryEnqueue(state);
+
+    private void SendQueuedFrame(LaneState state, PrecisionWaiter waiter, WaitHandle stop)
+        => SendFrameToViewers(state.GetViewers(), state.GetFrame(), state.GetTimestamp(), state.GetTemporalLayer(), state.GetPaced(),
+            state.GetSpreadFactor(), state.GetTargetKbps(), waiter, stop, 0);
 
     /// <summary>
     /// Splits an encoded VP8 frame into RTP packets of at most 1150 bytes behind a one-byte VP8

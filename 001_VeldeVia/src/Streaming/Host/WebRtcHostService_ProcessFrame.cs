@@ -584,7 +584,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         if (frameState.FrameBytes == null || frameState.FrameBytes.Length == 0) return;
 
         int frameBytes = frameState.FrameBytes.Length;
-        frameQueue.Record(tick, frameBytes);
+        frameQueue.AddSample(tick, frameBytes);
         lastQuantizer = quantizer;
         if (!ceiling.ShouldRebuildForQuantizer()) encodeLimiter.UpdateSmoothing(quantizer);
         lastFrameBits = frameBytes * 8L;
@@ -989,6 +989,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         if (pacedSendQueue.LowWater >= 2)
         {
             int dropped = pacedSendQueue.HighWater + 1;
+            pacedSendQueue.Resync(0);
             backlogKeyframePending = true;
             diagnostics.RecordBacklogAge(backlogAgeMs);
             diagnostics.RecordTimings(-1d, -1d, sendWatch.Elapsed.TotalMilliseconds, -1d, -1d);

@@ -8,7 +8,7 @@ namespace Streaming.Host;
 /// together with the thread's precision waiter and the queue's stop handle for paced work.
 /// Handler exceptions go to the error callback and the thread carries on.
 /// </summary>
-internal sealed class WorkerQueue<T> : IDisposable
+internal sealed partial class WorkerQueue<T> : IDisposable
 {
     private const int Capacity = 2;
 
