@@ -413,9 +413,9 @@ internal partial class WebRtcHostService
         {
             if (disposed)
                 return;
+            bool first = viewers.IsEmpty;
             if (viewers.TryGetValue(viewerId, out WebRtcSession? previous))
                 ReplaceViewerPeer(viewerId, previous);
-            bool first = viewers.IsEmpty;
             WebRtcSession session = CreateViewerSession(viewerId);
             session.SetStartedAt(DateTime.UtcNow);
             viewers[viewerId] = session;
@@ -550,8 +550,11 @@ internal partial class WebRtcHostService
                 debugLogger.LogInformation("Viewer {ViewerId} asked for {Type}: not offered by this host", viewerId, input.EventType);
                 return;
         }
+        // With shared pointers on, pointer input goes through the coordinator that shares the
+        // cursor; keys go straight to the desktop.
         PointerCoordinator? coordinator = borrowState;
-        if (coordinator != null)
+        bool pointer = input.EventType is InputEventType.MouseMove or InputEventType.MouseDown or InputEventType.MouseUp or InputEventType.MouseWheel;
+        if (coordinator != null && pointer)
             ApplyInput(coordinator, input, viewerId, session, true);
         else
             EnqueueInjection(input);
