@@ -584,7 +584,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         if (frameState.FrameBytes == null || frameState.FrameBytes.Length == 0) return;
 
         int frameBytes = frameState.FrameBytes.Length;
-        frameQueue.Record(tick, frameBytes);
+        frameQueue.AddSample(tick, frameBytes);
         lastQuantizer = quantizer;
         if (!ceiling.ShouldRebuildForQuantizer()) encodeLimiter.UpdateSmoothing(quantizer);
         lastFrameBits = frameBytes * 8L;
@@ -837,7 +837,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             if (change.HasValue)
             {
                 var applied = change.GetValueOrDefault();
-                ceiling.TargetBitrateKbps(throttle.ScaleToLevel(Vp8Encoder.QuantizerRange.Item2));
+                ceiling.TargetBitrateKbps = throttle.ScaleToLevel(Vp8Encoder.QuantizerRange.Item2);
                 string note = applied.ToCeiling <= applied.FromCeiling
                     ? $"shared ceiling q{applied.FromCeiling} → q{applied.ToCeiling}: {applied.Reason}, {applied.Viewers} viewers (3.7.0 B154)"
                     : $"shared ceiling q{applied.FromCeiling} → q{applied.ToCeiling}: {applied.Viewers} viewers, " +
@@ -897,7 +897,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                 spreadMs > 0d ? DescribeLinks(viewers) : "",
                 askedBy != null ? ", asked by " + string.Join(" ", askedBy) : "",
                 rebuildCause != EncoderRebuildCause.None ? ", rebuilt for " + EncoderRebuildCauseNames.Describe(rebuildCause) : "",
-                BuildRateReport(ref frameState),
+                DescribeFrame(ref frameState),
                 " — ",
                 keyframeReason.Length == 0 ? "encoder decision" : keyframeReason));
             lastKeyframeSize = frameBytes;
@@ -913,7 +913,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             int packets = (frameBytes + 1150 - 1) / 1150;
             diagnostics.Note($"encoder emitted an unasked keyframe: {frameBytes / 1024}KB ({packets} packets), " +
                              $"{unaskedKeyframes} so far this session, {unaskedKeyframeBytes / 1024L}KB total, " +
-                             $"rebuild: {EncoderRebuildCauseNames.Describe(rebuildCause)}" + BuildRateReport(ref frameState));
+                             $"rebuild: {EncoderRebuildCauseNames.Describe(rebuildCause)}" + DescribeFrame(ref frameState));
         }
         // Any rebuild frame raises the input cap to at least 64 KiB and counts toward the step
         // count.
@@ -989,6 +989,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         if (pacedSendQueue.LowWater >= 2)
         {
             int dropped = pacedSendQueue.HighWater + 1;
+            pacedSendQueue.Resync(0);
             backlogKeyframePending = true;
             diagnostics.RecordBacklogAge(backlogAgeMs);
             diagnostics.RecordTimings(-1d, -1d, sendWatch.Elapsed.TotalMilliseconds, -1d, -1d);
