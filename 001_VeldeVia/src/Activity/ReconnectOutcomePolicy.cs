@@ -870,7 +870,7 @@ sealed class JoinTracker
         new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.Ordinal);
 
     /// <summary>The original id behind an alias, or the id itself when it is none.</summary>
-    public string Canonicalize(string alias)
+    public string ResolveAlias(string alias)
     {
         lock (sync)
         {
@@ -879,7 +879,7 @@ sealed class JoinTracker
     }
 
     /// <summary>The current alias of an original id, or the id itself when it has none.</summary>
-    public string ResolveConnectionId(string original)
+    public string ResolveReverseAlias(string original)
     {
         lock (sync)
         {
@@ -914,7 +914,7 @@ sealed class JoinTracker
         }
     }
 
-    public void Forget(string id)
+    public void RemoveAlias(string id)
     {
         lock (sync)
         {
@@ -1026,7 +1026,7 @@ sealed class ConnectionStateTracker
     /// Starts a recovery episode, or records the trigger as a step when one is
     /// already running inside the recovery window.
     /// </summary>
-    public void MarkLost(string trigger)
+    public void Begin(string trigger)
     {
         long startedAt;
 
@@ -1068,7 +1068,7 @@ sealed class ConnectionStateTracker
         completedHandlers?.Invoke(startedAt);
     }
 
-    public void Note(
+    public void RecordStep(
         string step)
     {
         long elapsed;
@@ -1115,7 +1115,7 @@ sealed class ConnectionStateTracker
         }
     }
 
-    public string CompleteRecovery(
+    public string Complete(
         string outcome)
     {
         string summary;
@@ -1155,7 +1155,7 @@ sealed class ConnectionStateTracker
         return summary;
     }
 
-    public void Expire(
+    public void Fail(
         string why)
     {
         string trigger;
@@ -1198,21 +1198,6 @@ sealed class ConnectionStateTracker
                 });
         }
     }
-
-    /// <summary>Connection states and recovery details are recorded as steps of the running episode.</summary>
-    public void MarkConnecting(string what) => Note(what);
-
-    public void MarkAlive(string what) => Note(what);
-
-    public void MarkRestored(string what) => Note(what);
-
-    public void MarkCompleted(string outcome) => CompleteRecovery(outcome);
-
-    public void SetCause(string cause) => Note("cause: " + cause);
-
-    public void SetAction(string action) => Note("action: " + action);
-
-    public void SetRecoveryKind(string kind) => Note("kind: " + kind);
 
     public static string BuildSummary(
         string trigger,

@@ -271,7 +271,7 @@ namespace Signaling
         public bool IsRecovering => connectionState.IsActive;
 
         /// <summary>Records the recovery step currently being attempted.</summary>
-        public void NoteRecoveryStep(string step) => connectionState.Note(step);
+        public void NoteRecoveryStep(string step) => connectionState.RecordStep(step);
 
         /// <summary>Records the most recently known path type for the diagnostic state.</summary>
         public void SetRecoveryPath(string? path) => connectionState.SetPath(path);
