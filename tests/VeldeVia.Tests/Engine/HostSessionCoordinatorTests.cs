@@ -27,15 +27,28 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
     private readonly List<ViewerSession> viewers = new();
 
     /// <summary>The client's side of the engine: a demo token from the server, settings in a scratch file.</summary>
-    private sealed class Environment(string baseUrl, string token) : IEngineEnvironment
+    private sealed class Environment(string baseUrl, string token) : IEngineEnvironment, ILoggerProvider
     {
-        public ILoggerFactory LoggerFactory => NullLoggerFactory.Instance;
+        /// <summary>Every log line of the engine: its category and message.</summary>
+        public event Action<string, string>? Logged;
+        public ILoggerFactory LoggerFactory => field ??= Microsoft.Extensions.Logging.LoggerFactory.Create(
+            builder => builder.SetMinimumLevel(LogLevel.Debug).AddProvider(this));
         public SettingsService Settings { get; } = new(Path.Combine(Path.GetTempPath(), "veldevia-test-" + Guid.NewGuid().ToString("N") + ".json"));
         public IceServerProvider IceServers { get; } = new(baseUrl + "/api/ice-servers", () => Task.FromResult<string?>(token), NullLogger.Instance);
         public string SignalingHubUrl => baseUrl + "/hubs/signaling";
         public string ServerUrl => baseUrl;
         public Task<string?> GetSignalingTokenAsync() => Task.FromResult<string?>(token);
         public void ReportConnectionError(string role, string? sessionId, string message, Exception? exception) { }
+        public ILogger CreateLogger(string categoryName) => new Line(this, categoryName);
+        public void Dispose() { }
+
+        private sealed class Line(Environment owner, string category) : ILogger
+        {
+            public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+            public bool IsEnabled(LogLevel logLevel) => true;
+            public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
+                => owner.Logged?.Invoke(category, formatter(state, exception));
+        }
     }
 
     public async Task InitializeAsync()
@@ -101,5 +114,144 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
         await ViewAsync(Password);
 
         Assert.True(await Within(sessionReady));
+    }
+
+    [Fact]
+    public async Task AFrameTheCaptureAgentFeedsComesOutOfTheViewerWithTheSameSizeAndPixels()
+    {
+        await HostAsync();
+        var decoded = Signal<DecodedVideoFrame>();
+        await ViewAsync(Password, viewer => viewer.WebRtc.OnVideoFrameReady += frame => decoded.TrySetResult(frame));
+
+        // A 64x48 checkerboard of black and white 8x8 squares, in I420 as the agent sends it.
+        const int width = 64, height = 48;
+        var payload = new byte[width * height * 3 / 2];
+        for (int y = 0; y < height; y++)
+            for (int x = 0; x < width; x++)
+                payload[y * width + x] = (byte)(((x / 8 + y / 8) % 2 == 0) ? 235 : 16);
+        Array.Fill(payload, (byte)128, width * height, width * height / 2);
+        // The agent feeds frames at its own pace until the viewer has one.
+        while (!decoded.Task.IsCompleted)
+        {
+            host.Capture?.FeedAgentI420(width, height, payload, 0, _ => { });
+            await Task.WhenAny(decoded.Task, Task.Delay(50)).WaitAsync(Patience);
+        }
+
+        var frame = await Within(decoded);
+        Assert.Equal((width, height), (frame.Width, frame.Height));
+        for (int y = 0; y < height; y++)
+            for (int x = 0; x < width; x++)
+            {
+                var expected = ((x / 8 + y / 8) % 2 == 0) ? 255 : 0;
+                var at = (y * width + x) * frame.BytesPerPixel;
+                Assert.Equal(expected, frame.Pixels[at]);
+                Assert.Equal(expected, frame.Pixels[at + 1]);
+                Assert.Equal(expected, frame.Pixels[at + 2]);
+            }
+    }
+
+    [Fact]
+    public async Task AWrongPasswordIsRefusedAndTheHostIsTold()
+    {
+        await HostAsync();
+        var attempt = Signal<JoinAttemptAlertDto>();
+        host.JoinAttemptFailed += alert => attempt.TrySetResult(alert);
+        var rejected = Signal<string>();
+        var admitted = false;
+
+        await ViewAsync("wrong", viewer =>
+        {
+            viewer.Signaling.OnJoinRejected += reason => rejected.TrySetResult(reason);
+            viewer.Signaling.OnSessionReady += () => admitted = true;
+        });
+
+        Assert.True(JoinRejectionReasons.IsPasswordFailure(await Within(rejected)));
+        Assert.Equal(1, (await Within(attempt)).Failures);
+        Assert.False(admitted);
+    }
+
+    [Fact]
+    public async Task AViewerWaitingForApprovalGetsInOnlyOnceTheHostAccepts()
+    {
+        environment.Settings.Current.RequireConnectionApproval = true;
+        await HostAsync();
+        var request = Signal<ConnectionApprovalRequestDto>();
+        host.ConnectionApprovalRequested += asked => request.TrySetResult(asked);
+        var pending = Signal<bool>();
+        var ready = Signal<bool>();
+
+        await ViewAsync(Password, viewer =>
+        {
+            viewer.Signaling.OnJoinPendingApproval += _ => pending.TrySetResult(true);
+            viewer.Signaling.OnSessionReady += () => ready.TrySetResult(true);
+        });
+        var asked = await Within(request);
+        await Within(pending);
+        Assert.False(ready.Task.IsCompleted);
+
+        Assert.True(await host.RespondToConnectionRequestAsync(asked.ViewerId, true));
+        Assert.True(await Within(ready));
+    }
+
+    [Fact]
+    public async Task AViewersInputReachesTheHostsInputPath()
+    {
+        await HostAsync();
+        var connected = Signal<bool>();
+        host.ViewerConnected += _ => connected.TrySetResult(true);
+        var viewer = await ViewAsync(Password);
+        await Within(connected);
+
+        // The input channel may open a moment after the peer; the viewer keeps pointing until the host injects.
+        var injected = Signal<bool>();
+        environment.Logged += (category, message) =>
+        {
+            if (category == typeof(Signaling.InputSimulator).FullName && message.Contains(nameof(InputEventType.KeyDown)))
+                injected.TrySetResult(true);
+        };
+        while (!injected.Task.IsCompleted)
+        {
+            viewer.WebRtc.SendInputEvent(new InputEventDto { EventType = InputEventType.KeyDown, KeyCode = 0x41 });
+            await Task.WhenAny(injected.Task, Task.Delay(100)).WaitAsync(Patience);
+        }
+    }
+
+    [Fact]
+    public async Task AControlMessageCrossesTheControlChannel()
+    {
+        await HostAsync();
+        var hostSide = Signal<ControlChannel>();
+        host.ControlChannelOpened += channel => hostSide.TrySetResult(channel);
+        var received = Signal<ControlEnvelope>();
+        await ViewAsync(Password, viewer => viewer.WebRtc.ControlChannelOpened += channel =>
+            channel.ControlReceived += envelope =>
+            {
+                if (envelope.Kind == ControlMessageKind.ClipboardTextOffer)
+                    received.TrySetResult(envelope);
+            });
+
+        var channel = await Within(hostSide);
+        await channel.SendControlAsync(ControlMessageKind.ClipboardTextOffer, new { Text = "from the host" });
+
+        Assert.Contains("from the host", (await Within(received)).PayloadJson);
+    }
+
+    [Fact]
+    public async Task TheHostDisconnectsAViewer()
+    {
+        await HostAsync();
+        var connected = Signal<bool>();
+        host.ViewerConnected += _ => connected.TrySetResult(true);
+        var left = Signal<int>();
+        host.ViewerDisconnected += count => left.TrySetResult(count);
+        var ended = Signal<bool>();
+        await ViewAsync(Password, viewer => viewer.Signaling.OnSessionEnded += _ => ended.TrySetResult(true));
+        await Within(connected);
+
+        host.DisconnectViewer(Assert.Single(host.GetConnectedViewers()).ViewerId);
+
+        Assert.True(await Within(ended));
+        Assert.Equal(0, await Within(left));
+        Assert.Empty(host.GetConnectedViewers());
     }
 }
