@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Activity;
 using AgentPipeClient;
 using Codec;
 using Microsoft.Extensions.Logging;
@@ -9,6 +10,7 @@ using VeldeVia.Engine.Models;
 using VeldeVia.Engine.Services;
 using VeldeVia.Engine.Sessions;
 using VeldeVia.Shared.Models;
+using VeldeVia.Shared.Protocol;
 
 namespace VeldeVia.Engine.HostSession;
 
@@ -28,6 +30,8 @@ public sealed class HostSessionCoordinator
     private SignalingClient? _signaling;
     private WebRtcHostService? _host;
     private ScreenCaptureService? _capture;
+    private AgentConnection? _agent;
+    private ScreenCaptureController? _agentCapture;
     private bool _keyboardEnabled = true;
     private bool _mouseEnabled = true;
 
@@ -67,8 +71,8 @@ public sealed class HostSessionCoordinator
     /// <summary>Once the hub has the join as host, until StopAsync.</summary>
     public bool IsHosting { get; private set; }
 
-    /// <summary>No per-user capture agent is attached to an in-process session.</summary>
-    public bool IsAgentConnected => false;
+    /// <summary>Whether the per-user capture agent's pipe is up (only where the environment uses one).</summary>
+    public bool IsAgentConnected => _agent?.IsPipeConnected == true;
 
     public string? CurrentMonitorDevice => _capture?.CurrentMonitorDevice;
 
@@ -131,6 +135,11 @@ public sealed class HostSessionCoordinator
             };
             Wire(signaling, host, capture, input);
             await host.InitializeAsync();
+            if (_environment.UsesUserAgent)
+            {
+                _environment.EnsureUserAgentRunning();
+                _ = AttachAgentAsync(capture);
+            }
 
             await signaling.StartAsync();
             PhaseChanged?.Invoke(HostSessionPhase.Connected, null);
@@ -166,8 +175,16 @@ public sealed class HostSessionCoordinator
 
         host.OnConnected += () => WebRtcConnected?.Invoke();
         host.OnError += message => WebRtcError?.Invoke(message);
-        host.OnViewerConnected += count => ViewerConnected?.Invoke(count);
-        host.OnViewerDisconnected += count => ViewerDisconnected?.Invoke(count);
+        host.OnViewerConnected += count =>
+        {
+            _ = _agentCapture?.StartCaptureAsync();
+            ViewerConnected?.Invoke(count);
+        };
+        host.OnViewerDisconnected += count =>
+        {
+            if (count == 0) _ = _agentCapture?.PauseCaptureAsync();
+            ViewerDisconnected?.Invoke(count);
+        };
         host.OnViewerPointerMoved += update => ViewerPointerMoved?.Invoke(update);
         host.OnViewerRecordingChanged += (viewerId, name, recording) => ViewerRecordingChanged?.Invoke(viewerId, name, recording);
         host.OnUploadShareNoteChanged += note => UploadShareNoteChanged?.Invoke(note);
@@ -192,12 +209,38 @@ public sealed class HostSessionCoordinator
         };
     }
 
+    /// <summary>
+    /// Feeds the per-user capture agent's frames and desktop changes into the session; the agent
+    /// captures while viewers watch.
+    /// </summary>
+    private async Task AttachAgentAsync(ScreenCaptureService capture)
+    {
+        var agent = new AgentConnection(_environment.LoggerFactory.CreateLogger<AgentConnection>(), null, true);
+        agent.RawFrameReceived += (width, height, payload) =>
+            capture.FeedAgentI420(width, height, payload, PipeFrameCodec.HeaderSize, agent.ReturnBuffer);
+        agent.DesktopChanged += desktop =>
+            SecureDesktopChanged?.Invoke(!string.Equals(desktop, "Default", StringComparison.OrdinalIgnoreCase));
+        if (!await agent.ConnectAsync(default, () => _capture == capture) || _capture != capture)
+        {
+            await agent.DisposeAsync();
+            return;
+        }
+        capture.SetSessionDesktop(agent.GetMonitors(), agent.SupportedModes, agent.DesktopWidth, agent.DesktopHeight);
+        _agentCapture = new ScreenCaptureController(agent, agent.DesktopWidth, agent.DesktopHeight, false, () => capture.TargetFps, _logger);
+        _agent = agent;
+        if (_host?.LiveViewerCount > 0)
+            await _agentCapture.StartCaptureAsync();
+    }
+
     /// <summary>Leaves the hub and closes every viewer; the session can be connected again.</summary>
     public async Task StopAsync()
     {
         var signaling = _signaling;
         var host = _host;
         var capture = _capture;
+        var agent = _agent;
+        _agent = null;
+        _agentCapture = null;
         _signaling = null;
         _host = null;
         _capture = null;
@@ -208,6 +251,7 @@ public sealed class HostSessionCoordinator
         {
             if (host != null) await host.DisposeAsync();
             if (signaling != null) await signaling.DisposeAsync();
+            if (agent != null) await agent.DisposeAsync();
         }
         finally
         {
