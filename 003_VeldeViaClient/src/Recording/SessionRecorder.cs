@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using Microsoft.Extensions.Logging;
 using VeldeVia.Engine.Abstractions;
+using VeldeVia.Engine.Services;
 using VeldeVia.Shared.Helpers;
 
 namespace VeldeVia.Client.Recording;
@@ -60,7 +61,7 @@ public sealed class SessionRecorder : IDisposable
         byte[] bgra;
         switch (frame.Format)
         {
-            case VideoPixelFormat.Bgra32:
+            case VideoPixelFormat.Bgra:
                 bgra = CopyBgra(frame.Data, frame.Width, frame.Height);
                 break;
             case VideoPixelFormat.I420:
