@@ -60,6 +60,17 @@ public sealed class PrecisionWaiter : IDisposable
         };
     }
 
+    /// <summary>Waits up to <paramref name="milliseconds"/>; true when <paramref name="stop"/> was set.</summary>
+    public bool Wait(int milliseconds, WaitHandle stop)
+    {
+        if (_timer is not null && SetWaitableTimer(_timer.SafeWaitHandle, -(long)milliseconds * 10_000, 0, IntPtr.Zero, IntPtr.Zero, false))
+        {
+            return WaitHandle.WaitAny(new[] { stop, _timer }) == 0;
+        }
+
+        return stop.WaitOne(milliseconds);
+    }
+
     public void Dispose() => _timer?.Dispose();
 
     private sealed class TimerHandle : WaitHandle
