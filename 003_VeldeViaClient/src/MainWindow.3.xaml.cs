@@ -153,7 +153,7 @@ namespace VeldeVia.Client
             }
             return viewers
                 .Select(v => new ConnectedViewerInfo(
-                    v.ViewerId, v.ConnectedAtUtc, IsAuthenticated: true, v.DisplayName,
+                    v.ViewerId, v.ConnectedAtUtc, IsConnected: true, v.DisplayName,
                     v.IsRecording, v.KeyboardEnabled, v.MouseEnabled))
                 .ToList();
         }

@@ -137,6 +137,12 @@ namespace AgentPipeClient
 
 		public int RequestedKbps() => _requestedKbps;
 
+		/// <summary>1 while this viewer asks for a rate, else 0, for counting the viewers that do.</summary>
+		public int RequestCount() => _requestedKbps > 0 ? 1 : 0;
+
+		/// <summary>The round trip the link reports; transport feedback carries none, so 0 (unknown).</summary>
+		public double RoundTripMs() => 0d;
+
 		/// <summary>Held after a loss cut until the link has been clean for five seconds.</summary>
 		public bool IsLossLimited() => _clock() < _holdUntil;
 

@@ -10,7 +10,7 @@ namespace AgentPipeClient
 	/// properties that start at the same values. Nothing here synchronizes access, so readers on
 	/// other threads may see a profile half applied while ApplyProfile runs.
 	/// </summary>
-	internal static class TuningDefaults
+	internal static partial class TuningDefaults
 	{
 		public const bool DefaultIsolationLane = true;
 		public const bool DefaultDeferRefinementRebuilds = true;

@@ -46,6 +46,7 @@ internal sealed class IsolationLaneEncoder : IDisposable
     private int laneKbps, laneWidth, laneHeight;
     private long lastEncodeTick;
     private bool keyframeRequested;
+    private int budgetHalvings;
 
     public IsolationLaneEncoder(ILogger? logger = null)
     {
@@ -102,7 +103,7 @@ internal sealed class IsolationLaneEncoder : IDisposable
             encoder.TargetFps = meta.Fps;
             encoder.SetRequestedSize(meta.Width, meta.Height);
             // The tuned keyframe target, less the members' loss (at most half).
-            int budget = Math.Max(MinKeyframeBudgetBytes, TuningDefaults.KeyFrameTargetBytes * (100 - Math.Clamp(lossPercent, 0, 50)) / 100);
+            int budget = Math.Max(MinKeyframeBudgetBytes, (TuningDefaults.KeyFrameTargetBytes >> budgetHalvings) * (100 - Math.Clamp(lossPercent, 0, 50)) / 100);
             if (budget != encoder.KeyframeBudget)
                 encoder.RequestKeyframeBudget(budget);
             if (keyframeRequested)
@@ -125,6 +126,18 @@ internal sealed class IsolationLaneEncoder : IDisposable
         }
     }
 
+    /// <summary>
+    /// A member reported the lane's keyframes arriving holed: when <paramref name="shrink"/>, the
+    /// lane's keyframe budget halves (at most twice) until the lane is released.
+    /// </summary>
+    public void ReduceBudgetForKeyframe(long now, bool shrink)
+    {
+        if (!shrink)
+            return;
+        lock (gate)
+            budgetHalvings = Math.Min(budgetHalvings + 1, 2);
+    }
+
     /// <summary>Frees the lane's encoder once the lane has had no frame for ten seconds.</summary>
     public void ReleaseIdleLane(long now)
     {
@@ -134,6 +147,7 @@ internal sealed class IsolationLaneEncoder : IDisposable
                 return;
             encoder.Dispose();
             encoder = null;
+            budgetHalvings = 0;
             Volatile.Write(ref laneKbps, 0);
         }
     }

@@ -523,7 +523,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         state.Target = session;
         // The first relayed reading schedules one report of the direct pairs 10000 ticks later; -1
         // marks the report as done so it never repeats.
-        if (state.Target.StartTicks == 0 && path.Outcome() == StreamOutcome.Value4)
+        if (state.Target.StartTicks == 0 && path.Kind() == StreamOutcome.Value4)
         {
             state.Target.StartTicks = now + 10000;
         }
@@ -532,7 +532,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             return;
         }
         state.Target.StartTicks = -1;
-        var pairs = PathProber.DescribeDirectPairs(state.Target.PeerConnection);
+        var pairs = PathProber.DescribePairs(state.Target.PeerConnection);
         if (pairs == null)
         {
             return;
@@ -578,14 +578,14 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         foreach (var session in sessions)
         {
             var path = PathProber.Probe(session.PeerConnection);
-            if (path.Outcome() == StreamOutcome.Value4)
+            if (path.Kind() == StreamOutcome.Value4)
             {
                 relayed = true;
             }
             this.ReportDirectPair(session, path, now);
             // A path is described only when the probe gave a result and it differs from the one
             // last recorded for the session.
-            if (path.Outcome() != StreamOutcome.Value0 && !(path == session.Codec))
+            if (path.Kind() != StreamOutcome.Value0 && !(path == session.Codec))
             {
                 session.Codec = path;
                 this.diagnostics.Note(path.Describe(StreamPhase.Value1));
@@ -596,7 +596,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         // Slow probes are noted because this runs on the capture thread and delays the frame.
         if (elapsedMs >= 10.0)
         {
-            this.diagnostics.Note("path check took " + elapsedMs.ToString("F0") + "ms for " + sessions.Length + " viewer(s) on the capture thread; " + ($"adapter reads {PathProber.AdapterReads.Count()}, last {PathProber.AdapterReads.LastMs():F0}ms (3.9.12)"));
+            this.diagnostics.Note("path check took " + elapsedMs.ToString("F0") + "ms for " + sessions.Length + " viewer(s) on the capture thread; " + ($"adapter reads {PathProber.Counters.ReadCount()}, last {PathProber.Counters.LastReadMs():F0}ms (3.9.12)"));
         }
         this.ReportSharedLinks(sessions);
         if (relayed != relayActive)

@@ -232,7 +232,7 @@ internal partial class WebRtcHostService
         uplinkMeter = new FrameIntervalThrottle();
         rateCalculator = new RateCalculator();
         sendPolicy = new RateTracker();
-        changeGate = new global::IceCandidates.ChangeGate();
+        changeGate = new ChangeGate2();
         uploadBasisNote = DescribeRateSource(StreamState.Value0);
         feedbackStats = new StepController();
         ladderLock = new object();
@@ -245,7 +245,7 @@ internal partial class WebRtcHostService
         inputRules = new PointerRegistry();
         shownPointers = new Dictionary<string, ViewerPointerUpdate>(StringComparer.Ordinal);
         cursorLock = new object();
-        gateController = new global::Activity.ChangeGate();
+        gateController = new ChangeGate2();
         qualityProbe = new QualityProbe();
         stabilityTracker = new SlidingWindowCounter();
         quantizerStepper = new RollingRateCounter();
@@ -836,18 +836,18 @@ internal partial class WebRtcHostService
     }
 
     /// <summary>
-    /// How many viewers report a viewport, and the largest share of the capture any of them shows.
+    /// Whether any viewer reports a viewport, and the largest share of the capture any of them shows.
     /// </summary>
-    private int MeasureViewportShare(WebRtcSession[] sessions, out double share)
+    private bool MeasureViewportShare(WebRtcSession[] sessions, out double share)
     {
         share = 0d;
-        int measured = 0;
-        double area = Math.Max(1d, (double)Math.Max(1, captureWidth) * Math.Max(1, captureHeight));
+        bool measured = false;
+        double area = Math.Max(1, captureWidth) * (double)Math.Max(1, captureHeight);
         foreach (WebRtcSession viewer in sessions)
         {
             if (viewer.PacketLoss <= 0 || viewer.JitterMs <= 0)
                 continue;
-            measured++;
+            measured = true;
             share = Math.Max(share, Math.Min(1d, viewer.PacketLoss * (double)viewer.JitterMs / area));
         }
         return measured;
@@ -960,7 +960,7 @@ internal partial class WebRtcHostService
         if (session?.PeerConnection == null || packetIndex < 0 || packetIndex >= frame.Packets.Count)
             return false;
         var (payload, marker) = frame.Packets[packetIndex];
-        var pacing = new PacingState { Viewers = new[] { session }, Index = frame.Timestamp, Clock = System.Diagnostics.Stopwatch.StartNew() };
+        var pacing = new PacingState { Viewers = new[] { session }, Index = frame.Timestamp, Clock = System.Diagnostics.Stopwatch.StartNew(), Deadline = Environment.TickCount64 + RepairRetentionMs };
         SendPacedPacket(0, payload, marker, frame.CaptureTicks, ref pacing);
         return true;
     }
@@ -971,6 +971,9 @@ internal partial class WebRtcHostService
     private void SendQueuedFrame(LaneState state, PrecisionWaiter waiter, WaitHandle stop)
         => SendFrameToViewers(state.GetViewers(), state.GetFrame(), state.GetTimestamp(), state.GetTemporalLayer(), state.GetPaced(),
             state.GetSpreadFactor(), state.GetTargetKbps(), waiter, stop, 0);
+
+    /// <summary>How long a sent packet stays cached for a viewer's repair request.</summary>
+    private const long RepairRetentionMs = 1500;
 
     /// <summary>
     /// Splits an encoded VP8 frame into RTP packets of at most 1150 bytes behind a one-byte VP8
@@ -995,6 +998,7 @@ internal partial class WebRtcHostService
             Clock = watch,
             Waiter = waiter,
             Handle = stop,
+            Deadline = Environment.TickCount64 + RepairRetentionMs,
         };
         long frameTicks = Environment.TickCount64;
         for (int packet = 0; packet < packets; packet++)
@@ -1005,10 +1009,9 @@ internal partial class WebRtcHostService
             payload[0] = packet == 0 ? (byte)0x10 : (byte)0x00;
             Buffer.BlockCopy(frame, offset, payload, 1, length);
             int marker = packet == packets - 1 ? 1 : 0;
-            pacing.Deadline = spreadMs * (packet + 1) / packets;
             for (int index = 0; index < sessions.Length; index++)
                 SendPacedPacket(index, payload, marker, frameTicks, ref pacing);
-            if (spreadMs > 0d && marker == 0 && WaitUntil(pacing.Deadline, ref pacing))
+            if (spreadMs > 0d && marker == 0 && WaitUntil(spreadMs * (packet + 1) / packets, ref pacing))
                 break;
         }
         Interlocked.Exchange(ref lastFrameSentTick, Environment.TickCount64);

@@ -699,7 +699,7 @@ namespace Streaming.Host
         };
 
         private static bool HasNonDirectPath(WebRtcSession viewer)
-            => viewer.Codec?.GetOutcome() != StreamOutcome.Direct;
+            => viewer.Codec?.Kind() != StreamOutcome.Value1;
 
         private bool ConsumePressureChange()
         {

@@ -55,11 +55,10 @@ internal partial class WebRtcHostService
         // with fewer than two it is 0.
         var reported = report.Reports.Where(DelegateCache.Instance.HasMeasuredProbe).ToArray();
         var span = reported.Length >= 2 ? reported[^1].ArrivalMicros.Value - reported[0].ArrivalMicros.Value : 0L;
-        // The merge is timed on the retry buffer's own clock, and the time in ms is passed on as
-        // loopCost for the feedback record.
-        var loopBegan = viewer.GetRetryBuffer().MonotonicMs();
-        var unmatched = viewer.GetRetryBuffer().MergeUnmatchedField(report.BaseSequenceNumber, report.Reports.Count, report.LostCount);
-        var loopCost = (int)(viewer.GetRetryBuffer().MonotonicMs() - loopBegan);
+        // The merge is timed, and the time in ms is passed on as loopCost for the feedback record.
+        var loopBegan = Environment.TickCount64;
+        var unmatched = viewer.GetRetryBuffer().ReceiveRange(report.BaseSequenceNumber, report.Reports.Count, report.Reports.Count);
+        var loopCost = (int)(Environment.TickCount64 - loopBegan);
         // Unmatched sequence numbers count both as sent and as lost. For example 100 packets with
         // 3 lost and 5 unmatched become 105 sent and 8 lost.
         var evidence = new FrameSample(report.Reports.Count + unmatched, report.LostCount + unmatched,

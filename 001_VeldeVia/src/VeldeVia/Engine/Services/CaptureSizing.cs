@@ -59,6 +59,12 @@ internal static class CaptureSizing
         return ChannelRole.Value0;
     }
 
+    /// <summary>
+    /// A control-channel backlog this large would hold a repair past its 150 ms window (about
+    /// 64 KB at 3.5 Mbps).
+    /// </summary>
+    public static bool IsLargeFrame(long queuedBytes) => queuedBytes >= 64 * 1024;
+
     /// <summary>The most packets the host resends for one request.</summary>
     public static int GetBandCount(int maxRepairPackets) => maxRepairPackets > 0 ? maxRepairPackets : DefaultBandPackets;
 
