@@ -666,7 +666,7 @@ internal partial class WebRtcHostService
     private long lastFrameSentTick;
 
     /// <summary>The isolation lane a viewer is on (its lane index, 0 when it has none).</summary>
-    private IsolationLaneEncoder LaneEncoderFor(WebRtcSession viewer)
+    internal IsolationLaneEncoder LaneEncoderFor(WebRtcSession viewer)
         => sendLanes[Math.Clamp(viewer.LastState, 0, sendLanes.Length - 1)].GetRunner();
 
     /// <summary>A keyframe request is held while the viewer's lane keyframe is already scheduled.</summary>
