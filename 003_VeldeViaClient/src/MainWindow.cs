@@ -180,9 +180,9 @@ public partial class MainWindow
                         "Viewer: signaling rejoined for host {ConnectHostId} (active host route {ActualHostId})",
                         hostId,
                         rejoinedActualHostId);
+                ViewerWindow? viewerWindow = null;
                 // The window may not exist yet when this fires. The null-conditional call then
                 // does nothing.
-                ViewerWindow? viewerWindow = null;
                 viewerSignalingClient.OnRouteChangedWhileSignalingAlive += () =>
                     _dispatcher.BeginInvoke(() => viewerWindow?.RequestHostConnectionRecover());
 
@@ -220,9 +220,8 @@ public partial class MainWindow
                 long viewerBuiltMs = joinStopwatch.ElapsedMilliseconds;
                 viewerWindow.SignalingReachable = () => viewerSignalingClient?.IsHubConnected == true;
                 var connection = new ViewerConnection(viewerSignalingClient!, viewerWebRtcService, viewerWindow, hostId);
-                // The scope's two flags are read and written only on the dispatcher. refused marks the join
-                // as failed for the settle check. endPosted makes sure the rejection error is
-                // shown at most once.
+                // The scope's refused flag is read and written only on the dispatcher: it marks the
+                // join as failed for the settle check.
                 (scope.connection, scope.hostId, scope.viewerWindow) = (connection, hostId, viewerWindow);
                 (scope.viewerSignalingClient, scope.viewerPassword) = (viewerSignalingClient, viewerPassword);
 
