@@ -60,7 +60,7 @@ public sealed class SessionRecorder : IDisposable
         byte[] bgra;
         switch (frame.Format)
         {
-            case VideoPixelFormat.Bgra32:
+            case VideoPixelFormat.Bgra:
                 bgra = CopyBgra(frame.Data, frame.Width, frame.Height);
                 break;
             case VideoPixelFormat.I420:

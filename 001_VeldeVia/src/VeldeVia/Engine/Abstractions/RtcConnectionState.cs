@@ -10,5 +10,7 @@ public enum RtcConnectionState
     Connected,
     Disconnected,
     Failed,
-    Closed
+    Closed,
+    DegradedReconnecting,
+    IceRestarting
 }

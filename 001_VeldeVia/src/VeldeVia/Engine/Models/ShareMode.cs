@@ -5,6 +5,6 @@ namespace VeldeVia.Engine.Models;
 /// </summary>
 public enum ShareMode
 {
-OptimizeQuality,
-OptimizeSpeed
+SupportAssist,
+AutonomousRemote
 }

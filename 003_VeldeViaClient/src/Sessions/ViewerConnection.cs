@@ -1,0 +1,45 @@
+using VeldeVia.Engine.Abstractions;
+
+namespace VeldeVia.Client.Sessions;
+
+/// <summary>
+/// One outbound viewing session: the signaling link and the WebRTC viewer service built for a
+/// host, and the window that shows it.
+/// </summary>
+internal sealed class ViewerConnection
+{
+    public ViewerConnection(ISignalingClient signaling, IWebRtcViewerService webRtcViewerService, ViewerWindow window, string hostId)
+    {
+        Signaling = signaling;
+        WebRtcViewerService = webRtcViewerService;
+        Window = window;
+        HostId = hostId;
+
+        // The host's "session ready" (after the join, and again after a re-join) is what starts
+        // the peer connection; the service decides itself whether a repeat is a duplicate.
+        signaling.OnSessionReady += webRtcViewerService.StartConnection;
+    }
+
+    /// <summary>Tells two windows to the same host apart (the Hosts tab's card key).</summary>
+    public string Id { get; } = Guid.NewGuid().ToString("N");
+
+    public string HostId { get; }
+
+    public RtcConnectionState State { get; set; } = RtcConnectionState.New;
+
+    public DateTime ConnectedAtUtc { get; } = DateTime.UtcNow;
+
+    public ViewerWindow Window { get; }
+
+    public ISignalingClient Signaling { get; }
+
+    public IWebRtcViewerService WebRtcViewerService { get; }
+
+    /// <summary>Leaves the session: the media first, then the signaling link that carried it.</summary>
+    public async Task CloseAsync()
+    {
+        Signaling.OnSessionReady -= WebRtcViewerService.StartConnection;
+        await WebRtcViewerService.DisposeAsync();
+        await Signaling.DisposeAsync();
+    }
+}
