@@ -9,10 +9,16 @@ namespace VeldeVia.Client.Sessions;
 internal sealed class ViewerConnection
 {
     public ViewerConnection(ISignalingClient signaling, IWebRtcViewerService webRtcViewerService, ViewerWindow window, string hostId)
+        : this(signaling, webRtcViewerService, hostId)
+    {
+        Window = window;
+    }
+
+    /// <summary>The session without its window (the window is a WPF type, which tests cannot load).</summary>
+    internal ViewerConnection(ISignalingClient signaling, IWebRtcViewerService webRtcViewerService, string hostId)
     {
         Signaling = signaling;
         WebRtcViewerService = webRtcViewerService;
-        Window = window;
         HostId = hostId;
 
         // The host's "session ready" (after the join, and again after a re-join) is what starts
