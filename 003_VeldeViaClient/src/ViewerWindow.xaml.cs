@@ -107,7 +107,12 @@ public partial class ViewerWindow : Window
         videoImage.MouseMove += (_, e) => SendPointer(InputEventType.MouseMove, e);
         videoImage.MouseDown += Video_MouseDown;
         videoImage.MouseUp += Video_MouseUp;
-        videoImage.MouseWheel += (_, e) => SendPointer(InputEventType.MouseWheel, e, delta: e.Delta);
+        videoImage.MouseWheel += (_, e) =>
+        {
+            // The wheel scrolls the remote screen, not the picture at actual size.
+            SendPointer(InputEventType.MouseWheel, e, delta: e.Delta);
+            e.Handled = true;
+        };
         PreviewKeyDown += Window_PreviewKeyDown;
         PreviewKeyUp += (_, e) => SendKey(InputEventType.KeyUp, e);
 
@@ -296,6 +301,7 @@ public partial class ViewerWindow : Window
         if (_fullscreen)
         {
             _stateBeforeFullscreen = WindowState;
+            WindowStyle = WindowStyle.None;
             ResizeMode = ResizeMode.NoResize;
             // Normal first, so the maximise covers the taskbar too.
             WindowState = WindowState.Normal;
@@ -303,6 +309,7 @@ public partial class ViewerWindow : Window
         }
         else
         {
+            WindowStyle = WindowStyle.SingleBorderWindow;
             ResizeMode = ResizeMode.CanResize;
             WindowState = _stateBeforeFullscreen;
         }

@@ -15,6 +15,7 @@ internal sealed class ViewerConnection
     }
 
     /// <summary>The session without its window (the window is a WPF type, which tests cannot load).</summary>
+#pragma warning disable CS8618 // Window: only the constructor above sets it.
     internal ViewerConnection(ISignalingClient signaling, IWebRtcViewerService webRtcViewerService, string hostId)
     {
         Signaling = signaling;
@@ -25,6 +26,7 @@ internal sealed class ViewerConnection
         // the peer connection; the service decides itself whether a repeat is a duplicate.
         signaling.OnSessionReady += webRtcViewerService.StartConnection;
     }
+#pragma warning restore CS8618
 
     /// <summary>Tells two windows to the same host apart (the Hosts tab's card key).</summary>
     public string Id { get; } = Guid.NewGuid().ToString("N");
