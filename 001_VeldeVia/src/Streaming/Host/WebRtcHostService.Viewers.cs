@@ -93,7 +93,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                     Environment.TickCount64 - Session.LastPingTicks);
                 // Marked as reported before removal, so the same stall is recorded once through
                 // this tracker.
-                StallReporter.MarkReported();
+                StallReporter.MarkFinished();
                 // Transport may be null when no media path was monitored; the report then says the
                 // wire was not counted.
                 string wire = Session.Transport?.BuildReport() ?? "wire: not counted";
@@ -264,7 +264,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                                 host.diagnostics.RecordKeyframeDemand(demand.Suppressed, demand.Queued, demand.Unanswered, demand.Undelivered);
                                 if (!session.IsAuthenticated)
                                 {
-                                    host.quantizerStepper.NoteQueuedDemand(Environment.TickCount64, demand.Queued);
+                                    host.quantizerStepper.RecordCount(Environment.TickCount64, demand.Queued);
                                 }
                                 host.logger.LogDebug("Viewer {ViewerId} held back {Queued} keyframe request(s) in {Suppressed} suppression(s) before this one, with {Unanswered} still unanswered", viewerId, demand.Queued, demand.Suppressed, demand.Unanswered);
                             }

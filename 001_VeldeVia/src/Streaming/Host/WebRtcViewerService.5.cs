@@ -34,11 +34,11 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 				ConnectAttemptResult result = await AsyncProber.ProbeAsync(generation, VideoCheck ?? (VideoCheck = ShouldKeepPeer), RecoveryCheck ?? (RecoveryCheck = IsDtlsStuck), ReportProgress ?? (ReportProgress = LogConnectStall), Task.Delay);
 				// The default outcome means the peer connected or the attempt was superseded, so
 				// nothing is reported.
-				if (result.Outcome() == default)
+				if (result.Outcome == default)
 				{
 					return;
 				}
-				int elapsedMs = result.ElapsedMs();
+				int elapsedMs = result.WaitedMs;
 				string stall = Host.transportMonitor.DescribeStall(Peer.connectionState.ToString(), Peer.iceConnectionState.ToString(), elapsedMs);
 				MediaPathMonitor window = Host.sampleWindow;
 				// Wire counters belong to the current peer only; for a replaced peer they would
@@ -176,7 +176,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 					long elapsed = Environment.TickCount64 - startedAt;
 					RTCSctpTransport sctp = Connection.sctp;
 					bool associationUp = sctp != null && sctp.state == RTCSctpTransportState.Connected;
-					int delay = TuningDefaults.DataChannelGraceMs();
+					int delay = TuningDefaults.DataChannelSctpGraceMs;
 					// The first loop waits out the grace period, and leaves early once the grace
 					// logic says it is over for the current association state.
 					if (RecoveryPolicy.IsGraceOver(elapsed, associationUp, delay))
@@ -349,7 +349,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 			if (state == RTCIceGatheringState.complete)
 			{
 				Owner.transportMonitor.MarkGatheringComplete();
-				if (CandidateLog.LogGatheringOutcome(GatheringStarted, "host " + Owner.hostId, Owner.logger, Owner.diagnosticLog) == IceGatherOutcome.NothingUsable)
+				if (CandidateLog.LogGatheringOutcome(GatheringStarted, "host " + Owner.hostId, Owner.logger, Owner.diagnosticLog) == IceGatherOutcome.Missing)
 				{
 					Owner.HostNoticeSink?.Invoke("host " + Owner.hostId);
 				}
@@ -415,7 +415,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 				Owner.localDescSet = true;
 				Owner.iceRestartCount = 0;
 				Owner.iceGatheringDone = false;
-				string text = Owner.transportMonitor.CompletePhases();
+				string text = Owner.transportMonitor.Finish();
 				if (text != null)
 				{
 					LoggerExtensions.LogInformation(Owner.logger, "[host {Host}] {Phases}", Owner.hostId, text);

@@ -146,7 +146,7 @@ namespace Streaming.Host
                         long sinceProgress = now - Math.Max(StartedAt, Handshake?.GetDtlsBytes() ?? 0L);
                         // The cap is read again on every pass, so a changed tuning value applies
                         // to a watch that is already running.
-                        int capMs = TuningDefaults.DtlsStallCapMs();
+                        int capMs = TuningDefaults.DtlsProgressCapMs;
                         if (!FallbackPolicy.ShouldKeepWaiting(sinceConnected, sinceProgress, capMs))
                         {
                             break;
@@ -213,7 +213,7 @@ namespace Streaming.Host
                     string stall = Host.transportMonitor.DescribeStall(Peer.connectionState.ToString(), Peer.iceConnectionState.ToString(), elapsed);
                     // The stall text is taken before ClearStall, because clearing first would
                     // leave nothing to describe.
-                    Host.transportMonitor.ClearStall();
+                    Host.transportMonitor.MarkFinished();
                     Host.logger.LogWarning(
                         "[host {Host}] DTLS stall: ICE connected {Ms} ms ago on pair kind={Kind} local={Local} remote={Remote} and the DTLS handshake has not completed (healthy is under 150 ms) - {Next}, {How} (quick rebuild {N} of {Max}). {Stall} {Wire}",
                         Host.hostId,
@@ -224,7 +224,7 @@ namespace Streaming.Host
                         deadlocked ? "the host's ChangeCipherSpec arrived before its CertificateVerify, which this DTLS stack can never recover from - retrying at once with a fresh handshake"
                             : decision == ProbeScope.Value1 ? "the direct path stalled again, so the next peer tries RELAY-ONLY through TURN once"
                             : relayStalled ? "the relay path stalled too, so the next peer goes DIRECT"
-                            : pair.Outcome() == StreamOutcome.Value4 ? "retrying with a fresh handshake (ICE chose the TURN relay for this pair)"
+                            : pair.Kind() == StreamOutcome.Value4 ? "retrying with a fresh handshake (ICE chose the TURN relay for this pair)"
                             : Host.relayAvailable ? "retrying the direct path with a fresh handshake"
                             : "retrying the direct path (no TURN server to relay through)",
                         peerOnly ? "peer-only" : "with a signaling recycle (this host predates peer replacement)",

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using VeldeVia.Engine.Capture;
 namespace VeldeVia.Engine.Models
 {
     /// <summary>
@@ -93,6 +92,15 @@ namespace VeldeVia.Engine.Models
         /// Requires the host process to be running with admin rights.
         /// </summary>
         public bool AllowInputWhenSignedOut { get; set; } = true;
+
+        /// <summary>
+        /// The server's base URL, which ServerEndpoints builds every server URL on. Empty leaves the
+        /// client without a server.
+        /// </summary>
+        public string ServerBaseUrl { get; set; } = string.Empty;
+
+        /// <summary>Accepts a plain-http ServerBaseUrl to a non-loopback host (ServerEndpoints).</summary>
+        public bool AllowInsecureServerUrl { get; set; }
 
         /// <summary>
         /// Check for new app versions and
