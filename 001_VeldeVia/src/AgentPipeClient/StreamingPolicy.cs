@@ -12,9 +12,9 @@ internal static class StreamingPolicy
     public const long AffordHoldMs = 2000;
     public const int MaxReaskDoublings = 4;
 
-    /// <summary>The side scale of a downscaled picture: half for speed, three quarters for quality.</summary>
+    /// <summary>The side scale of a downscaled picture: half for autonomous remote (speed), three quarters for support assist.</summary>
     public static double GetScaleFactor(bool downscaled, ShareMode mode)
-        => !downscaled ? 1d : mode == ShareMode.OptimizeSpeed ? 0.5 : 0.75;
+        => !downscaled ? 1d : mode == ShareMode.AutonomousRemote ? 0.5 : 0.75;
 
     public static (int Width, int Height) ComputeOutputSize(bool downscaled, ShareMode mode, int width, int height)
     {
