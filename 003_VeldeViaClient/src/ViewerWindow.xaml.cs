@@ -210,7 +210,7 @@ public partial class ViewerWindow : Window
 
     private void OnIceStateChanged(RtcConnectionState state) => Dispatcher.BeginInvoke(() =>
     {
-        if (state != RtcConnectionState.Failed) return;
+        if (state != RtcConnectionState.Failed || _endReason is not null) return;
         if (SignalingReachable?.Invoke() == true)
         {
             ShowStatus("Connection interrupted — reconnecting…");
