@@ -46,7 +46,7 @@ public partial class ViewerWindow : Window
     private WindowState _stateBeforeFullscreen;
     private string? _endReason;
 
-    public ViewerWindow(
+    internal ViewerWindow(
         IWebRtcViewerService webrtc,
         string hostId,
         SettingsService settings,
