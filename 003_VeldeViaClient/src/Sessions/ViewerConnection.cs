@@ -22,11 +22,18 @@ internal sealed class ViewerConnection
         WebRtcViewerService = webRtcViewerService;
         HostId = hostId;
 
-        // The host's "session ready" (after the join, and again after a re-join) is what starts
-        // the peer connection; the service decides itself whether a repeat is a duplicate.
-        signaling.OnSessionReady += webRtcViewerService.StartConnection;
+        // The peer is built at once; the host's "session ready" (after the join, and again after
+        // a re-join) starts it once it is built. The service decides itself whether a repeat is a
+        // duplicate.
+        _peerBuilt = webRtcViewerService.InitializeAsync();
+        signaling.OnSessionReady += StartConnection;
     }
 #pragma warning restore CS8618
+
+    private readonly Task _peerBuilt;
+
+    private void StartConnection() =>
+        _peerBuilt.ContinueWith(_ => WebRtcViewerService.StartConnection(), TaskContinuationOptions.ExecuteSynchronously);
 
     /// <summary>Tells two windows to the same host apart (the Hosts tab's card key).</summary>
     public string Id { get; } = Guid.NewGuid().ToString("N");
@@ -46,7 +53,7 @@ internal sealed class ViewerConnection
     /// <summary>Leaves the session: the media first, then the signaling link that carried it.</summary>
     public async Task CloseAsync()
     {
-        Signaling.OnSessionReady -= WebRtcViewerService.StartConnection;
+        Signaling.OnSessionReady -= StartConnection;
         await WebRtcViewerService.DisposeAsync();
         await Signaling.DisposeAsync();
     }

@@ -18,6 +18,7 @@ public class ViewerConnectionManagerTests
         {
             lock (Calls) Calls.Add(method!.Name);
             if (method.Name.StartsWith("add_")) Handlers[method.Name[4..]] = (Delegate)args![0]!;
+            if (method.ReturnType == typeof(Task)) return Task.CompletedTask;
             return method.ReturnType == typeof(ValueTask) ? new ValueTask(Release.Task) : null;
         }
     }
@@ -83,12 +84,12 @@ public class ViewerConnectionManagerTests
     }
 
     [Fact]
-    public void TheHostsSessionReadyStartsThePeerConnection()
+    public void TheHostsSessionReadyStartsThePeerItBuilt()
     {
         var (_, signaling, webRtc) = Connect("host-a");
 
         ((Action)signaling.Handlers["OnSessionReady"])();
 
-        Assert.Contains("StartConnection", webRtc.Calls);
+        Assert.Equal(new[] { "InitializeAsync", "StartConnection" }, webRtc.Calls);
     }
 }
