@@ -1,7 +1,7 @@
 namespace Activity;
 
 /// <summary>
-/// DescribeRecoveryPath names the ProbeLevel values: Value0 kept, Value1 verify, Value2
+/// DescribeAction names the ProbeLevel values: Value0 kept, Value1 verify, Value2
 /// ice-restart, Value3 rebuild.
 /// </summary>
 static class KeepPeerPolicy
@@ -26,7 +26,7 @@ static class KeepPeerPolicy
     }
 
     /// <summary>The opt-in unless the kill switch is set; the kill switch wins.</summary>
-    public static bool IsEnabledWithOverride(string enableValue, string disableValue)
+    public static bool IsIceRestartAllowed(string enableValue, string disableValue)
     {
         // With both variables set the result is false, so the kill switch holds even when a
         // deployment opts in.
@@ -34,7 +34,7 @@ static class KeepPeerPolicy
     }
 
     /// <summary>The chosen behaviour spelled out for the log.</summary>
-    public static string DescribeRestartOptIn(bool optedIn)
+    public static string DescribeMode(bool optedIn)
     {
         return optedIn
             ? "ICE restart opted in via " + "VELDEVIA_ENABLE_ICE_RESTART"
@@ -52,7 +52,7 @@ static class KeepPeerPolicy
     /// <summary>
     /// Picks keep, verify, ICE restart or rebuild for a connection that is being watched.
     /// </summary>
-    public static ProbeLevel ChooseRecoveryPath(
+    public static ProbeLevel Decide(
         bool peerPresent,
         bool iceSelected,
         long elapsedMs,
@@ -92,7 +92,7 @@ static class KeepPeerPolicy
     /// Keeps when asked to; otherwise rebuilds while a repair is in flight on either
     /// side, and restarts ICE when none is.
     /// </summary>
-    public static ProbeLevel ChooseFallbackPath(bool shouldKeep, bool localRepairing, bool remoteRepairing)
+    public static ProbeLevel A(bool shouldKeep, bool localRepairing, bool remoteRepairing)
     {
         if (shouldKeep)
         {
@@ -108,7 +108,7 @@ static class KeepPeerPolicy
     /// Whether to wait for the relay: not yet connected, a relay is expected, and the
     /// restart is not both in flight and stale.
     /// </summary>
-    public static bool ShouldWaitForRelay(
+    public static bool ShouldRebuild(
         bool isConnected,
         bool relayExpected,
         bool restartInFlight,
@@ -120,7 +120,7 @@ static class KeepPeerPolicy
     }
 
     /// <summary>A stable, readable name for the log, so a run shows WHICH choice was applied rather than a number.</summary>
-    public static string DescribeRecoveryPath(ProbeLevel level)
+    public static string DescribeAction(ProbeLevel level)
     {
         string name;
         switch (level)
@@ -160,7 +160,7 @@ static class FallbackPolicy
     public const int RelayAttemptThreshold = 2;
 
     /// <summary>Whether another attempt still fits the retry budget.</summary>
-    public static bool IsWithinRetryBudget(
+    public static bool ShouldKeepWaiting(
         long firstElapsedMs,
         long lastElapsedMs,
         int budgetMs)
@@ -173,7 +173,7 @@ static class FallbackPolicy
     /// Decides what one watchdog sample should do: nothing, a relay-only rebuild,
     /// leave it to the connect watchdog, or a direct rebuild.
     /// </summary>
-    public static ProbeScope ChooseRecoveryAction(bool peerHealthy, bool sessionLive, bool collapseNow, bool relayAvailable, bool directAvailable, int attempts = 0, bool forceDirect = false)
+    public static ProbeScope Decide(bool peerHealthy, bool sessionLive, bool collapseNow, bool relayAvailable, bool directAvailable, int attempts = 0, bool forceDirect = false)
     {
         // These three come first, so a healthy peer, a dead session or a collapse returns Value0
         // whatever the attempt count or forceDirect.
@@ -204,17 +204,17 @@ static class FallbackPolicy
         return ProbeScope.Value3;
     }
 
-    public static bool AllSet(bool first, bool second)
+    public static bool A(bool first, bool second)
     {
         return first && second;
     }
 
-    public static bool SetAndNotOther(bool value, bool other)
+    public static bool ShouldRevertToDirect(bool value, bool other)
     {
         return value && !other;
     }
 
-    public static string DescribeRecoveryAction(ProbeScope scope)
+    public static string Describe(ProbeScope scope)
     {
         return scope switch
         {
@@ -518,7 +518,7 @@ static class TransportBackoff
     public const int GraceWindowMs = 5000;
 
     /// <summary>Milliseconds left of the grace window, or 0 when none was started or it has run out.</summary>
-    public static int ComputeRemainingGrace(
+    public static int RemainingMs(
         long nowMs,
         long startedMs)
     {
@@ -593,7 +593,7 @@ sealed class ClaimDescriber
     /// Claims a rebuild. Refused while another rebuild holds the claim, and while an
     /// ICE restart holds it unless <paramref name="overrideRestart"/> is set.
     /// </summary>
-    public bool TryBeginRebuild(
+    public bool TryClaim(
         bool overrideRestart,
         out ProbeState holder)
     {
@@ -621,7 +621,7 @@ sealed class ClaimDescriber
     }
 
     /// <summary>Claims an ICE restart. Only granted when nothing holds the claim.</summary>
-    public bool TryBeginRestart(out ProbeState holder)
+    public bool TryClaimRestart(out ProbeState holder)
     {
         lock (sync)
         {
@@ -694,7 +694,7 @@ sealed class ClaimDescriber
         return state;
     }
 
-    public static string DescribeState(ProbeState value)
+    public static string Describe(ProbeState value)
     {
         string name;
         switch (value)
@@ -724,7 +724,7 @@ static class MediaRecoveryPolicy
     /// Whether an id matches either of two known ids, comparing letters and digits
     /// only and ignoring case. A blank id matches anything.
     /// </summary>
-    public static bool MatchesAnyPeerId(string id, string first, string second)
+    public static bool IsForThisSession(string id, string first, string second)
     {
         string normalized = NormalizeId(id);
 
@@ -738,13 +738,13 @@ static class MediaRecoveryPolicy
         return normalized == NormalizeId(first) || normalized == NormalizeId(second);
     }
 
-    public static bool IsTerminalState(SIPSorcery.Net.RTCPeerConnectionState state)
+    public static bool IsStillConnecting(SIPSorcery.Net.RTCPeerConnectionState state)
     {
         return state == SIPSorcery.Net.RTCPeerConnectionState.@new
             || state == SIPSorcery.Net.RTCPeerConnectionState.connecting;
     }
 
-    public static bool ShouldDeferRebuild(bool isConnected, bool rebuildWanted, bool repairInFlight, bool repairStale)
+    public static bool ShouldRebuild(bool isConnected, bool rebuildWanted, bool repairInFlight, bool repairStale)
     {
         return !isConnected && rebuildWanted && !(repairInFlight && repairStale);
     }
@@ -768,7 +768,7 @@ static class GraceWindow
 {
     public const int MaxSessionAgeMs = 12000;
 
-    public static bool IsWithinSessionAge(long ageMs)
+    public static bool IsHolding(long ageMs)
     {
         // Negative ages are refused, and 12000 itself is already out.
         return ageMs >= 0L && ageMs < 12000L;
@@ -777,13 +777,16 @@ static class GraceWindow
 
 static class CaptureTiming
 {
+    /// <summary>How long capture runs on after the last viewer left, in case one comes back.</summary>
+    public static readonly System.TimeSpan CaptureStopDelay = System.TimeSpan.FromSeconds(30);
+
     public static bool IsReadyToConnect(int pending, bool ready, bool blocked)
     {
         // Ready only with nothing pending, the ready flag set and no block.
         return pending == 0 && ready && !blocked;
     }
 
-    public static bool IsSameEpoch(int pending, long epoch, long currentEpoch)
+    public static bool IsStillIdle(int pending, long epoch, long currentEpoch)
     {
         // Also requires nothing pending, not just equal epochs.
         return pending == 0 && epoch == currentEpoch;
@@ -1293,7 +1296,7 @@ sealed class ConnectionTracker
         }
     }
 
-    public void MarkGatheringDone()
+    public void MarkGatheringComplete()
     {
         if (startedAt != 0L && gatheredAt == 0L)
         {
@@ -1301,7 +1304,7 @@ sealed class ConnectionTracker
         }
     }
 
-    public void MarkAnswerReceived()
+    public void c()
     {
         if (startedAt != 0L && answerAt == 0L)
         {
@@ -1309,7 +1312,7 @@ sealed class ConnectionTracker
         }
     }
 
-    public void MarkIceSelected()
+    public void MarkIceConnected()
     {
         if (startedAt != 0L && iceSelectedAt == 0L)
         {
@@ -1317,7 +1320,7 @@ sealed class ConnectionTracker
         }
     }
 
-    public void RecordSelectedPair(
+    public void RecordPair(
         string localType,
         string remoteType,
         string pairKind)
@@ -1356,6 +1359,9 @@ sealed class ConnectionTracker
     /// Sets finished without a finish stamp, so a later Finish returns null and dtls and total stay
     /// "-".
     /// </summary>
+    /// <summary>ICE picked a pair but the transport never finished.</summary>
+    public bool IsDtlsStuck() => HasIceSelected && !IsFinished;
+
     public void MarkFinished()
     {
         // Already completed: neither log nor claim the stall branch.
@@ -1438,7 +1444,7 @@ static class PeerKeepPolicy
         return remaining;
     }
 
-    public static bool IsReadyOrBlocked(bool ready, bool available, bool blocked)
+    public static bool ShouldKeep(bool ready, bool available, bool blocked)
     {
         // False only when available, not ready and not blocked.
         return ready || !available || blocked;

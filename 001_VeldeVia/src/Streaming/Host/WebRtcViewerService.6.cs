@@ -39,19 +39,19 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 				// Whether the host replaces its own peer when this viewer builds a new one comes
 				// from the answer itself. The value is kept so a stalled connect can be retried in
 				// the matching way.
-				bool flag = SdpAnswerParser.b(sdp);
+				bool flag = SdpAnswerParser.ContainsReplaceMarker(sdp);
 				if (flag != iceRestarting)
 				{
 					logger.LogInformation("[host {Host}] The host {Does} replace its peer when this viewer builds a new one - a stalled connect is retried {How}", hostId, flag ? "does" : "does NOT", flag ? "peer-only, without a signaling recycle" : "with a signaling recycle");
 				}
 				iceRestarting = flag;
-				sdp = SdpAnswerParser.C(sdp);
+				sdp = SdpAnswerParser.StripReplaceMarkers(sdp);
 			}
 			// A relay-only peer cannot reach private or link-local host addresses, so they are
 			// dropped from the answer. This runs only when the answer has an SDP.
 			if (relayOnly && sdp != null)
 			{
-				sdp = HostAddressFilter.A(sdp, out var omitted);
+				sdp = HostAddressFilter.StripPrivateCandidates(sdp, out var omitted);
 				if (omitted > 0)
 				{
 					logger.LogInformation("[host {Host}] Relay-only peer: left out {Count} host address(es) in the answer that a relay cannot reach (private / link-local)", hostId, omitted);
@@ -88,7 +88,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 		}
 	}
 
-	private async Task InitializeAsync()
+	public async Task InitializeAsync()
 	{
 		PeerContext context = new PeerContext();
 		context.Owner = this;
@@ -110,13 +110,13 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 		relayOnly = flag;
 		localDescSet = false;
 		peerConnection = context.Connection;
-		nackScheduler.b();
+		nackScheduler.CompleteRestart();
 		inboundBytesBaseline = Environment.TickCount64;
 		negotiationStarted = false;
 		// Bumping the generation makes offers and callbacks from the previous peer recognisably
 		// stale.
 		offerGeneration++;
-		transportMonitor.A();
+		transportMonitor.Start();
 		context.ConnectedAt = SipLogCapture.BeginConnectAttempt();
 		context.StallTrace = MediaPathMonitor.Create(context.Connection);
 		sampleWindow = context.StallTrace;
@@ -158,9 +158,9 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 		if (context.RelayPacketCount > 0)
 		{
 			jitter = new ReorderBuffer<FramePacket>(context.RelayPacketCount, 512);
-			jitter.AddAdvanced(new Action<ushort, int>(RequestNack));
-			jitter.AddAdvanced(new Action<int>(GiveUpBurst));
-			jitter.AddGapReset(new Action<int>(HandleStreamRebase));
+			jitter.LossDetected += RequestNack;
+			jitter.Advanced += GiveUpBurst;
+			jitter.GapReset += HandleStreamRebase;
 			lock (nackLock)
 			{
 				retryCounts.Clear();
@@ -226,7 +226,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 			peerConnection = null;
 			if (selectedPath != null)
 			{
-				diagnosticLog.C(selectedPath.d());
+				diagnosticLog.C(selectedPath.Describe());
 				selectedPath = null;
 				lastPathReason = null;
 			}
@@ -346,6 +346,60 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 		catch (Exception ex)
 		{
 			logger.LogError(ex, "Error flushing buffered ICE candidates");
+		}
+	}
+
+	/// <summary>Any "turn:" or "turns:" URL makes a server a relay.</summary>
+	private static bool HasTurnUrl(RtcIceServer server) =>
+		server.Urls.Any(url => url.StartsWith("turn", StringComparison.OrdinalIgnoreCase));
+
+	/// <summary>
+	/// Fetches the ICE servers again before a new peer is built, since TURN credentials expire;
+	/// on failure or an empty answer the servers in hand stay.
+	/// </summary>
+	private async Task RunLoopAsync()
+	{
+		var fetch = iceServerFetcher;
+		if (fetch == null)
+			return;
+		try
+		{
+			var fresh = await fetch().ConfigureAwait(false);
+			if (fresh.Count > 0)
+				iceServers = fresh;
+		}
+		catch (Exception ex)
+		{
+			logger.LogDebug(ex, "[host {Host}] ICE servers not refreshed - keeping the {Count} in hand", hostId, iceServers.Count);
+		}
+	}
+
+	/// <summary>A local candidate waits until the offer is out, then goes to the host.</summary>
+	private async Task QueueCandidateAsync(IceCandidateDto candidate)
+	{
+		if (!disposed2)
+		{
+			lock (remoteCandidates)
+			{
+				if (!disposed2)
+				{
+					remoteCandidates.Add(candidate);
+					return;
+				}
+			}
+		}
+		await ApplyCandidateAsync(candidate).ConfigureAwait(false);
+	}
+
+	private async Task ApplyCandidateAsync(IceCandidateDto candidate)
+	{
+		try
+		{
+			await signaling.SendIceCandidateAsync(candidate).ConfigureAwait(false);
+		}
+		catch (Exception ex)
+		{
+			logger.LogWarning("[host {Host}] ICE candidate not sent: {Reason}", hostId, ex.Message);
 		}
 	}
 }
