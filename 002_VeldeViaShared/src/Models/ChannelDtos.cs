@@ -46,3 +46,30 @@ public class RemoteFileDescriptor
     public long Size { get; set; }
     public bool IsDirectory { get; set; }
 }
+
+/// <summary>A peer's copied text (<see cref="ControlMessageKind.ClipboardTextOffer"/>).</summary>
+public class ClipboardTextOfferDto
+{
+    public string Text { get; set; } = string.Empty;
+}
+
+/// <summary>A peer's copied files (<see cref="ControlMessageKind.ClipboardFilesOffer"/>); their bytes are pulled one file at a time.</summary>
+public class ClipboardFilesOfferDto
+{
+    public int OfferId { get; set; }
+    public List<RemoteFileDescriptor> Files { get; set; } = new();
+}
+
+/// <summary>
+/// One pull of a file offer: FilePullStart names the offer, the file's index and the offset to send
+/// from; FilePullCancel, FilePullComplete and FilePullError name the pull, with the reason
+/// (<see cref="FilePullCancelReasons"/>) or the error.
+/// </summary>
+public class FilePullDto
+{
+    public int PullId { get; set; }
+    public int OfferId { get; set; }
+    public int Index { get; set; }
+    public long Offset { get; set; }
+    public string? Reason { get; set; }
+}

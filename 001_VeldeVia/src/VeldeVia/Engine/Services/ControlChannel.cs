@@ -1,6 +1,8 @@
+using System.Buffers.Binary;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using SIPSorcery.Net;
+using VeldeVia.Shared.Control;
 using VeldeVia.Shared.Models;
 
 namespace VeldeVia.Engine.Services;
@@ -8,9 +10,10 @@ namespace VeldeVia.Engine.Services;
 /// <summary>
 /// The control data channel between a host and a viewer. Each message is one ControlEnvelope in
 /// JSON: its kind and the DTO as JSON. Sends go out in order from a queue, so a caller never waits
-/// for the channel unless it awaits <see cref="SendControlAsync{T}"/>.
+/// for the channel unless it awaits <see cref="SendControlAsync{T}"/>. A chunk of a file pull is a
+/// binary message instead: <see cref="ControlFrameType.Chunk"/>, the pull id, the offset, the bytes.
 /// </summary>
-public sealed class ControlChannel : IDisposable
+public sealed class ControlChannel : IDisposable, IControlLink
 {
     public const string Label = "veldevia_control";
 
@@ -42,6 +45,7 @@ public sealed class ControlChannel : IDisposable
     public event Action? Opened;
     public event Action? Closed;
     public event Action<ControlEnvelope>? ControlReceived;
+    public event Action<int, long, byte[]>? ChunkReceived;
 
     public bool IsOpen => !disposed && channel.readyState == RTCDataChannelState.open;
 
@@ -69,6 +73,35 @@ public sealed class ControlChannel : IDisposable
         return done.Task;
     }
 
+    public Task SendControlAsync(ControlMessageKind kind, object? payload) => SendControlAsync<object?>(kind, payload);
+
+    public Task SendControlRawAsync(ControlMessageKind kind, string? payloadJson)
+    {
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        if (IsOpen)
+            Enqueue(JsonSerializer.SerializeToUtf8Bytes(new ControlEnvelope { Kind = kind, PayloadJson = payloadJson }, PayloadJson), done);
+        else
+            done.TrySetResult();
+        return done.Task;
+    }
+
+    public Task SendChunkAsync(int pullId, long offset, ReadOnlyMemory<byte> data, CancellationToken ct)
+    {
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        if (!IsOpen)
+        {
+            done.TrySetResult();
+            return done.Task;
+        }
+        var frame = new byte[13 + data.Length];
+        frame[0] = (byte)ControlFrameType.Chunk;
+        BinaryPrimitives.WriteInt32BigEndian(frame.AsSpan(1), pullId);
+        BinaryPrimitives.WriteInt64BigEndian(frame.AsSpan(5), offset);
+        data.Span.CopyTo(frame.AsSpan(13));
+        Enqueue(frame, done);
+        return done.Task.WaitAsync(ct);
+    }
+
     private void Enqueue<T>(ControlMessageKind kind, T dto, TaskCompletionSource? done)
     {
         if (!IsOpen)
@@ -78,7 +111,11 @@ public sealed class ControlChannel : IDisposable
             return;
         }
         var envelope = new ControlEnvelope { Kind = kind, PayloadJson = JsonSerializer.Serialize(dto, PayloadJson) };
-        var data = JsonSerializer.SerializeToUtf8Bytes(envelope, PayloadJson);
+        Enqueue(JsonSerializer.SerializeToUtf8Bytes(envelope, PayloadJson), done);
+    }
+
+    private void Enqueue(byte[] data, TaskCompletionSource? done)
+    {
         lock (sendLock)
         {
             pending.Enqueue((data, done));
@@ -138,6 +175,12 @@ public sealed class ControlChannel : IDisposable
     private void OnMessage(RTCDataChannel source, DataChannelPayloadProtocols protocol, byte[] data)
     {
         received = true;
+        // A JSON envelope starts with '{', so the chunk's type byte cannot be mistaken for one.
+        if (data.Length >= 13 && data[0] == (byte)ControlFrameType.Chunk)
+        {
+            ChunkReceived?.Invoke(BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(1)), BinaryPrimitives.ReadInt64BigEndian(data.AsSpan(5)), data[13..]);
+            return;
+        }
         ControlEnvelope? envelope;
         try
         {

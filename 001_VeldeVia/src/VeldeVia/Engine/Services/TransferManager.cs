@@ -18,3 +18,33 @@ CanceledByRemote,
 Aborted,
 Failed
 }
+
+/// <summary>
+/// The file transfers of this session, newest last, for the transfers panel and the tray notice.
+/// Items change on the threads that move the bytes; a view marshals <see cref="TransferItem.Changed"/> itself.
+/// </summary>
+public sealed class TransferManager
+{
+    private readonly object gate = new();
+    private readonly List<TransferItem> items = new();
+
+    public event Action<TransferItem>? TransferStarted;
+
+    public IReadOnlyList<TransferItem> Items
+    {
+        get
+        {
+            lock (gate)
+                return items.ToArray();
+        }
+    }
+
+    internal TransferItem Start(string name, long totalBytes, TransferDirection direction, Action<string> cancel)
+    {
+        var item = new TransferItem(name, totalBytes, direction, cancel);
+        lock (gate)
+            items.Add(item);
+        TransferStarted?.Invoke(item);
+        return item;
+    }
+}
