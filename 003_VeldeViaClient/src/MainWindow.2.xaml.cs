@@ -544,8 +544,8 @@ public partial class MainWindow : Window
 
         _clipboardLinks = new ClipboardLinkClient(
             _logger,
-            onLinkReady: link => _clipboardSync?.AddLink(link),
-            onLinkLost: link => _clipboardSync?.RemoveLink(link));
+            onLinkOpened: link => _clipboardSync?.AddLink(link),
+            onLinkClosed: link => _clipboardSync?.RemoveLink(link));
         // The task is not awaited: the link client runs for the window's lifetime and stops
         // through the _serviceWatch token.
         _clipboardLinks.RunAsync(_serviceWatch.Token);
