@@ -163,6 +163,9 @@ public partial class MainWindow
                     feedback.SignalConnected();
                 });
                 viewerWebRtcService.OnIceStateChanged += OnViewerIceStateChanged;
+                // The viewer's end of the clipboard sync, as the host session hands on its channels;
+                // a closed channel leaves the sync by itself.
+                viewerWebRtcService.ControlChannelOpened += channel => _clipboardSync?.AddLink(channel);
 
                 // Handlers that must see the first events are attached before signaling starts.
                 // Join handlers are attached before JoinSessionAsync.
