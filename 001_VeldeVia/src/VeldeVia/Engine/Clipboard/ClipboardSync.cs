@@ -205,7 +205,7 @@ public sealed class ClipboardSync : IDisposable
             switch (envelope.Kind)
             {
                 case ControlMessageKind.ClipboardTextOffer when syncEnabled():
-                    var text = Read<ClipboardTextOfferDto>(envelope)?.Text;
+                    string? text = Read<ClipboardTextOfferDto>(envelope)?.Text;
                     if (!ClipboardTransferLimits.IsAcceptableText(text!, out var textRefusal))
                     {
                         logger.LogWarning("Clipboard: a peer's text was refused: {Reason}", textRefusal);
@@ -227,11 +227,10 @@ public sealed class ClipboardSync : IDisposable
                         held = default;
                     FilesReceived?.Invoke(link, files.OfferId, files.Files);
                     break;
-                case ControlMessageKind.FilePullStart:
-                    Serve(link, state, Read<FilePullDto>(envelope)!);
+                case ControlMessageKind.FilePullStart when Read<FilePullDto>(envelope) is { } start:
+                    Serve(link, state, start);
                     break;
-                case ControlMessageKind.FilePullCancel:
-                    var cancel = Read<FilePullDto>(envelope)!;
+                case ControlMessageKind.FilePullCancel when Read<FilePullDto>(envelope) is { } cancel:
                     var reason = FilePullCancelReasons.Describe(cancel.Reason);
                     logger.LogInformation("Clipboard: the peer cancelled pull {PullId}: {Reason}", cancel.PullId, reason);
                     if (state.TakeOutgoing(cancel.PullId) is { } outgoing)
@@ -242,16 +241,15 @@ public sealed class ClipboardSync : IDisposable
                     else
                         state.TakeIncoming(cancel.PullId)?.Notify(reason);
                     break;
-                case ControlMessageKind.FilePullComplete:
-                    state.TakeIncoming(Read<FilePullDto>(envelope)!.PullId)?.Flush();
+                case ControlMessageKind.FilePullComplete when Read<FilePullDto>(envelope) is { } complete:
+                    state.TakeIncoming(complete.PullId)?.Flush();
                     break;
-                case ControlMessageKind.FilePullError:
-                    var error = Read<FilePullDto>(envelope)!;
+                case ControlMessageKind.FilePullError when Read<FilePullDto>(envelope) is { } error:
                     state.TakeIncoming(error.PullId)?.Reject(error.Reason ?? "the peer could not send the file");
                     break;
             }
         }
-        catch (Exception ex) when (ex is JsonException or NullReferenceException)
+        catch (JsonException ex)
         {
             logger.LogDebug(ex, "Clipboard: unreadable {Kind} message", envelope.Kind);
         }
@@ -262,9 +260,9 @@ public sealed class ClipboardSync : IDisposable
         string? path;
         lock (gate)
             path = offer.Id == pull.OfferId && pull.Index >= 0 && pull.Index < offer.Paths.Count ? offer.Paths[pull.Index] : null;
-        if (path == null)
+        if (path == null || !File.Exists(path))
         {
-            _ = link.SendControlAsync(ControlMessageKind.FilePullError, new FilePullDto { PullId = pull.PullId, Reason = "the offer is no longer on the clipboard" });
+            _ = link.SendControlAsync(ControlMessageKind.FilePullError, new FilePullDto { PullId = pull.PullId, Reason = "the offered file is no longer available" });
             return;
         }
         var cts = new CancellationTokenSource();
