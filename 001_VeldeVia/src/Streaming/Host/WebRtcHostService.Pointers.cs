@@ -58,7 +58,7 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
             }
             this.BroadcastRoster(true);
             // The timer fires every 33 ms, about 30 ticks per second, starting after 33 ms.
-            pumpTimer = new System.Threading.Timer(new System.Threading.TimerCallback(this.OnFrameTick), null, 33, 33);
+            pumpTimer = new System.Threading.Timer(new System.Threading.TimerCallback(this.OnPointerTimer), null, 33, 33);
             logger.LogInformation("Shared pointers started for {Count} viewer(s): host hold {Hold} ms, viewer handoff {Handoff} ms, host pointer hidden after {IdleHide} ms without host mouse movement (0 = never)", viewers.Count, TuningDefaults.PointerHostHoldMs, TuningDefaults.PointerHandoffMs, TuningDefaults.PointerHostIdleHideMs);
         }
     }
@@ -97,7 +97,7 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
                     if (handler != null)
                     {
                         System.Action<ViewerPointerUpdate> callback = handler;
-                        ViewerPointerUpdate hidden = shown; hidden.Visible = false; callback(hidden);
+                        ViewerPointerUpdate hidden = shown with { Visible = false }; callback(hidden);
                     }
                 }
                 catch
@@ -166,7 +166,7 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
                     System.Nullable<PointerCoordinator.TakeBack> takeBackValue = coordinator.ActiveTakeBack;
                     if (takeBackValue.HasValue) { PointerCoordinator.TakeBack takeBack = takeBackValue.GetValueOrDefault(); System.Nullable<PointerCoordinator.NormPoint> injectedValue = takeBack.Injected;
                         if (injectedValue.HasValue) { PointerCoordinator.NormPoint injected = injectedValue.GetValueOrDefault();
-                            logger.LogInformation("Shared pointers: cursor taken back from a viewer - we put it at ({IX:F3}, {IY:F3}), the OS reports ({RX:F3}, {RY:F3}) = pixel ({PX},{PY}): off by ({DX}, {DY}) px on a {W}x{H} capture rect ({OX},{OY},{W2},{H2}) [{Source}] (tolerance {Tol} px per axis). Returned to the host at ({X:F3}, {Y:F3}).", injected.X, injected.Y, takeBack.Reading.X(), takeBack.Reading.Y(), reading.X(), reading.Y(), (int)System.Math.Round((takeBack.Reading.X() - injected.X) * width), (int)System.Math.Round((takeBack.Reading.Y() - injected.Y) * height), width, height, geometry.X, geometry.Y, width, height, geometry.Source, 3d, returnedTo.X, returnedTo.Y);
+                            logger.LogInformation("Shared pointers: cursor taken back from a viewer - we put it at ({IX:F3}, {IY:F3}), the OS reports ({RX:F3}, {RY:F3}) = pixel ({PX},{PY}): off by ({DX}, {DY}) px on a {W}x{H} capture rect ({OX},{OY},{W2},{H2}) [{Source}] (tolerance {Tol} px per axis). Returned to the host at ({X:F3}, {Y:F3}).", injected.X, injected.Y, takeBack.Reading.X, takeBack.Reading.Y, reading.X(), reading.Y(), (int)System.Math.Round((takeBack.Reading.X - injected.X) * width), (int)System.Math.Round((takeBack.Reading.Y - injected.Y) * height), width, height, geometry.X, geometry.Y, width, height, geometry.Source, 3d, returnedTo.X, returnedTo.Y);
                         } else logger.LogInformation("Shared pointers: host moved the mouse during a viewer borrow; cursor returned to the host at ({X:F3}, {Y:F3})", returnedTo.X, returnedTo.Y);
                     } else logger.LogInformation("Shared pointers: host moved the mouse during a viewer borrow; cursor returned to the host at ({X:F3}, {Y:F3})", returnedTo.X, returnedTo.Y);
                 }
@@ -228,7 +228,7 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
         // changes.
         if (geometryMismatchReported || !(coordinator.ActiveMismatch is PointerCoordinator.Mismatch mismatch)) return;
         geometryMismatchReported = true;
-        logger.LogWarning("Shared pointers: pointer coordinate mismatch: {N} consecutive take-backs showed the same gap - we put the cursor at pixel ({IX},{IY}), the OS reports ({RX},{RY}) on capture rect ({OX},{OY},{W},{H}) [{Source}]. That is a geometry error, not the host's hand: readings taken while a viewer has the cursor are no longer treated as host movement for this session, and viewer clicks are not blocked.", mismatch.TakeBacks, geometry.X + (int)System.Math.Round(mismatch.Injected.X() * geometry.Width), geometry.Y + (int)System.Math.Round(mismatch.Injected.Y() * geometry.Height), geometry.X + (int)System.Math.Round(mismatch.Reading.X() * geometry.Width), geometry.Y + (int)System.Math.Round(mismatch.Reading.Y() * geometry.Height), geometry.X, geometry.Y, geometry.Width, geometry.Height, geometry.Source);
+        logger.LogWarning("Shared pointers: pointer coordinate mismatch: {N} consecutive take-backs showed the same gap - we put the cursor at pixel ({IX},{IY}), the OS reports ({RX},{RY}) on capture rect ({OX},{OY},{W},{H}) [{Source}]. That is a geometry error, not the host's hand: readings taken while a viewer has the cursor are no longer treated as host movement for this session, and viewer clicks are not blocked.", mismatch.TakeBacks, geometry.X + (int)System.Math.Round(mismatch.Injected.X * geometry.Width), geometry.Y + (int)System.Math.Round(mismatch.Injected.Y * geometry.Height), geometry.X + (int)System.Math.Round(mismatch.Reading.X * geometry.Width), geometry.Y + (int)System.Math.Round(mismatch.Reading.Y * geometry.Height), geometry.X, geometry.Y, geometry.Width, geometry.Height, geometry.Source);
     }
     private void RecordReading(int x, int y)
     {
@@ -352,7 +352,7 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
                 {
                     if (handler != null)
                     {
-                        ViewerPointerUpdate hidden = removed; hidden.Visible = false; handler(hidden);
+                        ViewerPointerUpdate hidden = removed with { Visible = false }; handler(hidden);
                     }
                 }
                 catch
