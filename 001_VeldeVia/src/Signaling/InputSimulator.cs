@@ -15,7 +15,7 @@ internal sealed class InputSimulator : IInputSimulator
     private readonly ILogger _logger;
     private string? _device;
 
-    public InputSimulator(ILogger<InputSimulator> logger)
+    public InputSimulator(ILogger logger)
     {
         _logger = logger;
     }

@@ -4,6 +4,8 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using Microsoft.Extensions.Logging;
+using Signaling;
+using VeldeVia.Shared.Models;
 
 namespace VeldeVia.Client.Services;
 
@@ -18,10 +20,8 @@ public sealed class QuickPasteMenu : IDisposable
 {
     private const int MaxItems = ClipboardHistoryRing.Capacity;
     private const uint GA_ROOT = 2;
-    private const uint INPUT_KEYBOARD = 1;
-    private const uint KEYEVENTF_KEYUP = 0x0002;
-    private const ushort VK_CONTROL = 0x11;
-    private const ushort VK_V = 0x56;
+    private const int VK_CONTROL = 0x11;
+    private const int VK_V = 0x56;
 
     private readonly ILogger _logger;
     private ContextMenu? _open;
@@ -85,16 +85,11 @@ public sealed class QuickPasteMenu : IDisposable
             _logger.LogDebug("Quick paste: the target window could not be brought to the front");
         await Task.Delay(isOurs ? 400 : 100);
 
-        var keys = new[]
-        {
-            Key(VK_CONTROL, 0), Key(VK_V, 0), Key(VK_V, KEYEVENTF_KEYUP), Key(VK_CONTROL, KEYEVENTF_KEYUP),
-        };
-        if (SendInput((uint)keys.Length, keys, Marshal.SizeOf<INPUT>()) != keys.Length)
-            _logger.LogWarning("Quick paste: Ctrl+V could not be sent (error {Error})", Marshal.GetLastWin32Error());
+        // Ctrl+V goes in through the engine's input injection, as a viewer's keys do.
+        var input = new InputSimulator(_logger);
+        foreach (var (key, type) in new[] { (VK_CONTROL, InputEventType.KeyDown), (VK_V, InputEventType.KeyDown), (VK_V, InputEventType.KeyUp), (VK_CONTROL, InputEventType.KeyUp) })
+            input.ProcessInputEvent(new InputEventDto { EventType = type, KeyCode = key });
     }
-
-    private static INPUT Key(ushort key, uint flags) =>
-        new() { type = INPUT_KEYBOARD, u = new InputUnion { ki = new KEYBDINPUT { wVk = key, dwFlags = flags } } };
 
     public void Dispose()
     {
@@ -102,47 +97,9 @@ public sealed class QuickPasteMenu : IDisposable
             _open.IsOpen = false;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct INPUT
-    {
-        public uint type;
-        public InputUnion u;
-    }
-
-    [StructLayout(LayoutKind.Explicit)]
-    private struct InputUnion
-    {
-        [FieldOffset(0)] public MOUSEINPUT mi;
-        [FieldOffset(0)] public KEYBDINPUT ki;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MOUSEINPUT
-    {
-        public int dx;
-        public int dy;
-        public uint mouseData;
-        public uint dwFlags;
-        public uint time;
-        public IntPtr dwExtraInfo;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct KEYBDINPUT
-    {
-        public ushort wVk;
-        public ushort wScan;
-        public uint dwFlags;
-        public uint time;
-        public IntPtr dwExtraInfo;
-    }
-
     [DllImport("user32.dll")]
     private static extern IntPtr GetAncestor(IntPtr hwnd, uint flags);
 
     [DllImport("user32.dll")]
     private static extern bool SetForegroundWindow(IntPtr hwnd);
-
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern uint SendInput(uint count, INPUT[] inputs, int size);
 }
