@@ -53,7 +53,7 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        server = ServerProgram.Create(["--urls", "http://127.0.0.1:0"]);
+        server = ServerProgram.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
         await server.StartAsync();
         var baseUrl = server.Urls.First();
         using var http = new HttpClient();
@@ -131,10 +131,10 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
                 payload[y * width + x] = (byte)(((x / 8 + y / 8) % 2 == 0) ? 235 : 16);
         Array.Fill(payload, (byte)128, width * height, width * height / 2);
         // The agent feeds frames at its own pace until the viewer has one.
-        while (!decoded.Task.IsCompleted)
+        for (var deadline = DateTime.UtcNow + Patience; !decoded.Task.IsCompleted && DateTime.UtcNow < deadline;)
         {
             host.Capture?.FeedAgentI420(width, height, payload, 0, _ => { });
-            await Task.WhenAny(decoded.Task, Task.Delay(50)).WaitAsync(Patience);
+            await Task.WhenAny(decoded.Task, Task.Delay(50));
         }
 
         var frame = await Within(decoded);
@@ -209,11 +209,12 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
             if (category == typeof(Signaling.InputSimulator).FullName && message.Contains(nameof(InputEventType.KeyDown)))
                 injected.TrySetResult(true);
         };
-        while (!injected.Task.IsCompleted)
+        for (var deadline = DateTime.UtcNow + Patience; !injected.Task.IsCompleted && DateTime.UtcNow < deadline;)
         {
             viewer.WebRtc.SendInputEvent(new InputEventDto { EventType = InputEventType.KeyDown, KeyCode = 0x41 });
-            await Task.WhenAny(injected.Task, Task.Delay(100)).WaitAsync(Patience);
+            await Task.WhenAny(injected.Task, Task.Delay(100));
         }
+        Assert.True(injected.Task.IsCompleted);
     }
 
     [Fact]
