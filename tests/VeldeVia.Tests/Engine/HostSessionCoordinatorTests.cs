@@ -197,12 +197,11 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
     public async Task AViewersInputReachesTheHostsInputPath()
     {
         await HostAsync();
-        var connected = Signal<bool>();
-        host.ViewerConnected += _ => connected.TrySetResult(true);
         var viewer = await ViewAsync(Password);
-        await Within(connected);
 
-        // The input channel may open a moment after the peer; the viewer keeps pointing until the host injects.
+        // Input is taken only while the host captures, here from the agent's frames; the input
+        // channel may open a moment after the peer, so the viewer keeps typing until the host injects.
+        var picture = new byte[16 * 16 * 3 / 2];
         var injected = Signal<bool>();
         environment.Logged += (category, message) =>
         {
@@ -211,6 +210,7 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
         };
         for (var deadline = DateTime.UtcNow + Patience; !injected.Task.IsCompleted && DateTime.UtcNow < deadline;)
         {
+            host.Capture?.FeedAgentI420(16, 16, picture, 0, _ => { });
             viewer.WebRtc.SendInputEvent(new InputEventDto { EventType = InputEventType.KeyDown, KeyCode = 0x41 });
             await Task.WhenAny(injected.Task, Task.Delay(100));
         }
