@@ -53,6 +53,8 @@ internal sealed class InputSimulator : IInputSimulator
         }
         if (SendInput(1, new[] { one }, Marshal.SizeOf<INPUT>()) != 1)
             _logger.LogDebug("SendInput refused {Type} (error {Error})", inputEvent.EventType, Marshal.GetLastWin32Error());
+        else
+            _logger.LogTrace("Injected {Type}", inputEvent.EventType);
     }
 
     private static uint ButtonFlag(int button, bool down) => button switch
