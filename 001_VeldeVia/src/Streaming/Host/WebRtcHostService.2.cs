@@ -184,9 +184,9 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             // Computed from the rate before evaluation, so it tells the calculator whether each
             // viewer's share was already below what is requested.
             bool belowRequest = RateCalculator.ShareKbps(before, laneKbps, uploadViewers, laneViewers) < requestedKbps;
-            useMedian = TuningDefaults.UseReceivedMedian();
+            useMedian = TuningDefaults.UploadSteadyEvidence;
             rateCalculator.SetUseReceivedMedian(useMedian);
-            fromReceived = TuningDefaults.CeilingFromReceived();
+            fromReceived = TuningDefaults.CeilingFollowsSlowest;
             rateCalculator.SetCeilingFromReceived(fromReceived);
             rateCalculator.SetHalfStepCut(TuningDefaults.UploadCutHalvesAtMost);
             rateCalculator.SetCutNeedsUse(TuningDefaults.UploadFurtherCutNeedsUse);
@@ -194,8 +194,8 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             rateCalculator.SetRememberBreak(TuningDefaults.RememberUnderBreak);
             rateCalculator.SetCountBlockedSends(TuningDefaults.SendBlockedToCapacity);
             rateCalculator.SetCollapseCut(TuningDefaults.HostCollapseCutsUpload);
-            rateCalculator.SetPerLinkCut(TuningDefaults.PerLinkCut());
-            rateCalculator.SetFastRecovery(TuningDefaults.FastRecovery());
+            rateCalculator.SetPerLinkCut(TuningDefaults.UploadLossCountsLinks);
+            rateCalculator.SetFastRecovery(TuningDefaults.UploadGrowOnProof);
             reason = rateCalculator.Evaluate(now, measured, losing, lateRepairs, sentKbps, receivedSum, belowRequest,
                 sendBlocked && TuningDefaults.SendBlockedIsCongestion, blockedSentKbps, blockedShare, collapse != null);
             collapsed = rateCalculator.HostCollapsed();
@@ -442,7 +442,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         var probe = new UploadStartProbe { Host = this };
         // Nothing is probed when network memory is off or no network probe exists, leaving the
         // rate at its start.
-        if (!TuningDefaults.RememberNetworkUpload())
+        if (!TuningDefaults.UploadRekeyOnNetworkChange)
         {
             return;
         }
@@ -459,7 +459,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         var recheck = new NetworkRecheck { Host = this };
         // A recheck only runs while capturing; each gets a new generation number so an older
         // recheck can tell it was replaced.
-        if (!TuningDefaults.UploadRekeyOnNetworkChange || !TuningDefaults.RememberNetworkUpload() || ejs == null)
+        if (!TuningDefaults.UploadRekeyOnNetworkChange || !TuningDefaults.UploadRekeyOnNetworkChange || ejs == null)
         {
             return;
         }
@@ -653,7 +653,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
     }
 
     private static bool TemporalShedActive =>
-        BandwidthRules.ShouldHold(TuningDefaults.TemporalShed(), TuningDefaults.TemporalLayers, TuningDefaults.TemporalShedOnLanes());
+        BandwidthRules.ShouldHold(TuningDefaults.CeilingCountsShed, TuningDefaults.TemporalLayers, TuningDefaults.LaneGentleTiers);
 
     private void UpdateTemporalShed(KeyValuePair<string, WebRtcSession>[] named, int[] linkKbps, int streamKbps)
     {
@@ -688,7 +688,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             long sinceChange = viewer.Cursor == 0 ? long.MaxValue : now - viewer.Cursor;
             // With the short debounce a flip needs 1s since the last one; otherwise BandwidthRules
             // decides when it is settled, so a viewer near the line does not flap.
-            bool tooSoon = TuningDefaults.ShedDebounce() && TuningDefaults.ShedDebounceShort()
+            bool tooSoon = TuningDefaults.CeilingCountsShed && TuningDefaults.MotionExitDwell
                 ? sinceChange < 1000
                 : !BandwidthRules.IsSettled(layered, sinceChange);
             if (tooSoon)

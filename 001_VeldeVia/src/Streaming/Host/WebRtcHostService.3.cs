@@ -110,7 +110,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
 
         // The direct path takes no pacing, waiter or stop handle. Everything else goes through the
         // paced overload.
-        if (TuningDefaults.DirectLaneSend())
+        if (!TuningDefaults.LaneEncodeOffCaptureThread)
         {
             SendLaneFrame(batch.GetMembers(), encoded.Data(), timestamp, layer,
                 RetransmitRules.ToWire(batch.GetLane().GetIndex()), encoded.TargetKbps());
@@ -270,7 +270,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
 
     private static int ClampQuantizer(int quantizer)
     {
-        return QuantizerCurve.Apply(quantizer, TuningDefaults.QuantizerCurveSteepness(), TuningDefaults.DirectLaneSend(),
+        return QuantizerCurve.Apply(quantizer, TuningDefaults.QuantizerCurveSteepness(), !TuningDefaults.LaneEncodeOffCaptureThread,
             TuningDefaults.DelayBasedRate);
     }
 
@@ -571,7 +571,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
 
         // When shared trouble is detected, the lone status is cleared, so no one is shielded while
         // the trouble is widespread.
-        bool sharedActive = TuningDefaults.SharedTroubleDetection() & shared;
+        bool sharedActive = TuningDefaults.SharedTroubleKeyFrameNow & shared;
         if (sharedActive)
         {
             lone = false;
@@ -656,7 +656,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             bool shrink = true;
             // Inside lane spacing, the lane budget is updated without shrinking, and the deferral
             // is counted and announced once.
-            if (TuningDefaults.HoledReportSpacing())
+            if (TuningDefaults.LaneUndeliveredThrottled)
             {
                 long laneDue = ResizeRules.NextDelay(TuningDefaults.LaneRequestThrottle, TuningDefaults.LaneShortRequestInterval, now,
                     Interlocked.Read(ref viewer.SequenceNumber));

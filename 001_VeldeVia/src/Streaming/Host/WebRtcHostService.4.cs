@@ -38,7 +38,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             return;
         // THE note — depth and floor, in terms the operator can act on.
         var qmax = SizeSteps.GrowSteps(
-            TuningDefaults.KeyframeQMax(), ladderStep);
+            TuningDefaults.FloorMaxQuantizer, ladderStep);
         Microsoft.Extensions.Logging.LoggerExtensions.LogWarning((Microsoft.Extensions.Logging.ILogger)logger, "Keyframes still not assembling at {Bytes} bytes with the keyframe ladder exhausted (qmax {QMax}) — encode size reduced to x{Scale} (delivery downscale step {From} -> {To}); it steps back up after {QuietS}s with no holed keyframe (B60)", new object[] { keyframeBytes, qmax, FormatHelper.Format(StepController.ScaleFor(to), "0.00"), from, to, quietMs / 1000 });
         // The relapse depth is only mentioned when a step is entered again after an earlier
         // release.
@@ -299,11 +299,11 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             shrinkSinceTick = 0;
         }
         var requests = sessions.Where(predicates.IsAlive).Select(DelegateCache.Instance.ViewportOf).ToArray();
-        var (selW, selH) = ResolutionRules.ComputeCaptureSize(requests, nativeWidth, nativeHeight, encodedWidth == 0, TuningDefaults.AdaptiveViewportEnabled());
+        var (selW, selH) = ResolutionRules.ComputeCaptureSize(requests, nativeWidth, nativeHeight, encodedWidth == 0, TuningDefaults.ViewportGrowsAtOnce);
         // When adaptive sizing picks native, the non-adaptive rule is run again just to explain
         // the choice; the note fires once per distinct viewport and is cleared when a real size is
         // chosen.
-        if (selW == 0 && selH == 0 && TuningDefaults.AdaptiveViewportEnabled())
+        if (selW == 0 && selH == 0 && TuningDefaults.ViewportGrowsAtOnce)
         {
             var (legacyW, legacyH) = ResolutionRules.ComputeCaptureSize(requests, nativeWidth, nativeHeight, encodedWidth == 0, false);
             if (legacyW > 0)
@@ -382,7 +382,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                 var sized = requests.Where(DelegateCache.Instance.HasSize).ToArray();
                 int keptW, keptH;
                 if (sized.Length == 0) { keptW = 0; keptH = 0; }
-                else { var fit = ResolutionRules.ComputeCaptureSize(sized, nativeWidth, nativeHeight, false, TuningDefaults.AdaptiveViewportEnabled()); keptW = fit.Item1; keptH = fit.Item2; }
+                else { var fit = ResolutionRules.ComputeCaptureSize(sized, nativeWidth, nativeHeight, false, TuningDefaults.ViewportGrowsAtOnce); keptW = fit.Item1; keptH = fit.Item2; }
                 if (keptW <= 0) { var last = lastViewportSize; keptW = last.Item1; keptH = last.Item2; }
                 if (keptW > 0)
                 {
@@ -492,7 +492,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         }
         // The pacer may still reject a settled size, for example under the flap guard, and its
         // note is reported whether or not the size is accepted.
-        packetPacer.FlapGuardEnabled = TuningDefaults.SizeFlapGuardEnabled();
+        packetPacer.FlapGuardEnabled = TuningDefaults.FlapPinRenews;
         packetPacer.RebuildRequested = TuningDefaults.FastResize;
         var accepted = packetPacer.Evaluate(selW, selH, nativeWidth, nativeHeight, now, out int newWidth, out int newHeight, out string note);
         ReportNote(note);
@@ -643,7 +643,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         if (lanesChanged)
         {
             var busyMs = 0.0;
-            if (!TuningDefaults.SkipLaneDrainCheck())
+            if (TuningDefaults.ViewerSendOwnership)
             {
                 // Before lanes are rebuilt, each sender is given up to 2000 ms to finish its
                 // frame; a wait of 1900 ms or more counts as a sender that was still busy.

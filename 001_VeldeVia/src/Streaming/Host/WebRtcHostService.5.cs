@@ -391,7 +391,7 @@ namespace Streaming.Host
                 }
                 // The protect-timer start is read before the send so that any SRTP protect time
                 // recorded during the send falls inside the measured interval.
-                bool measureProtect = TuningDefaults.IsSrtpTimingEnabled() && this.CanUseSrtpTiming(session);
+                bool measureProtect = TuningDefaults.WireSplitTiming && this.CanUseSrtpTiming(session);
                 long protectStart = SrtpProtectTimer.GetProtectTicks;
                 long sendStart = System.Diagnostics.Stopwatch.GetTimestamp();
                 ((RTPSession)session.PeerConnection).SendRtpRaw(SDPMediaTypesEnum.video, payload, pacing.Index, markerBit, 96);

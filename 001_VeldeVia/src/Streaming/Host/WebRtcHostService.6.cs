@@ -180,7 +180,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
 
         public static readonly DelegateCache Instance = new DelegateCache();
 
-        internal bool IsFeatureEnabled() => TuningDefaults.IsEnabled();
+        internal bool IsFeatureEnabled() => TuningDefaults.LayersAlwaysOn;
 
         internal bool IsNotPausedEntry(KeyValuePair<string, WebRtcSession> entry) => !entry.Value.IsCancelled;
 
@@ -553,7 +553,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             // When channel keyframes are preferred and this viewer's flag is set, an open control
             // channel carries the keyframe request instead. The RTCP request is dropped here so
             // one loss event does not force two keyframes.
-            if (TuningDefaults.PreferChannelKeyframes() && Viewer.IsDisposed)
+            if (TuningDefaults.KeyFrameTurns && Viewer.IsDisposed)
             {
                 ControlChannel? channel = Viewer.ControlChannel;
                 if (channel != null && channel.IsOpen)

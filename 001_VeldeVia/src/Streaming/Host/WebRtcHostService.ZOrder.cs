@@ -90,7 +90,7 @@ internal partial class WebRtcHostService
             info.MonitorCount = monitors.Count;
             info.Monitors = MonitorSwitchHelper.BuildMonitorChoices(monitors);
             info.SharedMonitorDevice = monitorInfo?.DeviceName;
-            info.CanSwitchMonitor = MonitorSwitchHelper.AllPermitted(TuningDefaults.IsMonitorSwitchSupported(), settingsService.Current.AllowViewerMonitorSwitch, CanViewerControlInput(viewer));
+            info.CanSwitchMonitor = MonitorSwitchHelper.AllPermitted(TuningDefaults.ViewerMonitorSwitch, settingsService.Current.AllowViewerMonitorSwitch, CanViewerControlInput(viewer));
             info.MonitorNote = monitorNote;
             await channel.SendControlAsync(ControlMessageKind.DisplayInfo, info);
         }

@@ -408,7 +408,7 @@ namespace Streaming.Host
             if (useEstimate && estimate > target)
                 target = estimate;
 
-            if (perViewer && TuningDefaults.UseSharedRate() && lowest != int.MaxValue)
+            if (perViewer && !TuningDefaults.PerViewerSend && lowest != int.MaxValue)
             {
                 int fastest = 0;
                 foreach (int rate in rates)
@@ -418,7 +418,7 @@ namespace Streaming.Host
                 }
                 int shared = fastest;
                 int leftOutCount = 0;
-                if (TuningDefaults.UseMedianRate())
+                if (TuningDefaults.SharedFollowsSlower)
                     shared = MedianCalculator.ComputeMedian(rates, out leftOutCount);
                 // With a shared rate, the target is the fastest or the median viewer rate, capped
                 // at the requested rate, and it replaces any lower value chosen earlier.
@@ -437,7 +437,7 @@ namespace Streaming.Host
                     uplinkMeter.Reset();
                 ClearUploadPressure();
             }
-            else if (TuningDefaults.UseRateCalculator())
+            else if (TuningDefaults.HostUploadShare)
             {
                 lock (uplinkMeter)
                     uplinkMeter.Reset();
@@ -452,8 +452,8 @@ namespace Streaming.Host
             }
             // Both flags share one comparison. The calculator setting decides whether a cut is
             // reported as an upload cap (reason 4) or an upload share (reason 5).
-            bool limitedByUpload = !TuningDefaults.UseRateCalculator() && target < beforeUploadCap;
-            bool limitedByShare = TuningDefaults.UseRateCalculator() && target < beforeUploadCap;
+            bool limitedByUpload = !TuningDefaults.HostUploadShare && target < beforeUploadCap;
+            bool limitedByShare = TuningDefaults.HostUploadShare && target < beforeUploadCap;
 
             int fps = ceiling.ThreadCount;
             int beforeFrameCap = target;
@@ -618,7 +618,7 @@ namespace Streaming.Host
             // A limit of zero or less turns off upload limiting. The returned 0 means no cap.
             if (TuningDefaults.HostPaceBudgetKbps <= 0)
                 return 0;
-            if (TuningDefaults.UseRateCalculator())
+            if (TuningDefaults.HostUploadShare)
             {
                 int currentKbps;
                 lock (rateCalculator)

@@ -80,7 +80,7 @@ internal partial class WebRtcHostService
 
             var now = Environment.TickCount64;
             var recentLoss = false;
-            if (TuningDefaults.TrackRecentLoss())
+            if (TuningDefaults.DelayCutQuietGuard)
             {
                 // PendingBytes holds the tick of the last sustained-loss mark, not a byte count,
                 // and 0 means none was ever set.
@@ -92,7 +92,7 @@ internal partial class WebRtcHostService
                     || report.Reports.Count > 0 && report.LostCount >= 0.02 * report.Reports.Count && report.LostCount > 0;
             }
             delayCut = viewer.GetCounters().ApplyFeedback(now, ClampQuantizer(ComputeQualityCap()),
-                TuningDefaults.TrackRecentLoss() ? viewer.GetPacer() : null, recentLoss);
+                TuningDefaults.DelayCutQuietGuard ? viewer.GetPacer() : null, recentLoss);
             if (delayCut)
                 LogDelayCut(viewer, now);
         }
@@ -288,8 +288,8 @@ internal partial class WebRtcHostService
         // shared rate and caps stay 0 and the rate checks below are skipped.
         var sharedKbps = rateEntry ? ceiling.TargetBitrateKbps : 0;
         var qualityCap = rateEntry ? ComputeQualityCap() : 0;
-        var budget = rateEntry && TuningDefaults.UseKeyframeBudget() ? ClampQuantizer(qualityCap) : qualityCap;
-        var checkLimit = rateEntry && TuningDefaults.RequireLinkLimit();
+        var budget = rateEntry && TuningDefaults.LaneBudgetInPlace ? ClampQuantizer(qualityCap) : qualityCap;
+        var checkLimit = rateEntry && TuningDefaults.LaneOnSentRate;
         var sentKbps = checkLimit ? frameQueue.ComputeRate(now) : -1;
         // calmFor stays 0 until calmSinceTick has been set.
         var calmFor = calmSinceTick == 0 ? 0L : now - calmSinceTick;
@@ -403,7 +403,7 @@ internal partial class WebRtcHostService
                 // A lane is refused when there are too few connected viewers, because a lone
                 // viewer's main stream already runs at its own rate. IsRecording makes sure this
                 // is noted once per below-shared period.
-                if (rateEntered && !PacingRules.HasEnough(connected, TuningDefaults.LaneNeedsCompany()))
+                if (rateEntered && !PacingRules.HasEnough(connected, !TuningDefaults.LaneOnRateAlone))
                 {
                     rateEntered = false;
                     if (!viewer.IsCancelled && !viewer.IsRecording)
@@ -422,8 +422,8 @@ internal partial class WebRtcHostService
             }
 
             var countedRequests = CountRecentHoles(viewer, now);
-            var holedKeyframes = TuningDefaults.CountHoledKeyframes() ? CountRecentTroubles(viewer, now) : 0;
-            var requests = TuningDefaults.CountRequestRate() && TuningDefaults.CountHoledKeyframes() && !viewer.IsCancelled
+            var holedKeyframes = TuningDefaults.LaneEntryOnHoledKeyFrames ? CountRecentTroubles(viewer, now) : 0;
+            var requests = TuningDefaults.LaneOnRate && TuningDefaults.LaneEntryOnHoledKeyFrames && !viewer.IsCancelled
                 ? CountRecentWithin(viewer.GetRetryTimes(), now, 60000L)
                 : 0;
             // A viewer with recent requests gets a return bar scaled by its recent exits.
@@ -476,7 +476,7 @@ internal partial class WebRtcHostService
                 // The lane tier is picked when the viewer enters, and DistributeFrame then keeps
                 // it. Epoch and JitterTicks restart the settle timers used there.
                 viewer.LastState = !TuningDefaults.LaneTiers ? 0
-                    : TuningDefaults.PreferFullerLane() ? 1
+                    : !TuningDefaults.LaneGentleTiers ? 1
                     : ResizeRules.SizeBucket(target, -1);
                 viewer.Epoch = now;
                 viewer.JitterTicks = 0;
@@ -698,10 +698,10 @@ internal partial class WebRtcHostService
             lastCpuLimitedTick = now;
         // Once the main encode has been over budget, the CPU-limited state is held for a while
         // under HoldCpuLimit, so one cheap frame does not undo it.
-        var limited = tiered && ResizeRules.IsRatioStable(TuningDefaults.HoldCpuLimit(), overBudget,
+        var limited = tiered && ResizeRules.IsRatioStable(TuningDefaults.LaneYieldsToMainEncode, overBudget,
             lastCpuLimitedTick == 0 ? long.MaxValue : now - lastCpuLimitedTick);
         var wanted = Array.ConvertAll<WebRtcSession, int>(sessions, DelegateCache.Instance.BitrateOf);
-        var sharedLane = ResizeRules.AllMatch(TuningDefaults.SingleLaneWhenCpuLimited(), wanted);
+        var sharedLane = ResizeRules.AllMatch(TuningDefaults.LaneYieldKeepsTier, wanted);
 
         if (limited != cpuLimited)
         {
@@ -709,7 +709,7 @@ internal partial class WebRtcHostService
             diagnostics.Note(limited
                 ? string.Concat(
                     $"isolation lane: the main encode is CPU-limited ({FormatHelper.Format(estimatedFrameMs, "F0")}ms a frame at {fps}fps) - ",
-                    TuningDefaults.SingleLaneWhenCpuLimited()
+                    TuningDefaults.LaneYieldKeepsTier
                         ? "every member on one lane, the lane at half the main frame rate (3.5.35)"
                         : "every member on the lean lane (3.5.34)")
                 : "isolation lane: the main encode affordable for 30s - fuller lane available again (3.5.34)");
@@ -721,7 +721,7 @@ internal partial class WebRtcHostService
             var viewer = sessions[i];
             var targetKbps = GetTargetBitrate(viewer);
             var preferred = wanted[i];
-            if (tiered && TuningDefaults.PreferFullerLane())
+            if (tiered && !TuningDefaults.LaneGentleTiers)
             {
                 // A differing preferred tier starts a jitter timer. DecideAdjust only lets the
                 // preference through after it has lasted long enough.

@@ -71,7 +71,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                 viewer.IsClosing = false;
                 askedBy ??= new List<string>();
                 askedBy.Add(viewer.GetSessionKey());
-                if (KeyframeTiming.ShouldStampJoin(TuningDefaults.JoinStampEnabled(), viewer.IsLocked || viewer.IsCancelled))
+                if (KeyframeTiming.ShouldStampJoin(TuningDefaults.SafetyIgnoresShieldedViewers, viewer.IsLocked || viewer.IsCancelled))
                     lastJoinTick = Environment.TickCount64;
             }
         }
@@ -155,7 +155,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         {
             // One lossy viewer is enough to stamp the loss time, so the loop stops at the first.
             if (viewer.GetMetrics().LossOverWindow() > 0d &&
-                KeyframeTiming.ShouldStampJoin(TuningDefaults.JoinStampEnabled(), viewer.IsLocked || viewer.IsCancelled))
+                KeyframeTiming.ShouldStampJoin(TuningDefaults.SafetyIgnoresShieldedViewers, viewer.IsLocked || viewer.IsCancelled))
             {
                 lastLossTick = tick;
                 break;
@@ -373,7 +373,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                                  $"ceiling={TuningDefaults.KeyFrameMaxTargetBytes / 1024}KB)");
                 int previousBudget = ceiling.QualityFloor();
                 ceiling.PinQualityFloor(keyframeBudget);
-                if (LossRetryMath.ShouldArm(bound, previousBudget, keyframeBudget, TuningDefaults.LossRetryThreshold()))
+                if (LossRetryMath.ShouldArm(bound, previousBudget, keyframeBudget, TuningDefaults.LossRetryQuantizerSteps))
                     ArmLossRetry(tick, previousBudget, keyframeBudget);
             }
 
@@ -700,7 +700,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                     ? "cpu-used 5 at full resolution (speed first, 3.8.7)"
                     : verdictUnder
                         ? "downscale x" + FormatHelper.Format(scale, "0.00") + ", " +
-                          DescribeEncoderLevel(StreamingPolicy.GetEncoderLevel(true, freezeScale, TuningDefaults.DownscaleAggressive(), false))
+                          DescribeEncoderLevel(StreamingPolicy.GetEncoderLevel(true, freezeScale, TuningDefaults.VideoCoarseShrink, false))
                         : $"holding full resolution, cpu-used {measuredCpuUsed}";
                 if (highMotion && measuredCpuUsed != 2)
                     verdict += $" (measured at cpu-used {measuredCpuUsed}, 3.8.7)";
@@ -831,7 +831,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         if (!frameState.IsDirty)
         {
             BitrateController.BitrateChange? change = throttle.Evaluate(tick, frameBytes, frameState.State,
-                Vp8Encoder.QuantizerRange.Item2, shareKbps, viewers.Length, TuningDefaults.SharedCeilingDepth(),
+                Vp8Encoder.QuantizerRange.Item2, shareKbps, viewers.Length, TuningDefaults.SharedCeilingSteps,
                 motionAffordEnabled, TuningDefaults.SharedCeilingSteps, lowPowerMode ? TuningDefaults.LowPowerThreads() : 0,
                 TuningDefaults.SharedCeilingMinViewers(), lastBudgetSkipTick != 0 && !(tick - lastBudgetSkipTick > 3000));
             if (change.HasValue)
@@ -862,7 +862,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             long sinceLastRequest = lastKeyframeRequestTick == 0 ? long.MaxValue : tick - lastKeyframeRequestTick;
             // A keyframe asked for within 2500 ms of the previous one is taken as a sign the
             // previous one was lost.
-            if (StallCheck.IsStalled(TuningDefaults.KeyframeLossCheck(), sinceLastRequest, 2500L,
+            if (StallCheck.IsStalled(TuningDefaults.KeyFrameRepairHold, sinceLastRequest, 2500L,
                     Interlocked.Read(ref lastKeyframeTime), lastKeyframeRequestTick))
             {
                 keyframeLossStreak++;
@@ -941,7 +941,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         if (encoderSession.LayerCount() != layers)
             encoderSession = new EncoderSession(layers, encoderSession.Options());
         QualityTier? layerTier = encoderSession.NextTier(ceiling.ShouldRebuildForQuantizer(), ceiling.SwsFlagsOverride(),
-            TuningDefaults.LayerPattern());
+            TuningDefaults.TemporalLayeringMode);
         if (layerTier.HasValue)
         {
             QualityTier value = layerTier.GetValueOrDefault();
@@ -971,7 +971,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             keyframeLossStreak = 0;
         }
         int spreadFactor = 1 + Math.Min(keyframeLossStreak, 3);
-        if (TuningDefaults.DirectSend())
+        if (!TuningDefaults.PerViewerSend)
         {
             SendDirect(viewers, frameState.FrameBytes, rtpTimestamp, layerTier, 1, ceiling.TargetFps());
             double directMs = sendWatch.Elapsed.TotalMilliseconds;
@@ -983,7 +983,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                 sendMs = ThrottleMath.Smooth(sendMs, directMs);
             return;
         }
-        double backlogAgeMs = TuningDefaults.BacklogAgeFromQueue() ? pacedSendQueue.GetPendingAgeMs(2000) : PacedBacklogAgeMs();
+        double backlogAgeMs = TuningDefaults.PacedSendAhead ? pacedSendQueue.GetPendingAgeMs(2000) : PacedBacklogAgeMs();
         // With two frames queued behind one still sending, the queued frames are dropped and the
         // next frame is made a keyframe, so viewers are not left on stale references.
         if (pacedSendQueue.LowWater >= 2)
