@@ -16,10 +16,12 @@ internal static partial class TuningDefaults
     public static int LowPowerThreads() => 1;
     public static int MaxRepairPackets() => NackRepairBudgetBytes / 1150;
     public static int QuantizerCurveSteepness() => 0;
+    public static bool RememberNetworkUpload() => true;
     public static int ReturnBarBase() => 12;
     public static int SharedCeilingMinViewers() => 2;
     public static int StillScreenIntervalMs() => SafetyStillScreenStretch ? 30000 : 0;
     public static int StillSpeedHoldMs() => EncodeBoundStillSpeed ? 5000 : 0;
+    public static bool VideoRepairSupported() => true;
     public static int ViewportSkipPercent() => 0;
     public static bool WarmupPeakEnabled() => EncoderWarmupMs > 0;
 }

@@ -51,7 +51,7 @@ public sealed class WebRtcHostServiceTests : IAsyncLifetime
     [Fact]
     public async Task InputGrantNeedsAnIdentifiedViewerAndAKnownInput()
     {
-        Assert.False(host.TrySetViewerInput("nobody", "keyboard", false, out string error));
+        Assert.False(host.TrySetViewerInput("nobody", "keyboard", false, out string? error));
         Assert.NotEmpty(error);
 
         var control = await ConnectAsync("viewer-1");
@@ -60,6 +60,8 @@ public sealed class WebRtcHostServiceTests : IAsyncLifetime
 
         await control.SendControlAsync(ControlMessageKind.ViewerIdentity, new ViewerIdentityDto { AppId = "123456789", DisplayName = "Ann" });
         await WaitUntil(() => host.TrySetViewerInput("viewer-1", "keyboard", false, out _));
+        Assert.True(host.TrySetViewerInput("viewer-1", "keyboard", false, out error));
+        Assert.Null(error); // the client reads a null error as success
 
         ConnectedViewerInfo viewer = Assert.Single(host.GetConnectedViewers());
         Assert.False(viewer.KeyboardEnabled);

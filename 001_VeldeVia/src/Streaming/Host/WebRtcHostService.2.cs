@@ -442,7 +442,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         var probe = new UploadStartProbe { Host = this };
         // Nothing is probed when network memory is off or no network probe exists, leaving the
         // rate at its start.
-        if (!TuningDefaults.UploadRekeyOnNetworkChange)
+        if (!TuningDefaults.RememberNetworkUpload())
         {
             return;
         }
@@ -459,7 +459,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         var recheck = new NetworkRecheck { Host = this };
         // A recheck only runs while capturing; each gets a new generation number so an older
         // recheck can tell it was replaced.
-        if (!TuningDefaults.UploadRekeyOnNetworkChange || !TuningDefaults.UploadRekeyOnNetworkChange || ejs == null)
+        if (!TuningDefaults.UploadRekeyOnNetworkChange || !TuningDefaults.RememberNetworkUpload() || ejs == null)
         {
             return;
         }

@@ -319,7 +319,7 @@ internal partial class WebRtcHostService
     /// Grants are kept per App ID, so a viewer must have identified itself before the host can
     /// restrict it; the change reaches the viewer through its next input, which is checked against it.
     /// </summary>
-    public bool TrySetViewerInput(string viewerConnectionId, string which, bool enabled, out string error)
+    public bool TrySetViewerInput(string viewerConnectionId, string which, bool enabled, out string? error)
     {
         if (!viewers.TryGetValue(viewerConnectionId, out WebRtcSession? session))
         {
@@ -337,7 +337,7 @@ internal partial class WebRtcHostService
             error = $"Unknown input '{which}'.";
             return false;
         }
-        error = string.Empty;
+        error = null;
         debugLogger.LogInformation("Host set {Which} input for viewer {ViewerId} (App ID {AppId}) to {State}",
             which, viewerConnectionId, appId, enabled ? "on" : "off");
         ResendDisplayInfo();

@@ -573,7 +573,7 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
         onVideo = null;
         PacedSendQueue queue = System.Threading.Volatile.Read(ref session.StreamState);
         int epoch;
-        if (queue == null || !SequenceMath.AllOf(TuningDefaults.RepairOnVideo, TuningDefaults.RepairOnVideo, nack.AcceptVideoRepair))
+        if (queue == null || !SequenceMath.AllOf(TuningDefaults.RepairOnVideo, TuningDefaults.VideoRepairSupported(), nack.AcceptVideoRepair))
         {
             return 0;
         }

@@ -94,7 +94,7 @@ public interface IWebRtcHostService : IAsyncDisposable
     /// <summary>
     /// Grant one viewer keyboard or mouse on this host.
     /// </summary>
-    bool TrySetViewerInput(string viewerConnectionId, string which, bool enabled, out string error);
+    bool TrySetViewerInput(string viewerConnectionId, string which, bool enabled, out string? error);
 
     void DisconnectViewer(string viewerConnectionId);
 

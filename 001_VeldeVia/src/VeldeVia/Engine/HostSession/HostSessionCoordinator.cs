@@ -269,7 +269,7 @@ public sealed class HostSessionCoordinator
 
     public void DisconnectViewer(string viewerId) => _host?.DisconnectViewer(viewerId);
 
-    public bool TrySetViewerInput(string viewerId, string which, bool enabled, out string error)
+    public bool TrySetViewerInput(string viewerId, string which, bool enabled, out string? error)
     {
         if (_host == null)
         {
