@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -15,6 +17,7 @@ using VeldeVia.Client.Viewer;
 using VeldeVia.Client.Views;
 using VeldeVia.Engine.Abstractions;
 using VeldeVia.Engine.Services;
+using VeldeVia.Engine.Sessions;
 using VeldeVia.Shared.Models;
 
 namespace VeldeVia.Client;
@@ -45,6 +48,13 @@ public partial class ViewerWindow : Window
     private bool _actualSize;
     private WindowState _stateBeforeFullscreen;
     private string? _endReason;
+
+    // The host's display info and notices, and the viewport report to it.
+    private readonly DispatcherTimer _viewportTimer = new();
+    private readonly Stopwatch _layoutClock = new();
+    private readonly DispatcherTimer _noteTimer = new() { Interval = TimeSpan.FromSeconds(8) };
+    private string? _monitorNote, _inputNotice;
+    private bool _hostShuttingDown;
 
     internal ViewerWindow(
         IWebRtcViewerService webrtc,
@@ -83,7 +93,7 @@ public partial class ViewerWindow : Window
             PinButton = btnPin,
             PinIcon = pinIcon,
             PinLabel = pinLabel,
-            CompactableButtons = new[] { (actualSizeIcon, actualSizeLabel), (screenshotIcon, screenshotLabel), (lockIcon, lockLabel) },
+            CompactableButtons = new[] { (actualSizeIcon, actualSizeLabel), (monitorIcon, monitorLabel), (screenshotIcon, screenshotLabel), (lockIcon, lockLabel) },
             AlwaysLabelledButtons = new[] { (fullscreenIcon, fullscreenLabel), (recordIcon, recordLabel), (disconnectIcon, disconnectLabel) },
             TrailStack = dockTrail,
             Layout = dockLayout,
@@ -125,6 +135,22 @@ public partial class ViewerWindow : Window
             RefreshWindowEdge();
         };
         Closed += ViewerWindow_Closed;
+
+        // The host's display info and notices come in on the control channel; the picture area's
+        // size goes back on it as ViewportReportPolicy paces it.
+        _viewportTimer.Tick += (_, _) => ReportViewport();
+        _noteTimer.Tick += (_, _) =>
+        {
+            _noteTimer.Stop();
+            _monitorNote = null;
+            ShowNotices();
+        };
+        videoScroll.SizeChanged += (_, _) => ScheduleViewportReport();
+        DpiChanged += (_, _) => ScheduleViewportReport();
+        _webrtc.ControlChannelOpened += OnControlChannelOpened;
+        _webrtc.ControlChannelReady += OnControlChannelReady;
+        if (_webrtc.Control is { } control) OnControlChannelOpened(control);
+        Closed += (_, _) => DetachHostControl();
 
         // The developer build shows the live path figures in a corner.
         if (diagnosticTools.DeveloperToolsEnabled)
@@ -206,14 +232,14 @@ public partial class ViewerWindow : Window
         else ShowStatus("Connected — waiting for the picture…");
     });
 
-    private void OnDisconnected() => Dispatcher.BeginInvoke(() => ShowStatus("Connection interrupted — reconnecting…"));
+    private void OnDisconnected() => Dispatcher.BeginInvoke(ShowInterrupted);
 
     private void OnIceStateChanged(RtcConnectionState state) => Dispatcher.BeginInvoke(() =>
     {
         if (state != RtcConnectionState.Failed || _endReason is not null) return;
         if (SignalingReachable?.Invoke() == true)
         {
-            ShowStatus("Connection interrupted — reconnecting…");
+            ShowInterrupted();
             return;
         }
         // Neither the media nor the hub reaches the host any more: the session is over.
@@ -226,6 +252,98 @@ public partial class ViewerWindow : Window
     {
         txtStatus.Text = text;
         txtStatus.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>A host that said it is shutting down is not coming back: its notice stays.</summary>
+    private void ShowInterrupted() =>
+        ShowStatus(_hostShuttingDown ? ShutdownStreamPolicy.ViewerNotice : "Connection interrupted — reconnecting…");
+
+    // ------------------------------------------------------------------ host's display and notices
+
+    private void OnControlChannelOpened(ControlChannel channel) => channel.ControlReceived += OnHostControl;
+
+    private void OnControlChannelReady(ControlChannel channel) => Dispatcher.BeginInvoke(ScheduleViewportReport);
+
+    private void DetachHostControl()
+    {
+        _webrtc.ControlChannelOpened -= OnControlChannelOpened;
+        _webrtc.ControlChannelReady -= OnControlChannelReady;
+        if (_webrtc.Control is { } control) control.ControlReceived -= OnHostControl;
+        _viewportTimer.Stop();
+        _noteTimer.Stop();
+    }
+
+    private void OnHostControl(ControlEnvelope envelope)
+    {
+        switch (envelope.Kind)
+        {
+            case ControlMessageKind.DisplayInfo:
+                if (JsonSerializer.Deserialize<DisplayInfoDto>(envelope.PayloadJson ?? "null", ControlChannel.PayloadJson) is { } info)
+                    Dispatcher.BeginInvoke(() => ShowDisplayInfo(info));
+                break;
+            case ControlMessageKind.HostShuttingDown:
+                Dispatcher.BeginInvoke(() =>
+                {
+                    _hostShuttingDown = true;
+                    ShowStatus(ShutdownStreamPolicy.ViewerNotice);
+                });
+                break;
+            case ControlMessageKind.InputRefused:
+                // An administrator window on the host refuses this viewer's input, or is gone again.
+                var blocked = JsonNode.Parse(envelope.PayloadJson ?? "{}")?["blocked"]?.GetValue<bool>() == true;
+                Dispatcher.BeginInvoke(() =>
+                {
+                    _inputNotice = blocked ? UserAgentNotices.AdminWindowBlocked : UserAgentNotices.AdminWindowGone;
+                    ShowNotices();
+                });
+                break;
+        }
+    }
+
+    /// <summary>Offers the host's monitors when there is a choice the host allows, and shows its note.</summary>
+    private void ShowDisplayInfo(DisplayInfoDto info)
+    {
+        var menu = btnMonitor.ContextMenu;
+        menu.Items.Clear();
+        foreach (var (device, label) in info.Monitors ?? new())
+        {
+            var item = new MenuItem { Header = label, IsChecked = MonitorSwitchHelper.DeviceNamesEqual(device, info.SharedMonitorDevice) };
+            item.Click += (_, _) => _webrtc.Control?.Post(ControlMessageKind.SelectMonitor, new SelectMonitorDto { DeviceName = device });
+            menu.Items.Add(item);
+        }
+        btnMonitor.Visibility = info.CanSwitchMonitor && menu.Items.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
+        if (string.IsNullOrEmpty(info.MonitorNote)) return;
+        _monitorNote = info.MonitorNote;
+        ShowNotices();
+        _noteTimer.Stop();
+        _noteTimer.Start();
+    }
+
+    private void ShowNotices()
+    {
+        txtNotice.Text = string.Join("\n", new[] { _inputNotice, _monitorNote }.Where(note => !string.IsNullOrEmpty(note)));
+        txtNotice.Visibility = txtNotice.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    /// <summary>The picture area changed: report it once the layout settles, as ViewportReportPolicy paces it.</summary>
+    private void ScheduleViewportReport()
+    {
+        if (!_layoutClock.IsRunning && videoScroll.ActualWidth > 0) _layoutClock.Start();
+        _viewportTimer.Stop();
+        _viewportTimer.Interval = TimeSpan.FromMilliseconds(
+            ViewportReportPolicy.DebounceMs(_layoutClock.IsRunning ? _layoutClock.ElapsedMilliseconds : -1));
+        _viewportTimer.Start();
+    }
+
+    /// <summary>The host sizes its capture to the picture area in device pixels; at actual size it sends native (0×0).</summary>
+    private void ReportViewport()
+    {
+        _viewportTimer.Stop();
+        if (_webrtc.Control is not { IsOpen: true } channel) return;
+        var dpi = VisualTreeHelper.GetDpi(this);
+        var (width, height) = _actualSize ? (0, 0)
+            : ((int)Math.Round(videoScroll.ActualWidth * dpi.DpiScaleX), (int)Math.Round(videoScroll.ActualHeight * dpi.DpiScaleY));
+        channel.Post(ControlMessageKind.ViewportSize, new ViewportRequest(width, height, !_settings.Current.ViewerMaintainAspectRatio));
     }
 
     // ------------------------------------------------------------------ input
@@ -349,6 +467,13 @@ public partial class ViewerWindow : Window
         videoScroll.HorizontalScrollBarVisibility = bars;
         videoScroll.VerticalScrollBarVisibility = bars;
         actualSizeLabel.Text = _actualSize ? "Fit to window" : "Actual size";
+        ScheduleViewportReport();
+    }
+
+    private void BtnMonitor_Click(object sender, RoutedEventArgs e)
+    {
+        btnMonitor.ContextMenu.PlacementTarget = btnMonitor;
+        btnMonitor.ContextMenu.IsOpen = true;
     }
 
     private void BtnRecord_Click(object sender, RoutedEventArgs e)

@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -101,6 +102,15 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
         await viewer.Signaling.StartAsync();
         await viewer.Signaling.JoinSessionAsync(appId, false, password);
         return viewer;
+    }
+
+    /// <summary>The viewer's control channel once it is open, as the viewer window posts on it.</summary>
+    private static async Task<ControlChannel> ControlReadyAsync(ViewerSession viewer)
+    {
+        var ready = Signal<ControlChannel>();
+        viewer.WebRtc.ControlChannelReady += channel => ready.TrySetResult(channel);
+        if (viewer.WebRtc.Control is { IsOpen: true } open) ready.TrySetResult(open);
+        return await Within(ready);
     }
 
     [Fact]
@@ -235,6 +245,44 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
         await channel.SendControlAsync(ControlMessageKind.ClipboardTextOffer, new { Text = "from the host" });
 
         Assert.Contains("from the host", (await Within(received)).PayloadJson);
+    }
+
+    [Fact]
+    public async Task AViewersMonitorRequestIsRefusedWhenTheHostDoesNotAllowIt()
+    {
+        environment.Settings.Current.AllowViewerMonitorSwitch = false;
+        await HostAsync();
+        var note = Signal<DisplayInfoDto>();
+        var viewer = await ViewAsync(Password, viewer => viewer.WebRtc.ControlChannelOpened += channel =>
+            channel.ControlReceived += envelope =>
+            {
+                if (envelope.Kind == ControlMessageKind.DisplayInfo
+                    && JsonSerializer.Deserialize<DisplayInfoDto>(envelope.PayloadJson!, ControlChannel.PayloadJson) is { MonitorNote: not null } info)
+                    note.TrySetResult(info);
+            });
+
+        (await ControlReadyAsync(viewer)).Post(ControlMessageKind.SelectMonitor, new SelectMonitorDto { DeviceName = @"\\.\DISPLAY2" });
+
+        var refused = await Within(note);
+        Assert.False(refused.CanSwitchMonitor);
+        Assert.Equal("The host does not allow viewers to switch monitors.", refused.MonitorNote);
+    }
+
+    [Fact]
+    public async Task TheViewersViewportReachesTheHost()
+    {
+        await HostAsync();
+        var heard = Signal<string>();
+        environment.Logged += (_, message) =>
+        {
+            if (message.Contains("viewport is"))
+                heard.TrySetResult(message);
+        };
+        var viewer = await ViewAsync(Password);
+
+        (await ControlReadyAsync(viewer)).Post(ControlMessageKind.ViewportSize, new ViewportRequest(1280, 720, false));
+
+        Assert.Contains("1280x720 (aspect preserved)", await Within(heard));
     }
 
     [Fact]
