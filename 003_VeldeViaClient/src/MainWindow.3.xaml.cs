@@ -573,6 +573,9 @@ namespace VeldeVia.Client
                 _services.Auth.Logout();
                 sidebar.SetAuthState(false, null);
             };
+            // A saved sign-in the server refused is dropped on the engine's thread; the sidebar follows.
+            _services.Auth.SessionRejected += () => Dispatcher.InvokeAsync(() =>
+                sidebar.SetAuthState(_services.Auth.IsLoggedIn, _services.Auth.CurrentEmail));
             sidebar.SavedHostsClicked += (_, _) => ShowSavedHostsWindow();
             sidebar.ClipboardHistoryClicked += (_, _) => ShowClipboardHistory();
             sidebar.SettingsClicked += (_, _) => ShowSettingsWindow();

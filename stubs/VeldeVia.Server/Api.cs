@@ -16,7 +16,7 @@ internal sealed record User(string Email, string Password);
 
 internal static class Api
 {
-    private static readonly TimeSpan DemoTokenLifetime = TimeSpan.FromHours(1);
+    private static readonly TimeSpan DemoTokenLifetime = TimeSpan.FromHours(24);
     private static readonly TimeSpan LoginLifetime = TimeSpan.FromDays(7);
 
     public static void Map(WebApplication app)

@@ -44,7 +44,7 @@ internal sealed class SessionState(IHubContext<SignalingHub> hub, IConfiguration
     private const int ApprovalSeconds = 60;
     private const int ResumeSeconds = 30;
     private const int BlockSourceMinutes = 60;
-    private static readonly TimeSpan CodeLifetime = TimeSpan.FromMinutes(60);
+    private static readonly TimeSpan CodeLifetime = TimeSpan.FromMinutes(30);
 
     private sealed class Peer(string connectionId, string source)
     {

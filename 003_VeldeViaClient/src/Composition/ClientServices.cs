@@ -47,6 +47,7 @@ public sealed class ClientServices : IEngineEnvironment
             .AddProvider(DebugLogService.Instance));
 
         Settings = new SettingsService(logger: CreateLogger<SettingsService>());
+        Settings.Load();
         var settings = Settings.Current;
         ServerConfig = new ServerConfig(settings.ServerBaseUrl, allowInsecure: settings.AllowInsecureServerUrl);
         if (ServerConfig.ConfigurationError != null)
@@ -77,6 +78,19 @@ public sealed class ClientServices : IEngineEnvironment
     /// <summary>The signed-in account's token, else the account-free one.</summary>
     public async Task<string?> GetSignalingTokenAsync() =>
         Auth.IsLoggedIn ? Auth.CurrentToken : await DemoTokens.GetDemoTokenAsync();
+
+    /// <summary>
+    /// A refused saved sign-in is dropped (the windows follow through AuthService.SessionRejected)
+    /// and the token now current, the account-free one, is offered instead.
+    /// </summary>
+    public async Task<TokenRefreshResult> OnSignalingTokenRejectedAsync(string rejectedToken)
+    {
+        Auth.InvalidateIfCurrent(rejectedToken);
+        var token = await GetSignalingTokenAsync();
+        return string.IsNullOrEmpty(token) || token == rejectedToken
+            ? TokenRefreshResult.Unavailable
+            : TokenRefreshResult.Replaced(token);
+    }
 
     public void ReportConnectionError(string role, string? sessionId, string message, Exception? exception) =>
         ConnectionLogReporter.ReportConnectionError(role, sessionId, message, exception);

@@ -10,8 +10,8 @@ namespace VeldeVia.Client.Services;
 
 /// <summary>
 /// Puts the log folders into one zip, so a customer can hand a single file to support: this
-/// account's logs at the top of the zip, the service's (machine-wide) logs under "machine/", and
-/// a bundle-info.txt saying what was left out and why.
+/// account's logs at the top of the zip, the service's (machine-wide) logs under "machine/", the
+/// usable crash dumps under "crashdumps/", and a bundle-info.txt saying what was left out and why.
 /// </summary>
 public static class LogBundleExporter
 {
@@ -36,6 +36,7 @@ public static class LogBundleExporter
         var added = 0;
         using (var zip = new ZipArchive(new FileStream(zipPath, FileMode.Create), ZipArchiveMode.Create))
         {
+            var entries = new List<(string File, string Name)>();
             foreach (var (prefix, directory) in folders)
             {
                 if (!Directory.Exists(directory)) continue;
@@ -46,28 +47,32 @@ public static class LogBundleExporter
                     skipped.Add($"{directory} ({ex.Message})");
                     continue;
                 }
-                foreach (var file in files)
+                entries.AddRange(files.Select(file => (file, prefix + Path.GetRelativePath(directory, file).Replace('\\', '/'))));
+            }
+            // The usable crash dumps WER left for this app; the zero-byte ones hold nothing.
+            entries.AddRange(CrashDumpInventory.Dumps(CrashDumpInventory.Directory)
+                .Where(dump => dump.Length > 0).Select(dump => (dump.FullName, "crashdumps/" + dump.Name)));
+
+            foreach (var (file, name) in entries)
+            {
+                // A zip saved into the log folder must not try to hold itself.
+                if (string.Equals(Path.GetFullPath(file), zipPath, StringComparison.OrdinalIgnoreCase)) continue;
+                try
                 {
-                    // A zip saved into the log folder must not try to hold itself.
-                    if (string.Equals(Path.GetFullPath(file), zipPath, StringComparison.OrdinalIgnoreCase)) continue;
-                    var name = prefix + Path.GetRelativePath(directory, file).Replace('\\', '/');
-                    try
-                    {
-                        // Logs being written are read as they stand, with the writer's sharing.
-                        using var source = new FileStream(file, FileMode.Open, FileAccess.Read,
-                            FileShare.ReadWrite | FileShare.Delete);
-                        using var target = zip.CreateEntry(name, CompressionLevel.Optimal).Open();
-                        source.CopyTo(target);
-                        added++;
-                    }
-                    catch (UnauthorizedAccessException)
-                    {
-                        skipped.Add(file);
-                    }
-                    catch (IOException ex)
-                    {
-                        warnings.Add($"{file}: {ex.Message}");
-                    }
+                    // Logs being written are read as they stand, with the writer's sharing.
+                    using var source = new FileStream(file, FileMode.Open, FileAccess.Read,
+                        FileShare.ReadWrite | FileShare.Delete);
+                    using var target = zip.CreateEntry(name, CompressionLevel.Optimal).Open();
+                    source.CopyTo(target);
+                    added++;
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    skipped.Add(file);
+                }
+                catch (IOException ex)
+                {
+                    warnings.Add($"{file}: {ex.Message}");
                 }
             }
 

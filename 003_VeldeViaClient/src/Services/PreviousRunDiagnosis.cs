@@ -63,10 +63,13 @@ public static class CrashDumpInventory
     /// <summary>Dumps of VeldeVia.exe in <paramref name="directory"/>: those with content, and the zero-byte ones WER failed to write.</summary>
     public static (int Usable, int Empty) Count(string directory)
     {
-        if (!System.IO.Directory.Exists(directory))
-            return (0, 0);
-        var dumps = new DirectoryInfo(directory).GetFiles("VeldeVia.exe*.dmp");
+        var dumps = Dumps(directory);
         var empty = dumps.Count(f => f.Length == 0);
         return (dumps.Length - empty, empty);
     }
+
+    /// <summary>The dumps of VeldeVia.exe in <paramref name="directory"/>, the zero-byte ones included.</summary>
+    public static FileInfo[] Dumps(string directory) => System.IO.Directory.Exists(directory)
+        ? new DirectoryInfo(directory).GetFiles("VeldeVia.exe*.dmp")
+        : [];
 }

@@ -211,7 +211,9 @@ public sealed class VeldeViaBootstrapper : BootstrapperApplication
         {
             case OneSetup.Route.InstallForMe:
                 Ui(w => w.OnAutoInstalling());
-                PlanAndInstall(sendLog, false, shortcut, folder);
+                // The automatic route shows "Start VeldeVia when setup finishes" ticked, and the client
+                // that asked for it said it starts again by itself.
+                PlanAndInstall(sendLog, !_silent, shortcut, folder);
                 break;
             case OneSetup.Route.ChooseScope:
                 Ui(w =>
