@@ -4,6 +4,8 @@ using VeldeVia.Shared.Configuration;
 
 namespace VeldeVia.Tests.Client;
 
+// With ClientServicesTests, which signs in to the same per-user file, never at the same time.
+[Collection(nameof(AuthService))]
 public class AuthServiceSignInTests
 {
     // The token is kept under the roaming AppData folder, which is XDG_CONFIG_HOME off Windows.

@@ -6,6 +6,11 @@ namespace VeldeVia.Tests.Client;
 
 public class LogBundleExporterTests
 {
+    // The crash-dump folder is under the local AppData folder, which is XDG_DATA_HOME off Windows.
+    static LogBundleExporterTests() =>
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME",
+            Directory.CreateTempSubdirectory("veldevia-data-").FullName);
+
     [Fact]
     public void TheBundleHoldsEveryFileOfTheLogFolderWithItsContent()
     {
@@ -31,6 +36,26 @@ public class LogBundleExporterTests
             File.Delete(zipPath);
             File.Delete(Path.Combine(LogPaths.LogDirectory, name + ".log"));
             Directory.Delete(subfolder, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void TheBundleHoldsTheUsableCrashDumpsButNotTheEmptyOnes()
+    {
+        Directory.CreateDirectory(CrashDumpInventory.Directory);
+        File.WriteAllText(Path.Combine(CrashDumpInventory.Directory, "VeldeVia.exe.1234.dmp"), "MDMP");
+        File.WriteAllText(Path.Combine(CrashDumpInventory.Directory, "VeldeVia.exe.5678.dmp"), "");
+        var zipPath = Path.Combine(Path.GetTempPath(), $"bundle-test-{Guid.NewGuid():N}.zip");
+        try
+        {
+            using var zip = ZipFile.OpenRead(LogBundleExporter.Create(zipPath).ZipPath);
+
+            Assert.Equal("MDMP", new StreamReader(zip.GetEntry("crashdumps/VeldeVia.exe.1234.dmp")!.Open()).ReadToEnd());
+            Assert.Null(zip.GetEntry("crashdumps/VeldeVia.exe.5678.dmp"));
+        }
+        finally
+        {
+            File.Delete(zipPath);
         }
     }
 }
