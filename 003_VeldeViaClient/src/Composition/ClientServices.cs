@@ -81,11 +81,13 @@ public sealed class ClientServices : IEngineEnvironment
 
     /// <summary>
     /// A refused saved sign-in is dropped (the windows follow through AuthService.SessionRejected)
-    /// and the token now current, the account-free one, is offered instead.
+    /// and the token now current, the account-free one, is offered instead; a refused account-free
+    /// token is dropped and fetched again.
     /// </summary>
     public async Task<TokenRefreshResult> OnSignalingTokenRejectedAsync(string rejectedToken)
     {
         Auth.InvalidateIfCurrent(rejectedToken);
+        await DemoTokens.InvalidateIfCurrentAsync(rejectedToken);
         var token = await GetSignalingTokenAsync();
         return string.IsNullOrEmpty(token) || token == rejectedToken
             ? TokenRefreshResult.Unavailable

@@ -5,7 +5,7 @@ namespace VeldeVia.Client.Services;
 
 /// <summary>
 /// The account-free signaling token: fetched from the server's demo-token endpoint and kept until a
-/// minute before it expires.
+/// minute before it expires, or until the server refuses it.
 /// </summary>
 public sealed class DemoTokenService
 {
@@ -48,6 +48,15 @@ public sealed class DemoTokenService
         {
             _gate.Release();
         }
+    }
+
+    /// <summary>Drops the kept token if it is the refused one, so the next read fetches a new one.</summary>
+    public async Task InvalidateIfCurrentAsync(string rejectedToken)
+    {
+        await _gate.WaitAsync();
+        if (_token == rejectedToken)
+            _token = null;
+        _gate.Release();
     }
 
     private sealed record DemoTokenAnswer(string? Token, DateTime Expiration);
