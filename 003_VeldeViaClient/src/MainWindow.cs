@@ -8,6 +8,7 @@ using VeldeVia.Client.Sessions;
 using VeldeVia.Client.Services;
 using VeldeVia.Engine;
 using VeldeVia.Engine.Abstractions;
+using VeldeVia.Shared.Helpers;
 using VeldeVia.Shared.Models;
 
 namespace VeldeVia.Client;
@@ -222,7 +223,9 @@ public partial class MainWindow
                 }
                 long viewerBuiltMs = joinStopwatch.ElapsedMilliseconds;
                 viewerWindow.SignalingReachable = () => viewerSignalingClient?.IsHubConnected == true;
-                var connection = new ViewerConnection(viewerSignalingClient!, viewerWebRtcService, viewerWindow, hostId);
+                var connection = new ViewerConnection(viewerSignalingClient!, viewerWebRtcService, viewerWindow, hostId,
+                    new ViewerIdentityDto { AppId = hostCard.AppIdText, DisplayName = displayName, Version = AppVersion.Current });
+                connection.HostMacSaved += () => _dispatcher.BeginInvoke(RefreshRecentHostsList);
                 // The scope's refused flag is read and written only on the dispatcher: it marks the
                 // join as failed for the settle check.
                 (scope.connection, scope.hostId, scope.viewerWindow) = (connection, hostId, viewerWindow);
@@ -287,21 +290,9 @@ public partial class MainWindow
                 viewerSignalingClient.OnJoinRejected += OnViewerJoinRejected;
 
                 // The host ended the session remotely — a deliberate, terminal stop.
+                // Its window closes, so during the settle window the host is not saved either.
                 viewerSignalingClient.OnSessionEnded += reason =>
-                {
-                    _dispatcher.BeginInvoke(() =>
-                    {
-                        // A remote end counts as refused here too. If it happens during the settle
-                        // window, the host is not saved and the attempt is not reported as opened.
-                        scope.refused = true;
-                        _logger.LogWarning(
-                            "Session with host {HostId} ended remotely ({Reason}) — no auto-reconnect",
-                            hostId, reason);
-                        viewerWindow?.ShowStream();
-                        statusMessages.Info(ForHost(hostId, "Session ended"), "The host ended the session.",
-                            timeout: TimeSpan.FromSeconds(20));
-                    });
-                };
+                    _dispatcher.BeginInvoke(() => new SessionEndedScope { reason = reason, scope = scope }.HandleSessionEnded());
 
                 // ICE going failed/disconnected is not recovered by WebRTC on its own —
                 // nudge the user instead of leaving a silent freeze.
@@ -418,7 +409,7 @@ public partial class MainWindow
         _logger.LogWarning("Could not set {Which} input for viewer {ViewerId}: {Error}", which, viewerId, error);
         // The error dialog is shown on the dispatcher, because the service call may resume off the
         // UI thread.
-        await Dispatcher.InvokeAsync(() => MessageBox.Show(this, error, Title));
+        await Dispatcher.InvokeAsync(() => new ControlChangeErrorScope { window = this, error = error }.ShowControlChangeError());
     }
 
 }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.Json;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -103,6 +104,7 @@ public partial class ViewerWindow : Window
         _webrtc.OnConnected += OnConnected;
         _webrtc.OnDisconnected += OnDisconnected;
         _webrtc.OnIceStateChanged += OnIceStateChanged;
+        _webrtc.ControlChannelOpened += channel => channel.ControlReceived += OnRecordingPolicy;
 
         videoImage.MouseMove += (_, e) => SendPointer(InputEventType.MouseMove, e);
         videoImage.MouseDown += Video_MouseDown;
@@ -148,14 +150,6 @@ public partial class ViewerWindow : Window
     {
         _logger.LogInformation("Host {HostId}: the signaling route changed — checking that the media followed", _hostId);
         _webrtc.VerifyMediaAfterRouteChange();
-    }
-
-    /// <summary>Brings the window forward with the picture uncovered.</summary>
-    public void ShowStream()
-    {
-        if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
-        txtStatus.Visibility = Visibility.Collapsed;
-        Activate();
     }
 
     /// <summary>Applies the outline settings again (after the settings window saved them).</summary>
@@ -249,8 +243,8 @@ public partial class ViewerWindow : Window
 
     private static int ButtonOf(MouseButton button) => button switch
     {
-        MouseButton.Right => 1,
-        MouseButton.Middle => 2,
+        MouseButton.Middle => 1,
+        MouseButton.Right => 2,
         _ => 0,
     };
 
@@ -359,6 +353,7 @@ public partial class ViewerWindow : Window
             recordLabel.Text = "Record";
             // Stop waits for the file to be finished; that stays off the UI thread.
             _ = Task.Run(running.Dispose);
+            TellHostRecording(false);
             _logger.LogInformation("Stopped recording host {HostId} to {Path}", _hostId, running.FilePath);
             return;
         }
@@ -372,6 +367,7 @@ public partial class ViewerWindow : Window
         }
         _recorder = new SessionRecorder(path, _logger);
         recordLabel.Text = "Stop recording";
+        TellHostRecording(true);
         _logger.LogInformation("Recording host {HostId} to {Path}", _hostId, path);
     }
 
@@ -400,6 +396,27 @@ public partial class ViewerWindow : Window
 
     private void BtnDisconnect_Click(object sender, RoutedEventArgs e) => Close();
 
+    // ------------------------------------------------------------------ the host's recording rule
+
+    /// <summary>The host is told when this viewer starts and stops recording.</summary>
+    private void TellHostRecording(bool recording) =>
+        _webrtc.Control?.SendControlAsync(ControlMessageKind.RecordingState, new RecordingStateDto { Recording = recording });
+
+    /// <summary>
+    /// The host's "Let viewers record or take screenshots": Record and Screenshot follow it, and a
+    /// recording it no longer allows stops.
+    /// </summary>
+    private void OnRecordingPolicy(ControlEnvelope envelope)
+    {
+        if (envelope.Kind != ControlMessageKind.RecordingPolicy || string.IsNullOrEmpty(envelope.PayloadJson)) return;
+        var allowed = JsonSerializer.Deserialize<RecordingPolicyDto>(envelope.PayloadJson, ControlChannel.PayloadJson)?.AllowViewerRecording ?? true;
+        Dispatcher.BeginInvoke(() =>
+        {
+            btnRecord.IsEnabled = btnScreenshot.IsEnabled = allowed;
+            if (!allowed && _recorder is not null) BtnRecord_Click(btnRecord, new RoutedEventArgs());
+        });
+    }
+
     // ------------------------------------------------------------------ end
 
     private void ViewerWindow_Closed(object? sender, EventArgs e)
@@ -414,6 +431,7 @@ public partial class ViewerWindow : Window
         {
             _recorder = null;
             _ = Task.Run(recorder.Dispose);
+            TellHostRecording(false);
         }
 
         var abnormal = _endReason is not null;

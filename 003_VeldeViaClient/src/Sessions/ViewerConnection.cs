@@ -1,4 +1,7 @@
+using System.Text.Json;
 using VeldeVia.Engine.Abstractions;
+using VeldeVia.Engine.Services;
+using VeldeVia.Shared.Models;
 
 namespace VeldeVia.Client.Sessions;
 
@@ -8,19 +11,24 @@ namespace VeldeVia.Client.Sessions;
 /// </summary>
 internal sealed class ViewerConnection
 {
-    public ViewerConnection(ISignalingClient signaling, IWebRtcViewerService webRtcViewerService, ViewerWindow window, string hostId)
-        : this(signaling, webRtcViewerService, hostId)
+    public ViewerConnection(ISignalingClient signaling, IWebRtcViewerService webRtcViewerService, ViewerWindow window, string hostId, ViewerIdentityDto identity)
+        : this(signaling, webRtcViewerService, hostId, identity)
     {
         Window = window;
     }
 
     /// <summary>The session without its window (the window is a WPF type, which tests cannot load).</summary>
 #pragma warning disable CS8618 // Window: only the constructor above sets it.
-    internal ViewerConnection(ISignalingClient signaling, IWebRtcViewerService webRtcViewerService, string hostId)
+    internal ViewerConnection(ISignalingClient signaling, IWebRtcViewerService webRtcViewerService, string hostId, ViewerIdentityDto identity)
     {
         Signaling = signaling;
         WebRtcViewerService = webRtcViewerService;
         HostId = hostId;
+
+        // Each control channel, once ready, carries who this viewer is to the host (its per-viewer
+        // input rights are kept by App ID), and brings the host's wakeable MACs back.
+        webRtcViewerService.ControlChannelReady += channel => _ = channel.SendControlAsync(ControlMessageKind.ViewerIdentity, identity);
+        webRtcViewerService.ControlChannelOpened += channel => channel.ControlReceived += OnHostControl;
 
         // The peer is built at once; the host's "session ready" (after the join, and again after
         // a re-join) starts it once it is built. The service decides itself whether a repeat is a
@@ -34,6 +42,21 @@ internal sealed class ViewerConnection
 
     private void StartConnection() =>
         _peerBuilt.ContinueWith(_ => WebRtcViewerService.StartConnection(), TaskContinuationOptions.ExecuteSynchronously);
+
+    /// <summary>
+    /// The host's MAC addresses: the first is kept for this host in the recent-hosts store (an empty
+    /// list takes back one handed out before).
+    /// </summary>
+    private void OnHostControl(ControlEnvelope envelope)
+    {
+        if (envelope.Kind != ControlMessageKind.HostNetworkInfo || string.IsNullOrEmpty(envelope.PayloadJson)) return;
+        var info = JsonSerializer.Deserialize<HostNetworkInfoDto>(envelope.PayloadJson, ControlChannel.PayloadJson);
+        if (RecentHostsStore.SetMacAddress(HostId, info?.MacAddresses.FirstOrDefault()) == RecentHostsStore.MacSaveResult.Saved)
+            HostMacSaved?.Invoke();
+    }
+
+    /// <summary>The host's MAC address for Wake-on-LAN was stored or cleared: the host lists show it.</summary>
+    public event Action? HostMacSaved;
 
     /// <summary>Tells two windows to the same host apart (the Hosts tab's card key).</summary>
     public string Id { get; } = Guid.NewGuid().ToString("N");

@@ -29,7 +29,7 @@ public class ViewerConnectionManagerTests
         var webRtc = DispatchProxy.Create<IWebRtcViewerService, Recorder>();
         var (s, w) = ((Recorder)(object)signaling, (Recorder)(object)webRtc);
         if (closesAtOnce) { s.Release.SetResult(); w.Release.SetResult(); }
-        return (new ViewerConnection(signaling, webRtc, hostId), s, w);
+        return (new ViewerConnection(signaling, webRtc, hostId, new()), s, w);
     }
 
     [Fact]
@@ -90,6 +90,6 @@ public class ViewerConnectionManagerTests
 
         ((Action)signaling.Handlers["OnSessionReady"])();
 
-        Assert.Equal(new[] { "InitializeAsync", "StartConnection" }, webRtc.Calls);
+        Assert.Equal(new[] { "InitializeAsync", "StartConnection" }, webRtc.Calls.Where(call => !call.StartsWith("add_")));
     }
 }
