@@ -2,6 +2,7 @@ using VeldeVia.Client;
 
 namespace VeldeVia.Tests.Client;
 
+[Collection(nameof(RecentHostsStore))]
 public class RecentHostsStoreTests
 {
     // The store lives under the roaming AppData folder, which is XDG_CONFIG_HOME off Windows.

@@ -2,11 +2,14 @@ using System.Net.Http.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
+using VeldeVia.Client;
+using VeldeVia.Client.Sessions;
 using VeldeVia.Engine;
 using VeldeVia.Engine.Abstractions;
 using VeldeVia.Engine.HostSession;
 using VeldeVia.Engine.Services;
 using VeldeVia.Server;
+using VeldeVia.Shared.Helpers;
 using VeldeVia.Shared.Models;
 
 namespace VeldeVia.Tests.Engine;
@@ -15,8 +18,15 @@ namespace VeldeVia.Tests.Engine;
 /// Hosting and viewing through VeldeViaEngine as the client calls it, against the server stand-in
 /// on 127.0.0.1 and the SIPSorcery stand-in.
 /// </summary>
+[Collection(nameof(RecentHostsStore))]
 public sealed class HostSessionCoordinatorTests : IAsyncLifetime
 {
+    // A viewer keeps the host's MAC in its recent-hosts store, under the roaming AppData folder,
+    // which is XDG_CONFIG_HOME off Windows.
+    static HostSessionCoordinatorTests() =>
+        System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME",
+            Directory.CreateTempSubdirectory("veldevia-recent-hosts-").FullName);
+
     private const string Password = "abc123";
     private static readonly TimeSpan Patience = TimeSpan.FromSeconds(20);
 
@@ -25,6 +35,7 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
     private HostSessionCoordinator host = null!;
     private readonly string appId = Random.Shared.Next(100_000_000, 999_999_999).ToString();
     private readonly List<ViewerSession> viewers = new();
+    private readonly ViewerIdentityDto viewerIdentity = new() { AppId = "1234567890", DisplayName = "test viewer", Version = AppVersion.Current };
 
     /// <summary>The client's side of the engine: a demo token from the server, settings in a scratch file.</summary>
     private sealed class Environment(string baseUrl, string token) : IEngineEnvironment, ILoggerProvider
@@ -89,15 +100,14 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
         await Within(ready);
     }
 
-    /// <summary>A viewer as the client builds one: signaling started, joined, WebRTC offered once the session is ready.</summary>
+    /// <summary>A viewer as the client builds one: its connection wired, signaling started, joined, WebRTC offered once the session is ready.</summary>
     private async Task<ViewerSession> ViewAsync(string password, Action<ViewerSession>? wire = null)
     {
         var viewer = await VeldeViaEngine.CreateViewerSessionAsync(environment, environment.SignalingHubUrl,
             await environment.GetSignalingTokenAsync(), "test viewer", appId);
         viewers.Add(viewer);
         wire?.Invoke(viewer);
-        viewer.Signaling.OnSessionReady += viewer.WebRtc.StartConnection;
-        await viewer.WebRtc.InitializeAsync();
+        _ = new ViewerConnection(viewer.Signaling, viewer.WebRtc, appId, viewerIdentity);
         await viewer.Signaling.StartAsync();
         await viewer.Signaling.JoinSessionAsync(appId, false, password);
         return viewer;
@@ -254,5 +264,51 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
         Assert.True(await Within(ended));
         Assert.Equal(0, await Within(left));
         Assert.Empty(host.GetConnectedViewers());
+    }
+
+    [Fact]
+    public async Task AViewerIsIdentifiedSoItsKeyboardCanBeSwitchedOffAndItsKeysAreThenDropped()
+    {
+        await HostAsync();
+        var identified = Signal<bool>();
+        var dropped = Signal<bool>();
+        environment.Logged += (_, message) =>
+        {
+            if (message.Contains("identifies as App ID " + viewerIdentity.AppId))
+                identified.TrySetResult(true);
+            if (message.Contains($"{InputEventType.KeyDown} from viewer") && message.Contains($"refused ({AgentPipeClient.TaskStage.Value5})"))
+                dropped.TrySetResult(true);
+        };
+        // Input is taken only while the host captures, here from the agent's frames, fed from the start.
+        var feedUntil = DateTime.UtcNow + 2 * Patience;
+        _ = Task.Run(async () =>
+        {
+            for (var picture = new byte[16 * 16 * 3 / 2]; !dropped.Task.IsCompleted && DateTime.UtcNow < feedUntil; await Task.Delay(50))
+                host.Capture?.FeedAgentI420(16, 16, picture, 0, _ => { });
+        });
+        var viewer = await ViewAsync(Password);
+        await Within(identified);
+
+        Assert.True(host.TrySetViewerInput(Assert.Single(host.GetConnectedViewers()).ViewerId, "keyboard", false, out var error));
+        Assert.Null(error);
+        for (var deadline = DateTime.UtcNow + Patience; !dropped.Task.IsCompleted && DateTime.UtcNow < deadline;)
+        {
+            viewer.WebRtc.SendInputEvent(new InputEventDto { EventType = InputEventType.KeyDown, KeyCode = 0x41 });
+            await Task.WhenAny(dropped.Task, Task.Delay(100));
+        }
+        Assert.True(dropped.Task.IsCompleted);
+    }
+
+    [Fact]
+    public async Task TheHostsFirstMacAddressReachesTheViewersRecentHostsEntry()
+    {
+        environment.Settings.Current.AllowWakeOnLan = true;
+        await HostAsync();
+        await ViewAsync(Password);
+
+        string? stored = null;
+        for (var deadline = DateTime.UtcNow + Patience; stored is null && DateTime.UtcNow < deadline; await Task.Delay(50))
+            stored = RecentHostsStore.Load().FirstOrDefault(h => h.Id == appId)?.MacAddress;
+        Assert.Equal(NetworkAdapters.GetLocalMacAddresses()[0], stored);
     }
 }
