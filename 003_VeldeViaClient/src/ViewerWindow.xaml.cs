@@ -176,14 +176,6 @@ public partial class ViewerWindow : Window
         _webrtc.VerifyMediaAfterRouteChange();
     }
 
-    /// <summary>Brings the window forward with the picture uncovered.</summary>
-    public void ShowStream()
-    {
-        if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
-        txtStatus.Visibility = Visibility.Collapsed;
-        Activate();
-    }
-
     /// <summary>Applies the outline settings again (after the settings window saved them).</summary>
     public void RefreshWindowEdge()
     {
@@ -277,6 +269,9 @@ public partial class ViewerWindow : Window
     {
         switch (envelope.Kind)
         {
+            case ControlMessageKind.RecordingPolicy:
+                OnRecordingPolicy(envelope);
+                break;
             case ControlMessageKind.DisplayInfo:
                 if (JsonSerializer.Deserialize<DisplayInfoDto>(envelope.PayloadJson ?? "null", ControlChannel.PayloadJson) is { } info)
                     Dispatcher.BeginInvoke(() => ShowDisplayInfo(info));
@@ -367,8 +362,8 @@ public partial class ViewerWindow : Window
 
     private static int ButtonOf(MouseButton button) => button switch
     {
-        MouseButton.Right => 1,
-        MouseButton.Middle => 2,
+        MouseButton.Middle => 1,
+        MouseButton.Right => 2,
         _ => 0,
     };
 
@@ -484,6 +479,7 @@ public partial class ViewerWindow : Window
             recordLabel.Text = "Record";
             // Stop waits for the file to be finished; that stays off the UI thread.
             _ = Task.Run(running.Dispose);
+            TellHostRecording(false);
             _logger.LogInformation("Stopped recording host {HostId} to {Path}", _hostId, running.FilePath);
             return;
         }
@@ -497,6 +493,7 @@ public partial class ViewerWindow : Window
         }
         _recorder = new SessionRecorder(path, _logger);
         recordLabel.Text = "Stop recording";
+        TellHostRecording(true);
         _logger.LogInformation("Recording host {HostId} to {Path}", _hostId, path);
     }
 
@@ -525,6 +522,27 @@ public partial class ViewerWindow : Window
 
     private void BtnDisconnect_Click(object sender, RoutedEventArgs e) => Close();
 
+    // ------------------------------------------------------------------ the host's recording rule
+
+    /// <summary>The host is told when this viewer starts and stops recording.</summary>
+    private void TellHostRecording(bool recording) =>
+        _webrtc.Control?.SendControlAsync(ControlMessageKind.RecordingState, new RecordingStateDto { Recording = recording });
+
+    /// <summary>
+    /// The host's "Let viewers record or take screenshots": Record and Screenshot follow it, and a
+    /// recording it no longer allows stops.
+    /// </summary>
+    private void OnRecordingPolicy(ControlEnvelope envelope)
+    {
+        if (string.IsNullOrEmpty(envelope.PayloadJson)) return;
+        var allowed = JsonSerializer.Deserialize<RecordingPolicyDto>(envelope.PayloadJson, ControlChannel.PayloadJson)?.AllowViewerRecording ?? true;
+        Dispatcher.BeginInvoke(() =>
+        {
+            btnRecord.IsEnabled = btnScreenshot.IsEnabled = allowed;
+            if (!allowed && _recorder is not null) BtnRecord_Click(btnRecord, new RoutedEventArgs());
+        });
+    }
+
     // ------------------------------------------------------------------ end
 
     private void ViewerWindow_Closed(object? sender, EventArgs e)
@@ -539,6 +557,7 @@ public partial class ViewerWindow : Window
         {
             _recorder = null;
             _ = Task.Run(recorder.Dispose);
+            TellHostRecording(false);
         }
 
         var abnormal = _endReason is not null;
