@@ -52,7 +52,7 @@ internal sealed partial class VideoEncoderFacade
     public void QualityCeilingHint() => QueuedFrames = MaxQuantizer;
 
     /// <summary>A keyframe for the next encode.</summary>
-    public void QueueKeyframe() => IsOpen = true;
+    public void QueueKeyframe() => RequestKeyFrame();
 
     /// <summary>Backends with their own presentation clock take the frame's ticks.</summary>
     public bool UsesExternalClock() => IsPaused;

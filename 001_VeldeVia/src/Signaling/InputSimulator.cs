@@ -14,11 +14,15 @@ internal sealed class InputSimulator : IInputSimulator
 {
     private readonly ILogger _logger;
     private string? _device;
+    private bool _refused;
 
     public InputSimulator(ILogger logger)
     {
         _logger = logger;
     }
+
+    /// <summary>True once SendInput starts refusing events (a window running as administrator has the input), false once it takes them again.</summary>
+    public event Action<bool>? InputBlockedChanged;
 
     public void SetMonitor(string deviceName) => _device = deviceName;
 
@@ -51,10 +55,16 @@ internal sealed class InputSimulator : IInputSimulator
             _logger.LogDebug("Input {Type} is not injected here", inputEvent.EventType);
             return;
         }
-        if (SendInput(1, new[] { one }, Marshal.SizeOf<INPUT>()) != 1)
+        bool refused = SendInput(1, new[] { one }, Marshal.SizeOf<INPUT>()) != 1;
+        if (refused)
             _logger.LogDebug("SendInput refused {Type} (error {Error})", inputEvent.EventType, Marshal.GetLastWin32Error());
         else
             _logger.LogTrace("Injected {Type}", inputEvent.EventType);
+        if (refused != _refused)
+        {
+            _refused = refused;
+            InputBlockedChanged?.Invoke(refused);
+        }
     }
 
     private static uint ButtonFlag(int button, bool down) => button switch

@@ -82,14 +82,11 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         try
         {
             var startTick = Environment.TickCount64;
+            var context = new ReconnectContext { owner = this, cause = cause };
             var connected = await reconnectGate.RunAsync(
-                    (attempt, token) => TryReconnectAsync(token),
-                    (attempt, delay) => logger.LogInformation(
-                        "Signaling reconnect ({Cause}): attempt {Attempt} in {Delay}",
-                        cause, attempt, delay),
-                    (attempt, error) => logger.LogWarning(
-                        error, "Signaling reconnect ({Cause}): attempt {Attempt} failed",
-                        cause, attempt),
+                    context.TryReconnectAsync,
+                    context.LogRetryScheduled,
+                    context.LogRetryFailed,
                     () => Environment.TickCount64,
                     cancelToken)
                 .ConfigureAwait(false);

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
 using Activity;
 using AgentPipeClient;
 using Codec;
@@ -23,6 +24,8 @@ public sealed class HostSessionCoordinator
 {
     private const string JoinBlockedText =
         "The server still refuses this App ID: another connection holds it, so viewers cannot reach this computer.";
+    private const string InputRefusedText =
+        "A window running as administrator refuses the viewer's input until full control is enabled.";
 
     private readonly IEngineEnvironment _environment;
     private readonly ILogger<HostSessionCoordinator> _logger;
@@ -160,8 +163,15 @@ public sealed class HostSessionCoordinator
         }
     }
 
-    private void Wire(SignalingClient signaling, WebRtcHostService host, ScreenCaptureService capture, IInputSimulator input)
+    private void Wire(SignalingClient signaling, WebRtcHostService host, ScreenCaptureService capture, InputSimulator input)
     {
+        signaling.ApprovalCheck = () => host.GetConnectedViewers().Count > 0;
+        host.WorkstationLocker = LockWorkstationAsync;
+        input.InputBlockedChanged += blocked =>
+        {
+            host.BroadcastInputBlocked(blocked, blocked ? InputRefusedText : null);
+            InputBlockedChanged?.Invoke(blocked);
+        };
         signaling.OnSessionReady += () => SessionReady?.Invoke();
         signaling.OnJoinRejected += reason => JoinRejected?.Invoke(reason);
         signaling.OnJoinAttemptFailed += alert => JoinAttemptFailed?.Invoke(alert);
@@ -208,6 +218,26 @@ public sealed class HostSessionCoordinator
             MonitorsChanged?.Invoke();
         };
     }
+
+    /// <summary>A viewer's Lock: the capture agent locks its session where one is attached, else this desktop is locked.</summary>
+    private Task<bool> LockWorkstationAsync()
+    {
+        if (_agent is { } agent)
+            return agent.RequestLockAsync();
+        try
+        {
+            return Task.FromResult(LockWorkStation());
+        }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
+        {
+            _logger.LogDebug("No desktop to lock");
+            return Task.FromResult(false);
+        }
+    }
+
+    [DllImport("user32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool LockWorkStation();
 
     /// <summary>
     /// Feeds the per-user capture agent's frames and desktop changes into the session; the agent
