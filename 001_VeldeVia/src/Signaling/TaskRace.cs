@@ -3,8 +3,9 @@ namespace Signaling;
 internal static class TaskRace
 {
     /// <summary>
-    /// Waits until <paramref name="first"/> or <paramref name="second"/> completes, and returns
-    /// false when neither did within <paramref name="timeoutMs"/>. Cancellation throws.
+    /// Waits until <paramref name="first"/> or <paramref name="second"/> completes, or
+    /// <paramref name="timeoutMs"/> passes: true when the time passed with neither completing
+    /// (the wait settled undisturbed). Cancellation throws.
     /// </summary>
     public static async Task<bool> WaitForEitherOrTimeout(Task first, Task second, int timeoutMs, CancellationToken cancellationToken)
     {
@@ -13,6 +14,6 @@ internal static class TaskRace
         var winner = await Task.WhenAny(first, second, delay).ConfigureAwait(false);
         timeout.Cancel();
         cancellationToken.ThrowIfCancellationRequested();
-        return winner != delay;
+        return winner == delay;
     }
 }

@@ -116,6 +116,51 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
         Assert.True(await Within(sessionReady));
     }
 
+    /// <summary>A 64x48 checkerboard of black and white 8x8 squares, in I420 as the agent sends it.</summary>
+    private const int Width = 64, Height = 48;
+
+    /// <summary>The agent feeds the checkerboard at its own pace until <paramref name="decoded"/> has a frame.</summary>
+    private async Task<DecodedVideoFrame> FeedUntil(TaskCompletionSource<DecodedVideoFrame> decoded)
+    {
+        var payload = new byte[Width * Height * 3 / 2];
+        for (int y = 0; y < Height; y++)
+            for (int x = 0; x < Width; x++)
+                payload[y * Width + x] = (byte)(((x / 8 + y / 8) % 2 == 0) ? 235 : 16);
+        Array.Fill(payload, (byte)128, Width * Height, Width * Height / 2);
+        for (var deadline = DateTime.UtcNow + Patience; !decoded.Task.IsCompleted && DateTime.UtcNow < deadline;)
+        {
+            host.Capture?.FeedAgentI420(Width, Height, payload, 0, _ => { });
+            await Task.WhenAny(decoded.Task, Task.Delay(50));
+        }
+        return await Within(decoded);
+    }
+
+    private static void AssertCheckerboard(DecodedVideoFrame frame)
+    {
+        Assert.Equal((Width, Height), (frame.Width, frame.Height));
+        for (int y = 0; y < Height; y++)
+            for (int x = 0; x < Width; x++)
+            {
+                var expected = ((x / 8 + y / 8) % 2 == 0) ? 255 : 0;
+                var at = (y * Width + x) * frame.BytesPerPixel;
+                Assert.Equal(expected, frame.Pixels[at]);
+                Assert.Equal(expected, frame.Pixels[at + 1]);
+                Assert.Equal(expected, frame.Pixels[at + 2]);
+            }
+    }
+
+    /// <summary>Completes on the first engine log line of <typeparamref name="T"/> that holds <paramref name="text"/>.</summary>
+    private TaskCompletionSource<bool> LogLine<T>(string text)
+    {
+        var seen = Signal<bool>();
+        environment.Logged += (category, message) =>
+        {
+            if (category == typeof(T).FullName && message.Contains(text))
+                seen.TrySetResult(true);
+        };
+        return seen;
+    }
+
     [Fact]
     public async Task AFrameTheCaptureAgentFeedsComesOutOfTheViewerWithTheSameSizeAndPixels()
     {
@@ -123,31 +168,54 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
         var decoded = Signal<DecodedVideoFrame>();
         await ViewAsync(Password, viewer => viewer.WebRtc.OnVideoFrameReady += frame => decoded.TrySetResult(frame));
 
-        // A 64x48 checkerboard of black and white 8x8 squares, in I420 as the agent sends it.
-        const int width = 64, height = 48;
-        var payload = new byte[width * height * 3 / 2];
-        for (int y = 0; y < height; y++)
-            for (int x = 0; x < width; x++)
-                payload[y * width + x] = (byte)(((x / 8 + y / 8) % 2 == 0) ? 235 : 16);
-        Array.Fill(payload, (byte)128, width * height, width * height / 2);
-        // The agent feeds frames at its own pace until the viewer has one.
-        for (var deadline = DateTime.UtcNow + Patience; !decoded.Task.IsCompleted && DateTime.UtcNow < deadline;)
-        {
-            host.Capture?.FeedAgentI420(width, height, payload, 0, _ => { });
-            await Task.WhenAny(decoded.Task, Task.Delay(50));
-        }
+        AssertCheckerboard(await FeedUntil(decoded));
+    }
 
-        var frame = await Within(decoded);
-        Assert.Equal((width, height), (frame.Width, frame.Height));
-        for (int y = 0; y < height; y++)
-            for (int x = 0; x < width; x++)
-            {
-                var expected = ((x / 8 + y / 8) % 2 == 0) ? 255 : 0;
-                var at = (y * width + x) * frame.BytesPerPixel;
-                Assert.Equal(expected, frame.Pixels[at]);
-                Assert.Equal(expected, frame.Pixels[at + 1]);
-                Assert.Equal(expected, frame.Pixels[at + 2]);
-            }
+    [Fact]
+    public async Task ASecondViewerJoiningWhileFramesFlowGetsThePicture()
+    {
+        await HostAsync();
+        var first = Signal<DecodedVideoFrame>();
+        await ViewAsync(Password, viewer => viewer.WebRtc.OnVideoFrameReady += frame => first.TrySetResult(frame));
+        await FeedUntil(first);
+
+        var second = Signal<DecodedVideoFrame>();
+        await ViewAsync(Password, viewer => viewer.WebRtc.OnVideoFrameReady += frame => second.TrySetResult(frame));
+
+        AssertCheckerboard(await FeedUntil(second));
+    }
+
+    [Fact]
+    public async Task AHostWhoseSignalingIsRecycledIsOnlineAgainAndAViewerJoins()
+    {
+        // The demo token lives an hour, inside the recycle margin: the watchdog's first tick recycles.
+        var recycled = LogLine<Signaling.SignalingClient>("Recycling the signaling connection");
+        var rejoined = LogLine<Signaling.SignalingClient>("Successfully re-joined session");
+        var sessionReady = Signal<bool>();
+        host.SessionReady += () => sessionReady.TrySetResult(true);
+        await HostAsync();
+
+        await Within(recycled);
+        await Within(rejoined);
+        await ViewAsync(Password);
+
+        Assert.True(await Within(sessionReady));
+    }
+
+    [Fact]
+    public async Task TheRecycleWaitsWhileAViewerIsServed()
+    {
+        // The viewer's own client recycles on its tick too; only the host's recycle re-joins as Host.
+        var recycled = LogLine<Signaling.SignalingClient>("expiry as Host");
+        var connected = Signal<bool>();
+        host.ViewerConnected += _ => connected.TrySetResult(true);
+        await HostAsync();
+        var firstTickPassed = Task.Delay(TimeSpan.FromSeconds(15));
+        await ViewAsync(Password);
+        await Within(connected);
+
+        await Task.WhenAny(recycled.Task, firstTickPassed);
+        Assert.False(recycled.Task.IsCompleted);
     }
 
     [Fact]
@@ -201,20 +269,33 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
 
         // Input is taken only while the host captures, here from the agent's frames; the input
         // channel may open a moment after the peer, so the viewer keeps typing until the host injects.
+        var injected = LogLine<Signaling.InputSimulator>(nameof(InputEventType.KeyDown));
+        await SendWhileCapturing(viewer, new InputEventDto { EventType = InputEventType.KeyDown, KeyCode = 0x41 }, injected);
+        Assert.True(injected.Task.IsCompleted);
+    }
+
+    /// <summary>The viewer sends <paramref name="input"/> while the agent feeds frames, until <paramref name="done"/>.</summary>
+    private async Task SendWhileCapturing(ViewerSession viewer, InputEventDto input, TaskCompletionSource<bool> done)
+    {
         var picture = new byte[16 * 16 * 3 / 2];
-        var injected = Signal<bool>();
-        environment.Logged += (category, message) =>
-        {
-            if (category == typeof(Signaling.InputSimulator).FullName && message.Contains(nameof(InputEventType.KeyDown)))
-                injected.TrySetResult(true);
-        };
-        for (var deadline = DateTime.UtcNow + Patience; !injected.Task.IsCompleted && DateTime.UtcNow < deadline;)
+        for (var deadline = DateTime.UtcNow + Patience; !done.Task.IsCompleted && DateTime.UtcNow < deadline;)
         {
             host.Capture?.FeedAgentI420(16, 16, picture, 0, _ => { });
-            viewer.WebRtc.SendInputEvent(new InputEventDto { EventType = InputEventType.KeyDown, KeyCode = 0x41 });
-            await Task.WhenAny(injected.Task, Task.Delay(100));
+            viewer.WebRtc.SendInputEvent(input);
+            await Task.WhenAny(done.Task, Task.Delay(100));
         }
-        Assert.True(injected.Task.IsCompleted);
+    }
+
+    [Fact]
+    public async Task AViewersLockLocksThisDesktopWhenNoAgentIsAttached()
+    {
+        await HostAsync();
+        var viewer = await ViewAsync(Password);
+
+        // This machine has no Windows desktop: the coordinator's own lock says so.
+        var locked = LogLine<HostSessionCoordinator>("No desktop to lock");
+        await SendWhileCapturing(viewer, new InputEventDto { EventType = InputEventType.LockWorkstation }, locked);
+        Assert.True(locked.Task.IsCompleted);
     }
 
     [Fact]
