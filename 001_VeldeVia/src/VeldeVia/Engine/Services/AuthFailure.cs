@@ -22,9 +22,9 @@ public static class AuthFailure
             }
 
             // Fallback for shapes that carry no status code, matched against
-            // both halves of the text.
+            // both halves of the text; a refused WebSocket upgrade names only the code.
             if (current.Message.Contains("401", StringComparison.Ordinal) &&
-                current.Message.Contains("Unauthorized", StringComparison.OrdinalIgnoreCase))
+                (current.Message.Contains("Unauthorized", StringComparison.OrdinalIgnoreCase) || current is System.Net.WebSockets.WebSocketException))
             {
                 return true;
             }
