@@ -16,7 +16,6 @@ internal sealed record User(string Email, string Password);
 
 internal static class Api
 {
-    private static readonly TimeSpan DemoTokenLifetime = TimeSpan.FromHours(24);
     private static readonly TimeSpan LoginLifetime = TimeSpan.FromDays(7);
 
     public static void Map(WebApplication app)
@@ -24,10 +23,11 @@ internal static class Api
         var config = app.Configuration;
         var tokens = app.Services.GetRequiredService<Tokens>();
         var state = app.Services.GetRequiredService<SessionState>();
+        var demoTokenLifetime = config.GetValue("DemoTokenLifetime", TimeSpan.FromHours(24));
 
         app.MapMethods("/api/auth/demo-token", ["GET", "POST"], () =>
         {
-            var (token, expiration) = tokens.Issue(null, DemoTokenLifetime);
+            var (token, expiration) = tokens.Issue(null, demoTokenLifetime);
             return Results.Ok(new { token, expiration });
         });
 

@@ -10,7 +10,7 @@ public static class ServerProgram
 
     /// <summary>
     /// Settings (any configuration source, e.g. --Users:0:Email=a@b.example): Users (Email,
-    /// Password), DownloadsFolder, UploadFolder, IceServers (Urls, Username, Credential), TuningFile,
+    /// Password), DemoTokenLifetime (24 hours), DownloadsFolder, UploadFolder, IceServers (Urls, Username, Credential), TuningFile,
     /// Update (LatestVersion, MinRequiredVersion, FileName, ReleaseNotes), JoinGuard (MaxAttempts,
     /// LockoutMinutes, TripFailures, BlockMinutes).
     /// </summary>

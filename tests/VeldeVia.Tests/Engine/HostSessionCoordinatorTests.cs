@@ -65,7 +65,8 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        server = ServerProgram.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
+        // The account-free token lives half an hour, inside the recycle margin unless a viewer is served.
+        server = ServerProgram.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning", "--DemoTokenLifetime=00:30:00"]);
         await server.StartAsync();
         var baseUrl = server.Urls.First();
         using var http = new HttpClient();
@@ -208,7 +209,7 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
     [Fact]
     public async Task AHostWhoseSignalingIsRecycledIsOnlineAgainAndAViewerJoins()
     {
-        // The demo token lives an hour, inside the recycle margin: the watchdog's first tick recycles.
+        // The watchdog's first tick recycles the half-hour token.
         var recycled = LogLine<Signaling.SignalingClient>("Recycling the signaling connection");
         var rejoined = LogLine<Signaling.SignalingClient>("Successfully re-joined session");
         var sessionReady = Signal<bool>();
