@@ -2,7 +2,10 @@ using Microsoft.Extensions.Logging;
 using Signaling;
 using VeldeVia.Client.Composition;
 using VeldeVia.Client.Services;
+using VeldeVia.Client.Sessions;
+using VeldeVia.Engine;
 using VeldeVia.Engine.Services;
+using VeldeVia.Shared.Models;
 
 namespace VeldeVia.Tests.Client;
 
@@ -74,5 +77,46 @@ public class ClientServicesTests
         Assert.Equal(["hub " + mark, "ice " + mark],
             WebRtcLogService.Instance.Entries.Select(e => e.Message).Where(m => m.EndsWith(mark)));
         Assert.Equal(3, DebugLogService.Instance.Entries.Count(e => e.Message.EndsWith(mark)));
+    }
+
+    [Fact]
+    public async Task ASignedOutHostIsOnlineAgainAfterTheServerRestartsAndANewViewerJoins()
+    {
+        var before = await StartServerAsync();
+        var services = StartClient(before);
+        var host = VeldeViaEngine.CreateHostSession(services);
+        var appId = Random.Shared.Next(100_000_000, 999_999_999).ToString();
+        var hosting = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        host.ReadyForViewers += () => hosting.TrySetResult();
+        await host.ConnectAsync(appId, "abc123");
+        await hosting.Task.WaitAsync(TimeSpan.FromSeconds(20));
+
+        // The server starts again on the same address with a new signing key: the host's
+        // account-free token is refused from now on.
+        await before.DisposeAsync();
+        await using var server = await StubServer.StartAsync("--urls", before.BaseUrl);
+
+        var joined = false;
+        for (var deadline = DateTime.UtcNow.AddSeconds(60); !joined && DateTime.UtcNow < deadline;)
+        {
+            var viewer = await VeldeViaEngine.CreateViewerSessionAsync(services, services.SignalingHubUrl,
+                await services.GetSignalingTokenAsync(), "viewer", appId, services.GetSignalingTokenAsync);
+            var answer = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            viewer.Signaling.OnSessionReady += () => answer.TrySetResult(true);
+            viewer.Signaling.OnJoinRejected += _ => answer.TrySetResult(false);
+            _ = new ViewerConnection(viewer.Signaling, viewer.WebRtc, appId, new ViewerIdentityDto { AppId = "1234567890" });
+            try
+            {
+                await viewer.Signaling.StartAsync();
+                await viewer.Signaling.JoinSessionAsync(appId, false, "abc123");
+                joined = await answer.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            }
+            catch (Exception) { await Task.Delay(1000); }
+            await viewer.WebRtc.DisposeAsync();
+            await viewer.Signaling.DisposeAsync();
+        }
+        await host.StopAsync();
+
+        Assert.True(joined);
     }
 }

@@ -24,8 +24,6 @@ public sealed class HostSessionCoordinator
 {
     private const string JoinBlockedText =
         "The server still refuses this App ID: another connection holds it, so viewers cannot reach this computer.";
-    private const string InputRefusedText =
-        "A window running as administrator refuses the viewer's input until full control is enabled.";
 
     private readonly IEngineEnvironment _environment;
     private readonly ILogger<HostSessionCoordinator> _logger;
@@ -169,7 +167,7 @@ public sealed class HostSessionCoordinator
         host.WorkstationLocker = LockWorkstationAsync;
         input.InputBlockedChanged += blocked =>
         {
-            host.BroadcastInputBlocked(blocked, blocked ? InputRefusedText : null);
+            host.BroadcastInputBlocked(blocked, blocked ? UserAgentNotices.AdminWindowBlocked : UserAgentNotices.AdminWindowGone);
             InputBlockedChanged?.Invoke(blocked);
         };
         signaling.OnSessionReady += () => SessionReady?.Invoke();
