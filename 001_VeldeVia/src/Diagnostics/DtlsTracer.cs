@@ -36,8 +36,8 @@ originMs=nowMs;
 // Only the first matching inbound record is timed; later ones are ignored once ccsBeforeCvMs is
 // nonzero.
 if(inbound&&ccsBeforeCvMs==0){foreach(ChannelFlags rec in DtlsDatagramScanner.Scan(datagram)){if(recordScanner.IsCcsBeforeCertVerify(rec)){Volatile.Write(ref ccsBeforeCvMs,nowMs);break;}}}
-// Each epoch counts once, so newEpochMs moves only when an unseen epoch arrives.
-if(inbound)
+// Each epoch counts once, so newEpochMs moves only when an unseen epoch is first sent.
+if(!inbound)
 {foreach(long e in DtlsDatagramScanner.OutboundEpochs(datagram))
 {if(epochsSeen.Add(e))
 {Volatile.Write(ref newEpochMs,nowMs);}}}
