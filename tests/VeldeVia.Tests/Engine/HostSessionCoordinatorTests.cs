@@ -285,6 +285,8 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
     [Fact]
     public async Task AViewersInputReachesTheHostsInputPath()
     {
+        // With shared pointers on, the viewer's clicks go through the coordinator that shares the cursor.
+        environment.Settings.Current.ShowSharedPointers = true;
         await HostAsync();
         var viewer = await ViewAsync(Password);
 
@@ -293,6 +295,9 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
         var injected = LogLine<Signaling.InputSimulator>(nameof(InputEventType.KeyDown));
         await SendWhileCapturing(viewer, new InputEventDto { EventType = InputEventType.KeyDown, KeyCode = 0x41 }, injected);
         Assert.True(injected.Task.IsCompleted);
+        var clicked = LogLine<Signaling.InputSimulator>(nameof(InputEventType.MouseDown));
+        await SendWhileCapturing(viewer, new InputEventDto { EventType = InputEventType.MouseDown, X = 0.5, Y = 0.5 }, clicked);
+        Assert.True(clicked.Task.IsCompleted);
     }
 
     /// <summary>The viewer sends <paramref name="input"/> while the agent feeds frames, until <paramref name="done"/>.</summary>

@@ -429,7 +429,8 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
             switch (plan.Kind)
             {
                 case PointerCoordinator.InputPlanKind.Block:
-                    // Blocked input is dropped, so nothing is injected.
+                    // A Block plan only holds back the warp: the input itself is injected as sent.
+                    this.EnqueueInjection(input);
                     return;
                 case PointerCoordinator.InputPlanKind.Warp:
                     System.Nullable<PointerCoordinator.NormPoint> warpTo = plan.WarpTo;
@@ -448,6 +449,7 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
                     }
                     return;
             }
+            // Ignored input is dropped, so nothing is injected.
         }
     }
     private TaskKind ViewerPointerPosition(WebRtcSession session)
