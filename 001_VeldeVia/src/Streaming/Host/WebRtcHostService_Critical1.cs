@@ -389,7 +389,7 @@ internal partial class WebRtcHostService
                 var calmEnabled = TuningDefaults.CalmReleasesCeiling;
                 // This marks that the viewer is below the shared rate again since its last return,
                 // where Version is the return tick and 0 means none.
-                var belowSinceReturn = belowShared && viewer.Version != 0 && viewer.Version >= viewer.BytesSent;
+                var belowSinceReturn = belowShared && viewer.Version != 0 && viewer.BytesSent >= viewer.Version;
                 var calm = calmEnabled && viewer.IsCancelled && viewer.IsMuted
                     && PacingRules.IsDue(true, calmFor, GetTimeSinceLastSend(viewer, now));
                 // A lane viewer that entered on rate stays while it is below the shared rate,
@@ -534,7 +534,7 @@ internal partial class WebRtcHostService
                 // LastState -1 tells DistributeFrame to assign a lane afresh on the next frame.
                 viewer.LastState = -1;
                 viewer.HasAudio = false;
-                viewer.Version = 0;
+                viewer.Version = now;
 
                 string why;
                 if (calmExit)
@@ -804,10 +804,10 @@ internal partial class WebRtcHostService
             if (TuningDefaults.LaneOnQueue)
             {
                 // The lane keeps its own copy of the frame because queued batches outlive the
-                // captured buffer. The copy buffer is reused while the frame size stays the same.
+                // captured buffer. Each frame gets a fresh copy buffer, since an earlier batch may
+                // still be queued with the previous one.
                 var data = frame.Data;
-                if (sendLane.FrameCopy.Length != data.Length)
-                    sendLane.FrameCopy = new byte[data.Length];
+                sendLane.FrameCopy = new byte[data.Length];
                 Buffer.BlockCopy(data, 0, sendLane.FrameCopy, 0, data.Length);
                 var copy = new CapturedFrame
                 {
