@@ -109,6 +109,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 		context.Connection = new RTCPeerConnection(configuration);
 		relayOnly = flag;
 		localDescSet = false;
+		remoteDescriptionSet = false;
 		peerConnection = context.Connection;
 		nackScheduler.CompleteRestart();
 		inboundBytesBaseline = Environment.TickCount64;
