@@ -125,6 +125,7 @@ internal sealed class ViewerPointerOverlay : IDisposable
     /// <summary>Hide and close one viewer's overlay.</summary>
     public void Remove(string viewerId)
     {
+        _pending.TryRemove(viewerId, out _);
         if (_disposed) return;
         _dispatcher.BeginInvoke(() =>
         {
