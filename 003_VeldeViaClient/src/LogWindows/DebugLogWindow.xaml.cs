@@ -149,7 +149,7 @@ public partial class DebugLogWindow : Window
     {
         logViewer.ClearItems();
         foreach (var entry in _logService.Entries)
-            if (PassesFilter(entry))
+            if (PassesFilter(entry) && !_pendingEntries.Contains(entry))
                 logViewer.AddItem(entry);
     }
 
