@@ -709,8 +709,12 @@ public partial class MainWindow
             var unattended = _services.Settings.Current.UnattendedPassword;
             // Ordinal comparison: a password that changes only in letter case still counts as
             // changed.
-            if (!string.Equals(oldUnattended, unattended, StringComparison.Ordinal) && _hostSession.IsHosting)
-                _ = PushUnattendedPasswordAsync(unattended);
+            if (!string.Equals(oldUnattended, unattended, StringComparison.Ordinal))
+            {
+                oldUnattended = unattended;
+                if (_hostSession.IsHosting)
+                    _ = PushUnattendedPasswordAsync(unattended);
+            }
 
             // The toggle belongs to the session that is hosting now - ours, or the service's when it owns
             // this session - and takes effect at the next join.
