@@ -24,6 +24,10 @@ public static class RecentHostsStore
     private static readonly string StorePath = Path.Combine(StoreDir, "recent-hosts.json");
     private const int MaxEntries = 20;
 
+    // Set when the last Load on this thread could not read the file, so a caller does not
+    // write an empty list back over the stored entries.
+    [ThreadStatic] private static bool _loadFailed;
+
     // A remembered host's MAC address is stored with its entry, in the normalised
     // form that WakeOnLan.NormalizeMac produces, so it can be used later to wake the host.
 
@@ -38,6 +42,7 @@ public static class RecentHostsStore
     /// </summary>
     public static List<Models.RecentHostEntry> Load()
     {
+        _loadFailed = false;
         try
         {
             if (!File.Exists(StorePath))
@@ -84,7 +89,10 @@ public static class RecentHostsStore
                     // The file is written only when something actually changed, so a plain Load
                     // does not rewrite the file every time.
                     if (changed || objs.Count != before)
-                        Persist(objs);
+                    {
+                        try { Persist(objs); }
+                        catch (Exception) { /* non-fatal */ }
+                    }
 
                     return objs;
                 }
@@ -105,7 +113,8 @@ public static class RecentHostsStore
                                          .Select(Wrap).ToList();
                     // Upgrade the on-disk shape immediately so a client that never
                     // saves again still migrates.
-                    Persist(upgraded);
+                    try { Persist(upgraded); }
+                    catch (Exception) { /* non-fatal */ }
                     return upgraded;
                 }
             }
@@ -114,7 +123,7 @@ public static class RecentHostsStore
             // This covers JSON that parses as neither shape, and a file holding the literal null.
             return [];
         }
-        catch (Exception) { return []; }
+        catch (Exception) { _loadFailed = true; return []; }
     }
 
     /// <summary>
@@ -133,6 +142,7 @@ public static class RecentHostsStore
             // Load returns plaintext passwords. Persist encrypts them again, so carrying them over
             // below keeps them intact.
             var list = Load();
+            if (_loadFailed) return;
             var existing = list.FirstOrDefault(e => e.Id == hostId);
 
             // Refreshing an entry builds a new object. Without carrying these values over, every
@@ -238,6 +248,7 @@ public static class RecentHostsStore
             if (string.IsNullOrWhiteSpace(hostId)) return MacSaveResult.NoSuchHost;
 
             var list = Load();
+            if (_loadFailed) return MacSaveResult.Failed;
             var entry = list.FirstOrDefault(e => e.Id == hostId);
             // This is null when the MAC is missing or does not normalise. A null here clears an
             // existing entry's MAC below.
