@@ -87,7 +87,12 @@ public sealed class SessionRecorder : IDisposable
     private void Enqueue(byte[] bgra, int width, int height)
     {
         var item = new FrameItem(bgra, width, height, _clock.Elapsed.Ticks);
-        if (!_queue.TryAdd(item))
+        bool added;
+        // Stop or Dispose may complete or dispose the queue after the caller's stopped check;
+        // the frame is then discarded.
+        try { added = _queue.TryAdd(item); }
+        catch (InvalidOperationException) { return; }
+        if (!added)
         {
             // The counter is only touched by producer threads; logging on counts 1, 61, 121…
             // reports drops without flooding the log.
