@@ -46,6 +46,11 @@ public sealed class ServiceWatchdog : IDisposable
         // The first check runs immediately rather than after the first 30-second delay.
         try { await CheckOnceAsync(ct); }
         catch (OperationCanceledException) { return; }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex,
+                "Service watchdog poll failed — will retry in {Seconds}s", (int)PollInterval.TotalSeconds);
+        }
 
         while (!ct.IsCancellationRequested)
         {
