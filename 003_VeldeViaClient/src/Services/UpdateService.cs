@@ -230,14 +230,14 @@ public sealed class UpdateService
 
         if (File.Exists(finalPath))
         {
-            var existingOk = string.IsNullOrEmpty(info.Sha256) || await MatchesHashAsync(finalPath, info.Sha256, ct);
+            var existingOk = !string.IsNullOrEmpty(info.Sha256) && await MatchesHashAsync(finalPath, info.Sha256, ct);
             if (existingOk)
             {
                 _logger.LogInformation("Update installer already downloaded: {Path}", finalPath);
                 progress?.Report(1.0);
                 return finalPath;
             }
-            _logger.LogWarning("A previously downloaded {File} no longer matches the published hash; discarding it and fetching again", fileName);
+            _logger.LogWarning("A previously downloaded {File} cannot be confirmed against a published hash; discarding it and fetching again", fileName);
             TryDelete(finalPath);
         }
 
