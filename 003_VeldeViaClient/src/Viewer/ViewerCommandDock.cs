@@ -483,6 +483,7 @@ public sealed class ViewerCommandDock
 
         var from = _dragTarget;
         _mouseDown = false;
+        var wasDragging = _dragging;
         // Releasing capture raises LostMouseCapture, which also clears the drag state. _dragging
         // is read before that state is cleared.
         from?.ReleaseMouseCapture();
@@ -490,7 +491,7 @@ public sealed class ViewerCommandDock
 
         if (ReferenceEquals(from, _handle)) e.Handled = true;
 
-        if (!_dragging)
+        if (!wasDragging)
         {
             // A press that never moved past the slop is a plain click on the
             // handle - toggle it, exactly as before.
