@@ -164,11 +164,11 @@ public partial class SavedHostsWindow : Window
         if (query.Length == 0 || query == _loggedSearch)
             return;
         _loggedSearch = query;
-        // The query itself goes to the log; Found is the visible row count at the moment of
+        // Only the query's length goes to the log; Found is the visible row count at the moment of
         // logging.
         CrashLog.LogInformation(
-            "Saved Hosts search \u201c{Query}\u201d found {Found} of {Total} host(s) (3.6.6)",
-            query, Rows.Count, _allRows.Count);
+            "Saved Hosts search of {Length} character(s) found {Found} of {Total} host(s) (3.6.6)",
+            query.Length, Rows.Count, _allRows.Count);
     }
 
     /// <summary>Escape clears the search box and keeps focus there (3.6.5) — ready for the next query.</summary>
