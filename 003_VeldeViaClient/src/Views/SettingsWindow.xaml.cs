@@ -1097,7 +1097,13 @@ public partial class SettingsWindow : Window
 
         if (changedHostValues.Count > 0)
         {
-            await _machineSettings.TryApplyHostSettingsAsync(changedHostValues);
+            if (!await _machineSettings.TryApplyHostSettingsAsync(changedHostValues))
+            {
+                MessageBox.Show(this,
+                    "The permissions you changed also apply to the whole computer and need administrator approval, " +
+                    "so the service still uses the previous values. They were saved for this account only.",
+                    "Not changed", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
 
         // Written separately, and only when changed: a value the user never touched must keep
