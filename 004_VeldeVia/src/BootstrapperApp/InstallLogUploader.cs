@@ -36,8 +36,8 @@ internal static class InstallLogUploader
         var server = string.IsNullOrWhiteSpace(serverUrl) ? DefaultServerUrl : serverUrl.Trim();
         server = server.TrimEnd('/');
 
-        // A non-negative status and 3010 (restart required) are not failures.
-        var success = exitCode >= 0 || exitCode == 3010;
+        // A zero status and 3010 (restart required) are not failures.
+        var success = exitCode == 0 || exitCode == 3010;
         var log = ReadLog(logPath);
         // Truncation counts UTF-16 chars, not bytes, and the marker is appended after the limit,
         // so the sent text can exceed MaxLogChars by the marker length.

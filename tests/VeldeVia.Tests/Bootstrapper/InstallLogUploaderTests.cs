@@ -18,5 +18,6 @@ public class InstallLogUploaderTests
         var stored = File.ReadAllText(Assert.Single(Directory.GetFiles(uploads, "install-log-*.json")));
         Assert.Contains("0x80070643", stored);
         Assert.Contains("\"exitCode\":1603", stored);
+        Assert.Contains("\"success\":false", stored);
     }
 }
