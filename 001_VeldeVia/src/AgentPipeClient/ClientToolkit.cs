@@ -375,8 +375,8 @@ internal sealed class RateWindow
 
             Prune(timestampMs);
 
-            // Before the 5000 ms window has filled, the elapsed time is the divisor. E.g. 25000
-            // bytes after 2000 ms gives 100000.
+            // Bytes times 8 over ms gives kbps. Before the 5000 ms window has filled, the elapsed
+            // time is the divisor. E.g. 25000 bytes after 2000 ms gives 100.
             long denom = Math.Min(WindowMs, elapsed);
 
             return (int)((_totalBytes * 8L) / denom);
