@@ -53,12 +53,12 @@ internal sealed class CompletionGate
         }
         // Any transfer not completed drops a pending callback, so a new transfer during the settle
         // window cancels it.
-        scheduler.RunPending();
+        scheduler.CancelPending();
     }
 
     public void Cancel() 
     {
-        scheduler.RunPending();
+        scheduler.CancelPending();
     }
 
     /// <summary>

@@ -10,7 +10,7 @@ internal interface ITimedScheduler
     void ScheduleAfter(TimeSpan delay, Action action);
 
     /// <summary>
-    /// Runs the actions that are due.
+    /// Drops the pending action without running it.
     /// </summary>
-    void RunPending();
+    void CancelPending();
 }

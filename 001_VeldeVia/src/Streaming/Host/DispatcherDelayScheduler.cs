@@ -28,9 +28,9 @@ internal sealed class DispatcherDelayScheduler : ITimedScheduler
     }
 
     /// <summary>
-    /// Despite the name, this discards the pending action without running it.
+    /// Discards the pending action without running it.
     /// </summary>
-    public void RunPending()
+    public void CancelPending()
     {
         timer.Stop();
         pending = null;
