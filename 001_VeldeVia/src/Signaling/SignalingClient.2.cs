@@ -347,7 +347,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
     {
         var context = new RejoinContext();
         context.owner = this;
-        context.sessionId = cause;
+        context.cause = cause;
         // A non-immediate trigger only records that a reconnect is pending; the start itself still
         // goes through the stop and running checks below.
         if (!immediate)
@@ -363,7 +363,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
             logger.LogDebug("Reconnect already running; {Cause} joins it", cause);
             return;
         }
-        Task.Run(context.JoinSessionAsync2);
+        Task.Run(context.ReconnectAfterAsync);
     }
 
     private bool ShouldSkipWebSocket()
@@ -389,14 +389,14 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         return hubConnection.ConnectionId ?? "(direct WebSocket: the id is not exposed to the client)";
     }
 
-    private void TryResumeViewer(string trigger)
+    private void TryNotifyNetworkChanged(string trigger)
     {
         var notifier = new NetworkChangeNotifier();
         notifier.owner = this;
         notifier.trigger = trigger;
-        // Only hosts that are not awaiting approval and whose watchdog asks for a probe may
-        // resume; joinAttempts then admits one resume task at a time.
-        if (!directWebSocketFirst || isAwaitingApproval || !negotiationWatchdog.ShouldProbe())
+        // Only a server that has not refused the network-change notice is told, and only when
+        // the watchdog asks for a probe; joinAttempts then admits one resume task at a time.
+        if (!directWebSocketFirst || serverLacksNetworkNotice || !negotiationWatchdog.ShouldProbe())
             return;
         if (Interlocked.CompareExchange(ref joinAttempts, 1, 0) != 0)
             return;

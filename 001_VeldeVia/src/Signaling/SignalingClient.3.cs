@@ -174,7 +174,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
                 hostDisconnectedHandler?.Invoke("the host re-joined the session");
                 connectionState.SetPath("host-rejoin");
                 connectionState.Complete("signaling back");
-                TryResumeViewer("the host re-join was accepted");
+                TryNotifyNetworkChanged("the host re-join was accepted");
                 return;
             }
         }

@@ -239,9 +239,9 @@ namespace Signaling
         private sealed class RejoinContext
         {
             public SignalingClient owner = null!;
-            public string sessionId = null!;
+            public string cause = null!;
 
-            internal Task JoinSessionAsync2() => owner.ReconnectAfterAsync(sessionId);
+            internal Task ReconnectAfterAsync() => owner.ReconnectAfterAsync(cause);
         }
 
         private sealed class ReconnectContext
@@ -337,9 +337,9 @@ namespace Signaling
                         }
                         catch (HubException ex)
                         {
-                            // A HubException means the server lacks this method. The failure is
-                            // logged only at debug level.
-                            owner.isAwaitingApproval = true;
+                            // A HubException means the server lacks this method, so it is not
+                            // asked again. The failure is logged only at debug level.
+                            owner.serverLacksNetworkNotice = true;
                             owner.logger.LogDebug(
                                 "This server cannot pass a host network change on to viewers ({Reason}); they notice it from their own peer, as before 3.5.12",
                                 ex.Message);

@@ -81,7 +81,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
                 connectionState.Complete("signaling alive");
             }
             routeChangedHandlers?.Invoke();
-            TryResumeViewer("signaling survived the network change");
+            TryNotifyNetworkChanged("signaling survived the network change");
             return;
         }
 
@@ -208,7 +208,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         connectionState.SetPath("host-rejoin");
         hostDisconnectedHandler?.Invoke(cause);
         connectionState.Complete("signaling back");
-        TryResumeViewer("the host re-joined");
+        TryNotifyNetworkChanged("the host re-joined");
     }
 
     private async Task SendNotificationAsync(string sessionId, string cause, bool probePeer)

@@ -108,7 +108,7 @@ namespace Signaling
         private Func<bool>? approvalCheck;
         private const int ResumeWindowMs = 10000;
         private bool isPaused;
-        private volatile bool isAwaitingApproval;
+        private volatile bool serverLacksNetworkNotice;
         private int joinAttempts;
         private int guardTrips;
         private int readyCount;
