@@ -399,8 +399,8 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         lock (rateCalculator)
         {
             rateCalculator.SetStartKbps(0);
-            ejt = null;
-            eju = 0;
+            currentNetworkKey = null;
+            startUploadKbps = 0;
         }
         sendPolicy.Reset();
         changeGate.Reset();
@@ -426,8 +426,8 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         {
             previousKbps = rateCalculator.CurrentKbps();
             rateCalculator.SetStartKbps(0);
-            ejt = null;
-            eju = 0;
+            currentNetworkKey = null;
+            startUploadKbps = 0;
         }
         sendPolicy.Reset();
         changeGate.Reset();
@@ -485,11 +485,11 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         {
             // The same key again is ignored so the proven rate is not saved and reloaded for no
             // change.
-            if (string.Equals(networkKey, ejt, StringComparison.Ordinal))
+            if (string.Equals(networkKey, currentNetworkKey, StringComparison.Ordinal))
             {
                 return;
             }
-            previousKey = ejt;
+            previousKey = currentNetworkKey;
             previousKbps = rateCalculator.ProvenKbps();
         }
 
@@ -506,10 +506,10 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         lock (rateCalculator)
         {
             rateCalculator.SetStartKbps(rememberedKbps);
-            ejt = networkKey;
+            currentNetworkKey = networkKey;
             // The saved marker is set to the remembered start rate so SaveNetworkUpload does not
             // write the same figure straight back.
-            eju = rememberedKbps > 0 ? rateCalculator.CurrentKbps() : 0;
+            startUploadKbps = rememberedKbps > 0 ? rateCalculator.CurrentKbps() : 0;
             ejv = 0;
             startKbps = rateCalculator.CurrentKbps();
             source = rateCalculator.RateSource();
@@ -543,7 +543,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
 
         lock (rateCalculator)
         {
-            if (ejt == null)
+            if (currentNetworkKey == null)
             {
                 return;
             }
@@ -554,7 +554,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             }
             // A figure equal to the last one saved is skipped; unless immediate, saves are also
             // spaced at least 30s apart.
-            if (provenKbps == eju)
+            if (provenKbps == startUploadKbps)
             {
                 return;
             }
@@ -562,9 +562,9 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             {
                 return;
             }
-            check.NetworkKey = ejt;
+            check.NetworkKey = currentNetworkKey;
             check.TimeoutMs = provenKbps;
-            eju = check.TimeoutMs;
+            startUploadKbps = check.TimeoutMs;
             ejv = now;
         }
 

@@ -21,7 +21,7 @@ namespace Streaming.Host
             // Removes the entry only while it still maps to this exact session, so a concurrent
             // replacement or disconnect that already swapped or removed it makes this call a no-op
             // instead of tearing down a newer session.
-            if (!efi.TryRemove(new KeyValuePair<string, WebRtcSession>(viewerId, session)))
+            if (!viewers.TryRemove(new KeyValuePair<string, WebRtcSession>(viewerId, session)))
             {
                 return;
             }
@@ -46,14 +46,14 @@ namespace Streaming.Host
                 stateText = "absent";
             }
             string previousState = stateText;
-            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((global::Microsoft.Extensions.Logging.ILogger)efa, "Viewer {ViewerId} offered from a NEW peer (its DTLS certificate changed) while its previous peer was {State} - replacing its peer under the same connection, without a signaling recycle; name, App ID and grants are kept", new object[]{viewerId, previousState});
-            eig.AddNote(string.Format(null, "viewer {0} rebuilt its peer - host peer replaced (was {1})", new object[]{viewerId, previousState}));
+            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((global::Microsoft.Extensions.Logging.ILogger)logger, "Viewer {ViewerId} offered from a NEW peer (its DTLS certificate changed) while its previous peer was {State} - replacing its peer under the same connection, without a signaling recycle; name, App ID and grants are kept", new object[]{viewerId, previousState});
+            diagnostics.AddNote(string.Format(null, "viewer {0} rebuilt its peer - host peer replaced (was {1})", new object[]{viewerId, previousState}));
             // The codec's description is recorded as a note before the reference is dropped, so
             // its rate-control diagnostics survive the replacement; the next peer starts without a
             // codec.
             if (session.Codec != null)
             {
-                eig.AddNote(session.Codec.Describe());
+                diagnostics.AddNote(session.Codec.Describe());
                 session.Codec = null;
             }
             // Zeroing the start ticks lets the replacement peer be timed from its own start rather
@@ -68,7 +68,7 @@ namespace Streaming.Host
             {
                 try
                 {
-                    eir?.Invoke(viewerId);
+                    controlChannelClosed?.Invoke(viewerId);
                 }
                 catch
                 {
@@ -111,7 +111,7 @@ namespace Streaming.Host
             }
             catch (System.Exception ex)
             {
-                Microsoft.Extensions.Logging.LoggerExtensions.LogError((global::Microsoft.Extensions.Logging.ILogger)efa, ex, "Error disposing PC for {ViewerId}", new object[]{viewerId});
+                Microsoft.Extensions.Logging.LoggerExtensions.LogError((global::Microsoft.Extensions.Logging.ILogger)logger, ex, "Error disposing PC for {ViewerId}", new object[]{viewerId});
             }
             // The session transport is closed after the peer is disposed, and the wait for the
             // local port to be released follows, so the socket is gone before the handshake stream
@@ -123,7 +123,7 @@ namespace Streaming.Host
             // handshake was actually aborted.
             if (DtlsHandleAccess.TryPrimeRecvStream(transport))
             {
-                Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((global::Microsoft.Extensions.Logging.ILogger)eez, "Viewer {ViewerId}: aborted the abandoned DTLS handshake of the disposed peer (it would otherwise hold a thread until SIPSorcery's 20 s timeout)", new object[]{viewerId});
+                Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((global::Microsoft.Extensions.Logging.ILogger)logger, "Viewer {ViewerId}: aborted the abandoned DTLS handshake of the disposed peer (it would otherwise hold a thread until SIPSorcery's 20 s timeout)", new object[]{viewerId});
             }
         }
         /// <summary>
@@ -166,26 +166,26 @@ namespace Streaming.Host
             try
             {
                 // Logging is guarded so a disposed or failing logger cannot abort shutdown.
-                Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((global::Microsoft.Extensions.Logging.ILogger)efa, "Disposing WebRTC host service ({Count} viewers)", new object[]{efi.Count});
+                Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((global::Microsoft.Extensions.Logging.ILogger)logger, "Disposing WebRTC host service ({Count} viewers)", new object[]{viewers.Count});
             }
             catch
             {
             }
-            eff.FrameCaptured -= OnFrameCaptured;
-            eff.CaptureMonitorChanged -= ReKeyframeOnMonitorChange;
-            elo.Writer.TryComplete();
+            screenCapture.FrameCaptured -= OnFrameCaptured;
+            screenCapture.CaptureMonitorChanged -= ReKeyframeOnMonitorChange;
+            injectionQueue.Writer.TryComplete();
             // Handlers are removed with the same method groups that were added, so these
             // unsubscriptions match the earlier subscriptions.
-            efe.OnOfferReceived -= new System.Action<VeldeVia.Engine.Models.SessionDescriptionDto, string>(this.HandleOffer);
-            efe.OnIceCandidateReceived -= new System.Action<VeldeVia.Shared.Models.IceCandidateDto, string>(this.QueueRemoteIce);
-            efe.OnPeerDisconnected -= new System.Action<string>(this.HandlePeerDisconnected);
-            efe.OnViewerJoined -= new System.Action<string>(this.LogViewerJoined);
-            efe.OnViewerJoinedInfo -= new System.Action<string, string>(this.SetViewerName);
+            signaling.OnOfferReceived -= new System.Action<VeldeVia.Engine.Models.SessionDescriptionDto, string>(this.HandleOffer);
+            signaling.OnIceCandidateReceived -= new System.Action<VeldeVia.Shared.Models.IceCandidateDto, string>(this.QueueRemoteIce);
+            signaling.OnPeerDisconnected -= new System.Action<string>(this.HandlePeerDisconnected);
+            signaling.OnViewerJoined -= new System.Action<string>(this.LogViewerJoined);
+            signaling.OnViewerJoinedInfo -= new System.Action<string, string>(this.SetViewerName);
             try
             {
-                if (eff.IsCapturing)
+                if (screenCapture.IsCapturing)
                 {
-                    eff.StopCapture();
+                    screenCapture.StopCapture();
                 }
             }
             catch
@@ -203,7 +203,7 @@ namespace Streaming.Host
             }
             // Each viewer's send and watch tokens are cancelled before its channel and peer are
             // disposed, so running loops stop rather than write to disposed objects.
-            foreach (KeyValuePair<string, WebRtcSession> entry in efi)
+            foreach (KeyValuePair<string, WebRtcSession> entry in viewers)
             {
                 CancelSendToken(entry.Value);
                 CancelWatchToken(entry.Value);
@@ -224,9 +224,9 @@ namespace Streaming.Host
             }
             // The collections are cleared only after every session has been torn down in the loop
             // above.
-            efi.Clear();
-            efk.Clear();
-            efl.Clear();
+            viewers.Clear();
+            viewerNames.Clear();
+            inputGrants.Clear();
             try
             {
                 StopTimers();
@@ -236,12 +236,12 @@ namespace Streaming.Host
             }
             // The flag is set under the same lock that guards the encoder, so code that checks it
             // under that lock never uses the encoder after it is disposed.
-            lock (efu)
+            lock (encoderLock)
             {
-                efv = true;
+                disposed = true;
                 try
                 {
-                    eft.Dispose();
+                    ceiling.Dispose();
                 }
                 catch
                 {
@@ -249,7 +249,7 @@ namespace Streaming.Host
             }
             // Each lane's runner is disposed under that lane's lock so an encode in progress on
             // the lane finishes before its runner goes away.
-            SendLane[] lanes = egw;
+            SendLane[] lanes = sendLanes;
             foreach (SendLane lane in lanes)
             {
                 lock (lane.GetLock())
@@ -265,13 +265,13 @@ namespace Streaming.Host
             }
             // Pointers are stopped under their lock so a pointer tick cannot run against stopped
             // state.
-            lock (elt)
+            lock (overlayLock)
             {
                 StopPointers();
             }
             try
             {
-                eig.Dispose();
+                diagnostics.Dispose();
             }
             catch
             {
@@ -280,7 +280,7 @@ namespace Streaming.Host
         }
         private void OnPacedSendError(System.Exception ex)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogDebug((global::Microsoft.Extensions.Logging.ILogger)eez, ex, "Paced send failed", System.Array.Empty<object>());
+            Microsoft.Extensions.Logging.LoggerExtensions.LogDebug((global::Microsoft.Extensions.Logging.ILogger)logger, ex, "Paced send failed", System.Array.Empty<object>());
         }
         /// <summary>
         /// A frame the pacer gave up on is logged as a delay cut for its source viewer; queues with
@@ -296,15 +296,15 @@ namespace Streaming.Host
         }
         private void OnViewerSendError(System.Exception ex)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogDebug((global::Microsoft.Extensions.Logging.ILogger)eez, ex, "Viewer send failed", System.Array.Empty<object>());
+            Microsoft.Extensions.Logging.LoggerExtensions.LogDebug((global::Microsoft.Extensions.Logging.ILogger)logger, ex, "Viewer send failed", System.Array.Empty<object>());
         }
         private void OnLeanLaneError(System.Exception ex)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogDebug((global::Microsoft.Extensions.Logging.ILogger)eez, ex, "Isolation lane (lean) frame failed", System.Array.Empty<object>());
+            Microsoft.Extensions.Logging.LoggerExtensions.LogDebug((global::Microsoft.Extensions.Logging.ILogger)logger, ex, "Isolation lane (lean) frame failed", System.Array.Empty<object>());
         }
         private void OnFullerLaneError(System.Exception ex)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogDebug((global::Microsoft.Extensions.Logging.ILogger)eez, ex, "Isolation lane (fuller) frame failed", System.Array.Empty<object>());
+            Microsoft.Extensions.Logging.LoggerExtensions.LogDebug((global::Microsoft.Extensions.Logging.ILogger)logger, ex, "Isolation lane (fuller) frame failed", System.Array.Empty<object>());
         }
         /// <summary>
         /// Viewers are kept for 420 seconds, which is 7 minutes.
@@ -347,16 +347,16 @@ namespace Streaming.Host
             string summary = $" | q={frame.State}, fill {FormatNumber(fill, "F2")}x of intent {FormatNumber(frame.TimeStamp / 1024.0, "F0")}KB"
                 + $" (= cap {frame.ByteCount / 1024}KB x{FormatNumber(frame.Duration, "F2")})"
                 + $", budget {frame.Width / 1024}KB, {frame.Stride}kbps @ {frame.Height}fps"
-                + $", maxIntraRate {frame.Bitrate}%, rcBufferModel {FormatNumber(emz.Scale(frame.Stride, System.Environment.TickCount64) * 100.0, "F0")}% ({FormatNumber(frame.Scale / 8.0 / 1024.0, "F0")}KB avail)"
-                + $", overshoot {FormatNumber(ena.CurrentRatio, "F2")}x from {ena.SampleCount} ({ena.SkippedHigh} at qmax, {ena.SkippedInvalid} unreadable"
-                + $", {ena.LowCount} pinnedLow, {ena.HighCount} pinnedHigh";
+                + $", maxIntraRate {frame.Bitrate}%, rcBufferModel {FormatNumber(rateBudget.Scale(frame.Stride, System.Environment.TickCount64) * 100.0, "F0")}% ({FormatNumber(frame.Scale / 8.0 / 1024.0, "F0")}KB avail)"
+                + $", overshoot {FormatNumber(bandwidthEstimator.CurrentRatio, "F2")}x from {bandwidthEstimator.SampleCount} ({bandwidthEstimator.SkippedHigh} at qmax, {bandwidthEstimator.SkippedInvalid} unreadable"
+                + $", {bandwidthEstimator.LowCount} pinnedLow, {bandwidthEstimator.HighCount} pinnedHigh";
             // The wanted-low and wanted-high parts are added only when samples exist, so their
             // averages are never printed from an empty set.
-            string wantedLow = (ena.LowCount > 0) ? $", wantedLow {FormatNumber(ena.AverageLow, "F2")}x(min {FormatNumber(ena.LowMin, "F2")}x)" : "";
-            string wantedHigh = (ena.HighCount > 0) ? $", wantedHigh {FormatNumber(ena.AverageHigh, "F2")}x(max {FormatNumber(ena.HighMax, "F2")}x)" : "";
+            string wantedLow = (bandwidthEstimator.LowCount > 0) ? $", wantedLow {FormatNumber(bandwidthEstimator.AverageLow, "F2")}x(min {FormatNumber(bandwidthEstimator.LowMin, "F2")}x)" : "";
+            string wantedHigh = (bandwidthEstimator.HighCount > 0) ? $", wantedHigh {FormatNumber(bandwidthEstimator.AverageHigh, "F2")}x(max {FormatNumber(bandwidthEstimator.HighMax, "F2")}x)" : "";
             string notSampled = frame.IsKeyFrame ? "" : ", NOT SAMPLED";
             string interFrame = frame.IsDirty ? "" : ", BITSTREAM SAYS INTER-FRAME";
-            string ownCeiling = (!frame.IsDirty || eft.DroppedFrames <= 0) ? "" : $", ownCeiling q{eft.DroppedFrames}";
+            string ownCeiling = (!frame.IsDirty || ceiling.DroppedFrames <= 0) ? "" : $", ownCeiling q{ceiling.DroppedFrames}";
             // The closing parenthesis goes after the optional wanted parts so it closes the
             // overshoot group that was opened in the summary.
             return string.Concat(new string[] { summary, wantedLow, wantedHigh, ")", notSampled, interFrame, ownCeiling });
@@ -369,7 +369,7 @@ namespace Streaming.Host
         {
             // A viewer is skipped only when it is below the quality floor and also not enabled; an
             // enabled viewer is still sent to even below the floor.
-            return !QualityGate.MeetsQualityFloor(session.QualityLevel, egh) && !session.IsEnabled;
+            return !QualityGate.MeetsQualityFloor(session.QualityLevel, qualityFloor) && !session.IsEnabled;
         }
         /// <summary>
         /// Sends one RTP packet to one viewer. When a flags array is present, a viewer whose
@@ -399,10 +399,10 @@ namespace Streaming.Host
                 // successful send.
                 pacing.Start = pacing.Start + payload.Length;
                 double sendMs = System.Diagnostics.Stopwatch.GetElapsedTime(sendStart).TotalMilliseconds;
-                eig.RecordSendTime(session.GetSessionKey(), sendMs);
+                diagnostics.RecordSendTime(session.GetSessionKey(), sendMs);
                 if (measureProtect)
                 {
-                    eig.RecordProtectTime(SrtpProtectTimer.ElapsedMs(protectStart), sendMs);
+                    diagnostics.RecordProtectTime(SrtpProtectTimer.ElapsedMs(protectStart), sendMs);
                 }
                 ushort sequence;
                 ushort? lastSequence = ((MediaStream)((RTPSession)session.PeerConnection).VideoStream)?.RtcpSession?.LastSeqNum;
@@ -424,7 +424,7 @@ namespace Streaming.Host
                 {
                     pacing.Flags[index] = true;
                 }
-                Microsoft.Extensions.Logging.LoggerExtensions.LogTrace((global::Microsoft.Extensions.Logging.ILogger)eez, ex, "Paced RTP send failed for a viewer", System.Array.Empty<object>());
+                Microsoft.Extensions.Logging.LoggerExtensions.LogTrace((global::Microsoft.Extensions.Logging.ILogger)logger, ex, "Paced RTP send failed for a viewer", System.Array.Empty<object>());
             }
         }
         /// <summary>
@@ -439,7 +439,7 @@ namespace Streaming.Host
             {
                 if (remainingMs > 1.0)
                 {
-                    return pacing.Waiter.Wait((int)System.Math.Floor(remainingMs), pacing.Handle ?? egu.GetStopHandle());
+                    return pacing.Waiter.Wait((int)System.Math.Floor(remainingMs), pacing.Handle ?? pacedSendQueue.GetStopHandle());
                 }
                 return false;
             }
@@ -452,7 +452,7 @@ namespace Streaming.Host
         private VeldeVia.Engine.Models.ConnectedViewerInfo ToViewerInfo(KeyValuePair<string, WebRtcSession> entry)
         {
             // Grants are looked up by the remote address, not the viewer id.
-            VeldeVia.Engine.Services.ViewerInputGrant grant = efl.ForDisplay(entry.Value.RemoteAddress);
+            VeldeVia.Engine.Services.ViewerInputGrant grant = inputGrants.ForDisplay(entry.Value.RemoteAddress);
             string viewerId = entry.Key;
             System.DateTime startedAt = entry.Value.GetStartedAt();
             RTCPeerConnection peer = entry.Value.PeerConnection;
@@ -468,7 +468,7 @@ namespace Streaming.Host
                 connected = peer.connectionState == RTCPeerConnectionState.connected;
             }
             string name;
-            return new VeldeVia.Engine.Models.ConnectedViewerInfo(viewerId, startedAt, connected, efk.TryGetValue(entry.Key, out name) ? name : null, entry.Value.IsConnected, grant.Keyboard, grant.Mouse);
+            return new VeldeVia.Engine.Models.ConnectedViewerInfo(viewerId, startedAt, connected, viewerNames.TryGetValue(entry.Key, out name) ? name : null, entry.Value.IsConnected, grant.Keyboard, grant.Mouse);
         }
 
         private sealed class FirstSeenRecord

@@ -45,35 +45,14 @@ internal partial class WebRtcHostService
     private readonly SendPump repairLedger;
     private readonly SendLane[] sendLanes;
 
-    // The same objects under the names the shutdown and send parts use.
-    private ILogger eez => logger;
-    private ILogger efa => logger;
-    private ISignalingClient efe => signaling;
-    private IScreenCaptureService eff => screenCapture;
-    private ConcurrentDictionary<string, WebRtcSession> efi => viewers;
-    private ConcurrentDictionary<string, string> efk => viewerAppIds;
-    private ViewerInputGrants efl => inputGrants;
-    private VideoEncoderFacade eft => ceiling;
-    private object efu => encoderLock;
-    private bool efv { get => disposed; set => disposed = value; }
-    private WorkerQueue<LaneState> egu => pacedSendQueue;
-    private SendLane[] egw => sendLanes;
-    private CaptureDiagnostics eig => diagnostics;
-    private Channel<InputEventDto> elo => injectionQueue;
-    private object elt => overlayLock;
-    private RateBudget emz => rateBudget;
-    private RatioTracker ena => bandwidthEstimator;
-    private string? currentNetworkKey { get => ejt; set => ejt = value; }
-    private int startUploadKbps { get => eju; set => eju = value; }
-
     private volatile bool disposed;
-    private int egh;
+    private int qualityFloor;
 
     private Action? viewerConnected;
     private Action<int>? activeViewerCountChanged;
     private Action<RtcConnectionState>? connectionStateChanged;
     private Action<string, ControlChannel>? channelAdded;
-    private Action<string>? eir;
+    private Action<string>? controlChannelClosed;
     private Action<string>? viewerNegotiatingHandler;
     private Action<CapturedFrame>? frameObserver;
     private Action<ViewerPointerUpdate>? pointerUpdateHandler;
@@ -85,8 +64,8 @@ internal partial class WebRtcHostService
 
     // Host upload and network memory (UpdateHostUpload, SwitchNetwork, SaveNetworkUpload).
     private NetworkProbe? ejs;
-    private string? ejt;
-    private int eju;
+    private string? currentNetworkKey;
+    private int startUploadKbps;
     private long ejk, ejm, ejn, ejo, ejp, ejq, ejv, eke;
     private int ekk;
     private bool ekf;
@@ -211,9 +190,9 @@ internal partial class WebRtcHostService
 
         viewers = new ConcurrentDictionary<string, WebRtcSession>(StringComparer.Ordinal);
         seenViewerIds = new ConcurrentDictionary<string, byte>(StringComparer.Ordinal);
-        viewerAppIds = new ConcurrentDictionary<string, string>(StringComparer.Ordinal);
+        viewerNames = new ConcurrentDictionary<string, string>(StringComparer.Ordinal);
         inputGrants = new ViewerInputGrants();
-        viewerDeviceIds = new ConcurrentDictionary<string, string>(StringComparer.Ordinal);
+        viewerAppIds = new ConcurrentDictionary<string, string>(StringComparer.Ordinal);
         pendingIceCandidates = new ConcurrentDictionary<string, List<IceCandidateDto>>(StringComparer.Ordinal);
         viewerTracks = new ConcurrentDictionary<string, FirstSeenRecord>(StringComparer.Ordinal);
         encoderLock = new object();
@@ -293,7 +272,7 @@ internal partial class WebRtcHostService
     public event Action<int>? OnViewerConnected { add => activeViewerCountChanged += value; remove => activeViewerCountChanged -= value; }
     public event Action<int>? OnViewerDisconnected;
     public event Action<string, ControlChannel>? OnControlChannelOpened { add => channelAdded += value; remove => channelAdded -= value; }
-    public event Action<string>? OnControlChannelClosed { add => eir += value; remove => eir -= value; }
+    public event Action<string>? OnControlChannelClosed { add => controlChannelClosed += value; remove => controlChannelClosed -= value; }
     public event Action<CapturedFrame>? OnHostFrameCaptured { add => frameObserver += value; remove => frameObserver -= value; }
     public event Action<string, string, bool>? OnViewerRecordingChanged { add => RecordingStateChanged += value; remove => RecordingStateChanged -= value; }
     public event Action<ViewerPointerUpdate>? OnViewerPointerMoved { add => pointerUpdateHandler += value; remove => pointerUpdateHandler -= value; }
@@ -484,13 +463,13 @@ internal partial class WebRtcHostService
         CancelWatchToken(session);
         if (session.ControlChannel != null)
         {
-            try { eir?.Invoke(viewerId); } catch { }
+            try { controlChannelClosed?.Invoke(viewerId); } catch { }
             try { session.ControlChannel.Dispose(); } catch { }
             session.ControlChannel = null;
         }
         pendingIceCandidates.TryRemove(viewerId, out _);
-        viewerAppIds.TryRemove(viewerId, out _);
-        if (viewerDeviceIds.TryRemove(viewerId, out string? appId) && viewerTracks.TryGetValue(appId, out FirstSeenRecord? record))
+        viewerNames.TryRemove(viewerId, out _);
+        if (viewerAppIds.TryRemove(viewerId, out string? appId) && viewerTracks.TryGetValue(appId, out FirstSeenRecord? record))
             record.ExpiresAt = DateTime.UtcNow;
         RemoveViewer(viewerId);
         SyncPointerState();

@@ -294,14 +294,14 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                     // The first App ID declared on a connection stays in force; a different later
                     // one is logged and replaced by the first, so the allow-list cannot be probed
                     // by switching IDs.
-                    if (host.viewerDeviceIds.TryGetValue(viewerId, out string? declared) && !string.Equals(declared, appId, StringComparison.Ordinal))
+                    if (host.viewerAppIds.TryGetValue(viewerId, out string? declared) && !string.Equals(declared, appId, StringComparison.Ordinal))
                     {
                         host.debugLogger.LogWarning("Viewer {ViewerId} declared App ID '{New}' after already declaring '{Old}' on the same connection. The first one stands. A legitimate client declares its identity once, so this is either a client defect or an attempt to find an App ID that is on the Wake-on-LAN allow-list (G36).", viewerId, appId, declared);
                         appId = declared;
                     }
                     else
                     {
-                        host.viewerDeviceIds[viewerId] = appId;
+                        host.viewerAppIds[viewerId] = appId;
                     }
                     if (host.viewers.TryGetValue(viewerId, out WebRtcSession? identified))
                     {
@@ -370,7 +370,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                         // then the raw viewer id.
                         string who = !string.IsNullOrWhiteSpace(recording.ViewerName)
                             ? recording.ViewerName.Trim()
-                            : host.viewerAppIds.TryGetValue(viewerId, out string? knownName) ? knownName : viewerId;
+                            : host.viewerNames.TryGetValue(viewerId, out string? knownName) ? knownName : viewerId;
                         host.debugLogger.LogInformation("Viewer {ViewerId} ('{Who}') {State} recording this session", viewerId, who, recording.Recording ? "STARTED" : "stopped");
                         session.IsConnected = recording.Recording;
                         host.RecordingStateChanged?.Invoke(viewerId, who, recording.Recording);

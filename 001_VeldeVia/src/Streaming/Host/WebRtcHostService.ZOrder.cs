@@ -131,8 +131,8 @@ internal partial class WebRtcHostService
     {
         try
         {
-            viewerDeviceIds.TryGetValue(viewerId, out string? appId);
-            viewerAppIds.TryGetValue(viewerId, out string? name);
+            viewerAppIds.TryGetValue(viewerId, out string? appId);
+            viewerNames.TryGetValue(viewerId, out string? name);
             if (!WakeOnLanPolicy.MayWake(settingsService.Current.AllowWakeOnLan, settingsService.Current.WakeOnLanAllowedViewerIds, appId))
             {
                 // An empty list is pushed deliberately: the viewer replaces the

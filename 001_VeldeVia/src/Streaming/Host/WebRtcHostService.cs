@@ -25,9 +25,9 @@ namespace Streaming.Host
         private IReadOnlyList<RtcIceServer> iceServers;
         private readonly ConcurrentDictionary<string, WebRtcSession> viewers;
         private readonly ConcurrentDictionary<string, byte> seenViewerIds;
-        private readonly ConcurrentDictionary<string, string> viewerAppIds;
+        private readonly ConcurrentDictionary<string, string> viewerNames;
         private readonly ViewerInputGrants inputGrants;
-        private readonly ConcurrentDictionary<string, string> viewerDeviceIds;
+        private readonly ConcurrentDictionary<string, string> viewerAppIds;
         private readonly ConcurrentDictionary<string, List<IceCandidateDto>> pendingIceCandidates;
         private readonly ConcurrentDictionary<string, FirstSeenRecord> viewerTracks;
         private readonly object encoderLock;
@@ -190,7 +190,7 @@ namespace Streaming.Host
         {
             var filter = new DeviceNameFilter { TargetDeviceName = deviceName };
             // The log uses the viewer's name when SetViewerName stored one, otherwise its raw id.
-            string who = viewerAppIds.TryGetValue(viewerId, out string? knownName) ? knownName : viewerId;
+            string who = viewerNames.TryGetValue(viewerId, out string? knownName) ? knownName : viewerId;
             MonitorInfo? monitor = screenCapture.GetMonitors().FirstOrDefault(filter.MatchesDevice);
             string? refusal = MonitorSwitchHelper.GetSwitchDenialReason(
                 TuningDefaults.ViewerMonitorSwitch,
@@ -246,7 +246,7 @@ namespace Streaming.Host
             // Blank or whitespace names are ignored, so an earlier name, or the raw id, stays in
             // use.
             if (!string.IsNullOrWhiteSpace(name))
-                viewerAppIds[viewerId] = name.Trim();
+                viewerNames[viewerId] = name.Trim();
         }
 
         public Task InitializeAsync()
