@@ -558,9 +558,9 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
     {
         RTCPeerConnection? pc = peerConnection;
         RtcConnectionState? state = pc == null ? null : MapConnectionState(pc.connectionState);
-        // offerAgeMs is null when no offer is outstanding, meaning the offer time is not past the
-        // inbound byte mark.
-        long? offerAgeMs = lastActivityTicks <= inboundBytes ? null : Environment.TickCount64 - lastActivityTicks;
+        // offerAgeMs is null when no offer is outstanding, meaning the offer was sent no later than
+        // the last answer.
+        long? offerAgeMs = offerSentTicks <= answerTicks ? null : Environment.TickCount64 - offerSentTicks;
 
         switch (ReconnectDecision.Decide(reconnecting, state, offerAgeMs))
         {
@@ -587,13 +587,13 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
         _ = RunOfferLoopAsync();
     }
 
-    private void StartPeerTask(RTCPeerConnection peer, long inboundBaseline)
+    private void StartPeerTask(RTCPeerConnection peer, long offerTicks)
     {
         OfferWatchdog watchdog = new OfferWatchdog
         {
             host = this,
             peer = peer,
-            inboundBaseline = inboundBaseline
+            offerTicks = offerTicks
         };
         Task.Run(watchdog.RunAsync);
     }
@@ -657,7 +657,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
         {
             host = this,
             peer = peer,
-            frameMarkAtStart = Volatile.Read(ref dtlsTimeoutTick)
+            frameMarkAtStart = Volatile.Read(ref lastVideoTicks)
         };
         // A keyframe is asked for first, so the check has fresh video to look for when it compares
         // against the frame mark taken at the start.
@@ -775,11 +775,11 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
         }
 
         RTCPeerConnection? peer = peerConnection;
-        // A peer counts as having carried media only if inbound bytes grew past the baseline taken
-        // when it was set up.
-        bool carriedMedia = peer != null && inboundBytes > inboundBytesBaseline;
+        // A peer counts as having carried media only if an answer was applied after it was set
+        // up.
+        bool carriedMedia = peer != null && answerTicks > peerCreatedTicks;
         bool peerConnected = peer != null && peer.connectionState == RTCPeerConnectionState.connected;
-        long lastVideoTick = Volatile.Read(ref dtlsTimeoutTick);
+        long lastVideoTick = Volatile.Read(ref lastVideoTicks);
         // No video ever is shown as long.MaxValue, which the policy sees as the longest possible
         // silence.
         long sinceVideoMs = lastVideoTick == 0 ? long.MaxValue : Environment.TickCount64 - lastVideoTick;

@@ -44,15 +44,15 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
             Connection = peer,
             Generation = Interlocked.Increment(ref mediaRetries),
         };
-        // Reset the DTLS start mark and stamp the timeout tick before the watchdog runs, so its
+        // Reset the video byte count and stamp the last-video tick before the watchdog runs, so its
         // baseline reflects this recovery attempt rather than an earlier one.
-        Interlocked.Exchange(ref dtlsStartTick, 0L);
-        Volatile.Write(ref dtlsTimeoutTick, Environment.TickCount64);
+        Interlocked.Exchange(ref videoBytesReceived, 0L);
+        Volatile.Write(ref lastVideoTicks, Environment.TickCount64);
         frameStalled = false;
         watchdog.StartedAt = Environment.TickCount64;
-        // Use the later of last activity and the inbound byte baseline so progress made before
+        // Use the later of the offer and the peer's creation so progress made before
         // recovery is not counted as new.
-        watchdog.BaselineTicks = Math.Max(lastActivityTicks, inboundBytesBaseline);
+        watchdog.BaselineTicks = Math.Max(offerSentTicks, peerCreatedTicks);
         watchdog.WarnedNoVideo = false;
         _ = Task.Run(() => watchdog.Run());
     }
@@ -263,10 +263,10 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
     }
 
     /// <summary>
-    /// Reports a stall check as live only while the service is running and inbound bytes have grown
-    /// past the baseline.
+    /// Reports a stall check as live only while the service is running and an answer was applied
+    /// after the peer was built.
     /// </summary>
-    private bool IsInboundStalled() => !disposed && peerConnection is not null && inboundBytes > inboundBytesBaseline;
+    private bool IsInboundStalled() => !disposed && peerConnection is not null && answerTicks > peerCreatedTicks;
 
     private void OnTimerElapsed(object state) => ReleaseQueuedKeyFrame();
 
@@ -276,7 +276,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
     {
         public WebRtcViewerService host = null!;
         public RTCPeerConnection peer = null!;
-        public long inboundBaseline;
+        public long offerTicks;
 
         internal async Task RunAsync()
         {
@@ -285,13 +285,13 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
                 var timeoutMs = PollingIntervals.IntervalFor(host.probeAnswers);
                 await Task.Delay(timeoutMs);
                 // Re-offer only when ShouldProbe allows it, given disposal, whether this peer is
-                // still current, whether it is connected, whether inbound bytes grew past the
-                // baseline and how many probes were already made.
+                // still current, whether it is connected, whether an answer came after the offer
+                // and how many probes were already made.
                 if (!PollingIntervals.ShouldProbe(
                         host.disposed,
                         peer == host.peerConnection,
                         peer.connectionState == RTCPeerConnectionState.connected,
-                        host.inboundBytes > inboundBaseline,
+                        host.answerTicks > offerTicks,
                         host.probeAnswers))
                     return;
 
@@ -322,9 +322,9 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
                 await Task.Delay(CandidateTimeoutMs);
                 if (host.disposed || peer != host.peerConnection) return;
 
-                // Any write to dtlsTimeoutTick since this check was scheduled counts as progress;
+                // Any write to lastVideoTicks since this check was scheduled counts as progress;
                 // an unchanged value means nothing advanced in the CandidateTimeoutMs window.
-                var frameAdvanced = Volatile.Read(ref host.dtlsTimeoutTick) != frameMarkAtStart;
+                var frameAdvanced = Volatile.Read(ref host.lastVideoTicks) != frameMarkAtStart;
                 var iceRestartEnabled = IsIceRestartEnabled;
                 var level = KeepPeerPolicy.A(
                     frameAdvanced,

@@ -94,13 +94,13 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 					{
 						return;
 					}
-					// The counter named dtlsStartTick holds the running total of video payload
+					// videoBytesReceived holds the running total of video payload
 					// bytes; OnVideoRtpReceived adds to it, and zero means no video has arrived on
 					// this session yet.
-					long receivedBytes = Interlocked.Read(ref Owner.dtlsStartTick);
+					long receivedBytes = Interlocked.Read(ref Owner.videoBytesReceived);
 					// The last argument is the time since the last video packet, because
-					// dtlsTimeoutTick is stamped on every received video packet.
-					ChannelState state = StreamTierSelector.SelectTier(Connection == Owner.peerConnection, Connection.connectionState == RTCPeerConnectionState.connected, receivedBytes, Environment.TickCount64 - StartedAt, Environment.TickCount64 - Volatile.Read(ref Owner.dtlsTimeoutTick));
+					// lastVideoTicks is stamped on every received video packet.
+					ChannelState state = StreamTierSelector.SelectTier(Connection == Owner.peerConnection, Connection.connectionState == RTCPeerConnectionState.connected, receivedBytes, Environment.TickCount64 - StartedAt, Environment.TickCount64 - Volatile.Read(ref Owner.lastVideoTicks));
 					if (state == ChannelState.Value0)
 					{
 						if (receivedBytes > 0)
@@ -492,8 +492,8 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 				Owner.UpdateHighestSequence(packet.Header.SequenceNumber);
 			}
 			// A packet with no payload adds zero bytes but still refreshes the last-video time.
-			Interlocked.Add(ref Owner.dtlsStartTick, packet.Payload?.Length ?? 0);
-			Volatile.Write(ref Owner.dtlsTimeoutTick, Environment.TickCount64);
+			Interlocked.Add(ref Owner.videoBytesReceived, packet.Payload?.Length ?? 0);
+			Volatile.Write(ref Owner.lastVideoTicks, Environment.TickCount64);
 			Owner.mediaFlowing = true;
 			if (!isRepair)
 			{

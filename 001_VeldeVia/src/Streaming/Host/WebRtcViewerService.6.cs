@@ -30,7 +30,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 				logger.LogWarning("HandleViewerAnswerReceived: PeerConnection is null, ignoring");
 				return;
 			}
-			inboundBytes = Environment.TickCount64;
+			answerTicks = Environment.TickCount64;
 			transportMonitor.c();
 			logger.LogInformation("Setting remote description (answer), SDP length: {Len}", answer.Sdp?.Length ?? 0);
 			string sdp = answer.Sdp;
@@ -112,7 +112,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 		remoteDescriptionSet = false;
 		peerConnection = context.Connection;
 		nackScheduler.CompleteRestart();
-		inboundBytesBaseline = Environment.TickCount64;
+		peerCreatedTicks = Environment.TickCount64;
 		negotiationStarted = false;
 		// Bumping the generation makes offers and callbacks from the previous peer recognisably
 		// stale.
@@ -294,11 +294,11 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 			}
 			RTCSessionDescriptionInit offer = connection.createOffer(null);
 			await connection.setLocalDescription(offer).ConfigureAwait(continueOnCapturedContext: false);
-			lastActivityTicks = Environment.TickCount64;
+			offerSentTicks = Environment.TickCount64;
 			logger.LogInformation("[host {Host}] Sending offer, SDP length: {Len}", hostId, offer.sdp?.Length ?? 0);
 			// The peer task is started before the offer goes out, so it watches a connect attempt
 			// that has already begun.
-			StartPeerTask(connection, lastActivityTicks);
+			StartPeerTask(connection, offerSentTicks);
 			await signaling.SendOfferAsync(new SessionDescriptionDto
 			{
 				Type = "offer",

@@ -123,7 +123,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 	private const long PathProbeIntervalMs = 10000L;
 	private int lastRepairHoldMs;
 	private int keyframeRepairCount;
-	private long inboundBytes;
+	private long answerTicks;
 	private int probeAnswers;
 	private Task? loopTask;
 	private long loopStartTick;
@@ -132,7 +132,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 	private int iceRestartCount;
 	private volatile MediaPathMonitor? sampleWindow;
 	private RTCPeerConnection? standbyConnection;
-	private long inboundBytesBaseline;
+	private long peerCreatedTicks;
 	private volatile CandidateFilter? routeState;
 	private volatile RTCPeerConnection? pendingConnection;
 	private long pendingSinceTick;
@@ -142,7 +142,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 	private volatile bool relayOnly;
 	private volatile bool localDescSet;
 	private volatile RTCPeerConnection? restartConnection;
-	private long lastActivityTicks;
+	private long offerSentTicks;
 	private const int RestartTimeoutMs = 4000;
 	private bool negotiationStarted;
 	private int restartCount;
@@ -150,8 +150,8 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 	private bool closing;
 	private bool dtlsReady;
 	private long lastDtlsTick;
-	private long dtlsStartTick;
-	private long dtlsTimeoutTick;
+	private long videoBytesReceived;
+	private long lastVideoTicks;
 	private bool frameStalled;
 	private volatile bool mediaFlowing;
 	private int mediaRetries;

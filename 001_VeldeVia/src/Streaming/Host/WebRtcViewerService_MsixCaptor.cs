@@ -33,9 +33,9 @@ namespace Streaming.Host
                         {
                             return;
                         }
-                        // A dtlsTimeoutTick later than the start shows that video arrived after
+                        // A lastVideoTicks later than the start shows that video arrived after
                         // the keyframe request. The kept peer then stays and nothing is restarted.
-                        if (Volatile.Read(ref host.dtlsTimeoutTick) > startedTicks)
+                        if (Volatile.Read(ref host.lastVideoTicks) > startedTicks)
                         {
                             return;
                         }
@@ -89,7 +89,7 @@ namespace Streaming.Host
                         // Both conditions must hold: the peer is connected and video arrived after
                         // the restart began. The NACK scheduler is then reset so that losses
                         // counted before the restart do not set off retransmit requests.
-                        if (connected && Volatile.Read(ref Host.dtlsTimeoutTick) > StartedAt)
+                        if (connected && Volatile.Read(ref Host.lastVideoTicks) > StartedAt)
                         {
                             Host.logger.LogInformation("[host {Host}] ICE restart carried video after {Ms} ms - the peer was kept", Host.hostId, Environment.TickCount64 - StartedAt);
                             Host.signaling.NoteRecoveryStep("ICE restart carried video");
@@ -98,7 +98,7 @@ namespace Streaming.Host
                         }
                     }
                     bool connectedNow = Peer.connectionState == RTCPeerConnectionState.connected;
-                    if (!KeepPeerPolicy.ShouldRebuild(Host.disposed, Peer == Host.peerConnection, connectedNow, Volatile.Read(ref Host.dtlsTimeoutTick) > StartedAt))
+                    if (!KeepPeerPolicy.ShouldRebuild(Host.disposed, Peer == Host.peerConnection, connectedNow, Volatile.Read(ref Host.lastVideoTicks) > StartedAt))
                     {
                         return;
                     }
@@ -274,7 +274,7 @@ namespace Streaming.Host
                         {
                             return;
                         }
-                        if (Peer.connectionState == RTCPeerConnectionState.connected && Volatile.Read(ref Host.dtlsTimeoutTick) > ChangedAt)
+                        if (Peer.connectionState == RTCPeerConnectionState.connected && Volatile.Read(ref Host.lastVideoTicks) > ChangedAt)
                         {
                             Host.logger.LogInformation("[host {Host}] Video arrived {Ms} ms after the host's network change - the peer's path survived, keeping it", Host.hostId, Environment.TickCount64 - ChangedAt);
                             Host.diagnosticLog.Append("host network changed: path survived");
@@ -284,7 +284,7 @@ namespace Streaming.Host
                     bool connected = Peer.connectionState == RTCPeerConnectionState.connected;
                     // The policy check is made again after the loop because the peer may have
                     // connected or received video between the last pass and this point.
-                    if (!MediaRecoveryPolicy.ShouldRebuild(Host.disposed, Peer == Host.peerConnection, connected, Volatile.Read(ref Host.dtlsTimeoutTick) > ChangedAt))
+                    if (!MediaRecoveryPolicy.ShouldRebuild(Host.disposed, Peer == Host.peerConnection, connected, Volatile.Read(ref Host.lastVideoTicks) > ChangedAt))
                     {
                         return;
                     }
@@ -324,7 +324,7 @@ namespace Streaming.Host
                         }
                         // The peer field is read fresh on every pass, so a replacement peer that
                         // brings media back also completes the recovery.
-                        if (Volatile.Read(ref Host.dtlsTimeoutTick) > StartedAt && Host.peerConnection?.connectionState == RTCPeerConnectionState.connected)
+                        if (Volatile.Read(ref Host.lastVideoTicks) > StartedAt && Host.peerConnection?.connectionState == RTCPeerConnectionState.connected)
                         {
                             Host.signaling.CompleteRecovery("media back");
                             return;
@@ -366,7 +366,7 @@ namespace Streaming.Host
                     }
                     // An activity tick after StartedAt is taken as proof that an offer went out,
                     // and in that case no fresh offer is forced.
-                    bool offerSent = Host.lastActivityTicks > StartedAt;
+                    bool offerSent = Host.offerSentTicks > StartedAt;
                     if (!ProbeGate.ShouldProbe(Host.disposed, peer == Host.peerConnection, peer.connectionState == RTCPeerConnectionState.connected, offerSent))
                     {
                         return;
