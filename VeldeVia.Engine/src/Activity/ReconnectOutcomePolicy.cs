@@ -66,10 +66,9 @@ static class KeepPeerPolicy
         }
 
         // Too soon to judge, so keep waiting rather than guess.
-        if (iceSelected && elapsedMs < 1500L)
+        if (iceSelected && elapsedMs < ShortRestartThresholdMs)
         {
-            // The 1500 literal has the value of ShortRestartThresholdMs. At 1499 ms a selected
-            // pair is kept; at 1500 it moves on.
+            // At 1499 ms a selected pair is kept; at 1500 it moves on.
             return ProbeLevel.Value0;
         }
 
@@ -92,7 +91,7 @@ static class KeepPeerPolicy
     /// Keeps when asked to; otherwise rebuilds while a repair is in flight on either
     /// side, and restarts ICE when none is.
     /// </summary>
-    public static ProbeLevel A(bool shouldKeep, bool localRepairing, bool remoteRepairing)
+    public static ProbeLevel DecideAfterRouteChange(bool shouldKeep, bool localRepairing, bool remoteRepairing)
     {
         if (shouldKeep)
         {
@@ -204,9 +203,9 @@ static class FallbackPolicy
         return ProbeScope.Value3;
     }
 
-    public static bool A(bool first, bool second)
+    public static bool IsRelayOnly(bool gatheringDone, bool relayAvailable)
     {
-        return first && second;
+        return gatheringDone && relayAvailable;
     }
 
     public static bool ShouldRevertToDirect(bool value, bool other)
@@ -1304,7 +1303,7 @@ sealed class ConnectionTracker
         }
     }
 
-    public void c()
+    public void MarkAnswerReceived()
     {
         if (startedAt != 0L && answerAt == 0L)
         {

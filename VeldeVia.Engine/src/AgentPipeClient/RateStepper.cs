@@ -9,7 +9,7 @@ internal static class RateStepper
     /// The requested rate, lowered to the viewer's delay-measured rate when that is in use, and to
     /// the recovery cap while recovering.
     /// </summary>
-    public static int A(bool useDelayRate, int reportKbps, bool reportMeasured, bool recovering, int cappedKbps, int requestedKbps)
+    public static int AllowedKbps(bool useDelayRate, int reportKbps, bool reportMeasured, bool recovering, int cappedKbps, int requestedKbps)
     {
         int rate = requestedKbps;
         if (useDelayRate && reportMeasured && reportKbps > 0) rate = Math.Min(rate, reportKbps);

@@ -108,10 +108,4 @@ internal sealed class ViewerRateReport
     public bool HasDelayEstimate() => measured && rateKbps > 0;
 
     public bool HasReceivedFeedback() => fed;
-
-    /// <summary>Whether the rate is measured (for the stepper).</summary>
-    public bool A() => measured;
-
-    /// <summary>The rate (for the stepper).</summary>
-    public int B() => rateKbps;
 }

@@ -159,14 +159,14 @@ namespace Codec
         public int ResolveRate(int n)
         {
             var tuning = TuningDefaults.DelayBasedRate;
-            var reportB = counters.B();
-            var reportA = counters.A();
+            var reportB = counters.RateKbps();
+            var reportA = counters.IsMeasured();
             var recovering = metrics.IsRecovering();
 
             // The cap is computed only while the controller is recovering; otherwise 0 is passed
             // to the stepper in its place.
             var capped = recovering ? metrics.CapToTarget(n) : 0;
-            var rate = RateStepper.A(tuning, reportB, reportA, recovering, capped, n);
+            var rate = RateStepper.AllowedKbps(tuning, reportB, reportA, recovering, capped, n);
 
             // A non-positive rate with the fallback flag off is returned unchanged, so callers
             // must handle zero or negative values themselves.

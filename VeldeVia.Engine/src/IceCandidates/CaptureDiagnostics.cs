@@ -62,7 +62,6 @@ internal sealed class CaptureDiagnostics : IDisposable
     public void Append(string text) => Write(text);
     public void Log(string text) => Write(text);
     public void Info(string text) => Write(text);
-    public void C(string text) => Write(text);
     public void RecordEvent(string name) { Count("event." + name); Write("event " + name); }
     public void RecordViewerIdentity(string name, string? version, string? appId, string viewerId, string? note)
         => Write($"viewer {viewerId} is '{name}' (App ID {appId ?? "-"}, version {version ?? "-"}){(note == null ? "" : " " + note)}");
@@ -86,9 +85,9 @@ internal sealed class CaptureDiagnostics : IDisposable
     public void RepairGivenUp(int firstSequence) { Count("repair.givenUp"); Write($"repair given up from seq {firstSequence}"); }
 
     // Counts.
-    public void m() => Count("input.queued");
-    public void c(int dropped) => Count("input.dropped", dropped);
-    public void C(int replayed) => Count("input.replayed", replayed);
+    public void CountInputQueued() => Count("input.queued");
+    public void CountInputDropped(int dropped) => Count("input.dropped", dropped);
+    public void CountInputReplayed(int replayed) => Count("input.replayed", replayed);
     public void CountBudgetSkip() => Count("skip.budget");
     public void CountEncoderKeyframe() => Count("encoder.keyframes");
     public void CountGateSkip() => Count("skip.gate");

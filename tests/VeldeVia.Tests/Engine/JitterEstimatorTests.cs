@@ -19,7 +19,7 @@ public class JitterEstimatorTests
         estimator.AddSample(30 * 3000, 1000 + 160);
         Assert.True(estimator.EstimateMs() > 5);
 
-        estimator.a();
+        estimator.Reset();
         Assert.Equal(0, estimator.EstimateMs());
     }
 }

@@ -27,8 +27,6 @@ internal static class LocalPortProbe
         return 0;
     }
 
-    public static int A(RTCPeerConnection? peer) => GetLocalPort(peer);
-
     /// <summary>Waits up to <paramref name="tries"/> times <paramref name="delayMs"/> for the port to be free.</summary>
     public static void WaitForRelease(int port, int tries, int delayMs)
     {
@@ -40,7 +38,7 @@ internal static class LocalPortProbe
     /// Waits for the port to be free and then holds it for a minute, so the next peer binds
     /// elsewhere; false when it never came free.
     /// </summary>
-    public static async Task<bool> A(int port, int tries, int delayMs)
+    public static async Task<bool> ReserveAsync(int port, int tries, int delayMs)
     {
         for (int i = 0; i < tries; i++)
         {

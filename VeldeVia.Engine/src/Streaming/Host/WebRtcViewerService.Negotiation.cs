@@ -78,7 +78,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
             lastDtlsTick = 0;
             logger.LogWarning("[host {Host}] Data channels are back after {Sec:F0}s. Remote control, clipboard and keyframe requests work again.",
                 hostId, downSeconds);
-            diagnosticLog.C($"data channels RECOVERED after {downSeconds:F0}s");
+            diagnosticLog.Note($"data channels RECOVERED after {downSeconds:F0}s");
             return;
         }
 
@@ -88,7 +88,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
         var controlState = controlOpen ? "open" : "not open";
         logger.LogError("[host {Host}] Data channels went DOWN mid-session (input={Input}, control={Control}). The picture is unaffected, which is exactly why this needs saying: remote control, clipboard and viewer keyframe requests are dead from here until it recovers.",
             hostId, inputState, controlState);
-        diagnosticLog.C($"data channels DOWN mid-session (input={inputState}, control={controlState})");
+        diagnosticLog.Note($"data channels DOWN mid-session (input={inputState}, control={controlState})");
     }
 
     public void SendInputEvent(InputEventDto inputEvent)
@@ -108,11 +108,11 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
         if (!isNoisy)
         {
             inputQueue.Enqueue((inputEvent, Environment.TickCount64));
-            diagnosticLog.m();
+            diagnosticLog.CountInputQueued();
             // Cap the queue at 32 entries, dropping the oldest first; each drop is counted in the
             // diagnostic log. A long outage therefore cannot grow memory without bound.
             while (inputQueue.Count > 32)
-                if (inputQueue.TryDequeue(out _)) diagnosticLog.c(1);
+                if (inputQueue.TryDequeue(out _)) diagnosticLog.CountInputDropped(1);
             logger.LogWarning("[host {Host}] Input channel not ready — queued {Type} for replay ({Queued} queued). Exists: {Exists}, State: {State}",
                 hostId, inputEvent.EventType, inputQueue.Count, dataChannel is not null, dataChannel?.readyState);
         }
@@ -143,8 +143,8 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
             try { WriteInputEvent(queued.Item1); replayed++; }
             catch (Exception ex) { logger.LogWarning(ex, "[host {Host}] Failed to replay queued {Type}", hostId, queued.Item1.EventType); }
         }
-        if (replayed > 0) diagnosticLog.C(replayed);
-        if (stale > 0) diagnosticLog.c(stale);
+        if (replayed > 0) diagnosticLog.CountInputReplayed(replayed);
+        if (stale > 0) diagnosticLog.CountInputDropped(stale);
         if (replayed > 0 || stale > 0)
             logger.LogInformation("[host {Host}] Input channel opened — replayed {Replayed} queued event(s), discarded {Stale} as stale", hostId, replayed, stale);
     }
@@ -326,7 +326,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
                 // an unchanged value means nothing advanced in the CandidateTimeoutMs window.
                 var frameAdvanced = Volatile.Read(ref host.lastVideoTicks) != frameMarkAtStart;
                 var iceRestartEnabled = IsIceRestartEnabled;
-                var level = KeepPeerPolicy.A(
+                var level = KeepPeerPolicy.DecideAfterRouteChange(
                     frameAdvanced,
                     !iceRestartEnabled,
                     host.pendingConnection == peer && Environment.TickCount64 - host.pendingSinceTick < 30000);
@@ -346,7 +346,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
                     host.hostId, 3,
                     level == ProbeLevel.Value2 ? "restarting ICE on the existing peer" : "rebuilding the transport",
                     KeepPeerPolicy.DescribeMode(iceRestartEnabled));
-                host.diagnosticLog.C("route change: no video for 3s on a connected " +
+                host.diagnosticLog.Note("route change: no video for 3s on a connected " +
                     $"peer while signaling survived - {KeepPeerPolicy.DescribeAction(level)}");
                 host.signaling.NoteRecoveryStep($"no video {CandidateTimeoutMs} ms after the route change");
 

@@ -31,7 +31,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 				return;
 			}
 			answerTicks = Environment.TickCount64;
-			transportMonitor.c();
+			transportMonitor.MarkAnswerReceived();
 			logger.LogInformation("Setting remote description (answer), SDP length: {Len}", answer.Sdp?.Length ?? 0);
 			string sdp = answer.Sdp;
 			if (sdp != null)
@@ -95,7 +95,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 		await RunLoopAsync().ConfigureAwait(continueOnCapturedContext: false);
 		// This decides relay-only mode from the gathering and relay state recorded for the
 		// previous peer. It has to run before relayOnly is overwritten further down.
-		bool flag = FallbackPolicy.A(iceGatheringDone, relayAvailable);
+		bool flag = FallbackPolicy.IsRelayOnly(iceGatheringDone, relayAvailable);
 		logger.LogInformation("Initializing WebRTC peer connection ({Count} ICE servers)", iceServers.Count);
 		if (flag)
 		{
@@ -121,7 +121,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 		context.ConnectedAt = SipLogCapture.BeginConnectAttempt();
 		context.StallTrace = MediaPathMonitor.Create(context.Connection);
 		sampleWindow = context.StallTrace;
-		context.PeerTimer = AgentPipeClient.e.A(context.Connection, logger, hostId);
+		context.PeerTimer = new ConnectTimer(context.Connection, logger, hostId);
 		disposed2 = false;
 		// Candidates held for a previous peer are dropped so they are never sent alongside this
 		// peer's offer.
@@ -148,9 +148,9 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 		feedbackInfo = context.LossTracker;
 		lock (windowLock)
 		{
-			jitterEstimator.a();
+			jitterEstimator.Reset();
 		}
-		latencyTracker.c();
+		latencyTracker.Reset();
 		context.Connection.OnRtpPacketReceived += context.OnVideoRtpReceived;
 		keepAliveTimer = new Timer(context.OnRecoveryTimer, null, 100, 100);
 		// A positive hold time routes RTP through the custom reorder buffer and turns off
@@ -227,7 +227,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 			peerConnection = null;
 			if (selectedPath != null)
 			{
-				diagnosticLog.C(selectedPath.Describe());
+				diagnosticLog.Note(selectedPath.Describe());
 				selectedPath = null;
 				lastPathReason = null;
 			}
@@ -245,7 +245,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 			// The transport handle and local port must come from the old peer while it is still
 			// alive. After Dispose they cannot be read.
 			DtlsSrtpTransport transport = DtlsHandleAccess.GetPendingTransport(previous);
-			int localPort = LocalPortProbe.A(previous);
+			int localPort = LocalPortProbe.GetLocalPort(previous);
 			try
 			{
 				(previous as IDisposable)?.Dispose();
@@ -265,7 +265,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 			{
 				// The old port is held so the new peer binds to a different one. If it cannot be
 				// held, the new peer may reuse it.
-				bool flag = await LocalPortProbe.A(localPort, 10, 20).ConfigureAwait(continueOnCapturedContext: false);
+				bool flag = await LocalPortProbe.ReserveAsync(localPort, 10, 20).ConfigureAwait(continueOnCapturedContext: false);
 				logger.Log(flag ? LogLevel.Debug : LogLevel.Information, "[host {Host}] Local port {Port} of the replaced peer {Held}", hostId, localPort, flag ? "held for the TURN allocation's lifetime, so the new peer binds elsewhere" : "could not be held (still bound); the new peer may reuse it");
 			}
 			try

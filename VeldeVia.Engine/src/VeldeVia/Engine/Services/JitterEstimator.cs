@@ -34,7 +34,7 @@ internal sealed class JitterEstimator
     public double EstimateMs() => jitterMs;
 
     /// <summary>Starts over for a new peer.</summary>
-    public void a()
+    public void Reset()
     {
         hasPrevious = false;
         jitterMs = 0;

@@ -122,7 +122,7 @@ internal sealed class RoundTripTracker
     public int GetUnansweredCount() { lock (sync) return unanswered; }
 
     /// <summary>Starts over for a new peer.</summary>
-    public void c()
+    public void Reset()
     {
         lock (sync)
         {
