@@ -63,13 +63,13 @@ internal partial class WebRtcHostService
     private HostDesktopStateDto? lastDesktopState;
 
     // Host upload and network memory (UpdateHostUpload, SwitchNetwork, SaveNetworkUpload).
-    private NetworkProbe? ejs;
+    private NetworkProbe? networkProbe;
     private string? currentNetworkKey;
     private int startUploadKbps;
-    private long ejk, ejm, ejn, ejo, ejp, ejq, ejv, eke;
-    private int ekk;
-    private bool ekf;
-    private int emi, emj, emk;
+    private long sendsBlockedNoteTick, breakHoldNoteTick, growthHeldNoteTick, linkLossNoteTick, cutHeldNoteTick, uploadActiveTick, networkUploadSavedTick, rateChangeLogTick;
+    private int networkRecheckGeneration;
+    private bool uploadCrowded;
+    private int hostThrottleFlags, hostThrottleFpsCap, hostMaxFps;
     private int uploadKbps = 8000;
     private int shareViewerCount;
     private int lastPressureLevel;
@@ -700,9 +700,9 @@ internal partial class WebRtcHostService
     /// <summary>Keeps the host throttle figures the encoder statistics carry.</summary>
     private void TrackEncoderOutput(long tick, int keyFrameBudgetBytes, int targetKbps)
     {
-        emi = (batteryCapApplied ? 1 : 0) | (cpuLimited ? 2 : 0) | (IsLowPowerActive() ? 4 : 0);
-        emj = fpsOverride;
-        emk = frameRateCeiling;
+        hostThrottleFlags = (batteryCapApplied ? 1 : 0) | (cpuLimited ? 2 : 0) | (IsLowPowerActive() ? 4 : 0);
+        hostThrottleFpsCap = fpsOverride;
+        hostMaxFps = frameRateCeiling;
     }
 
     /// <summary>Counts the main stream's encoded bytes and the packets they take.</summary>
@@ -792,7 +792,7 @@ internal partial class WebRtcHostService
         frameBuffer = null;
         frameBufferLength = 0;
         LeaveStillMode(stopped ? "capture stopped" : "capture idle");
-        ejq = stopped ? 0 : now;
+        uploadActiveTick = stopped ? 0 : now;
     }
 
     /// <summary>

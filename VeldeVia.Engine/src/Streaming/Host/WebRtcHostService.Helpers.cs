@@ -394,7 +394,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
                 // The 3 s wait lets addresses settle. A newer generation or a stopped capture
                 // makes this recheck stale, and it exits without touching the network key.
                 await Task.Delay(3000).ConfigureAwait(false);
-                if (Volatile.Read(ref Host.ekk) != Generation || !Host.screenCapture.IsCapturing)
+                if (Volatile.Read(ref Host.networkRecheckGeneration) != Generation || !Host.screenCapture.IsCapturing)
                     return;
                 Host.SwitchNetwork(NetworkProbe.IdentifyNetwork());
             }

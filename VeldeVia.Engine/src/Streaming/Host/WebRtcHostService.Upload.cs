@@ -90,8 +90,8 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         // the last tick with viewers starts the estimate over.
         if (uploadViewers + laneViewers > 0)
         {
-            long previousTick = ejq;
-            ejq = now;
+            long previousTick = uploadActiveTick;
+            uploadActiveTick = now;
             if (TuningDefaults.UploadRestartsAfterIdle && previousTick != 0 && now - previousTick >= 120000)
             {
                 RestartHostUpload(now - previousTick);
@@ -117,9 +117,9 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             {
                 // Diagnostics here and below are limited to one note per 30s each, so a lasting
                 // condition does not flood the log.
-                if (ejo == 0 || now - ejo >= 30000)
+                if (linkLossNoteTick == 0 || now - linkLossNoteTick >= 30000)
                 {
-                    ejo = now;
+                    linkLossNoteTick = now;
                     diagnostics.Note($"loss on one link, not the upload: {viewerLosses} of {viewerCount} upload viewers " +
                         $"lost packets, on {losing + lateRepairs} of {measured} links - viewers behind one address lose " +
                         "together on their own link, so the host upload is not cut (3.6.3)");
@@ -142,9 +142,9 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         bool sendBlocked = blockedShare >= 0.5 && uploadViewers + laneViewers >= 2;
         if (sendBlocked)
         {
-            if (ejk == 0 || now - ejk >= 30000)
+            if (sendsBlockedNoteTick == 0 || now - sendsBlockedNoteTick >= 30000)
             {
-                ejk = now;
+                sendsBlockedNoteTick = now;
                 diagnostics.Note($"sends blocked: {blockedShare * 100d:0}% of the last 4s spent in " +
                     $"the socket with {uploadViewers + laneViewers} viewers on the upload, {sentKbps}kbps sent" +
                     $", the send path carried {blockedSentKbps}kbps while busy (3.5.56){(TuningDefaults.SendBlockedIsCongestion ? "" : ", counted as nothing (SendBlockedIsCongestion off)")} (3.5.53)");
@@ -223,9 +223,9 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         changed = reason != StreamReason.Value0;
         if (!changed && cutHeld)
         {
-            if (ejp == 0 || now - ejp >= 30000)
+            if (cutHeldNoteTick == 0 || now - cutHeldNoteTick >= 30000)
             {
-                ejp = now;
+                cutHeldNoteTick = now;
                 // Example: after 8000kbps allows 6000kbps (0.75 of it), so a cut is held while
                 // less than that is sent.
                 diagnostics.Note($"host upload cut held at {after}kbps: {losing + lateRepairs} of {measured} upload {(perLink ? "links" : "viewers")} still losing, but only {sentKbps}kbps is sent of the {(int)(after * 0.75)}kbps it allows - a further cut in this " +
@@ -235,9 +235,9 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
 
         if (!changed && growthHeld)
         {
-            if (ejn == 0 || now - ejn >= 30000)
+            if (growthHeldNoteTick == 0 || now - growthHeldNoteTick >= 30000)
             {
-                ejn = now;
+                growthHeldNoteTick = now;
                 diagnostics.Note("host upload growth held at " + $"{after}kbps: the send path was 35%+ busy within the last 10s " +
                     $"(now {blockedShare * 100d:0}%), {growthHolds} step(s) held this session (3.5.57)");
             }
@@ -245,9 +245,9 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
 
         if (!changed && heldUnderBreak)
         {
-            if (ejm == 0 || now - ejm >= 30000)
+            if (breakHoldNoteTick == 0 || now - breakHoldNoteTick >= 30000)
             {
-                ejm = now;
+                breakHoldNoteTick = now;
                 diagnostics.Note($"host upload held at {after}kbps under the break at {breakHoldKbps}kbps " +
                     $"({breakKbps}kbps broke {(now - breakTick) / 1000}s ago, {receivedKbps}kbps received) (3.5.53)");
             }
@@ -331,12 +331,12 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             string share = shareKbps != int.MaxValue ? $"share {shareKbps}kbps each" : "no split";
             string lanes = laneViewers <= 0 ? "" : $" + {laneViewers} on lanes (fair {fairLaneKbps}kbps each)";
             // Received-rate changes within 60s of the last logged one go to Debug, so frequent
-            // small changes stay out of the information log; eke only moves when one is logged at
+            // small changes stay out of the information log; rateChangeLogTick only moves when one is logged at
             // Information.
-            bool repeated = reason == StreamReason.Value2 && eke != 0 && now - eke < 60000;
+            bool repeated = reason == StreamReason.Value2 && rateChangeLogTick != 0 && now - rateChangeLogTick < 60000;
             if (reason == StreamReason.Value2 && !repeated)
             {
-                eke = now;
+                rateChangeLogTick = now;
             }
 
             diagnostics.Note($"host upload {before} -> {after}kbps ({why}); {uploadViewers} viewers on it{lanes}, {share} (3.5.48)");
@@ -349,9 +349,9 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         }
 
         // Crowding is noted only when it flips, not on every update.
-        if (crowded != ekf)
+        if (crowded != uploadCrowded)
         {
-            ekf = crowded;
+            uploadCrowded = crowded;
             int perViewerKbps = RateCalculator.ShareKbps(after, laneKbps, uploadViewers, laneViewers);
             diagnostics.Note(crowded
                 ? $"host upload crowded: {uploadViewers} viewers share {after}kbps, {perViewerKbps}kbps each (3.5.47)"
@@ -386,7 +386,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
     {
         pressureCounter = int.MaxValue;
         fpsCap = int.MaxValue;
-        ekf = false;
+        uploadCrowded = false;
         SetUploadShareNote(null);
     }
 
@@ -407,9 +407,9 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         Interlocked.Exchange(ref entryRefusals, 0);
         Interlocked.Exchange(ref holdCount, 0);
         lastRefusalLogTick = 0;
-        ejk = 0;
-        ejm = 0;
-        ejq = 0;
+        sendsBlockedNoteTick = 0;
+        breakHoldNoteTick = 0;
+        uploadActiveTick = 0;
         uploadKbps = 8000;
         uploadBasisNote = DescribeRateSource(StreamState.Value0);
         StartUploadProbe();
@@ -446,7 +446,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         {
             return;
         }
-        probe.Network = ejs;
+        probe.Network = networkProbe;
         if (probe.Network == null)
         {
             return;
@@ -459,7 +459,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         var recheck = new NetworkRecheck { Host = this };
         // A recheck only runs while capturing; each gets a new generation number so an older
         // recheck can tell it was replaced.
-        if (!TuningDefaults.UploadRekeyOnNetworkChange || !TuningDefaults.RememberNetworkUpload() || ejs == null)
+        if (!TuningDefaults.UploadRekeyOnNetworkChange || !TuningDefaults.RememberNetworkUpload() || networkProbe == null)
         {
             return;
         }
@@ -467,13 +467,13 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         {
             return;
         }
-        recheck.Generation = Interlocked.Increment(ref ekk);
+        recheck.Generation = Interlocked.Increment(ref networkRecheckGeneration);
         Task.Run(recheck.StartRecheck);
     }
 
     private void SwitchNetwork(string networkKey)
     {
-        NetworkProbe probe = ejs;
+        NetworkProbe probe = networkProbe;
         if (probe == null)
         {
             return;
@@ -510,7 +510,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             // The saved marker is set to the remembered start rate so SaveNetworkUpload does not
             // write the same figure straight back.
             startUploadKbps = rememberedKbps > 0 ? rateCalculator.CurrentKbps() : 0;
-            ejv = 0;
+            networkUploadSavedTick = 0;
             startKbps = rateCalculator.CurrentKbps();
             source = rateCalculator.RateSource();
         }
@@ -535,7 +535,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
 
     private void SaveNetworkUpload(long now, bool immediate)
     {
-        var check = new NetworkWindowCheck { Network = ejs };
+        var check = new NetworkWindowCheck { Network = networkProbe };
         if (check.Network == null)
         {
             return;
@@ -558,14 +558,14 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             {
                 return;
             }
-            if (!immediate && ejv != 0 && now - ejv < 30000)
+            if (!immediate && networkUploadSavedTick != 0 && now - networkUploadSavedTick < 30000)
             {
                 return;
             }
             check.NetworkKey = currentNetworkKey;
             check.TimeoutMs = provenKbps;
             startUploadKbps = check.TimeoutMs;
-            ejv = now;
+            networkUploadSavedTick = now;
         }
 
         if (immediate)
@@ -741,9 +741,9 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             TargetKbps = targetKbps,
             InkChroma = ink.HasValue ? ink.Value.Item1 : -1d,
             InkPct = ink.HasValue ? ink.Value.Item2 : 0d,
-            HostThrottleFlags = emi,
-            HostThrottleFpsCap = emj,
-            HostMaxFps = emk,
+            HostThrottleFlags = hostThrottleFlags,
+            HostThrottleFpsCap = hostThrottleFpsCap,
+            HostMaxFps = hostMaxFps,
             HostCpuPercent = cpu?.Item1,
             HostAppCpuPercent = cpu?.Item2,
         };
@@ -784,9 +784,9 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             TargetKbps = lane.LaneKbps(),
             InkChroma = -1d,
             InkPct = 0d,
-            HostThrottleFlags = emi,
-            HostThrottleFpsCap = emj,
-            HostMaxFps = emk,
+            HostThrottleFlags = hostThrottleFlags,
+            HostThrottleFpsCap = hostThrottleFpsCap,
+            HostMaxFps = hostMaxFps,
             HostCpuPercent = cpu?.Item1,
             HostAppCpuPercent = cpu?.Item2,
         };
@@ -824,7 +824,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             EffectiveKbps = effectiveKbps,
             Limited = limited,
             SharedUploadViewers = sharedLimit ? shareViewerCount : 0,
-            HostBusy = sharedLimit && ekf && !assumed,
+            HostBusy = sharedLimit && uploadCrowded && !assumed,
             UploadKbps = sharedLimit ? uploadKbps : 0,
             UploadAssumed = sharedLimit && assumed,
         };
