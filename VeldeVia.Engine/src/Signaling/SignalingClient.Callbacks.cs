@@ -123,7 +123,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
                     attempt <= 12 ? TimeSpan.FromSeconds(Math.Min(5 * attempt, 20)) : RetryInterval,
                     stopSource.Token);
 
-                // The session id is copied before use, because OnSessionEnded2 can null the field
+                // The session id is copied before use, because OnHubSessionEnded can null the field
                 // while this loop awaits. A missing session ends the retry and clears the blocked
                 // notice.
                 var retrySessionId = sessionId;
@@ -215,7 +215,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         iceCandidateReceivedHandler?.Invoke(candidate, connectionId);
     }
 
-    private void OnViewerJoined2(string connectionId)
+    private void OnHubViewerJoined(string connectionId)
     {
         connectionId = joinTracker.ResolveAlias(connectionId);
         logger.LogInformation("New viewer joined: {ConnectionId}", connectionId);
@@ -254,7 +254,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         }
     }
 
-    private void OnJoinAttemptFailed2(JoinAttemptAlertDto alert)
+    private void OnHubJoinAttemptFailed(JoinAttemptAlertDto alert)
     {
         if (alert == null)
         {
@@ -339,7 +339,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         approvalRequestHandler?.Invoke(request);
     }
 
-    private void OnPeerDisconnected2(string connectionId)
+    private void OnHubPeerDisconnected(string connectionId)
     {
         // The canonical id is used for the handler and for both Forget calls, so tracker and
         // acceptance entries keyed by a resumed viewer's original id are removed as well.
@@ -351,7 +351,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         acceptedViewers.Forget(canonical);
     }
 
-    private void OnAnswerReceived2(string sdp)
+    private void OnHubAnswerReceived(string sdp)
     {
         logger.LogInformation("Received answer (viewer mode)");
         viewerAnswerHandler?.Invoke(new SessionDescriptionDto { Type = "answer", Sdp = sdp });
@@ -380,7 +380,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         hostNetworkChangedHandler?.Invoke(hostSessionId);
     }
 
-    private void OnSessionEnded2(string reason)
+    private void OnHubSessionEnded(string reason)
     {
         logger.LogInformation("Session ended by host: {Reason}", reason);
         // Clearing sessionId here is what makes a running RetryHostJoinAsync stop at its next
@@ -390,7 +390,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         sessionEndedHandler?.Invoke(reason);
     }
 
-    private void OnSessionReady2()
+    private void OnHubSessionReady()
     {
         logger.LogInformation("Session ready");
         // The counter is updated atomically because signal handlers and the retry tasks may run on
@@ -419,7 +419,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
     /// Handle join rejection. A rejection because this build is too old is terminal; a viewer
     /// whose re-join is refused keeps retrying; anything else is reported as it is.
     /// </summary>
-    private void OnJoinRejected2(string reason)
+    private void OnHubJoinRejected(string reason)
     {
         logger.LogWarning("Join rejected by server: {Reason}", reason);
 

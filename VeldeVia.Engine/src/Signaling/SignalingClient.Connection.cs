@@ -181,7 +181,7 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         return Task.CompletedTask;
     }
 
-    public bool IsRecovering2() => isReconnecting;
+    public bool IsReconnecting() => isReconnecting;
 
     private void SetRecovering(bool value) => isReconnecting = value;
 
@@ -461,30 +461,30 @@ internal partial class SignalingClient : ISignalingClient, IAsyncDisposable
         connection.On<string, string>("ReceiveOffer", OnViewerOffer);
         connection.On<string, string>("ReceiveAnswer", OnViewerAnswer);
         connection.On<IceCandidateDto, string>("ReceiveIceCandidate", OnIceCandidateFromViewer);
-        connection.On<string>("ViewerJoined", OnViewerJoined2);
+        connection.On<string>("ViewerJoined", OnHubViewerJoined);
         connection.On<string, string>("ViewerJoinedInfo", OnViewerIdentity);
         connection.On<string>("ViewerSignalingLost", OnViewerSignalingLost);
         connection.On<string, string>("ViewerResumed", OnViewerResumed);
-        connection.On<JoinAttemptAlertDto>("JoinAttemptFailed", OnJoinAttemptFailed2);
+        connection.On<JoinAttemptAlertDto>("JoinAttemptFailed", OnHubJoinAttemptFailed);
         connection.On<JoinGuardAlertDto>("JoinGuardTripped", OnJoinGuardEngaged);
         connection.On<ConnectionApprovalRequestDto>("ConnectionApprovalRequested", OnApprovalRequested);
-        connection.On<string>("PeerDisconnected", OnPeerDisconnected2);
+        connection.On<string>("PeerDisconnected", OnHubPeerDisconnected);
     }
 
     private void RegisterViewerHandlers(HubConnection connection)
     {
         logger.LogDebug("Registering viewer-side SignalR handlers");
-        connection.On<string>("ReceiveAnswer", OnAnswerReceived2);
+        connection.On<string>("ReceiveAnswer", OnHubAnswerReceived);
         connection.On<IceCandidateDto>("ReceiveIceCandidate", OnViewerIceCandidate);
         connection.On<string>("PeerDisconnected", OnHostDisconnected);
         connection.On<string>("HostNetworkChanged", OnHostNetworkChanged);
-        connection.On<string>("SessionEnded", OnSessionEnded2);
+        connection.On<string>("SessionEnded", OnHubSessionEnded);
     }
 
     private void RegisterCommonHandlers(HubConnection connection)
     {
-        connection.On("SessionReady", OnSessionReady2);
+        connection.On("SessionReady", OnHubSessionReady);
         connection.On<int>("JoinPendingApproval", OnApprovalWait);
-        connection.On<string>("JoinRejected", OnJoinRejected2);
+        connection.On<string>("JoinRejected", OnHubJoinRejected);
     }
 }

@@ -519,7 +519,7 @@ internal partial class WebRtcHostService
         {
             case InputEventType.LockWorkstation:
                 var invoker = new RemoteLockInvoker { Primary = (int)input.X, Secondary = (int)input.Y, Context = new RemoteLockContext { Host = this, ViewerId = viewerId } };
-                _ = Task.Run(invoker.Invoke2);
+                _ = Task.Run(invoker.Invoke);
                 return;
             case InputEventType.SetResolution:
                 _ = ApplyViewerResolutionAsync((int)input.X, (int)input.Y, viewerId);

@@ -542,7 +542,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
         public int Secondary;
         public RemoteLockContext Context;
 
-        internal void Invoke2()
+        internal void Invoke()
         {
             Context.Host.ApplyRemoteLock(Primary, Secondary, Context.ViewerId);
         }
