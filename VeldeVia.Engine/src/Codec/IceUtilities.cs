@@ -43,7 +43,7 @@ internal static class IceUtilities
     }
 
     /// <summary>Pull the candidate-type token ("host"/"srflx"/"relay") out of an ICE candidate string.</summary>
-    public static string ExtractToken7(string candidate)
+    public static string ExtractCandidateType(string candidate)
     {
         if (string.IsNullOrEmpty(candidate))
             return "unknown";

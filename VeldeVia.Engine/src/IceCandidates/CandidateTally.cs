@@ -29,7 +29,7 @@ internal sealed class CandidateTally
     {
         // A null type is keyed as if it were an empty string, so it still counts toward a bucket
         // rather than being dropped.
-        var key = IceUtilities.ExtractToken7(type ?? string.Empty);
+        var key = IceUtilities.ExtractCandidateType(type ?? string.Empty);
         _counts[key] = CandidateCount(key) + 1;
 
         // A filtered candidate is counted both under its type and as suppressed, so suppressed
