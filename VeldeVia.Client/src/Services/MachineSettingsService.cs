@@ -248,8 +248,8 @@ public sealed class MachineSettingsService
         var (ok, error) = await _control.SetSettingAsync("AllowInputWhenSignedOut", inputWhenSignedOut);
         if (ok) return MachineWriteResult.Applied;
 
-        // The pipe refused it — most often a service binary that predates the control port
-        // (SROBUGS.md Issue 003). Fall back to elevation: the box already warns that the
+        // The pipe refused it — most often a service binary that predates the control port.
+        // Fall back to elevation: the box already warns that the
         // prompt appears, and the alternative is a control that cannot take effect until
         // someone reinstalls by hand.
         _logger.LogInformation("Control pipe declined the change ({Error}); falling back to elevation.", error);
@@ -316,7 +316,7 @@ public sealed class MachineSettingsService
         if (declined.Count == 0) return true;
 
         // A service build that predates the control port declines every setting,
-        // so whatever it declined is written the elevated way (SROBUGS.md Issue 001).
+        // so whatever it declined is written the elevated way.
         return TryWrite(false, null, null, declined.ToArray()).Ok;
     }
 
