@@ -717,7 +717,7 @@ sealed class ClaimDescriber
 
 static class MediaRecoveryPolicy
 {
-    public const int IdentityCheckMs = 1500;
+    public const int PathProofMs = 1500;
 
     /// <summary>
     /// Whether an id matches either of two known ids, comparing letters and digits
@@ -1425,7 +1425,7 @@ static class PeerKeepPolicy
             return ReducedWindow;
         }
 
-        return 16000;
+        return FullWindow;
     }
 
     public static int RemainingBudget(int elapsedMs, bool active)
@@ -1435,9 +1435,8 @@ static class PeerKeepPolicy
             return 0;
         }
 
-        // The literal is FullWindow's value. With 10000 ms elapsed, 6000 remain; at 16000 or
-        // beyond, or when inactive, 0.
-        int remaining = 16000 - elapsedMs;
+        // With 10000 ms elapsed, 6000 remain; at 16000 or beyond, or when inactive, 0.
+        int remaining = FullWindow - elapsedMs;
 
         if (remaining <= 0)
         {

@@ -955,7 +955,7 @@ internal partial class WebRtcViewerService : IWebRtcViewerService, IAsyncDisposa
 
         long changedAt = Environment.TickCount64;
         logger.LogInformation("[host {Host}] The host reports its network changed - asking for a keyframe and giving the peer {Ms} ms to prove its path (peer {State})",
-            hostId, 1500, peer.connectionState);
+            hostId, MediaRecoveryPolicy.PathProofMs, peer.connectionState);
         diagnosticLog.Note("host network changed: keyframe requested to prove the path");
         RequestKeyFrame();
 

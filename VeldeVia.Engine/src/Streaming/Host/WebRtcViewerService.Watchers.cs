@@ -267,7 +267,7 @@ namespace Streaming.Host
                 {
                     // Host network changes get a shorter window, 1500 ms checked every 100 ms,
                     // than ICE restarts. A path that survived shows video almost at once.
-                    while (Environment.TickCount64 - ChangedAt < 1500L)
+                    while (Environment.TickCount64 - ChangedAt < MediaRecoveryPolicy.PathProofMs)
                     {
                         await Task.Delay(100);
                         if (Host.disposed || Peer != Host.peerConnection)
@@ -288,7 +288,7 @@ namespace Streaming.Host
                     {
                         return;
                     }
-                    Host.logger.LogWarning("[host {Host}] No video within {Ms} ms of the host's network change (peer {State}) - rebuilding the peer now", Host.hostId, 1500, Peer.connectionState);
+                    Host.logger.LogWarning("[host {Host}] No video within {Ms} ms of the host's network change (peer {State}) - rebuilding the peer now", Host.hostId, MediaRecoveryPolicy.PathProofMs, Peer.connectionState);
                     Host.diagnosticLog.Append("host network changed: no video in time - rebuilding the peer");
                     Host.signaling.NoteRecoveryStep("host network changed; no video; rebuilding");
                     Host.signaling.SetRecoveryPath("rebuild");
