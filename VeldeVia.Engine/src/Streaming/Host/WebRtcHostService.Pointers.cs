@@ -49,11 +49,8 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
                 readingCount = readingIndex = 0;
                 lastReading = null;
             }
-            foreach (System.Collections.Generic.KeyValuePair<string, WebRtcSession> entry in viewers)
+            foreach (var (viewerId, session) in viewers)
             {
-                string viewerId; WebRtcSession session; entry.Deconstruct(out string key, out WebRtcSession value);
-                viewerId = key;
-                session = value;
                 inputRules.UpsertViewer(viewerId, session.RemoteAddress, session.ErrorMessage);
             }
             this.BroadcastRoster(true);
@@ -379,10 +376,8 @@ internal partial class WebRtcHostService : VeldeVia.Engine.Abstractions.IWebRtcH
     }
     private void BroadcastRoster(bool active)
     {
-        foreach (System.Collections.Generic.KeyValuePair<string, WebRtcSession> entry in viewers)
+        foreach (var (viewerId, session) in viewers)
         {
-            string viewerId; WebRtcSession session; entry.Deconstruct(out string key, out WebRtcSession value);
-            viewerId = key; session = value;
             this.SendRoster(viewerId, session, active);
         }
         inputRules.ResetFrame();
