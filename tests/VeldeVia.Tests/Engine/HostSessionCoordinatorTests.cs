@@ -288,16 +288,31 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
         // With shared pointers on, the viewer's clicks go through the coordinator that shares the cursor.
         environment.Settings.Current.ShowSharedPointers = true;
         await HostAsync();
+        var injected = LogLine<Signaling.InputSimulator>(nameof(InputEventType.KeyDown));
+        var clicked = LogLine<Signaling.InputSimulator>(nameof(InputEventType.MouseDown));
+        FeedUntil(clicked.Task);
         var viewer = await ViewAsync(Password);
 
         // Input is taken only while the host captures, here from the agent's frames; the input
         // channel may open a moment after the peer, so the viewer keeps typing until the host injects.
-        var injected = LogLine<Signaling.InputSimulator>(nameof(InputEventType.KeyDown));
         await SendWhileCapturing(viewer, new InputEventDto { EventType = InputEventType.KeyDown, KeyCode = 0x41 }, injected);
         Assert.True(injected.Task.IsCompleted);
-        var clicked = LogLine<Signaling.InputSimulator>(nameof(InputEventType.MouseDown));
         await SendWhileCapturing(viewer, new InputEventDto { EventType = InputEventType.MouseDown, X = 0.5, Y = 0.5 }, clicked);
         Assert.True(clicked.Task.IsCompleted);
+    }
+
+    /// <summary>
+    /// The agent feeds frames from before the viewer connects until <paramref name="done"/>: the host
+    /// starts capturing when the viewer connects, from the agent only if its frames are fresh then.
+    /// </summary>
+    private void FeedUntil(Task done)
+    {
+        var feedUntil = DateTime.UtcNow + 2 * Patience;
+        _ = Task.Run(async () =>
+        {
+            for (var picture = new byte[16 * 16 * 3 / 2]; !done.IsCompleted && DateTime.UtcNow < feedUntil; await Task.Delay(50))
+                host.Capture?.FeedAgentI420(16, 16, picture, 0, _ => { });
+        });
     }
 
     /// <summary>The viewer sends <paramref name="input"/> while the agent feeds frames, until <paramref name="done"/>.</summary>
@@ -316,10 +331,11 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
     public async Task AViewersLockLocksThisDesktopWhenNoAgentIsAttached()
     {
         await HostAsync();
-        var viewer = await ViewAsync(Password);
-
         // This machine has no Windows desktop: the coordinator's own lock says so.
         var locked = LogLine<HostSessionCoordinator>("No desktop to lock");
+        FeedUntil(locked.Task);
+        var viewer = await ViewAsync(Password);
+
         await SendWhileCapturing(viewer, new InputEventDto { EventType = InputEventType.LockWorkstation }, locked);
         Assert.True(locked.Task.IsCompleted);
     }
@@ -415,12 +431,7 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
                 dropped.TrySetResult(true);
         };
         // Input is taken only while the host captures, here from the agent's frames, fed from the start.
-        var feedUntil = DateTime.UtcNow + 2 * Patience;
-        _ = Task.Run(async () =>
-        {
-            for (var picture = new byte[16 * 16 * 3 / 2]; !dropped.Task.IsCompleted && DateTime.UtcNow < feedUntil; await Task.Delay(50))
-                host.Capture?.FeedAgentI420(16, 16, picture, 0, _ => { });
-        });
+        FeedUntil(dropped.Task);
         var viewer = await ViewAsync(Password);
         await Within(identified);
 
