@@ -290,7 +290,7 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
         await HostAsync();
         var injected = LogLine<Signaling.InputSimulator>(nameof(InputEventType.KeyDown));
         var clicked = LogLine<Signaling.InputSimulator>(nameof(InputEventType.MouseDown));
-        FeedUntil(clicked.Task);
+        KeepCapturingUntil(clicked.Task);
         var viewer = await ViewAsync(Password);
 
         // Input is taken only while the host captures, here from the agent's frames; the input
@@ -305,7 +305,7 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
     /// The agent feeds frames from before the viewer connects until <paramref name="done"/>: the host
     /// starts capturing when the viewer connects, from the agent only if its frames are fresh then.
     /// </summary>
-    private void FeedUntil(Task done)
+    private void KeepCapturingUntil(Task done)
     {
         var feedUntil = DateTime.UtcNow + 2 * Patience;
         _ = Task.Run(async () =>
@@ -315,13 +315,11 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
         });
     }
 
-    /// <summary>The viewer sends <paramref name="input"/> while the agent feeds frames, until <paramref name="done"/>.</summary>
+    /// <summary>The viewer sends <paramref name="input"/> until <paramref name="done"/>, while <see cref="KeepCapturingUntil"/> feeds frames.</summary>
     private async Task SendWhileCapturing(ViewerSession viewer, InputEventDto input, TaskCompletionSource<bool> done)
     {
-        var picture = new byte[16 * 16 * 3 / 2];
         for (var deadline = DateTime.UtcNow + Patience; !done.Task.IsCompleted && DateTime.UtcNow < deadline;)
         {
-            host.Capture?.FeedAgentI420(16, 16, picture, 0, _ => { });
             viewer.WebRtc.SendInputEvent(input);
             await Task.WhenAny(done.Task, Task.Delay(100));
         }
@@ -333,7 +331,7 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
         await HostAsync();
         // This machine has no Windows desktop: the coordinator's own lock says so.
         var locked = LogLine<HostSessionCoordinator>("No desktop to lock");
-        FeedUntil(locked.Task);
+        KeepCapturingUntil(locked.Task);
         var viewer = await ViewAsync(Password);
 
         await SendWhileCapturing(viewer, new InputEventDto { EventType = InputEventType.LockWorkstation }, locked);
@@ -431,17 +429,13 @@ public sealed class HostSessionCoordinatorTests : IAsyncLifetime
                 dropped.TrySetResult(true);
         };
         // Input is taken only while the host captures, here from the agent's frames, fed from the start.
-        FeedUntil(dropped.Task);
+        KeepCapturingUntil(dropped.Task);
         var viewer = await ViewAsync(Password);
         await Within(identified);
 
         Assert.True(host.TrySetViewerInput(Assert.Single(host.GetConnectedViewers()).ViewerId, "keyboard", false, out var error));
         Assert.Null(error);
-        for (var deadline = DateTime.UtcNow + Patience; !dropped.Task.IsCompleted && DateTime.UtcNow < deadline;)
-        {
-            viewer.WebRtc.SendInputEvent(new InputEventDto { EventType = InputEventType.KeyDown, KeyCode = 0x41 });
-            await Task.WhenAny(dropped.Task, Task.Delay(100));
-        }
+        await SendWhileCapturing(viewer, new InputEventDto { EventType = InputEventType.KeyDown, KeyCode = 0x41 }, dropped);
         Assert.True(dropped.Task.IsCompleted);
     }
 
