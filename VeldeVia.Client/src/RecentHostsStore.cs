@@ -24,10 +24,6 @@ public static class RecentHostsStore
     private static readonly string StorePath = Path.Combine(StoreDir, "recent-hosts.json");
     private const int MaxEntries = 20;
 
-    // Set when the last Load on this thread could not read the file, so a caller does not
-    // write an empty list back over the stored entries.
-    [ThreadStatic] private static bool _loadFailed;
-
     // A remembered host's MAC address is stored with its entry, in the normalised
     // form that WakeOnLan.NormalizeMac produces, so it can be used later to wake the host.
 
@@ -40,9 +36,14 @@ public static class RecentHostsStore
     /// shape. Stored IDs are normalised with SessionIdParser.Normalize so that they
     /// match the IDs the rest of the client works with.
     /// </summary>
-    public static List<Models.RecentHostEntry> Load()
+    public static List<Models.RecentHostEntry> Load() => TryLoad() ?? [];
+
+    /// <summary>
+    /// <see cref="Load"/>, but null when the file could not be read, so a caller does not write an
+    /// empty list back over the stored entries.
+    /// </summary>
+    private static List<Models.RecentHostEntry>? TryLoad()
     {
-        _loadFailed = false;
         try
         {
             if (!File.Exists(StorePath))
@@ -123,7 +124,7 @@ public static class RecentHostsStore
             // This covers JSON that parses as neither shape, and a file holding the literal null.
             return [];
         }
-        catch (Exception) { _loadFailed = true; return []; }
+        catch (Exception) { return null; }
     }
 
     /// <summary>
@@ -141,8 +142,8 @@ public static class RecentHostsStore
 
             // Load returns plaintext passwords. Persist encrypts them again, so carrying them over
             // below keeps them intact.
-            var list = Load();
-            if (_loadFailed) return;
+            var list = TryLoad();
+            if (list is null) return;
             var existing = list.FirstOrDefault(e => e.Id == hostId);
 
             // Refreshing an entry builds a new object. Without carrying these values over, every
@@ -247,8 +248,8 @@ public static class RecentHostsStore
             // file.
             if (string.IsNullOrWhiteSpace(hostId)) return MacSaveResult.NoSuchHost;
 
-            var list = Load();
-            if (_loadFailed) return MacSaveResult.Failed;
+            var list = TryLoad();
+            if (list is null) return MacSaveResult.Failed;
             var entry = list.FirstOrDefault(e => e.Id == hostId);
             // This is null when the MAC is missing or does not normalise. A null here clears an
             // existing entry's MAC below.
