@@ -40,7 +40,7 @@ internal static class QualityTable
         foreach (ViewingQualityLevel level in levels)
         {
             if (Enum.IsDefined(typeof(ViewingQualityLevel), level))
-                max = Math.Max(max, FpsFor(level));
+                max = Math.Max(max, BitrateFor(level));
         }
         return max;
     }
@@ -51,7 +51,7 @@ internal static class QualityTable
         foreach (ViewingQualityLevel level in levels)
         {
             if (Enum.IsDefined(typeof(ViewingQualityLevel), level))
-                max = Math.Max(max, BitrateFor(level));
+                max = Math.Max(max, FpsFor(level));
         }
         return max;
     }

@@ -263,7 +263,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
 
     private int ComputeQualityCap()
     {
-        return QualityTable.MaxFps(
+        return QualityTable.MaxBitrate(
             viewers.Values.Select(DelegateCache.Instance.ViewerQuality).ToArray(),
             GetModeBitrateKbps(settingsService.Current.Mode));
     }

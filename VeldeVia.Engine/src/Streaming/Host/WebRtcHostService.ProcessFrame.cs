@@ -201,7 +201,7 @@ internal partial class WebRtcHostService : IWebRtcHostService, IAsyncDisposable
             CheckRelayPaths(activeViewers);
             int captureFps = screenCapture.TargetFps;
             int ceilingFps = FrameRate.ClampFps(
-                QualityTable.MaxBitrate(viewers.Select(DelegateCache.Instance.ReportedQuality).ToArray(), captureFps),
+                QualityTable.MaxFps(viewers.Select(DelegateCache.Instance.ReportedQuality).ToArray(), captureFps),
                 captureFps);
             currentGeneration = ceilingFps;
             string ceilingSource = ceilingFps >= captureFps ? $"host MaxFrameRate={captureFps}" : "viewer request";

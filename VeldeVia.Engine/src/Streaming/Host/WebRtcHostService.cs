@@ -320,7 +320,7 @@ namespace Streaming.Host
             KeyValuePair<string, WebRtcSession>[] named = viewers.Where(DelegateCache.Instance.IsNotPausedEntry).ToArray();
             WebRtcSession[] sessions = named.Select(DelegateCache.Instance.EntryValue).ToArray();
             ViewingQualityLevel[] levels = sessions.Select(DelegateCache.Instance.QualityOf).ToArray();
-            int requested = QualityTable.MaxFps(levels, GetModeBitrateKbps(settingsService.Current.Mode));
+            int requested = QualityTable.MaxBitrate(levels, GetModeBitrateKbps(settingsService.Current.Mode));
             // int.MaxValue means no viewer gave a usable rate. Later code tests for this value and
             // falls back to the requested rate.
             int lowest = int.MaxValue;
